@@ -1,0 +1,3 @@
+namespace ValtaTro.Kiosk;
+
+public sealed record KioskLanguage(string Code, string Name);

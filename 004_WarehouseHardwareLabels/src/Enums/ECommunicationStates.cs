@@ -1,0 +1,10 @@
+namespace Warehouse.Hardware.Labels.Enums
+{
+    public enum ECommunicationStates
+    {
+        Success,
+        TimeOut,
+        PortClosed,
+        InternalError
+    }
+}

@@ -1,0 +1,12 @@
+namespace Warehouse.Hardware.Labels.Enums
+{
+    public enum EErrorTypes
+    {
+        CommunicatorCanNotBeOpened,
+        UnsupportedBarcodeType,
+        UnsupportedFontFamily,
+        UnsupportedCommand,
+        UnsupportedElementType,
+        UnsupportedElementValue
+    }
+}

@@ -1,0 +1,9 @@
+namespace Warehouse.Hardware.Labels.Enums
+{
+    public enum EHorizontalAlignments
+    {
+        Left,
+        Center,
+        Right
+    }
+}

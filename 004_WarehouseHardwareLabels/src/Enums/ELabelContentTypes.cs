@@ -1,0 +1,12 @@
+namespace Warehouse.Hardware.Labels.Enums
+{
+    public enum ELabelContentTypes
+    {
+        Text,
+        Barcode,
+        Image,
+        Line,
+        Square,
+        Circle
+    }
+}

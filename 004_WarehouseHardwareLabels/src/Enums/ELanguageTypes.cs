@@ -1,0 +1,10 @@
+namespace Warehouse.Hardware.Labels.Enums
+{
+    public enum ELanguageTypes
+    {
+        CPCL,
+        TSPL,
+        ZPL,
+        EPL
+    }
+}

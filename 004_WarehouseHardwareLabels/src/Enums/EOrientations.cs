@@ -1,0 +1,8 @@
+namespace Warehouse.Hardware.Labels.Enums
+{
+    public enum EOrientations
+    {
+        Horizontal,
+        Vertical
+    }
+}

@@ -1,0 +1,9 @@
+namespace Warehouse.Hardware.Labels.Enums
+{
+    public enum EVerticalAlignments
+    {
+        Top,
+        Center,
+        Bottom
+    }
+}

@@ -1,0 +1,8 @@
+namespace Warehouse.Hardware.Labels.Languages.Enums
+{
+    internal enum ETPSLDirections
+    {
+        Direction_0 = 0,
+        Direction_1 = 1
+    }
+}

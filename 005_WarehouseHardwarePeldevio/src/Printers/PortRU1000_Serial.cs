@@ -1,0 +1,65 @@
+namespace Warehouse.Hardware.Peldevio.Printers;
+
+using System.IO.Ports;
+using System.Reflection;
+using Warehouse.Business.Devices;
+using Warehouse.Business.Entities;
+using Warehouse.Data;
+using Warehouse.Hardware;
+using Warehouse.Hardware.Drivers;
+using ValtaTro.Addins;
+
+
+/// <summary>
+/// Fiscal printer "Port" model 1000F, protocol "Datecs Fiscal RU"
+/// </summary>
+[Obfuscation(Exclude = false, Feature = "-rename")]
+[Extension("/Warehouse/Business/Drivers")]
+public class PortRU1000_Serial : DatecsFiscalRUBase<SerialDeviceConnector>
+{
+    public override SerializableDictionary<string, object> GetAttributes()
+    {
+        var attributes = new SerializableDictionary<string, object>();
+        attributes.Add("USES_SERIAL_PORT", true);
+        attributes.Add("USES_PASSWORD", true);
+        attributes.Add("DEFAULT_PASSWORD", "1");
+        attributes.Add("USES_BAUD_RATE", true);
+        attributes.Add("DEFAULT_BAUD_RATE", 115200);
+        attributes.Add("USES_ENCODING", true);
+        attributes.Add("DEFAULT_ENCODING", 866111);
+        attributes.Add("DEVICE_TEST_ON_CONNECT", true);
+        attributes.Add("USES_HEADER_AND_FOOTER", true);
+        return attributes;
+    }
+
+    public override DeviceInfo[] GetSupportedDevices()
+    {
+        return new DeviceInfo[]
+        {
+            new("Port", "Port 1000F (Russia)"),
+        };
+    }
+
+    public override void Initialize()
+    {
+        FiscalTextCharsPerLine = 30;
+        NonFiscalTextCharsPerLine = 46;
+        itemNameCharsPerLine = 72;
+        graphicalLogoWidth = 432;
+        graphicalLogoHeight = 96;
+
+        base.Initialize();
+    }
+
+    public override void Connect(ConnectParametersCollection parameters)
+    {
+        if (!Connector.IsConnected)
+        {
+            Connector.SetPortName(parameters);
+            Connector.SetBaudRate(parameters);
+            SetPassword(parameters);
+            SetEncoding(parameters);
+        }
+        base.Connect(parameters);
+    }
+}

@@ -1,0 +1,68 @@
+using System.Reflection;
+using ValtaTro.Addins;
+using Warehouse.Business.Devices;
+using Warehouse.Data;
+
+namespace Warehouse.Hardware.Peldevio.Printers
+{
+	[Obfuscation(Exclude = false, Feature = "-rename")]
+	[Extension("/Warehouse/Business/Drivers")]
+	public class PostRU_Ethernet : DatecsFiscalRUBase<EthernetDeviceConnector>
+	{
+		public override SerializableDictionary<string, object> GetAttributes()
+		{
+			SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
+			serializableDictionary.Add("USES_NETWORK_ADDRESS", true);
+			serializableDictionary.Add("USES_NETWORK_PORT", true);
+			serializableDictionary.Add("USES_PASSWORD", true);
+			serializableDictionary.Add("DEFAULT_PASSWORD", "1");
+			serializableDictionary.Add("USES_ENCODING", true);
+			serializableDictionary.Add("USES_CHARS_IN_LINE", true);
+			serializableDictionary.Add("DEFAULT_NETWORK_PORT", 3999);
+			serializableDictionary.Add("DEFAULT_NETWORK_ADDRESS", "192.168.63.122");
+			serializableDictionary.Add("DEFAULT_ENCODING", 866111);
+			serializableDictionary.Add("USES_HEADER_AND_FOOTER", true);
+			serializableDictionary.Add("REQUIRES_LICENSE", true);
+			return serializableDictionary;
+		}
+
+		public override DeviceInfo[] GetSupportedDevices()
+		{
+			return new DeviceInfo[]
+			{
+				new DeviceInfo("Datecs", "Micro 35G-F Ethernet (Russia)"),
+				new DeviceInfo("Port", "Port 700F Ethernet (Russia)"),
+				new DeviceInfo("Port", "Port 1000F Ethernet (Russia)")
+			};
+		}
+
+		public override void Initialize()
+		{
+			FiscalTextCharsPerLine = 30;
+			NonFiscalTextCharsPerLine = 32;
+			itemNameCharsPerLine = 72;
+			graphicalLogoWidth = 432;
+			graphicalLogoHeight = 96;
+			base.Initialize();
+		}
+
+		public override void Connect(ConnectParametersCollection parameters)
+		{
+			if (!Connector.IsConnected)
+			{
+				Connector.SetNetworkAddress(parameters);
+				Connector.SetNetworkPort(parameters);
+			}
+			SetEncoding(parameters);
+			base.Connect(parameters);
+			NonFiscalTextCharsPerLine = 32;
+		}
+
+		protected override void ParseStatus(byte[] statusData)
+		{
+			base.ParseStatus(statusData);
+			lastErrorState.Unset("LidOpen");
+			lastErrorState.Unset("LittlePaper");
+		}
+	}
+}

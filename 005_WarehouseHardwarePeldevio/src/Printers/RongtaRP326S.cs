@@ -1,0 +1,65 @@
+using ValtaTro.Addins;
+using System.Collections.Generic;
+using System.Reflection;
+using Warehouse.Business.Devices;
+using Warehouse.Data;
+
+namespace Warehouse.Hardware.Peldevio.Printers
+{
+	[Obfuscation(Exclude = false, Feature = "-rename")]
+	[Extension("/Warehouse/Business/Drivers")]
+	public class RongtaRP326S : GenericESCPOS_Serial
+	{
+		public override List<DeviceCommands> SupportedCommands
+		{
+			get
+			{
+				List<DeviceCommands> supportedCommands = base.SupportedCommands;
+				supportedCommands.Add(DeviceCommands.PrintFiscalInvoice);
+				supportedCommands.Add(DeviceCommands.OpenCashDrawer);
+				return supportedCommands;
+			}
+		}
+
+		public override SerializableDictionary<string, object> GetAttributes()
+		{
+			SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
+			serializableDictionary.Add("USES_SERIAL_PORT", true);
+			serializableDictionary.Add("USES_BAUD_RATE", true);
+			serializableDictionary.Add("USES_BLANK_LINES_BEFORE_CUT", true);
+			serializableDictionary.Add("DEFAULT_BLANK_LINES_BEFORE_CUT", 4);
+			serializableDictionary.Add("USES_DRAWER_COMMAND", true);
+			serializableDictionary.Add("USES_ENCODING", true);
+			serializableDictionary.Add("USES_CHARS_IN_LINE", true);
+			serializableDictionary.Add("DEFAULT_BAUD_RATE", 19200);
+			serializableDictionary.Add("DEFAULT_CHARS_IN_LINE", 48);
+			serializableDictionary.Add("DEFAULT_DRAWER_COMMAND", "27,112,0,25,250");
+			serializableDictionary.Add("HAS_FISCAL_MEMORY", false);
+			serializableDictionary.Add("USES_HEADER_AND_FOOTER", true);
+			serializableDictionary.Add("USES_ITEMS_DETAILS", true);
+			serializableDictionary.Add("REQUIRES_LICENSE", true);
+			return serializableDictionary;
+		}
+
+		public override DeviceInfo[] GetSupportedDevices()
+		{
+			return new DeviceInfo[2]
+			{
+				new DeviceInfo("Rongta", "Rongta RP326 Serial"),
+				new DeviceInfo("Rongta", "Rongta RP80 Serial")
+			};
+		}
+
+		public override void Connect(ConnectParametersCollection parameters)
+		{
+			receiptDocument.CmdLogo = "\u001cp\u0001\0";
+			base.Connect(parameters);
+		}
+
+		public override void CloseNonFiscal()
+		{
+			base.CloseNonFiscal();
+			receiptDocument.CmdLogo = "\u001cp\u0001\0";
+		}
+	}
+}

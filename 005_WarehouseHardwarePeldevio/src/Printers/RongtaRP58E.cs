@@ -1,0 +1,57 @@
+using ValtaTro.Addins;
+using System.Net.Sockets;
+using System.Reflection;
+using Warehouse.Business.Devices;
+using Warehouse.Data;
+using Warehouse.Hardware.Labels;
+
+namespace Warehouse.Hardware.Peldevio.Printers
+{
+	[Extension("/Warehouse/Business/Drivers")]
+	[Obfuscation(Exclude = false, Feature = "-rename")]
+	public class RongtaRP58E : GenericESCPOS_Ethernet
+	{
+		public override SerializableDictionary<string, object> GetAttributes()
+		{
+			SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
+			serializableDictionary.Add("USES_NETWORK_ADDRESS", true);
+			serializableDictionary.Add("USES_NETWORK_PORT", true);
+			serializableDictionary.Add("USES_BLANK_LINES_BEFORE_CUT", true);
+			serializableDictionary.Add("DEFAULT_BLANK_LINES_BEFORE_CUT", 4);
+			serializableDictionary.Add("USES_DRAWER_COMMAND", true);
+			serializableDictionary.Add("USES_ENCODING", true);
+			serializableDictionary.Add("HAS_FISCAL_MEMORY", false);
+			serializableDictionary.Add("USES_CHARS_IN_LINE", true);
+			serializableDictionary.Add("DEFAULT_DRAWER_COMMAND", "27,112,0,25,250");
+			serializableDictionary.Add("DEFAULT_CHARS_IN_LINE", 48);
+			serializableDictionary.Add("DEFAULT_NETWORK_PORT", 9100);
+			serializableDictionary.Add("DEFAULT_NETWORK_ADDRESS", "192.168.0.87");
+			serializableDictionary.Add("USES_HEADER_AND_FOOTER", true);
+			serializableDictionary.Add("USES_ITEMS_DETAILS", true);
+			serializableDictionary.Add("REQUIRES_LICENSE", true);
+			return serializableDictionary;
+		}
+
+		public override DeviceInfo[] GetSupportedDevices()
+		{
+			return new DeviceInfo[3]
+			{
+				new DeviceInfo("Rongta", "Rongta RP58E Ethernet"),
+				new DeviceInfo("Daisy", "Daisy ESCPOS 1250RP Ethernet"),
+				new DeviceInfo("Scangle", "Scangle 58mm Ethernet")
+			};
+		}
+
+		public override void Connect(ConnectParametersCollection parameters)
+		{
+			base.Connect(parameters);
+			receiptDocument.CmdLogo = "\u001cp\u0001\0";
+		}
+
+		public override void CloseNonFiscal()
+		{
+			base.CloseNonFiscal();
+			receiptDocument.CmdLogo = "\u001cp\u0001\0";
+		}
+	}
+}

@@ -1,0 +1,10 @@
+using Warehouse.Business.Operations;
+
+namespace Warehouse.OperationsMelleNor;
+
+public class DebitNoteDetail : NoteDetail
+{
+	public DebitNoteDetail()
+	{
+	}
+}

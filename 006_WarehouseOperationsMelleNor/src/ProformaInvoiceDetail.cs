@@ -1,0 +1,13 @@
+namespace Warehouse.OperationsMelleNor
+{
+	public class ProformaInvoiceDetail : TradeDocumentDetail
+	{
+		#region Constructor
+
+		public ProformaInvoiceDetail()
+		{
+		}
+
+		#endregion
+	}
+}
