@@ -68,6 +68,7 @@ namespace Warehouse.Hardware.Labels.Helpers
         private static FontParametersModel PrepareFont(IEnumerable<FontParametersModel> fonts, string family, int size, int maxScale, out int scale)
         {
             var result = fonts.First();
+            scale = 1;
             float minDiff = size;
             foreach (var font in fonts)
             {
@@ -88,7 +89,7 @@ namespace Warehouse.Hardware.Labels.Helpers
                         {
                             break;
                         }
-                        float currentDiff = size - (font.OSFont.Size % size);
+                        float currentDiff = size - (currentScale * font.OSFont.Size);
                         if (currentDiff < minDiff)
                         {
                             minDiff = currentDiff;
@@ -98,7 +99,6 @@ namespace Warehouse.Hardware.Labels.Helpers
                     }
                 }
             }
-            scale = 1;
             return result;
         }
         #endregion

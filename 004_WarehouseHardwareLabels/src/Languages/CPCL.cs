@@ -68,7 +68,7 @@ namespace Warehouse.Hardware.Labels.Languages
         {
             var commands = "! 0 {0} {1} {2} {3}\r\nSETFF 0\r\nENCODING UTF-8\r\n";
 
-            return ConvertToBytes(string.Format(commands, horizontalResolution, verticalResolution, verticalResolution + (6 * (verticalResolution / 100)), copies));
+            return ConvertToBytes(string.Format(commands, horizontalResolution, verticalResolution, SizeMeasureConverter.MmToDots(height, verticalResolution), copies));
         }
         protected override IEnumerable<byte[]> GetTextElement(int x, int y, int offset, ERotations rotation, ITextRow textRow)
         {
@@ -159,7 +159,7 @@ namespace Warehouse.Hardware.Labels.Languages
                 return ConvertToBytes(barcodeTypeCommand);
             }
 
-            return ConvertToBytes($"{(barcodeVisibility ? string.Empty : $"BARCODE-TEXT OFF\r\n")}{orientationCommand} {barcodeTypeCommand} 1 {width} {height} {x} {y} {data}\r\n");
+            return ConvertToBytes($"{(barcodeVisibility ? string.Empty : $"BARCODE-TEXT OFF\r\n")}{orientationCommand} {barcodeTypeCommand} 1 1 {height} {x} {y} {data}\r\n");
         }
         protected override byte[] GetLineElement(int x0, int y0, int x1, int y1, int thickness)
         {
@@ -171,7 +171,7 @@ namespace Warehouse.Hardware.Labels.Languages
         }
         protected override byte[] GetCircleElement(int x, int y, int diameter, double thickness)
         {
-            return ConvertToBytes($"CIRCLE {((x + diameter) / 2)} {((y + diameter) / 2)} {diameter} {thickness} \r\n");
+            return ConvertToBytes($"CIRCLE {(x + diameter / 2)} {(y + diameter / 2)} {diameter} {thickness} \r\n");
         }
         protected override byte[] GetLabelFooter(int copies)
         {

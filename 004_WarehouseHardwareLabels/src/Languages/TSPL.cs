@@ -50,7 +50,7 @@ namespace Warehouse.Hardware.Labels.Languages
                             break;
                         case ELanguageSpecifications.TSPL_IgnoreEscapeCharactedInFamilyFont:
                         case ELanguageSpecifications.TSPL_FontSizeNotSupported:
-                            getTextElement = GetBaseTextCommand;
+                            getTextElement ??= GetBaseTextCommand;
                             break;
                         case ELanguageSpecifications.TSPL_CadepageIsMandatory:
                             getHeader = GetBaseHeaderDescription;
@@ -295,7 +295,7 @@ namespace Warehouse.Hardware.Labels.Languages
 
         private string GetSpecificTextCommand_FontScaling(int x, int y, string font, ushort size, int angle, int scaleX, int scaleY, string text)
         {
-            return string.Format("TEXT {0},{1},\"{2}\",{3},{4},{5},\"{6}\"\r\n", x, y, font, angle, size * scaleX, size * scaleY, text);
+            return string.Format("TEXT {0},{1},\"0\",{3},{4},{5},\"{6}\"\r\n", x, y, font, angle, size * scaleX, size * scaleY, text);
         }
 
         private string GetBaseBarcodeCommand(int x, int y, string type, int height, bool barcodeVisibility, string angle, string value)
