@@ -1,0 +1,64 @@
+using Warehouse.Data;
+using Warehouse.Data.Model;
+
+namespace Warehouse.Business.Entities
+{
+    public enum UserAccessLevel
+    {
+        Operator = 0,
+        Manager = 1,
+        Administrator = 2,
+        Owner = 3
+    }
+
+    /// <summary>Someone who signs in to the program.</summary>
+    public class User
+    {
+        [DbColumn("ID")] public long Id { get; set; }
+        [DbColumn("Code")] public string Code { get; set; } = string.Empty;
+        [DbColumn("Name")] public string Name { get; set; } = string.Empty;
+        [DbColumn("Name2")] public string Name2 { get; set; } = string.Empty;
+        [DbColumn("Password")] public string PasswordEncrypted { get; set; } = string.Empty;
+        [DbColumn("UserLevel")] public UserAccessLevel UserLevel { get; set; }
+        [DbColumn("CardNumber")] public string CardNo { get; set; } = string.Empty;
+        [DbColumn("GroupID")] public long GroupId { get; set; } = 1;
+        [DbColumn("LockedLocationID")] public long LockedLocationId { get; set; }
+        [DbColumn("LockedLocationGroupID")] public long LockedLocationGroupId { get; set; }
+        [DbColumn("DefaultPartnerID")] public long DefaultPartnerId { get; set; }
+        [DbColumn("DefaultCompanyID")] public long DefaultCompanyId { get; set; }
+        [DbColumn("HideItemsPurchasePrice")] public bool HideItemsPurchasePrice { get; set; }
+        [DbColumn("HideItemsAvailability")] public bool HideItemsAvailability { get; set; }
+        [DbColumn("AllowZeroPrices")] public bool AllowZeroPrices { get; set; }
+        [DbColumn("Deleted")] public int DeletedDb { get; set; }
+
+        public static UserCache Cache { get; } = new UserCache();
+
+        public void CommitChanges()
+        {
+            BusinessDomain.DataAccessProvider.SaveEntity("users", this);
+            Cache.Remove(Id);
+        }
+
+        public static User GetById(long id) => BusinessDomain.DataAccessProvider.GetById<User>("users", id);
+
+        public static User GetByCode(string code) =>
+            BusinessDomain.DataAccessProvider.ExecuteObject<User>("SELECT * FROM users WHERE Code = @code ORDER BY Deleted, ID", new DbParam("code", code ?? string.Empty));
+
+        public static User GetByName(string name) =>
+            BusinessDomain.DataAccessProvider.ExecuteObject<User>("SELECT * FROM users WHERE Name = @name ORDER BY Deleted, ID", new DbParam("name", name ?? string.Empty));
+
+        /// <summary>The users that are not deleted, by name.</summary>
+        public static LazyListModel<User> GetAll() =>
+            BusinessDomain.DataAccessProvider.ExecuteLazyModel<User>("SELECT * FROM users WHERE Deleted = 0 ORDER BY Name");
+
+        public class UserCache : EntityCache<User>
+        {
+            public UserCache() : base(User.GetById) { }
+
+            /// <summary>The user whose printed name is that one (the operation type is the document being printed).</summary>
+            public User GetByName2(string name2, OperationType operationType) =>
+                Find(u => u.Name2 == name2, () => BusinessDomain.DataAccessProvider.ExecuteObject<User>(
+                    "SELECT * FROM users WHERE Name2 = @name ORDER BY Deleted, ID", new DbParam("name", name2 ?? string.Empty)));
+        }
+    }
+}

@@ -1,0 +1,184 @@
+namespace Warehouse.Data
+{
+    /// <summary>The kind of an operation. The numbers are the ones stored in operations.OperType and used by the SQL.</summary>
+    public enum OperationType
+    {
+        Unknown = 0,
+        Purchase = 1,
+        Sale = 2,
+        Waste = 3,
+        StockTaking = 4,
+        StockTakingOperation = 4,
+        ComplexProduction = 5,
+        AdditionalComplexProduction = 6,
+        TransferIn = 7,
+        Transfer = 8,
+        WriteOff = 11,
+        PurchaseOrder = 12,
+        Offers = 13,
+        ProformaInvoice = 14,
+        Consignment = 15,
+        ConsignmentPurchase = 15,
+        ConsignmentSale = 16,
+        ConsignmentReturnToInvoice = 16,
+        ConsignmentReturn = 17,
+        ConsignmentSaleReturns = 17,
+        SalesOrder = 19,
+        RecipeMaterial = 20,
+        RecipeProduct = 21,
+        RecipeIngredient = 22,
+        DebitNote = 24,
+        DebitNoteToClient = 24,
+        CreditNote = 25,
+        CreditNoteToClient = 25,
+        WarrantyCard = 28,
+        TransferOrder = 31,
+        RestaurantOrder = 33,
+        SaleReturn = 34,
+        PartialPaymentAmountToRetain = 36,
+        PurchaseReturn = 39,
+        Onhold = 40,
+        Fiscal = 41,
+        Cashbox = 42,
+        Receipt = 43,
+        RevertReceipt = 44,
+        ReceiptDelivery = 45,
+        BarterReceiptRetail = 46
+    }
+
+    public enum OperationState
+    {
+        /// <summary>Built in memory, never saved: it gets a number on Commit.</summary>
+        New = 0,
+        NewNotChecked = 0,
+        NewAndNotChecked = 0,
+        NewAndChecked = 1,
+        /// <summary>Read back from the database: Commit keeps its number.</summary>
+        Saved = 2,
+        Loaded = 2,
+        Existing = 2,
+        Closed = 2,
+        /// <summary>Saved but not finished yet (an order on hold).</summary>
+        Pending = 3
+    }
+
+    public enum ItemsManagementType
+    {
+        AveragePrice = 0,
+        HistoryPriceOut = 1,
+        PriceInByLocation = 2,
+        AvgCostBusinessSite = 3,
+        ItemLocationDetail = 4
+    }
+
+    public enum BasePaymentType
+    {
+        Cash = 1,
+        BankTransfer = 2,
+        Transfer = 2,
+        Card = 3,
+        Check = 4,
+        CreditCardNR = 5,
+        FXC = 6,
+        NonCash = 7,
+        OnCredit = 8,
+        Terminal = 9,
+        Voucher = 10,
+        CashInHome = 11
+    }
+
+    public enum PaymentMode
+    {
+        /// <summary>An amount owed (the due side of an operation).</summary>
+        Due = -1,
+        Input = -1,
+        /// <summary>Money paid or collected. Reports and sync read it as payments.Mode = 1.</summary>
+        Paid = 1,
+        Cash = 1,
+        Credit = 1,
+        Charge = 1
+    }
+
+    public enum TurnoverDirection
+    {
+        Expense = -1,
+        Income = 1
+    }
+
+    public enum TurnoverType
+    {
+        NotDefined = 0,
+        IncomeSale = 1,
+        ExpensePurchase = 2,
+        ChargePayment = 3,
+        ReturnPayment = 4,
+        Remittance = 5,
+        Income = 6,
+        Expense = 7,
+        ShiftTotal = 8,
+        Month = 9,
+        LocationTotal = 10,
+        PaymentType = 11
+    }
+
+    public enum ShiftStatus
+    {
+        Open = 0,
+        Closed = 1,
+        Close = 1
+    }
+
+    public enum CreateDatabaseType
+    {
+        Empty,
+        SampleData
+    }
+
+    public enum DbTable
+    {
+        OPERATIONS,
+        CASHBOOK,
+        LOCATION,
+        PARTNER,
+        ITEM,
+        USER,
+        PAYMENT
+    }
+
+    public enum ErrorSeverity
+    {
+        Information,
+        Warning,
+        Error,
+        Important,
+        SystemError,
+        Critical
+    }
+
+    public enum FiscalPrinterTaxGroup
+    {
+        A,
+        B,
+        C,
+        D,
+        E,
+        Exempted,
+        GroupA,
+        GroupB,
+        GroupC,
+        GroupD
+    }
+
+    public enum DataFilterLogic
+    {
+        Equal,
+        NotEqual,
+        Greater,
+        GreatOrEqual,
+        Less,
+        LessOrEqual,
+        InRange,
+        Contains,
+        StartsWith
+    }
+}
