@@ -31,6 +31,9 @@ namespace Warehouse.Business.Entities
         [DbColumn("AllowZeroPrices")] public bool AllowZeroPrices { get; set; }
         [DbColumn("Deleted")] public int DeletedDb { get; set; }
 
+        /// <summary>"|" and the name of the user's group.</summary>
+        public string GroupName => UsersGroup.PathOf(GroupId);
+
         public static UserCache Cache { get; } = new UserCache();
 
         public void CommitChanges()

@@ -11,3 +11,5 @@ INSERT INTO paymenttypes (ID, Name, PaymentMethod) VALUES (1, 'Cash', 1);
 INSERT INTO paymenttypes (ID, Name, PaymentMethod) VALUES (2, 'Bank transfer', 2);
 INSERT INTO paymenttypes (ID, Name, PaymentMethod) VALUES (3, 'Card', 3);
 INSERT INTO lots (ID, SerialNo, Location) VALUES (1, 'NA', '');
+INSERT INTO cashbooktypes (ID, Name, BaseType) VALUES (1, 'Income', 6);
+INSERT INTO cashbooktypes (ID, Name, BaseType) VALUES (2, 'Expense', 7);

@@ -420,7 +420,8 @@ namespace Warehouse.Data
                 var column = property.GetCustomAttribute<DbColumnAttribute>(true);
                 if (column == null || column.ReadOnly || property.GetMethod == null || property.GetIndexParameters().Length > 0)
                     continue;
-                yield return (column.Column, property.GetValue(entity));
+                var value = property.GetValue(entity);
+                yield return (column.Column, value == null && property.PropertyType == typeof(string) ? string.Empty : value);
             }
         }
 
@@ -478,6 +479,14 @@ namespace Warehouse.Data
         }
 
         public T GetById<T>(string table, long id) => ExecuteObject<T>("SELECT * FROM " + table + " WHERE ID = @id", new DbParam("id", id));
+
+        /// <summary>The shifts opened in the period; a period ending at midnight takes in that whole day.</summary>
+        public IEnumerable<T> GetAllShift<T>(DateTime filterDateBegin, DateTime filterDateEnd)
+        {
+            var end = filterDateEnd == filterDateEnd.Date ? filterDateEnd.AddDays(1) : filterDateEnd;
+            return ExecuteList<T>("SELECT * FROM shift WHERE DateTimeOpen >= @begin AND DateTimeOpen < @end ORDER BY DateTimeOpen",
+                new DbParam("begin", filterDateBegin), new DbParam("end", end));
+        }
 
         public int DeleteById(string table, long id) => ExecuteNonQuery("DELETE FROM " + table + " WHERE ID = @id", new DbParam("id", id));
 

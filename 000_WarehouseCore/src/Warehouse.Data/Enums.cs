@@ -46,20 +46,27 @@ namespace Warehouse.Data
         BarterReceiptRetail = 46
     }
 
+    /// <summary>
+    /// Where an operation is in its life. Each operation type names the states in which its Commit
+    /// gives it a new number; an operation read back from the database is <see cref="Committed"/>,
+    /// which none of them names, so saving it again keeps its number.
+    /// </summary>
     public enum OperationState
     {
-        /// <summary>Built in memory, never saved: it gets a number on Commit.</summary>
+        /// <summary>Built in memory, never saved.</summary>
         New = 0,
         NewNotChecked = 0,
         NewAndNotChecked = 0,
+        /// <summary>New, with its availability checked.</summary>
         NewAndChecked = 1,
-        /// <summary>Read back from the database: Commit keeps its number.</summary>
-        Saved = 2,
-        Loaded = 2,
-        Existing = 2,
-        Closed = 2,
-        /// <summary>Saved but not finished yet (an order on hold).</summary>
-        Pending = 3
+        /// <summary>Saved on hold (a table's order, a draft): it is numbered when it is finished.</summary>
+        Pending = 2,
+        Closed = 3,
+        Existing = 4,
+        Saved = 5,
+        Loaded = 6,
+        /// <summary>Read back from the database with its number.</summary>
+        Committed = 7
     }
 
     public enum ItemsManagementType

@@ -1,0 +1,8 @@
+namespace Warehouse.Business.Entities
+{
+    /// <summary>The state stored with a user's restriction (userssecurity.State).</summary>
+    public enum UserRestrictionState
+    {
+        Allow
+    }
+}
