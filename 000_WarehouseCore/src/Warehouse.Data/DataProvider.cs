@@ -13,7 +13,7 @@ namespace Warehouse.Data
     /// [DbColumn] properties, and keeps transactions. Each dialect (SQLite, MySQL) derives from
     /// <see cref="SQL.DataProvider"/> and says how to open a connection.
     /// </summary>
-    public abstract class DataProvider : IDisposable
+    public abstract partial class DataProvider : IDisposable
     {
         static readonly ConcurrentDictionary<Type, Dictionary<string, PropertyInfo>> columnMaps = new ConcurrentDictionary<Type, Dictionary<string, PropertyInfo>>();
         readonly AsyncLocal<TransactionState> transaction = new AsyncLocal<TransactionState>();
@@ -42,9 +42,9 @@ namespace Warehouse.Data
 
         /// <summary>The columns of an operation row, under the names the operation classes map.</summary>
         public virtual string OperationDefaultAliases =>
-            "operations.Acct AS Id, operations.Id AS DetailId, operations.OperType AS OperationType, operations.ObjectID AS LocationId, " +
-            "operations.PartnerID AS PartnerId, operations.OperatorID AS UserId, operations.UserID AS LoggedUserId, operations.Date AS Date, " +
-            "operations.UserRealTime AS TimeStamp, operations.Note AS Note, operations.SrcDocID AS ReferenceDocumentId";
+            "operations.Acct AS OperationNumber, operations.Id AS DetailId, operations.OperType AS OperationType, operations.ObjectID AS OperationLocationId, " +
+            "operations.PartnerID AS PartnerId, operations.OperatorID AS UserId, operations.UserID AS LoggedUserId, operations.Date AS OperationDate, " +
+            "operations.UserRealTime AS OperationDateTime, operations.Note AS Note, operations.SrcDocID AS ReferenceDocumentId";
 
         /// <summary>The short names used to number documents, per operation type.</summary>
         public static Dictionary<OperationType, string> OperationAbbreviations { get; } = new Dictionary<OperationType, string>
