@@ -43,7 +43,7 @@ public class CreditNote : Operation<CreditNoteDetail>, IAdditionalOperation
 				flag = false;
 			}
 			LotsEvaluate(base.Details);
-			ConfigurationNeo.DataProviderExtender.AddUpdateCreditNote(this, details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability);
+			ConfigurationNeo.DataProviderExtender.AddUpdateCreditNote(this, details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability, DataField.OperationDetailPriceOut);
 			if (flag && Number.IsZero(Total))
 			{
 				BusinessDomain.DataAccessProvider.DeleteOperationId(OperationType.CreditNote, id);

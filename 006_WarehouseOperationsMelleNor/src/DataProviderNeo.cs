@@ -6,12 +6,11 @@ using System.Linq;
 using System.Text;
 using Warehouse.Business;
 using Warehouse.Business.Entities;
-using Warehouse.Business.Management;
 using Warehouse.Business.Operations;
 using Warehouse.Data;
 using Warehouse.Data.Model;
 using Warehouse.OperationsMelleNor.Entities.Common;
-using ConfigurationNeo;
+using static Warehouse.OperationsMelleNor.ConfigurationNeo;
 using Warehouse.OperationsMelleNor.Entities.DeleteHistory;
 
 
@@ -38,6 +37,30 @@ namespace Warehouse.OperationsMelleNor {
             FixDataQuery(ref dataQuery);
 
             return provider.ExecuteDataQuery(dataQuery, commandText);
+        }
+
+        public DataQueryResult ReportCashBook(DataQuery querySet) {
+            string commandText = $@"SELECT cashbook.ID, cashbook.Date as {fieldsTable.GetFieldAlias(DataField.CashbookDate)},
+                            cashbook.`Desc` as {fieldsTable.GetFieldAlias(DataField.Note)},
+                            cashbooktypes.Name as {fieldsTable.GetFieldAlias(DataField.CashbookTypeName)},
+                            cashbook.Opertype as {fieldsTable.GetFieldAlias(DataField.CashbookOperType)},
+                            cashbook.Sign as {fieldsTable.GetFieldAlias(DataField.CashbookSign)},
+                            cashbook.Profit * cashbook.Sign as {fieldsTable.GetFieldAlias(DataField.Profit)},
+                            objects.Name as {fieldsTable.GetFieldAlias(DataField.LocationName)},
+                            users.Name as {fieldsTable.GetFieldAlias(DataField.UserName)}
+				FROM ((cashbook INNER JOIN objects ON cashbook.ObjectID = objects.ID)
+                  LEFT JOIN users ON cashbook.UserID = users.ID)
+                  LEFT JOIN cashbooktypes ON ((cashbook.Type = 0 AND cashbooktypes.Id = cashbook.OperType) OR cashbooktypes.Id = cashbook.Type )
+				ORDER BY cashbook.Date, cashbook.ID";
+
+            querySet.SetComplexId(DbTable.CASHBOOK, DataField.CashbookSign, DataField.CashbookOperType);
+            FixDataQuery(ref querySet);
+
+            return provider.ExecuteDataQuery(querySet, commandText);
+        }
+
+        public ApplicationLogEntry GetEntryByExportId(string id) {
+            return provider.ExecuteObject<ApplicationLogEntry>(@"SELECT * FROM applicationlog WHERE MessageSource = @source ORDER BY ID DESC LIMIT 1", new DbParam("source", "SyncApi" + id));
         }
 
         protected string TurnoverDirectionComparer(DataQuery dataQuery) {

@@ -42,7 +42,7 @@ public class DebitNote : Operation<DebitNoteDetail>, IAdditionalOperation
 				flag = false;
 			}
 			LotsEvaluate(base.Details);
-			ConfigurationNeo.DataProviderExtender.AddUpdateDebitNote(this, details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability);
+			ConfigurationNeo.DataProviderExtender.AddUpdateDebitNote(this, details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability, DataField.OperationDetailPriceOut);
 			if (flag && Number.IsZero(Total))
 			{
 				BusinessDomain.DataAccessProvider.DeleteOperationId(OperationType.DebitNote, id);

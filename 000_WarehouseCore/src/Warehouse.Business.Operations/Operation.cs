@@ -121,8 +121,11 @@ namespace Warehouse.Business.Operations
                 id = CreateNewId();
             EnsureTimeStamp();
             CommitDetails();
-            CreatePayments(out var due, out var paid);
-            CommitPayments(due, paid, !isNew, true);
+            if (HasPayments)
+            {
+                CreatePayments(out var due, out var paid);
+                CommitPayments(due, paid, !isNew, true);
+            }
             state = OperationState.Committed;
             IsDirty = false;
             transaction.Complete();
@@ -166,6 +169,9 @@ namespace Warehouse.Business.Operations
         /// <summary>Money comes in (+1) for sales and goes out (-1) for purchases and refunds.</summary>
         protected virtual int PaymentSign => 1;
 
+        /// <summary>False for the operations that only move goods (waste, stock taking, transfers, production).</summary>
+        protected virtual bool HasPayments => true;
+
         protected void CommitPayments(Payment[] due, Payment[] paid, bool editMode, bool updateCashBook)
         {
             if (updateCashBook)
@@ -173,9 +179,7 @@ namespace Warehouse.Business.Operations
             foreach (var payment in due.Concat(paid))
             {
                 payment.ParentOperation = this;
-                payment.Sign = payment.Mode == PaymentMode.Due ? PaymentSign : payment.Sign * PaymentSign;
-                if (Math.Abs(payment.Sign) != 1)
-                    payment.Sign = PaymentSign;
+                payment.Sign = PaymentSign;
                 if (payment.UserId == 0)
                     payment.UserId = UserId;
                 if (payment.ShiftId == 0)
@@ -334,6 +338,30 @@ namespace Warehouse.Business.Operations
                     "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
             InvalidateItemsCache();
             RemoveAllEmptyDetails();
+        }
+
+        /// <summary>
+        /// Writes the second side of an operation that moves goods twice (a transfer's arrival, a
+        /// production's products): the lines again under the same number, with another type and
+        /// location, coming in. The rows written before for that side are replaced.
+        /// </summary>
+        protected void WriteMirror<TLine>(OperationType type, long location, IEnumerable<TLine> lines) where TLine : OperationDetail
+        {
+            var provider = BusinessDomain.DataAccessProvider;
+            provider.DeleteOperationId(type, id);
+            var mirror = new Operation
+            {
+                Id = id, OperationType = type, LocationId = location, PartnerId = PartnerId, UserId = UserId, LoggedUserId = LoggedUserId,
+                Date = date, TimeStamp = TimeStamp, Note = note, ReferenceDocumentId = referenceDocumentId, ShiftId = ShiftId
+            };
+            foreach (var line in lines)
+            {
+                var copy = (TLine)Activator.CreateInstance(line.GetType(), true);
+                copy.Populate(line, false);
+                copy.Sign = 1;
+                provider.AddUpdateDetail(mirror, copy, true, provider.GetItemsManagementType(), DataField.OperationDetailPriceOut, -1,
+                    "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+            }
         }
 
         protected override void LoadDetails(bool async)

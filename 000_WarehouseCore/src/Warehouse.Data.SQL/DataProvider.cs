@@ -20,10 +20,6 @@ namespace Warehouse.Data.SQL
         /// <summary>The SQL that reads a text column as an integer.</summary>
         public virtual string SqlToInteger(string column) => "CAST(" + column + " AS SIGNED)";
 
-        /// <summary>The SQL function that gives the date and time now.</summary>
-        public abstract string CurrentDateTimeFunction { get; }
-
-        public SqlHelper GetSqlHelper() => new SqlHelper(CurrentDateTimeFunction);
 
         protected abstract string IdColumn { get; }
         protected virtual string BlobColumn => "BLOB";

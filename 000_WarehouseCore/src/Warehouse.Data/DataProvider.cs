@@ -131,6 +131,11 @@ namespace Warehouse.Data
 
         #endregion
 
+        /// <summary>The SQL function that gives the date and time now.</summary>
+        public abstract string CurrentDateTimeFunction { get; }
+
+        public SqlHelper GetSqlHelper() => new SqlHelper(CurrentDateTimeFunction);
+
         #region Transactions
 
         public void BeginTransaction()
