@@ -202,7 +202,10 @@ namespace Warehouse.OperationsMelleNor {
             DbParam[] queryParameters = new DbParam[] { new DbParam("UserRealTime", dateTime), new DbParam("SomeLongId", someLong)};
             List<ObjectsContainer<OperationType, long>> objContainerList;
             do {
-                objContainerList = provider.ExecuteList<ObjectsContainer<OperationType, long>>(@"COMMAND", queryParameters);
+                objContainerList = provider.ExecuteList<ObjectsContainer<OperationType, long>>(@"SELECT DISTINCT o.OperType AS Value1, o.Acct AS Value2 FROM operations o
+                    WHERE o.OperType = 16 AND o.UserRealTime <= @UserRealTime AND o.ObjectID = @SomeLongId AND o.SrcDocID IN (
+                        SELECT c.SrcDocID FROM operations c WHERE c.OperType IN (15, 16, 17)
+                        GROUP BY c.SrcDocID HAVING ROUND(SUM(CASE c.OperType WHEN 15 THEN c.Qtty ELSE -c.Qtty END), 4) <= 0)", queryParameters);
                 SomeMethod_TWO(objContainerList, SomeMethod_ONE);
             } while (objContainerList.Count > 0);
         }
@@ -338,10 +341,10 @@ fieldsTable.GetFieldAlias(DataField.OperationNumber), fieldsTable.GetFieldAlias(
 
     #region private non interface methods
     protected void SomeMethod_ONE(string str1, DbParam[] dbParam1, string str2, DbParam[] dbParam2) {
-        provider.ExecuteNonQuery($"some query 11 {str1} {dbParam1}");
-        provider.ExecuteNonQuery($"some query 12 {str1} {dbParam1}");
-        provider.ExecuteNonQuery($"some query 13 {str1} {dbParam1}");
-        provider.ExecuteNonQuery($"some query 21 {str2} {dbParam2}");
+        provider.ExecuteNonQuery($"DELETE FROM payments WHERE OperType = @str AND Acct IN ({str1})", dbParam1);
+        provider.ExecuteNonQuery($"DELETE FROM documents WHERE OperType = @str AND Acct IN ({str1})", dbParam1);
+        provider.ExecuteNonQuery($"DELETE FROM operations WHERE OperType = @str AND Acct IN ({str1})", dbParam1);
+        provider.ExecuteNonQuery($"DELETE FROM nextacct WHERE NextAcct IN ({str2})", dbParam2);
     }
 
     protected void SomeMethod_TWO(List<ObjectsContainer<OperationType, long>> objContainer, Action<string, DbParam[], string, DbParam[]> action) {
@@ -357,19 +360,19 @@ fieldsTable.GetFieldAlias(DataField.OperationNumber), fieldsTable.GetFieldAlias(
                 StringBuilder sb2 = new StringBuilder();
                 List<DbParam> utilityNameIdsParamList = new List<DbParam>();
                 for(; elementIndex < objToList.Count && utilityNameIdsParamList.Count < provider.MaxInsertedRows; elementIndex++) {
-                    string paramParameterName = "some string" + elementIndex.ToString(CultureInfo.InvariantCulture);
+                    string paramParameterName = "acct" + elementIndex.ToString(CultureInfo.InvariantCulture);
                     queryDbParam.Add(new DbParam(paramParameterName, objToList[elementIndex].Value2));
                     if(sb1.Length > 0) {
                         sb1.Append(',');
                     }
-                    sb1.Append($@"someStrValue" + paramParameterName);
+                    sb1.Append("@" + paramParameterName);
 
-                    paramParameterName = "some string2" + elementIndex.ToString(CultureInfo.InvariantCulture);
+                    paramParameterName = "number" + elementIndex.ToString(CultureInfo.InvariantCulture);
                     utilityNameIdsParamList.Add(new DbParam(paramParameterName,DataProvider.OperationAbbreviations[objToList[elementIndex].Value1] + objToList[elementIndex].Value2.ToString(CultureInfo.InvariantCulture)));
                     if(sb2.Length > 0) {
                         sb2.Append(',');
                     }
-                    sb2.Append($@"someStrValue2" + paramParameterName);
+                    sb2.Append("@" + paramParameterName);
                 }
                 action(sb1.ToString(), queryDbParam.ToArray(), sb2.ToString(), utilityNameIdsParamList.ToArray());
             }

@@ -15,7 +15,7 @@ namespace Warehouse.Business.Entities
         [DbColumn("PriceGroup")] public PriceGroup PriceGroup { get; set; }
         [DbColumn("GroupID")] public long GroupId { get; set; } = 1;
         [DbColumn("CurrencyID")] public long CurrencyId { get; set; } = 1;
-        [DbColumn("Type")] public LocationType Type { get; set; } = LocationType.CashBook;
+        [DbColumn("Type")] public LocationType Type { get; set; } = LocationType.CashBook | LocationType.Store;
         [DbColumn("Deleted")] public int DeletedDb { get; set; }
 
         public bool Deleted => DeletedDb != 0;

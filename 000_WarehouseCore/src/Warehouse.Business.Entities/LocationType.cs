@@ -1,6 +1,6 @@
 namespace Warehouse.Business.Entities
 {
-    /// <summary>What a location does, as bits of objects.Type (a new location is 1).</summary>
+    /// <summary>What a location does, as bits of objects.Type (a new location is both).</summary>
     [Flags]
     public enum LocationType
     {

@@ -167,7 +167,8 @@ namespace Warehouse.Business.Operations
         }
 
         /// <summary>Money comes in (+1) for sales and goes out (-1) for purchases and refunds.</summary>
-        protected virtual int PaymentSign => 1;
+        protected virtual int PaymentSign =>
+            operationType == OperationType.Purchase || operationType == OperationType.SaleReturn || operationType == OperationType.PurchaseOrder ? -1 : 1;
 
         /// <summary>False for the operations that only move goods (waste, stock taking, transfers, production).</summary>
         protected virtual bool HasPayments => true;

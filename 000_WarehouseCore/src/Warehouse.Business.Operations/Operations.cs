@@ -79,8 +79,6 @@ namespace Warehouse.Business.Operations
             operationType = OperationType.Purchase;
         }
 
-        protected override int PaymentSign => -1;
-
         public override PriceType TotalsPriceType => PriceType.PriceIn;
 
         /// <summary>The lines enter the stock; each item takes the cost it was bought at.</summary>
