@@ -33,6 +33,24 @@ public sealed class TestDatabase : IDisposable
         return item;
     }
 
+    /// <summary>Gives the operation the default location and partner, the signed-in user and one line of the item (cost 4, price 10).</summary>
+    public static TOper WithLine<TOper, TDetail>(TOper operation, Item item, double quantity, DateTime? date = null)
+        where TOper : Warehouse.Business.Operations.Operation<TDetail> where TDetail : Warehouse.Business.Operations.OperationDetail
+    {
+        operation.LocationId = 1;
+        operation.PartnerId = 1;
+        operation.UserId = operation.LoggedUserId = BusinessDomain.LoggedUser.Id;
+        operation.Date = date ?? BusinessDomain.Today;
+        operation.TimeStamp = date ?? BusinessDomain.Now;
+        var line = operation.AddNewDetail();
+        line.Item = item;
+        line.Quantity = quantity;
+        line.PriceIn = 4;
+        line.OriginalPriceOut = line.PriceOut = 10;
+        line.VATEvaluate();
+        return operation;
+    }
+
     public static double Stock(long itemId, long locationId = 1) => Item.GetAvailability(itemId, locationId);
 
     public void Dispose()

@@ -138,7 +138,10 @@ namespace Warehouse.Business.Operations
         }
     }
 
-    /// <summary>A count of the stock: each line moves the stock by what was counted less what was expected.</summary>
+    /// <summary>
+    /// A count of the stock: each line records what was counted less what was expected, and the
+    /// stock of the item becomes what was counted.
+    /// </summary>
     public class StockTakingOperation : Operation<StockTakingOperationDetail>
     {
         public StockTakingOperation()
@@ -150,9 +153,13 @@ namespace Warehouse.Business.Operations
 
         protected override void CommitDetails()
         {
-            foreach (var detail in details.Where(d => d.DetailId <= 0))
+            var counted = details.Where(d => d.DetailId <= 0).ToList();
+            foreach (var detail in counted)
                 detail.Quantity = detail.EnteredQuantity - detail.ExpectedQuantity;
             base.CommitDetails();
+            foreach (var detail in counted)
+                BusinessDomain.DataAccessProvider.ExecuteNonQuery("UPDATE store SET Qtty = @qtty WHERE GoodID = @item AND ObjectID = @location AND LotID = @lot",
+                    new DbParam("qtty", detail.EnteredQuantity), new DbParam("item", detail.ItemId), new DbParam("location", LocationId), new DbParam("lot", detail.LotId <= 0 ? 1 : detail.LotId));
         }
     }
 

@@ -40,11 +40,13 @@ namespace Warehouse.Data
         /// <summary>How many rows one INSERT may carry.</summary>
         public virtual int MaxInsertedRows => 500;
 
-        /// <summary>The columns of an operation row, under the names the operation classes map.</summary>
+        /// <summary>The columns of an operation row (the operation's and its line's), under the names the operation and line classes map.</summary>
         public virtual string OperationDefaultAliases =>
             "operations.Acct AS OperationNumber, operations.Id AS DetailId, operations.OperType AS OperationType, operations.ObjectID AS OperationLocationId, " +
             "operations.PartnerID AS PartnerId, operations.OperatorID AS UserId, operations.UserID AS LoggedUserId, operations.Date AS OperationDate, " +
-            "operations.UserRealTime AS OperationDateTime, operations.Note AS Note, operations.SrcDocID AS ReferenceDocumentId";
+            "operations.UserRealTime AS OperationDateTime, operations.Note AS Note, operations.SrcDocID AS ReferenceDocumentId, " +
+            "operations.GoodID AS ItemId, operations.Qtty AS Quantity, operations.Sign AS Sign, operations.PriceIn AS PriceIn, operations.PriceOut AS PriceOut, " +
+            "operations.VATIn AS VATIn, operations.VATOut AS VATOut, operations.Discount AS Discount, operations.Lot AS Lot, operations.LotID AS LotId";
 
         /// <summary>The short names used to number documents, per operation type.</summary>
         public static Dictionary<OperationType, string> OperationAbbreviations { get; } = new Dictionary<OperationType, string>

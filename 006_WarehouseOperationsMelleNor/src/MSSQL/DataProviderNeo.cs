@@ -572,7 +572,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 					INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 34 AND operations.PartnerID <> 0
+				WHERE operations.OperType = 39 AND operations.PartnerID <> 0
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID, operations.PartnerID, operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, partners.Company, partners.Company2, partners.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
@@ -604,7 +604,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 					INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 39 AND operations.PartnerID <> 0
+				WHERE operations.OperType = 34 AND operations.PartnerID <> 0
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID, operations.PartnerID, operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, partners.Company, partners.Company2, partners.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
