@@ -122,7 +122,10 @@ public class OperationsNeoTests : IDisposable
         var first = ConfigurationNeo.DataProviderExtender;
         Assert.Same(BusinessDomain.DataAccessProvider, first.Provider);
         Assert.Same(first, ConfigurationNeo.DataProviderExtender);
-        Assert.True(Operation.GetByIdHandlers.ContainsKey(OperationType.SaleReturn));
+        var proforma = TestDatabase.WithLine<ProformaInvoice, ProformaInvoiceDetail>(new ProformaInvoice(), TestDatabase.NewItem("X1", 1), 1);
+        proforma.Commit();
+        Assert.IsType<ProformaInvoice>(Operation.GetByIdHandlers[OperationType.ProformaInvoice](proforma.Id));
+        Assert.Null(Operation.GetPendingHandlers[OperationType.ProformaInvoice](1, 1));
 
         using var other = new TestDatabase();
         Assert.Same(BusinessDomain.DataAccessProvider, ConfigurationNeo.DataProviderExtender.Provider);
