@@ -26,6 +26,41 @@ namespace ValtaTro.Sync
 
     }
 
+    public class ImportExportItemSync
+    {
+        public long? Id { get; set; }
+        public string? Code { get; set; }
+        public string? Barcode { get; set; }
+        public string? Barcode2 { get; set; }
+        public string? Barcode3 { get; set; }
+        public string? Name { get; set; }
+        public string? Name2 { get; set; }
+        public string? Description { get; set; }
+        public string? Currency { get; set; }
+        public string? Unit { get; set; }
+        public string? Category { get; set; }
+        public long CategoryId { get; set; }
+        public string? Catalog1 { get; set; }
+        public string? Catalog2 { get; set; }
+        public string? Catalog3 { get; set; }
+        public string? VatGroup { get; set; }
+        public double? VatRate { get; set; }
+        public string? ImageStamp { get; set; }
+        public string? Parent { get; set; }
+        public double? Ratio { get; set; }
+        public double Price { get; set; }
+        public double PriceWP { get; set; }
+        public double Price1 { get; set; }
+        public double Price2 { get; set; }
+        public double Price3 { get; set; }
+        public double Price4 { get; set; }
+        public double Price5 { get; set; }
+        public double Price6 { get; set; }
+        public double Price7 { get; set; }
+        public double Price8 { get; set; }
+        public double Cost { get; set; }
+    }
+
     public class ImportExportItemListSync
     {
 
@@ -66,6 +101,15 @@ namespace ValtaTro.Sync
                 });
             }
         }
+    }
+
+    public class ImportExportLabelTemplateSync
+    {
+        public string? Name { get; set; }
+        public string? Definition { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public bool IsActive { get; set; }
     }
 
     public class ImportExportLabelTemplateListSync 

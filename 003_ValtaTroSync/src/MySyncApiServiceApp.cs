@@ -2280,7 +2280,7 @@ namespace ValtaTro.Sync
 
             /* Each payment type is added in a single currency. */
             var monedaDelTipo = CobrosTardios.SingleCurrencyPerType(destinoDeCobro);
-            var faltantesAgrupados = CobrosTardios.Faltantes(acumulado, faltantesConTipo);
+            var faltantesAgrupados = CobrosTardios.Faltantes(acumulado, faltantesConTipo, 0.005);
             if (faltantesAgrupados.Count == 0)
                 return false;
 

@@ -1,3 +1,4 @@
+using Warehouse.Business.Operations;
 using Warehouse.Data;
 using Warehouse.Data.Model;
 
@@ -169,6 +170,29 @@ namespace Warehouse.Business.Entities
             if (prices.Count == 0)
                 return null;
             return new ObjectsContainer<double, double>(GetAvailabilityAtDate(item.Id, locationId, date), prices[0]);
+        }
+
+        /// <summary>
+        /// Gives the detail the item's cost at that moment, when one is known: with <paramref name="byLot"/>
+        /// the price the lot is kept at in the operation's location; else the price history (of the
+        /// operation's location when items are managed per location), and the item's own cost without one.
+        /// </summary>
+        public static void UpdateCostDetail(Operation operation, OperationDetail detail, Item item, DateTime date, bool byLot, long lotId)
+        {
+            double cost;
+            if (byLot)
+            {
+                cost = BusinessDomain.DataAccessProvider.ExecuteScalar<double>(
+                    "SELECT Price FROM store WHERE GoodID = @item AND ObjectID = @location AND LotID = @lot ORDER BY ID LIMIT 1",
+                    new DbParam("item", item.Id), new DbParam("location", operation.LocationId), new DbParam("lot", lotId));
+            }
+            else
+            {
+                var locationId = BusinessDomain.AppConfiguration.ItemsManagementType == ItemsManagementType.ItemLocationDetail ? operation.LocationId : 0;
+                cost = GetAvailabilityAndPriceInAtDate(item, locationId, date)?.Value2 ?? item.Cost;
+            }
+            if (cost > 0)
+                detail.PriceIn = cost;
         }
 
         public class ItemCache : EntityCache<Item>

@@ -36,6 +36,13 @@ namespace Warehouse.Business.Entities
 
         public static UserCache Cache { get; } = new UserCache();
 
+        /// <summary>How a password is kept: the hex SHA-256 of its UTF-8 text (an empty password is kept empty).</summary>
+        public static string EncryptPassword(string password) =>
+            string.IsNullOrEmpty(password) ? string.Empty : Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(password)));
+
+        /// <summary>True when the password is the user's.</summary>
+        public bool CheckPassword(string password) => string.Equals(PasswordEncrypted ?? string.Empty, EncryptPassword(password), StringComparison.OrdinalIgnoreCase);
+
         public void CommitChanges()
         {
             BusinessDomain.DataAccessProvider.SaveEntity("users", this);

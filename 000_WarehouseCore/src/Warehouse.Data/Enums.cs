@@ -24,9 +24,10 @@ namespace Warehouse.Data
         ConsignmentReturn = 17,
         ConsignmentSaleReturns = 17,
         SalesOrder = 19,
-        RecipeMaterial = 20,
-        RecipeProduct = 21,
+        /// <summary>A recipe's ingredients (22) and the product it makes (23): never exported, never pending.</summary>
+        RecipeMaterial = 22,
         RecipeIngredient = 22,
+        RecipeProduct = 23,
         DebitNote = 24,
         DebitNoteToClient = 24,
         CreditNote = 25,
