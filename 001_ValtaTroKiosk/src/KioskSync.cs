@@ -267,7 +267,7 @@ public static class KioskSync
     /// <summary>
     /// Adoptar un central que ya existe. Prueba la conexión, comprueba que el sitio de este
     /// terminal está en el central y sube lo del momento: con
-    /// <see cref="SyncClient.AdoptMode.FromHere"/> como inventario inicial, si no todo el histórico.
+    /// <see cref="SyncClient.AdoptMode.InitialStock"/> como inventario inicial, si no todo el histórico.
     /// </summary>
     public static async Task<Result> AdoptAsync(string cloudUrl, string user, string password,
         SyncClient.AdoptMode mode, KioskContext context, Action<string> log, CancellationToken ct = default)
@@ -286,7 +286,7 @@ public static class KioskSync
                 probe.LocalCode)), KioskDatabase.Counts(), NormalizeUrl(cloudUrl), user);
         /* Antes de subir nada: FromHere lleva las existencias como conteo inicial; si no,
            sube todo el histórico. */
-        if (mode == SyncClient.AdoptMode.FromHere)
+        if (mode == SyncClient.AdoptMode.InitialStock)
         {
             long taking = InitialStockSnapshot(context);
             log(string.Format(Translator.GetString("Initial stock written as stock taking No. {0}; the history stays on this device."), taking));

@@ -2,7 +2,6 @@ using Warehouse.Business;
 using Warehouse.Business.Entities;
 using Warehouse.Business.Operations;
 using Warehouse.Data;
-using Warehouse.OperationsMelleNor.Data;
 
 namespace ValtaTro.Kiosk;
 

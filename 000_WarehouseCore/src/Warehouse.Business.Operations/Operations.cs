@@ -46,6 +46,13 @@ namespace Warehouse.Business.Operations
 
     public class Sale : Sale<SaleDetail>
     {
+        /// <summary>Commits a sale charged at a restaurant table: the sale is noted with the table's name when it has no note.</summary>
+        public void Commit(long tableLocationId)
+        {
+            if (string.IsNullOrEmpty(Note))
+                Note = Entities.Location.Cache.GetById(tableLocationId)?.Name ?? string.Empty;
+            Commit();
+        }
     }
 
     public class SaleDetail : PriceOutOperationDetail
