@@ -3,6 +3,18 @@ using Warehouse.Data;
 
 namespace Warehouse.Business.Entities
 {
+    public enum PaymentMode
+    {
+        /// <summary>An amount owed (the due side of an operation).</summary>
+        Due = -1,
+        Input = -1,
+        /// <summary>Money paid or collected. Reports and sync read it as payments.Mode = 1.</summary>
+        Paid = 1,
+        Cash = 1,
+        Credit = 1,
+        Charge = 1
+    }
+
     /// <summary>
     /// A payment of an operation: an amount due (Mode Due) or paid (Mode Paid) by the operation's
     /// partner, in the base currency, with the currency it was given in. An unsaved payment has a

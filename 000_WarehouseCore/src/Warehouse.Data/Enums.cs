@@ -95,18 +95,6 @@ namespace Warehouse.Data
         CashInHome = 11
     }
 
-    public enum PaymentMode
-    {
-        /// <summary>An amount owed (the due side of an operation).</summary>
-        Due = -1,
-        Input = -1,
-        /// <summary>Money paid or collected. Reports and sync read it as payments.Mode = 1.</summary>
-        Paid = 1,
-        Cash = 1,
-        Credit = 1,
-        Charge = 1
-    }
-
     public enum TurnoverDirection
     {
         Expense = -1,
@@ -175,6 +163,12 @@ namespace Warehouse.Data
         GroupB,
         GroupC,
         GroupD
+    }
+
+    /// <summary>A barcode a receipt printer draws; the number is the type in the Datecs barcode command.</summary>
+    public enum GeneratedBarcodeType
+    {
+        EAN13 = 2
     }
 
     public enum DataFilterLogic
