@@ -12,8 +12,14 @@ namespace Warehouse.Business.Entities
 
         public static EntityCache<ItemsGroup> Cache { get; } = new EntityCache<ItemsGroup>(GetById);
 
+        /// <summary>Saves the group; a group without a code takes the next free three-digit one (the code is the group's path, three digits a level).</summary>
         public void CommitChanges()
         {
+            if (string.IsNullOrEmpty(Code))
+            {
+                var taken = BusinessDomain.DataAccessProvider.ExecuteList<string>("SELECT Code FROM goodsgroups WHERE LENGTH(Code) = 3");
+                Code = (taken.Select(c => int.TryParse(c, out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1).ToString("000");
+            }
             BusinessDomain.DataAccessProvider.SaveEntity("goodsgroups", this);
             Cache.Remove(Id);
         }

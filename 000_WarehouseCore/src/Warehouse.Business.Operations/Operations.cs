@@ -146,8 +146,10 @@ namespace Warehouse.Business.Operations
     }
 
     /// <summary>
-    /// A count of the stock: each line records what was counted less what was expected, and the
-    /// stock of the item becomes what was counted.
+    /// A count of the stock. Each counted line is saved as two rows: the quantity counted, and the
+    /// quantity the stock expected taken away (marked with SrcDocID 1), so the rows add up to the
+    /// adjustment and the counted rows alone say what was counted. The stock of the item becomes
+    /// what was counted.
     /// </summary>
     public class StockTakingOperation : Operation<StockTakingOperationDetail>
     {
@@ -160,13 +162,25 @@ namespace Warehouse.Business.Operations
 
         protected override void CommitDetails()
         {
+            var provider = BusinessDomain.DataAccessProvider;
             var counted = details.Where(d => d.DetailId <= 0).ToList();
             foreach (var detail in counted)
-                detail.Quantity = detail.EnteredQuantity - detail.ExpectedQuantity;
+                detail.Quantity = detail.EnteredQuantity;
             base.CommitDetails();
             foreach (var detail in counted)
-                BusinessDomain.DataAccessProvider.ExecuteNonQuery("UPDATE store SET Qtty = @qtty WHERE GoodID = @item AND ObjectID = @location AND LotID = @lot",
+            {
+                if (!Number.IsZero(detail.ExpectedQuantity))
+                {
+                    var expected = new StockTakingOperationDetail();
+                    expected.Populate(detail, false);
+                    expected.Quantity = -detail.ExpectedQuantity;
+                    expected.ReferenceDocumentId = 1;
+                    provider.AddUpdateDetail(this, expected, true, provider.GetItemsManagementType(), DataField.OperationDetailPriceOut, -1,
+                        "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                }
+                provider.ExecuteNonQuery("UPDATE store SET Qtty = @qtty WHERE GoodID = @item AND ObjectID = @location AND LotID = @lot",
                     new DbParam("qtty", detail.EnteredQuantity), new DbParam("item", detail.ItemId), new DbParam("location", LocationId), new DbParam("lot", detail.LotId <= 0 ? 1 : detail.LotId));
+            }
         }
     }
 

@@ -1,5 +1,5 @@
 -- The rows a new, empty database starts with.
-INSERT INTO goodsgroups (ID, Code, Name, Name2) VALUES (1, '', 'Default', 'Default');
+INSERT INTO goodsgroups (ID, Code, Name, Name2) VALUES (1, '001', 'Default', 'Default');
 INSERT INTO objectsgroups (ID, Code, Name, Name2) VALUES (1, '', 'Default', 'Default');
 INSERT INTO partnersgroups (ID, Code, Name, Name2) VALUES (1, '', 'Default', 'Default');
 INSERT INTO usersgroups (ID, Code, Name, Name2) VALUES (1, '', 'Default', 'Default');
