@@ -18,8 +18,9 @@ namespace Warehouse.Business.Entities
         [DbColumn("BankName")] public string BankName { get; set; } = string.Empty;
         [DbColumn("BankCode")] public string BankCode { get; set; } = string.Empty;
         [DbColumn("CardNumber")] public string CardNumber { get; set; } = string.Empty;
-        [DbColumn("Note1")] public string Note { get; set; } = string.Empty;
-        [DbColumn("Note2")] public string Note2 { get; set; } = string.Empty;
+        [DbColumn("Note1")] public string Note { get => note; set => note = value ?? string.Empty; }
+        [DbColumn("Note2")] public string Note2 { get => note2; set => note2 = value ?? string.Empty; }
+        string note = string.Empty, note2 = string.Empty; // NULL in the database (TEXT columns) reads as empty
         [DbColumn("PaymentDays")] public int PaymentDays { get; set; }
         [DbColumn("PriceGroup")] public PriceGroup PriceGroup { get; set; }
         [DbColumn("GroupID")] public long GroupId { get; set; } = 1;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using Warehouse.Business.Devices;
 using Warehouse.Business.Entities;
 using Warehouse.Data;
 
@@ -18,6 +19,9 @@ namespace Warehouse.Business
         public static ConfigurationHolder AppConfiguration { get; } = new ConfigurationHolder();
 
         public static User LoggedUser { get; set; } = new User();
+
+        /// <summary>The terminal's devices: receipt, kitchen and label printers, customer display.</summary>
+        public static DeviceManagerBase DeviceManager { get; } = new DeviceManagerBase();
 
         public static CompanyRecord CurrentCompany
         {

@@ -10,7 +10,7 @@ using Warehouse.Hardware.Drivers;
 namespace Warehouse.Hardware.Peldevio.Printers;
 
 [Obfuscation(Exclude = false, Feature = "-rename")]
-public class DatecsFiscalRUBase<TCon> : DatecsFiscalStatus8PrinterBase<TCon>, IAddinDriver where TCon : DeviceConnector, new()
+public abstract class DatecsFiscalRUBase<TCon> : DatecsFiscalStatus8PrinterBase<TCon>, IAddinDriver where TCon : DeviceConnector, new()
 {
 	protected bool? shiftIsOpen;
 

@@ -12,7 +12,7 @@ using Warehouse.Hardware.Drivers;
 namespace Warehouse.Hardware.Peldevio.Printers;
 
 [Obfuscation(Exclude = false, Feature = "-rename")]
-public class DatecsFiscalRomaniaBase<TCon> : DatecsFiscalStatus8PrinterBase<TCon> where TCon : DeviceConnector, new()
+public abstract class DatecsFiscalRomaniaBase<TCon> : DatecsFiscalStatus8PrinterBase<TCon> where TCon : DeviceConnector, new()
 {
 	protected override void ParseStatus(byte[] statusData)
 	{

@@ -7,7 +7,7 @@ namespace Warehouse.Hardware.Peldevio.Printers
     using Warehouse.Hardware.Drivers;
 
     [System.Reflection.Obfuscation(Exclude = false, Feature = "-rename")]
-    public class DatecsFiscalStatus6BGBase<TCon> : NeoCashReceiptPrinterBase<TCon>, IAddinDriver
+    public class DatecsFiscalStatus6BGBase<TCon> : PeldevioCashReceiptPrinterBase<TCon>, IAddinDriver
         where TCon : DeviceConnector, new()
     {
         private List<DeviceCommands> supportedCommands = null;

@@ -25,6 +25,7 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
     public string? header = null;
     public string? footer = null;
     public string? detailsText = null;
+    private List<string>? pendingText; // text of an open receipt with a header template: it prints after the header
 
     public PeldevioCashReceiptPrinterBase() : base()
     {
@@ -42,6 +43,7 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
 
     public override void PrintTextNonFiscal(string text)
     {
+        if (header != null && pendingText != null) { pendingText.Add(text); return; }
         text = DriverBase.GetAlignedString(text, NonFiscalTextCharsPerLine, TextAlign.Left);
 
         if (string.IsNullOrEmpty(text)) text = " ";
@@ -70,6 +72,7 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
         base.OpenNonFiscal(isKitchenReceipt);
 
         receiptDocument = new ReceiptContent(false);
+        pendingText = new List<string>();
 
         receiptDocument.IsKitchenReceipt = isKitchenReceipt;
         receiptDocument.IsFiscal = false;
@@ -285,6 +288,8 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
             return;
         }
 
+        var textLines = pendingText ?? new List<string>();
+        pendingText = null;
         string[]? headerLines = null;
         if (receiptDocument.IsKitchenReceipt)
         {
@@ -347,6 +352,7 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
 
         // Print separator line
         PrintTextNonFiscal(receiptDocument.DoScript("<Symbol>-"));
+        foreach (var line in textLines) PrintTextNonFiscal(line);
 
         if (receiptDocument.IsKitchenReceipt || string.IsNullOrWhiteSpace(detailsText) || isKeyValuePair)
         {

@@ -54,6 +54,7 @@ namespace Warehouse.Hardware.Peldevio.Printers
 				Connector.SetNetworkPort(parameters);
 			}
 			SetEncoding(parameters);
+			SetPassword(parameters);
 			base.Connect(parameters);
 			NonFiscalTextCharsPerLine = 32;
 		}

@@ -556,7 +556,7 @@ public class ReceiptContent {
 				var _result = new StringBuilder();
 				foreach (var c in CmdCashDrawer.Split(',')) {
 					if (byte.TryParse(c, out var r)) {
-						_result.Append(r);
+						_result.Append((char) r);
 					}
 
 					outputText = _result.ToString();
@@ -746,7 +746,7 @@ public class ReceiptContent {
 		var auxStr = "<Limit".ToUpper();
 		var iPos = text.ToUpper().IndexOf(auxStr, StringComparison.Ordinal);
 		var oldPos = 0;
-		while (iPos > 0) {
+		while (iPos >= 0) {
 			var just = text.Substring(iPos + auxStr.Length, 1);
 			var nr = text.ToUpper().Substring(iPos + auxStr.Length + 1, 2);
 			var iNr = Convert.ToInt32(nr);

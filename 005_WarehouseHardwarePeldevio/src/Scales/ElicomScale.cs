@@ -182,7 +182,7 @@ namespace Warehouse.Hardware.Peldevio.Scales
             {
                 ErrorHandling.LogException(ex);
 
-                weight = 1;
+                throw ex as HardwareErrorException ?? new HardwareErrorException(ex);
             }
         }
     }

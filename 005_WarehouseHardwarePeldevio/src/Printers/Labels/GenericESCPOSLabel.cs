@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Warehouse.Data;
 using Warehouse.Business.Devices;
-using Warehouse.Business.Exceptions;
 using Warehouse.Business.Labels;
 using Warehouse.Business;
 using Warehouse.Hardware.Drivers;
 using Warehouse.Hardware.Labels;
 using Warehouse.Hardware.Labels.Enums;
 using Warehouse.Hardware.Labels.Interfaces;
-using Warehouse.Hardware.Printers;
 
 namespace Warehouse.Hardware.Peldevio.Printers.Labels
 {

@@ -4,13 +4,11 @@ using System.Linq;
 using ValtaTro.Addins;
 using Warehouse.Data;
 using Warehouse.Business.Devices;
-using Warehouse.Business.Exceptions;
 using Warehouse.Business.Labels;
 using Warehouse.Business;
 using Warehouse.Hardware.Labels;
 using Warehouse.Hardware.Labels.Enums;
 using Warehouse.Hardware.Labels.Interfaces;
-using Warehouse.Hardware.Printers;
 using System.Reflection;
 using System.Text;
 
@@ -42,7 +40,7 @@ namespace Warehouse.Hardware.Peldevio.Printers.Labels
             var devices = new List<DeviceInfo>();
             foreach (var manufacturer in ElabelPrinterManufacturers.GetValues())
                 foreach (var model in manufacturer.SupportedModels ?? Enumerable.Empty<ELabelPrinters>())
-                    if (model.Language == ELanguageTypes.TSPL2)
+                    if (model.Language == ELanguageTypes.TSPL)
                         devices.Add(new DeviceInfo(manufacturer.ManufacturerName, model.ModelName));
             return devices.ToArray();
         }
