@@ -278,7 +278,7 @@ namespace Warehouse.Business.Operations
                 detail.SetUsePriceIn(value);
         }
 
-        /// <summary>Reprices the lines that were at the price of one price group at the price of another.</summary>
+        /// <summary>Reprices the lines at the price of another price group; each keeps its discount.</summary>
         public void UpdatePrices(PriceGroup from, PriceGroup to)
         {
             if (from == to)
@@ -286,9 +286,10 @@ namespace Warehouse.Business.Operations
             foreach (var detail in details)
             {
                 var item = detail.Item;
-                if (item == null || detail.ManualDiscount)
+                if (item == null)
                     continue;
-                detail.OriginalPriceOut = item.GetPriceGroupPrice(to);
+                var price = item.GetPriceGroupPrice(to);
+                detail.OriginalPriceOut = Number.IsZero(price) ? item.RetailPrice : price;
                 detail.PriceOutEvaluate();
             }
         }

@@ -87,6 +87,27 @@ public class KioskDevicesTests : KioskFixture
     }
 
     [Fact]
+    public void A_table_round_prints_its_kitchen_slip()
+    {
+        var file = Path.Combine(folder, "kitchen.out");
+        var driver = KioskDevices.PrinterDrivers().Single(d => d.Info.DriverTypeName.Contains(nameof(GenericESCPOS_Archivo)));
+        var kitchen = KioskDevices.NewKitchenPrinter(driver);
+        kitchen.DevUsbLpName = file;
+        KioskDevices.SaveKitchenPrinter(kitchen);
+        var table = new Location { Name = "Mesa 9" };
+        table.CommitChanges();
+
+        var ticket = new TableTicket(context, table);
+        var line = ticket.Add(NewItem("K1", 3));
+        ticket.SetKitchenNote(line, new[] { "sin sal" }, "rápido");
+
+        Assert.Equal(string.Empty, ticket.Send());
+        var slip = File.ReadAllText(file, System.Text.Encoding.Latin1);
+        Assert.Contains("Item K1", slip);
+        Assert.Contains("sin sal", slip);
+    }
+
+    [Fact]
     public void A_label_prints_on_a_label_printer_file()
     {
         var file = Path.Combine(folder, "labels.out");

@@ -89,6 +89,15 @@ public class KioskSaleTests : KioskFixture
         cart.SetDiscount(line, 25);
         cart.SetNote(line, "sin hielo");
 
+        var wholesale = KioskPartners.Create(new KioskPartners.Fields("Mayorista", "", "", "", "", ""), 1, "T");
+        wholesale.PriceGroup = PriceGroup.WholesalePrice;
+        wholesale.CommitChanges();
+        item.WholesalePrice = 3;
+        item.CommitChanges();
+        cart.SetPartner(wholesale);
+        Assert.Equal(4.5, cart.TotalPlusVAT);
+        cart.SetPartner(context.Partner);
+
         Assert.Equal(2, line.Quantity);
         Assert.Equal(6, cart.TotalPlusVAT);
         Assert.Throws<InvalidOperationException>(() => cart.Charge(context.PaymentTypes[0]));
@@ -153,6 +162,9 @@ public class KioskSaleTests : KioskFixture
 
         DiningRoom.Split(context, table, other, new[] { new DiningRoom.SplitPart(sent[0].Detail.DetailId, 1) });
         Assert.Equal(1, new TableTicket(context, other).Lines.Sum(l => l.Quantity));
+        DiningRoom.Move(context, other, table);
+        Assert.True(new TableTicket(context, other).IsEmpty);
+        DiningRoom.Split(context, table, other, new[] { new DiningRoom.SplitPart(new TableTicket(context, table).Lines[0].Detail.DetailId, 1) });
 
         var saleId = new TableTicket(context, table).Charge(context.PaymentTypes[0]);
         Assert.Equal(2, Sale.GetById(saleId).Details.Sum(d => d.Quantity));
