@@ -121,7 +121,7 @@ public sealed class BackgroundSync
     // warns — a cashier mid-sale cannot be taken off the till to be told.
     private void CheckVersion()
     {
-        var verdict = MinimumVersionCheck.Evaluate(inShiftWindow: false, now: DateTime.Now);
+        var verdict = MinimumVersionCheck.Evaluate(firstOfSession: false, now: DateTime.Now);
         if (verdict != MinimumVersionVerdict.Warn)
         {
             return;
@@ -187,7 +187,7 @@ public sealed class BackgroundSync
             "sync now",
             wait: true,
             photos: false,
-            () => KioskSync.RunLightAsync(Log, ct, force: true),
+            () => KioskSync.RunLightAsync(Log, ct, checkTickets: true),
             ct);
 
         return run?.Outcome;
@@ -325,7 +325,7 @@ public sealed class BackgroundSync
             withPhotos,
             async () =>
             {
-                var full = await KioskSync.RunSavedAsync(Log, ct, withImages: withPhotos);
+                var full = await KioskSync.RunSavedAsync(Log, ct, pullImages: withPhotos);
                 return full?.Outcome;
             },
             ct);

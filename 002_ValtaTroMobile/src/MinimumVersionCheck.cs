@@ -43,3 +43,11 @@ public static class MinimumVersionCheck
                 "it when you can.", ask.Version, Installed);
     }
 }
+
+/// <summary>What the screens do about the shop's minimum version: nothing, remind, or stop.</summary>
+public enum MinimumVersionVerdict
+{
+    Ok,
+    Warn,
+    Block
+}

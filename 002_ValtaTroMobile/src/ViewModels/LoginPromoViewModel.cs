@@ -5,6 +5,13 @@ namespace ValtaTro.Mobile.ViewModels
     /// </summary>
     public class LoginPromoViewModel
     {
+        public LoginPromoViewModel(PromoCardViewModel card, Action @continue, Action logout)
+        {
+            Card = card;
+            ContinueCommand = new Command(@continue);
+            LogoutCommand = new Command(logout);
+        }
+
         public PromoCardViewModel? Card { get; init; }
         public Command? ContinueCommand { get; init; }
         public Command LogoutCommand { get; init; } = null!;

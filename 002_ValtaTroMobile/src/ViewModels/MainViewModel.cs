@@ -260,7 +260,7 @@ public sealed class MainViewModel : ViewModelBase
             this.catalog = catalog;
             this.hasSalones = hasSalones;
             this.promos = promos;
-            pendingNotice = license.Kind is KioskLicense.Kind.Trial && license.Until is not null
+            pendingNotice = license.Kind is KioskLicense.Kind.Granted && license.Until is not null
                 ? license.Reason
                 : null;
             if (KioskPermissions.Cannot("mnuOperSales") && !Printing.HasLabelPrinter)
@@ -270,7 +270,7 @@ public sealed class MainViewModel : ViewModelBase
             }
             // Antes de arrancar nada: un servidor más nuevo cierra el paso con
             // un mensaje y un botón de descarga.
-            var minimum = MinimumVersionCheck.Evaluate(withCentral: true, DateTime.Now);
+            var minimum = MinimumVersionCheck.Evaluate(firstOfSession: true, DateTime.Now);
             if (minimum is MinimumVersionVerdict.Block)
             {
                 Current = new BusyViewModel(MinimumVersionCheck.Message(minimum), ShowLogin,
@@ -381,7 +381,7 @@ public sealed class MainViewModel : ViewModelBase
             // El Back - Auto de vender: captura el cobro en el central; en un
             // terminal de prueba queda deshabilitado hasta que enganche.
             !withoutCentral);
-        if (MinimumVersionCheck.Evaluate(withCentral: true, DateTime.Now) is MinimumVersionVerdict.Warn)
+        if (MinimumVersionCheck.Evaluate(firstOfSession: true, DateTime.Now) is MinimumVersionVerdict.Warn)
             BackgroundSync.Instance.ShowVersionNotice(
                 MinimumVersionCheck.Message(MinimumVersionVerdict.Warn));
     }
@@ -479,9 +479,9 @@ public sealed class MainViewModel : ViewModelBase
     {
         if (context is null) return;
         Current = new TablesViewModel(context, ShowTableSale,
-            back: ShowStore,
+            openStore: ShowStore,
             logout: ShowLogin,
-            changeEquipment: () => ShowCentral(ShowTables, ShowTables),
+            openCentral: () => ShowCentral(ShowTables, ShowTables),
             moveFrom: moveFrom,
             parts: parts);
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using ValtaTro.Kiosk;
-using ValtaTro.Kiosk.DiningRoom;
+using static ValtaTro.Kiosk.DiningRoom;
 
 namespace ValtaTro.Mobile.ViewModels
 {

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using ValtaTro.Kiosk;
-using ValtaTro.Kiosk.DiningRoom;
+using static ValtaTro.Kiosk.DiningRoom;
 using Warehouse.Business.Entities;
 
 namespace ValtaTro.Mobile.ViewModels

@@ -27,9 +27,20 @@ namespace ValtaTro.Mobile.ViewModels
         /// </summary>
         public bool IsLightTheme => Theme.IsLight;
 
+        // El mismo pulsador con los nombres que usan las vistas.
+        public Command ToggleThemeCommand => ThemeCommand;
+        public Command AlternarOscuro => ThemeCommand;
+        public bool IsDark => !IsLightTheme;
+        public bool IsDarkTheme => IsDark;
+        public bool Oscuro => IsDark;
+
         protected void WatchTheme() => Theme.Changed += OnThemeChanged;
 
-        private void OnThemeChanged() => Raise(nameof(IsLightTheme));
+        private void OnThemeChanged()
+        {
+            foreach (var name in new[] { nameof(IsLightTheme), nameof(IsDark), nameof(IsDarkTheme), nameof(Oscuro) })
+                Raise(name);
+        }
 
         // El toque es el caso normal: casi todo lo que se bindea a entero o
         // cadena —cantidades, totales, el estado de carga— no cambia entre una

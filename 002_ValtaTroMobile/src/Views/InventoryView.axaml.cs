@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using ValtaTro.Mobile.Localization;
 using ValtaTro.Mobile.ViewModels;
 
 namespace ValtaTro.Mobile.Views;
@@ -9,16 +8,8 @@ public partial class InventoryView : UserControl
     public InventoryView()
     {
         InitializeComponent();
-        ((App)Avalonia.Application.Current!).Localization.PropertyChanged += (_, _) => Relabel();
+        Adaptive.Watch(this);
     }
-
-    protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        base.OnLoaded(e);
-        Localized.Apply(this);
-    }
-
-    private void Relabel() => Localized.Apply(this);
 
     private void SelectGroup(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
