@@ -107,6 +107,6 @@ public static class Printing
     /// <summary>
     /// A sample label on the label printer; the task carries the printer's warnings.
     /// </summary>
-    public static Task PrintLabelTestAsync(Device device) =>
+    public static Task<IEnumerable<Warehouse.Business.Labels.LabelPrintWarning>> PrintLabelTestAsync(Device device) =>
         Task.Run(() => KioskDevices.PrintLabel(device, ValtaTro.Kiosk.Labels.KioskLabels.Sample(), 2, 1));
 }

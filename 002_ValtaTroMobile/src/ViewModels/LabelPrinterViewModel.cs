@@ -1,6 +1,8 @@
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.CompilerServices;
-using Warehouse.Business.Labels;
+using ValtaTro.Kiosk.Devices;
+using Warehouse.Business.Entities;
 
 namespace ValtaTro.Mobile.ViewModels
 {
@@ -9,6 +11,151 @@ namespace ValtaTro.Mobile.ViewModels
     /// </summary>
     public class LabelPrinterViewModel : INotifyPropertyChanged
     {
+        /// <summary>Reads the label printer saved on this device, if any, and the drivers to choose from.</summary>
+        public LabelPrinterViewModel(Action back)
+        {
+            BackCommand = new Command(back);
+            ChooseDriverCommand = new ParamCommand(p => { if (p is PrinterDriver d) Driver = d; });
+            TestCommand = new Command(Test);
+            SaveCommand = new Command(Save);
+            ForgetCommand = new Command(Forget);
+            try
+            {
+                Drivers = KioskDevices.LabelPrinterDrivers();
+                saved = KioskDevices.LabelPrinter();
+                if (saved is not null)
+                {
+                    driver = Drivers.FirstOrDefault(d => d.Info.DriverTypeName == saved.DriverTypeName);
+                    model = saved.DeviceModel;
+                    address = AddressOf(saved, driver);
+                    Status = Tr.T("Saved: {0}.", saved.Name);
+                }
+                else Status = Tr.T("There is no label printer set up.");
+            }
+            catch (Exception ex)
+            {
+                Drivers = Array.Empty<PrinterDriver>();
+                Status = ex.GetBaseException().Message;
+            }
+        }
+
+        Device? saved;
+        PrinterDriver? driver;
+        string model = "", address = "";
+
+        public IReadOnlyList<PrinterDriver> Drivers { get; } = Array.Empty<PrinterDriver>();
+
+        /// <summary>The driver (the printer's language and how it is reached).</summary>
+        public PrinterDriver? Driver
+        {
+            get => driver;
+            set { Set(ref driver, value); PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AddressLabel))); }
+        }
+
+        public string Model { get => model; set => Set(ref model, value ?? ""); }
+
+        /// <summary>Where the printer is: host:port, the serial port, the /dev/usb/lp device or the printer's name.</summary>
+        public string Address { get => address; set => Set(ref address, value ?? ""); }
+
+        public string AddressLabel => driver switch
+        {
+            { UsesNetwork: true } => Tr.T("Address (host:port)"),
+            { UsesSerialPort: true } => Tr.T("Serial port"),
+            { UsesLinuxLp: true } => Tr.T("Device (/dev/usb/lp0)"),
+            { UsesDocumentPrinter: true } => Tr.T("Printer name"),
+            _ => Tr.T("Address"),
+        };
+
+        /// <summary>The ports this device sees, to copy into the address.</summary>
+        public string PortsHint => string.Join("  ", KioskDevices.UsbLpDevices().Concat(KioskDevices.SerialPorts()));
+
+        public Command BackCommand { get; }
+        public ParamCommand ChooseDriverCommand { get; }
+
+        static string AddressOf(Device device, PrinterDriver? driver) => driver switch
+        {
+            { UsesNetwork: true } => device.NetworkAddress + ":" + device.NetworkPort.ToString(CultureInfo.InvariantCulture),
+            { UsesSerialPort: true } => device.SerialPortName,
+            { UsesLinuxLp: true } => device.DevUsbLpName,
+            _ => device.PrinterName,
+        };
+
+        /// <summary>The printer as the form says, on the saved device when the driver is the same.</summary>
+        Device Build()
+        {
+            if (driver is null) throw new InvalidOperationException(Tr.T("Choose the printer's driver."));
+            var device = saved is not null && saved.DriverTypeName == driver.Info.DriverTypeName
+                ? saved
+                : KioskDevices.NewLabelPrinter(driver, Model.Trim());
+            device.DeviceModel = Model.Trim();
+            var where = Address.Trim();
+            if (where.Length == 0) throw new InvalidOperationException(AddressLabel + ": " + Tr.T("it is empty."));
+            if (driver.UsesNetwork)
+            {
+                var colon = where.LastIndexOf(':');
+                if (colon > 0 && int.TryParse(where[(colon + 1)..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var port))
+                {
+                    device.NetworkAddress = where[..colon];
+                    device.NetworkPort = port;
+                }
+                else device.NetworkAddress = where;
+            }
+            else if (driver.UsesSerialPort) device.SerialPortName = where;
+            else if (driver.UsesLinuxLp) device.DevUsbLpName = where;
+            else device.PrinterName = where;
+            return device;
+        }
+
+        async void Test()
+        {
+            try
+            {
+                var device = Build();
+                Status = Tr.T("Printing a test label...");
+                var warnings = (await Printing.PrintLabelTestAsync(device)).ToList();
+                Status = warnings.Count == 0
+                    ? Tr.T("The test label was sent.")
+                    : Tr.T("The test label was sent, with warnings: ") + string.Join("; ", warnings.Select(w => w.Message));
+            }
+            catch (Exception ex)
+            {
+                Status = ex.GetBaseException().Message;
+            }
+        }
+
+        void Save()
+        {
+            try
+            {
+                var device = Build();
+                KioskDevices.SaveLabelPrinter(device);
+                saved = KioskDevices.LabelPrinter();
+                Printing.Refresh();
+                Status = Tr.T("Saved: {0}.", device.Name);
+            }
+            catch (Exception ex)
+            {
+                Status = ex.GetBaseException().Message;
+            }
+        }
+
+        void Forget()
+        {
+            try
+            {
+                KioskDevices.RemoveLabelPrinter();
+                Printing.Refresh();
+                saved = null;
+                Address = "";
+                Model = "";
+                Status = Tr.T("There is no label printer set up.");
+            }
+            catch (Exception ex)
+            {
+                Status = ex.GetBaseException().Message;
+            }
+        }
+
         public event PropertyChangedEventHandler? PropertyChanged;
         void Set<T>(ref T fld, T v, [CallerMemberName] string? n = null) { fld = v; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n)); }
 

@@ -14,7 +14,9 @@ namespace ValtaTro.Mobile.ViewModels
 
         public string Title { get; init; } = "";
         public Command CancelCommand { get; init; } = null!;
-        public string Error { get; set; } = "";
+        public string Error { get => error; set { Set(ref error, value ?? ""); PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasError))); } }
+        string error = "";
+        public bool HasError => Error.Length > 0;
 
         public Command RemoveCommand { get; init; } = null!;
         public bool CanRemove { get; init; }

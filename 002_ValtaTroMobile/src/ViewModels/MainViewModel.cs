@@ -363,7 +363,7 @@ public sealed class MainViewModel : ViewModelBase
         var notice = pendingNotice;
         pendingNotice = null;
         // El Back de vender queda por Desarticular (logout) y enganchar.
-        Current = new SaleViewModel(context, catalog, storeCart,
+        var sale = new SaleViewModel(context, catalog, storeCart,
             back: ShowLogin,
             after: () => ShowCentral(ShowStore, ShowStore, null, null),
             showTables: hasSalones ? ShowTables : null,
@@ -381,6 +381,9 @@ public sealed class MainViewModel : ViewModelBase
             // El Back - Auto de vender: captura el cobro en el central; en un
             // terminal de prueba queda deshabilitado hasta que enganche.
             !withoutCentral);
+        sale.MoreEntries.Insert(sale.MoreEntries.Count - 1, new MoreEntry(Tr.T("Label printer"), new Command(ShowLabelPrinter)));
+        sale.MoreEntries.Insert(sale.MoreEntries.Count - 1, new MoreEntry(Tr.T("Label templates"), new Command(ShowLabelTemplates)));
+        Current = sale;
         if (MinimumVersionCheck.Evaluate(firstOfSession: true, DateTime.Now) is MinimumVersionVerdict.Warn)
             BackgroundSync.Instance.ShowVersionNotice(
                 MinimumVersionCheck.Message(MinimumVersionVerdict.Warn));
@@ -471,6 +474,20 @@ public sealed class MainViewModel : ViewModelBase
     {
         if (context is null) return;
         Current = new ShiftViewModel(context, ShowStore, ShowLogin, promos);
+    }
+
+    /// <summary>La impresora de etiquetas de este equipo (desde el menú «Más»).</summary>
+    public void ShowLabelPrinter()
+    {
+        if (context is null) return;
+        Current = new LabelPrinterViewModel(ShowStore);
+    }
+
+    /// <summary>Las plantillas de etiquetas de este equipo (desde el menú «Más»).</summary>
+    public void ShowLabelTemplates()
+    {
+        if (context is null) return;
+        Current = new LabelTemplateViewModel(ShowStore);
     }
 
     private void ShowTables() => ShowTables(null, null);

@@ -1,21 +1,31 @@
+using Avalonia;
 using Avalonia.Controls;
-using ValtaTro.Mobile.ViewModels;
+using Avalonia.Styling;
 
 namespace ValtaTro.Mobile.Views;
 
+/// <summary>The waste and stock-taking screen (<see cref="ViewModels.InventoryViewModel"/>).</summary>
 public partial class InventoryView : UserControl
 {
     public InventoryView()
     {
         InitializeComponent();
         Adaptive.Watch(this);
-    }
-
-    private void SelectGroup(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        if (sender is Control { Tag: GroupTile g } && DataContext is InventoryViewModel vm)
-        {
-            vm.SelectGroupCommand.Execute(g);
-        }
+        // The palette's brushes live in its theme dictionaries, which a static resource of the
+        // view's styles does not reach: they are read here for the theme in use.
+        var search = new Style(x => x.OfType<TextBox>().Class("search"));
+        foreach (var (key, from) in new[]
+                 {
+                     ("TextControlPlaceholderForeground", "AppTextPlaceholder"),
+                     ("TextControlPlaceholderForegroundPointerOver", "AppTextPlaceholder"),
+                     ("TextControlPlaceholderForegroundFocused", "AppTextPlaceholder"),
+                     ("TextControlForegroundPointerOver", "SearchInk"),
+                     ("TextControlForegroundFocused", "SearchInk"),
+                     ("TextControlBackgroundPointerOver", "SearchBg"),
+                     ("TextControlBackgroundFocused", "SearchBg"),
+                 })
+            if (Application.Current?.FindResource(Application.Current.ActualThemeVariant, from) is { } brush)
+                search.Resources[key] = brush;
+        Styles.Add(search);
     }
 }

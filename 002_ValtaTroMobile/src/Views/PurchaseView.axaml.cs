@@ -24,6 +24,7 @@ public partial class PurchaseView : UserControl
 	public PurchaseView()
 	{
 		InitializeComponent();
+		Adaptive.Watch(this);
 	}
 
 	private void InitializeComponent()
@@ -43,7 +44,7 @@ public partial class PurchaseView : UserControl
 	private static void Translate(AvaloniaObject target, AvaloniaProperty property, string key)
 	{
 		var value = new TExtension { Key = key }.ProvideValue(null!);
-		if (value is IBinding binding)
+		if (value is BindingBase binding)
 			target.Bind(property, binding);
 		else
 			target.SetValue(property, value);
@@ -573,5 +574,70 @@ public partial class PurchaseView : UserControl
 		pay.Children.Add(payCard);
 
 		return pay;
+	}
+
+	// The search box keeps its own colours when pointed at or focused, as the inventory's does.
+	private static IBrush? Brush(string key) => Application.Current?.FindResource(
+		Application.Current.ActualThemeVariant, key) as IBrush;
+
+	private static IBrush? BuildSearchPlaceholderForeground() => Brush("AppTextPlaceholder");
+	private static IBrush? BuildSearchPlaceholderForegroundPointerOver() => Brush("AppTextPlaceholder");
+	private static IBrush? BuildSearchPlaceholderForegroundFocused() => Brush("AppTextPlaceholder");
+	private static IBrush? BuildSearchForegroundPointerOver() => Brush("SearchInk");
+	private static IBrush? BuildSearchForegroundFocused() => Brush("SearchInk");
+	private static IBrush? BuildSearchBackgroundPointerOver() => Brush("SearchBg");
+	private static IBrush? BuildSearchBackgroundFocused() => Brush("SearchBg");
+
+	/// <summary>A found item: its name and code; touching it adds one to the lines.</summary>
+	private static Control BuildResultRow()
+	{
+		var button = new Button { Classes = { "result" } };
+		button.Bind(Button.CommandProperty, new Binding("DataContext.AddItemCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
+		button.Bind(Button.CommandParameterProperty, new Binding("."));
+		var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+		var name = new TextBlock { FontSize = 15, TextTrimming = TextTrimming.CharacterEllipsis };
+		name.Bind(TextBlock.TextProperty, new Binding("Name"));
+		row.Children.Add(name);
+		var code = new TextBlock { Classes = { "muted" }, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+		code.Bind(TextBlock.TextProperty, new Binding("Code"));
+		Grid.SetColumn(code, 1);
+		row.Children.Add(code);
+		button.Content = row;
+		return button;
+	}
+
+	/// <summary>A line: the item, how many at what cost, and its total; touching it opens the line editor.</summary>
+	private static Control BuildLineRow()
+	{
+		var button = new Button { Classes = { "line" } };
+		button.Bind(Button.CommandProperty, new Binding("EditCommand"));
+		var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+		var left = new StackPanel();
+		var name = new TextBlock { FontSize = 15, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+		name.Bind(TextBlock.TextProperty, new Binding("Name"));
+		left.Children.Add(name);
+		var detail = new TextBlock { FontSize = 13 };
+		detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+		detail.Bind(TextBlock.ForegroundProperty, Dyn("TicketInkMuted"));
+		left.Children.Add(detail);
+		row.Children.Add(left);
+		var total = new TextBlock { FontSize = 16, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center };
+		total.Bind(TextBlock.TextProperty, new Binding("TotalText"));
+		Grid.SetColumn(total, 1);
+		row.Children.Add(total);
+		button.Content = row;
+		return button;
+	}
+
+	private static Panel BuildPaymentTypesPanel() => new WrapPanel();
+
+	/// <summary>A payment type the purchase can be paid with now.</summary>
+	private static Control BuildPaymentTypeButton()
+	{
+		var button = new Button { Classes = { "type" } };
+		button.Bind(ContentControl.ContentProperty, new Binding("Name"));
+		button.Bind(Button.CommandProperty, new Binding("DataContext.SelectPaymentTypeCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
+		button.Bind(Button.CommandParameterProperty, new Binding("."));
+		return button;
 	}
 }

@@ -1,0 +1,214 @@
+using Xunit;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using ValtaTro.Kiosk;
+using ValtaTro.Kiosk.Devices;
+using ValtaTro.Mobile.ViewModels;
+using ValtaTro.Mobile.Views;
+using Warehouse.Business.Entities;
+using Warehouse.Business.Operations;
+using Warehouse.Data;
+using Location = Warehouse.Business.Entities.Location;
+
+namespace ValtaTro.App.Tests;
+
+/// <summary>The selling jobs: the counter, the payment sheet, tables, split and the customer picker.</summary>
+public class SellTests : AppTest
+{
+    KioskContext context = null!;
+
+    /// <summary>A till with two items, an open shift (unless not) and a file printer as receipt (or kitchen) printer.</summary>
+    (Item Pan, Item Cafe, string File) Till(bool shift = true, bool kitchen = false)
+    {
+        var admin = Prepare();
+        context = KioskContext.Load(admin);
+        var group = KioskItems.EnsureGroup("Bar").Id;
+        var pan = KioskItems.Create(new KioskItems.Fields("Pan", "PAN", "8400001", "u", 1.5, 0.5, VATGroup.DefaultVATGroupId), group, "T");
+        var cafe = KioskItems.Create(new KioskItems.Fields("Café", "CAFE", "", "u", 2, 0.5, VATGroup.DefaultVATGroupId), group, "T");
+        if (shift) Shifts.Open(context.Location.Id, admin.Id, new());
+        Shift.CURRENT_SHIFTID = 0;
+        var file = Path.Combine(Folder, "printer.out");
+        var driver = KioskDevices.PrinterDrivers().Single(d => d.Info.DriverTypeName.Contains(nameof(GenericESCPOS_Archivo)));
+        var printer = kitchen ? KioskDevices.NewKitchenPrinter(driver) : KioskDevices.NewPrinter(driver);
+        printer.DevUsbLpName = file;
+        if (kitchen) KioskDevices.SaveKitchenPrinter(printer); else KioskDevices.SavePrinter(printer);
+        return (pan, cafe, file);
+    }
+
+    async Task<SaleViewModel> SignIn()
+    {
+        Open(s => s.Mode = ValtaTro.Mobile.MobileSettings.KioskMode);
+        await Until<LoginViewModel>();
+        Click(ButtonSaying("Ana"));
+        for (var i = 0; i < 400 && Main.Current is not (SaleViewModel or LoginPromoViewModel); i++) await Task.Delay(50);
+        (Main.Current as LoginPromoViewModel)?.ContinueCommand!.Execute(null);
+        var sale = await Until<SaleViewModel>();
+        Find<CounterView>();
+        return sale;
+    }
+
+    /// <summary>A real click on the button showing that row.</summary>
+    void Tap<T>(Func<T, bool> which)
+    {
+        Pump();
+        Click(Window.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is T row && which(row) && b.IsEffectivelyVisible));
+    }
+
+    static string Money(double v) => v.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture);
+
+    [Fact]
+    public void SellTwoItemsWithADiscountAndANotePayingCashAndCard() => Run(async () =>
+    {
+        var (pan, cafe, file) = Till();
+        var sale = await SignIn();
+        Tap<SaleItemTile>(t => t.Item.Id == pan.Id);
+        // A keyboard-wedge scanner types the barcode fast and ends it with Enter: a second bread.
+        Find<TextBox>("search").Focus();
+        Window.KeyTextInput("8400001");
+        Window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal("", sale.SearchText);
+        Tap<SaleItemTile>(t => t.Item.Id == cafe.Id);
+
+        Tap<SaleLineRow>(r => r.Name == "Pan");
+        Assert.NotNull(sale.LineEditor);
+        Click("discountField");
+        Click(ButtonSaying("C"));
+        Click(ButtonSaying("1"));
+        Click(ButtonSaying("0"));
+        Find<TextBox>("note").Text = "tostado";
+        Click("apply");
+        var due = sale.Cart.TotalPlusVAT;
+        Assert.Equal(2, sale.Cart.Lines[0].Quantity);
+        Assert.Equal(10, sale.Cart.Lines[0].Detail.Discount);
+
+        Click("charge");
+        Assert.True(sale.IsPaying);
+        Assert.True(ValtaTro.Mobile.BackgroundSync.Instance.ChargeOpen);
+        sale.Tenders.First(t => t.Type.BaseType == BasePaymentType.Card).AmountText = "2";
+        sale.Tenders.First(t => t.Type.BaseType == BasePaymentType.Cash).AmountText = Money(due - 2 + 1);
+        Assert.Equal(Money(1), sale.ChangeText);
+        sale.PrintReceipt = true;
+        Click("confirm");
+        for (var i = 0; i < 200 && (sale.Busy || sale.IsPaying); i++) await Task.Delay(20);
+
+        Assert.False(sale.HasPaymentError, sale.PaymentError);
+        Assert.True(sale.Cart.IsEmpty);
+        var sold = Assert.Single(Returns.RecentSales(context));
+        Assert.Contains("tostado", Sale.GetById(sold.Id).Details.First(d => d.ItemId == pan.Id).Note);
+        Assert.Equal(due, Payment.GetForOperation(sold, PaymentMode.Cash).Sum(p => p.Quantity), 2);
+        Assert.Equal(-2, Item.GetAvailability(pan.Id, context.Location.Id));
+        Assert.Contains("Pan", File.ReadAllText(file, System.Text.Encoding.Latin1));
+    });
+
+    [Fact]
+    public void ChargingWithNoOpenShiftIsRefused() => Run(async () =>
+    {
+        var (pan, _, _) = Till(shift: false);
+        var sale = await SignIn();
+        Tap<SaleItemTile>(t => t.Item.Id == pan.Id);
+        Click("charge");
+        sale.Tenders.First(t => t.Type.BaseType == BasePaymentType.Cash).AmountText = "5";
+        Click("confirm");
+        for (var i = 0; i < 200 && sale.Busy; i++) await Task.Delay(20);
+        Assert.Equal(Warehouse.Business.Translator.GetString("There is no shift open on this till: open it before charging."), sale.PaymentError);
+        Assert.False(sale.Cart.IsEmpty);
+        Assert.Empty(Returns.RecentSales(context));
+    });
+
+    [Fact]
+    public void AnEmptyCartCannotBeCharged() => Run(async () =>
+    {
+        Till();
+        var sale = await SignIn();
+        Click("charge");
+        Assert.False(sale.IsPaying);
+        Assert.Equal(Warehouse.Business.Translator.GetString("There is nothing to charge."), sale.Message);
+        Assert.False(await sale.ChargeAsync());
+    });
+
+    (Location One, Location Two) Salon()
+    {
+        var salon = new LocationsGroup { Name = "Terraza" };
+        salon.CommitChanges();
+        var one = new Location { Name = "Mesa 1", GroupId = salon.Id };
+        one.CommitChanges();
+        var two = new Location { Name = "Mesa 2", GroupId = salon.Id };
+        two.CommitChanges();
+        return (one, two);
+    }
+
+    async Task<SaleViewModel> OpenTable(SaleViewModel sale, string name)
+    {
+        Click("more");
+        Click(ButtonSaying(ValtaTro.Mobile.Tr.T("Tables")));
+        await Until<TablesViewModel>(t => t.Tables.Count > 0);
+        Find<TablesView>();
+        Tap<TableTile>(t => t.Name == name);
+        return await Until<SaleViewModel>(s => s.IsTable);
+    }
+
+    [Fact]
+    public void OpenATableSendARoundAndChargeIt() => Run(async () =>
+    {
+        var (pan, cafe, file) = Till(kitchen: true);
+        var (one, _) = Salon();
+        var table = await OpenTable(await SignIn(), "Mesa 1");
+        Tap<SaleItemTile>(t => t.Item.Id == cafe.Id);
+        Click("send");
+        Assert.Contains("Café", File.ReadAllText(file, System.Text.Encoding.Latin1));
+        Assert.True(Assert.Single(table.Cart.Lines).Sent);
+
+        Click("charge");
+        table.FillTenderCommand.Execute(table.Tenders.First(t => t.Type.BaseType == BasePaymentType.Cash));
+        Click("confirm");
+        for (var i = 0; i < 200 && table.IsPaying; i++) await Task.Delay(20);
+        Assert.False(table.HasPaymentError, table.PaymentError);
+        Assert.True(new TableTicket(context, one).IsEmpty);
+        Assert.Equal(2, Assert.Single(Returns.RecentSales(context)).TotalPlusVAT, 2);
+    });
+
+    [Fact]
+    public void SplitTwoLinesToAnotherTable() => Run(async () =>
+    {
+        var (pan, cafe, _) = Till(kitchen: true);
+        var (one, two) = Salon();
+        var table = await OpenTable(await SignIn(), "Mesa 1");
+        Tap<SaleItemTile>(t => t.Item.Id == pan.Id);
+        Tap<SaleItemTile>(t => t.Item.Id == cafe.Id);
+        Click("send");
+
+        Click("split");
+        Assert.Equal(2, table.Split!.Lines.Count);
+        Click(ButtonSaying(ValtaTro.Mobile.Tr.T("All")));
+        Click("chooseTable");
+        var tables = await Until<TablesViewModel>(t => t.IsMoving && t.Tables.Count > 0);
+        Tap<TableTile>(t => t.Name == "Mesa 2");
+        await Until<SaleViewModel>(s => s.Cart.Title == "Mesa 2");
+        Assert.Equal(2, new TableTicket(context, two).Lines.Count);
+        Assert.True(new TableTicket(context, one).IsEmpty);
+    });
+
+    [Fact]
+    public void PickAndCreateACustomer() => Run(async () =>
+    {
+        Till();
+        var sale = await SignIn();
+        Click("partner");
+        Assert.True(sale.IsPickingPartner);
+        Click("newPartner");
+        Find<TextBox>("partnerName").Text = "Marta Ruiz";
+        Find<TextBox>("partnerPhone").Text = "600111222";
+        Click("savePartner");
+        Assert.False(sale.IsPickingPartner);
+        Assert.Equal("Marta Ruiz", sale.Cart.Partner.Name);
+        Assert.Contains(sale.Context.Partners, p => p.Name == "Marta Ruiz" && p.Telephone == "600111222");
+
+        sale.Cart.SetPartner(sale.Context.Partner);
+        Click("partner");
+        Find<TextBox>("partnerSearch").Text = "600111";
+        Tap<Partner>(p => p.Name == "Marta Ruiz");
+        Assert.Equal("Marta Ruiz", sale.PartnerName);
+    });
+}
