@@ -26,12 +26,18 @@ public static class TestApp
 public sealed class RecordingHost : IPlatformHost
 {
     public List<string> Opened { get; } = new();
+    /// <summary>The files the app saved, by the name's first part (the stamp at the end is left out).</summary>
+    public Dictionary<string, string> Saved { get; } = new();
     public void OpenPuesto(string url, bool pin) => Opened.Add(url);
     public void OpenWeb(string url, bool pin) => Opened.Add(url);
     public void OpenLink(string url) => Opened.Add(url);
     public void OpenPdf(byte[] pdf, string name) => Opened.Add(name);
     public void ShareText(string text, string name) => Opened.Add(text);
-    public Task<bool> SaveFile(byte[] bytes, string name) => Task.FromResult(true);
+    public Task<bool> SaveFile(byte[] bytes, string name)
+    {
+        Saved[name.Length > 15 ? name[..^15] : name] = System.Text.Encoding.UTF8.GetString(bytes);
+        return Task.FromResult(true);
+    }
     public Task<byte[]?> PickFile(string extension) => Task.FromResult<byte[]?>(null);
     public Task<IReadOnlyList<UsbPrinter>> ListUsbPrintersAsync() => Task.FromResult<IReadOnlyList<UsbPrinter>>(Array.Empty<UsbPrinter>());
     public Task<IReadOnlyList<BluetoothPeer>> ListBluetoothPeersAsync() => Task.FromResult<IReadOnlyList<BluetoothPeer>>(Array.Empty<BluetoothPeer>());

@@ -125,7 +125,7 @@ public class OfficeTests : AppTest
     public void EachReportIsShownAndSavedAsCsv() => Run(async () =>
     {
         var context = SignedIn();
-        var host = new SavingHost();
+        var host = new RecordingHost();
         PlatformHost.Current = host;
         Shifts.Open(context.Location.Id, context.User.Id, new());
         var cart = new SaleCart(context);
@@ -308,27 +308,4 @@ public class OfficeTests : AppTest
         await WaitFor(() => !templates.Busy && templates.Status.Length > 0, () => templates.Status);
         Assert.Equal("{\"Width\":50}", Warehouse.Business.Labels.LabelTemplate.GetByName("Precio").Definition);
     });
-}
-
-/// <summary>A host that keeps the files the app saves, by the name's first part.</summary>
-public sealed class SavingHost : IPlatformHost
-{
-    public Dictionary<string, string> Saved { get; } = new();
-    public List<string> Opened { get; } = new();
-    public void OpenPuesto(string url, bool pin) => Opened.Add(url);
-    public void OpenWeb(string url, bool pin) => Opened.Add(url);
-    public void OpenLink(string url) => Opened.Add(url);
-    public void OpenPdf(byte[] pdf, string name) => Opened.Add(name);
-    public void ShareText(string text, string name) => Opened.Add(text);
-    public Task<bool> SaveFile(byte[] bytes, string name)
-    {
-        Saved[name[..^15]] = System.Text.Encoding.UTF8.GetString(bytes);
-        return Task.FromResult(true);
-    }
-    public Task<byte[]?> PickFile(string extension) => Task.FromResult<byte[]?>(null);
-    public Task<IReadOnlyList<UsbPrinter>> ListUsbPrintersAsync() => Task.FromResult<IReadOnlyList<UsbPrinter>>(Array.Empty<UsbPrinter>());
-    public Task<IReadOnlyList<BluetoothPeer>> ListBluetoothPeersAsync() => Task.FromResult<IReadOnlyList<BluetoothPeer>>(Array.Empty<BluetoothPeer>());
-    public (string Version, long Code) AppVersion => ("1.0.0", 0);
-    public string DeviceFingerprint => "test-device";
-    public string? PlatformDownloadUrl => null;
 }

@@ -103,6 +103,19 @@ public class SellTests : AppTest
     });
 
     [Fact]
+    public void TheMoreMenuOpensTheBackOfficeScreens() => Run(async () =>
+    {
+        Till();
+        var sale = await SignIn();
+
+        var labels = sale.MoreEntries.Select(e => e.Label).ToList();
+        foreach (var screen in new[] { "Returns", "Cash shift", "Purchases", "Inventory", "Reports", "Licence", "More from SyneVik", "Label printer" })
+            Assert.Contains(screen, labels);
+        sale.MoreEntries.First(e => e.Label == "Cash shift").Command.Execute(null);
+        await Until<ShiftViewModel>();
+    });
+
+    [Fact]
     public void ChargingWithNoOpenShiftIsRefused() => Run(async () =>
     {
         var (pan, _, _) = Till(shift: false);
