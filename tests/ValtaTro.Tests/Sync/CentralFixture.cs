@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Xunit;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
