@@ -28,7 +28,8 @@ public class CentralTests : AppTest, IDisposable
     {
         Environment.SetEnvironmentVariable(Warehouse.Business.StoragePaths.DataFolderVariable, Folder);
         Open(s => s.Mode = ValtaTro.Mobile.MobileSettings.KioskMode);
-        var screen = await Until<AmbulanteViewModel>();
+        // The screen reads the terminal's settings first; the fields are filled after that.
+        var screen = await Until<AmbulanteViewModel>(s => !s.Busy && s.Status.Length > 0);
         screen.CloudUrl = central.Url;
         screen.User = "admin";
         screen.Password = password;
