@@ -131,6 +131,14 @@ namespace Warehouse.Business.Operations
             transaction.Complete();
         }
 
+        /// <summary>Saves one line of the operation (inserted, updated, or deleted when it has no quantity), moving the stock by its sign.</summary>
+        protected static void SaveLine(Operation operation, OperationDetail line, bool allowNegativeQuantity)
+        {
+            var provider = BusinessDomain.DataAccessProvider;
+            provider.AddUpdateDetail(operation, line, allowNegativeQuantity, provider.GetItemsManagementType(), DataField.OperationDetailPriceOut, -1,
+                "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+        }
+
         /// <summary>Writes the lines; an operation without lines has none.</summary>
         protected virtual void CommitDetails()
         {
@@ -333,11 +341,8 @@ namespace Warehouse.Business.Operations
         protected override void CommitDetails()
         {
             LotsEvaluate(details);
-            var provider = BusinessDomain.DataAccessProvider;
-            var imt = provider.GetItemsManagementType();
             foreach (var detail in details)
-                provider.AddUpdateDetail(this, detail, BusinessDomain.AppConfiguration.AllowNegativeAvailability, imt, DataField.OperationDetailPriceOut, -1,
-                    "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                SaveLine(this, detail, BusinessDomain.AppConfiguration.AllowNegativeAvailability);
             InvalidateItemsCache();
             RemoveAllEmptyDetails();
         }
@@ -361,8 +366,7 @@ namespace Warehouse.Business.Operations
                 var copy = (TLine)Activator.CreateInstance(line.GetType(), true);
                 copy.Populate(line, false);
                 copy.Sign = 1;
-                provider.AddUpdateDetail(mirror, copy, true, provider.GetItemsManagementType(), DataField.OperationDetailPriceOut, -1,
-                    "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                SaveLine(mirror, copy, true);
             }
         }
 

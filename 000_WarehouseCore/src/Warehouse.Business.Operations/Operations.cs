@@ -175,8 +175,7 @@ namespace Warehouse.Business.Operations
                     expected.Populate(detail, false);
                     expected.Quantity = -detail.ExpectedQuantity;
                     expected.ReferenceDocumentId = 1;
-                    provider.AddUpdateDetail(this, expected, true, provider.GetItemsManagementType(), DataField.OperationDetailPriceOut, -1,
-                        "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                    SaveLine(this, expected, true);
                 }
                 provider.ExecuteNonQuery("UPDATE store SET Qtty = @qtty WHERE GoodID = @item AND ObjectID = @location AND LotID = @lot",
                     new DbParam("qtty", detail.EnteredQuantity), new DbParam("item", detail.ItemId), new DbParam("location", LocationId), new DbParam("lot", detail.LotId <= 0 ? 1 : detail.LotId));

@@ -49,8 +49,7 @@ namespace Warehouse.Business.Operations
                     line.TimeStamp = TimeStamp;
                 if (logNewDetailChanges && line.DetailId <= 0 || logChanges && line.DetailId > 0 && line.IsDirty)
                     ApplicationLogEntry.AddNew(string.Format(Translator.GetString("Order No.{0}: {1} x {2}"), id, line.ItemName, Quantity.ToString(line.Quantity)), UserId, "restaurant");
-                provider.AddUpdateDetail(this, line, true, provider.GetItemsManagementType(), DataField.OperationDetailPriceOut, -1,
-                    "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                SaveLine(this, line, true);
                 line.IsDirty = false;
             }
             RemoveAllEmptyDetails();

@@ -62,16 +62,7 @@ namespace Warehouse.Data.MySQL
                 command.ExecuteNonQuery();
             }
 
-            var selected = Database;
-            Database = name;
-            try
-            {
-                CreateSchema(true);
-            }
-            finally
-            {
-                Database = selected ?? name;
-            }
+            CreateSchemaIn(name);
         }
 
         public override List<string> TableNames() => ExecuteList<string>("SELECT TABLE_NAME FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE()");

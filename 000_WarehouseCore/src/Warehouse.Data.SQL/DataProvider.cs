@@ -55,6 +55,21 @@ namespace Warehouse.Data.SQL
             transaction.Complete();
         }
 
+        /// <summary>Makes the schema and seed rows of a new database, selected for that while the selection is kept.</summary>
+        protected void CreateSchemaIn(string name)
+        {
+            var selected = Database;
+            Database = name;
+            try
+            {
+                CreateSchema(true);
+            }
+            finally
+            {
+                Database = selected ?? name;
+            }
+        }
+
         public override bool CheckCompatible(string version)
         {
             var before = TableNames().Count;

@@ -64,16 +64,7 @@ namespace Warehouse.Data.SQLite
             using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString()))
                 connection.Open();
 
-            var selected = Database;
-            Database = name;
-            try
-            {
-                CreateSchema(true);
-            }
-            finally
-            {
-                Database = selected ?? name;
-            }
+            CreateSchemaIn(name);
         }
 
         public override List<string> TableNames() => ExecuteList<string>("SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%'");

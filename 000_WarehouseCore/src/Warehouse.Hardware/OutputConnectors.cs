@@ -90,13 +90,16 @@ namespace Warehouse.Hardware
         {
             try
             {
-                file = new FileStream(devName, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
+                file = Open(devName);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
             {
                 throw new ConnectFailedException(string.Format(Translator.GetString("The printer {0} could not be opened."), devName), ex);
             }
         }
+
+        /// <summary>The stream the bytes go to: the device, which must be there.</summary>
+        protected virtual FileStream Open(string path) => new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
 
         public override void Disconnect()
         {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Warehouse.Business;
 using Warehouse.Business.Devices;
 using Warehouse.Data;
@@ -30,51 +29,14 @@ public class GenericESCPOS_Archivo : GenericESCPOSBase<ArchivoConnector>
     }
 }
 
-/// <summary>Appends the bytes to a file, made with its folder when missing.</summary>
-public class ArchivoConnector : OutputDeviceConnector
+/// <summary>A printer's device that is a plain file: the bytes are appended, and the file and its folder are made when missing.</summary>
+public class ArchivoConnector : DevUsbLpConnector
 {
-    string path = string.Empty;
-    FileStream? file;
-
-    public void SetDevName(ConnectParametersCollection parameters) =>
-        path = Convert.ToString(parameters[ConnectParameters.DevName], CultureInfo.InvariantCulture) ?? string.Empty;
-
-    public override bool IsConnected => file != null;
-
-    public override void Connect()
+    protected override FileStream Open(string path)
     {
-        try
-        {
-            var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-            if (!string.IsNullOrEmpty(folder))
-                Directory.CreateDirectory(folder);
-            file = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
-        {
-            throw new ConnectFailedException(string.Format(Translator.GetString("The file {0} could not be opened."), path), ex);
-        }
-    }
-
-    public override void Disconnect()
-    {
-        file?.Dispose();
-        file = null;
-    }
-
-    public override bool SendMessage(params byte[] message)
-    {
-        if (file == null)
-            Connect();
-        try
-        {
-            file!.Write(message, 0, message.Length);
-            file.Flush();
-            return true;
-        }
-        catch (IOException)
-        {
-            return false;
-        }
+        var folder = Path.GetDirectoryName(Path.GetFullPath(path));
+        if (!string.IsNullOrEmpty(folder))
+            Directory.CreateDirectory(folder);
+        return new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
     }
 }
