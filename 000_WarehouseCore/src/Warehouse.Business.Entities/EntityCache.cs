@@ -49,6 +49,13 @@ namespace Warehouse.Business.Entities
             return cached ?? lookup();
         }
 
+        /// <summary>The path of a group as its members show it: "|" and the group's name, empty when there is no such group.</summary>
+        public string PathOf(long id, Func<T, string> name)
+        {
+            var text = GetById(id) is { } group ? name(group) : null;
+            return string.IsNullOrEmpty(text) ? string.Empty : "|" + text;
+        }
+
         public void Remove(long id) => byId.TryRemove(id, out _);
 
         public void Clear() => byId.Clear();

@@ -34,10 +34,6 @@ namespace Warehouse.Business.Entities
             BusinessDomain.DataAccessProvider.ExecuteLazyModel<ItemsGroup>("SELECT * FROM goodsgroups ORDER BY Name, ID");
 
         /// <summary>The path of the group as an item shows it: "|" and the group's name, empty when there is no such group.</summary>
-        internal static string PathOf(long id)
-        {
-            var name = Cache.GetById(id)?.Name;
-            return string.IsNullOrEmpty(name) ? string.Empty : "|" + name;
-        }
+        internal static string PathOf(long id) => Cache.PathOf(id, g => g.Name);
     }
 }

@@ -28,10 +28,6 @@ namespace Warehouse.Business.Entities
             BusinessDomain.DataAccessProvider.ExecuteLazyModel<LocationsGroup>("SELECT * FROM objectsgroups ORDER BY Name");
 
         /// <summary>The path of the group as a location shows it: "|" and the group's name, empty when there is no such group.</summary>
-        internal static string PathOf(long id)
-        {
-            var name = cache.GetById(id)?.Name;
-            return string.IsNullOrEmpty(name) ? string.Empty : "|" + name;
-        }
+        internal static string PathOf(long id) => cache.PathOf(id, g => g.Name);
     }
 }

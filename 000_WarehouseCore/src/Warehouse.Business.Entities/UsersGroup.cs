@@ -23,10 +23,6 @@ namespace Warehouse.Business.Entities
             BusinessDomain.DataAccessProvider.ExecuteObject<UsersGroup>("SELECT * FROM usersgroups WHERE Name = @name ORDER BY ID", new DbParam("name", name ?? string.Empty));
 
         /// <summary>The path of the group as a user shows it: "|" and the group's name, empty when there is no such group.</summary>
-        internal static string PathOf(long id)
-        {
-            var name = cache.GetById(id)?.Name;
-            return string.IsNullOrEmpty(name) ? string.Empty : "|" + name;
-        }
+        internal static string PathOf(long id) => cache.PathOf(id, g => g.Name);
     }
 }
