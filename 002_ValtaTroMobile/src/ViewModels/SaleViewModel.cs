@@ -265,11 +265,12 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
     /// <summary>A character from the keyboard wedge; true while it could still be a scan.</summary>
     public void ScanText(string text, DateTime now) => scan.Push(text, now);
 
-    /// <summary>Enter: what came in fast enough is a code, looked up and added.</summary>
+    /// <summary>Enter: what came in fast enough is a code, looked up and added; true when it was a scan, found or not.</summary>
     public bool ScanEnter(DateTime now)
     {
         if (!scan.TryComplete(now, out var code)) return false;
-        return Scan(code);
+        Scan(code);
+        return true;
     }
 
     /// <summary>Adds the item with that barcode or code.</summary>
@@ -379,7 +380,8 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
         BuildEditor(quantity, LineEditor.Note, string.Empty);
     }
 
-    private static bool TryNumber(string text, out double value)
+    /// <summary>A number typed at the terminal: a comma or a point is the decimal mark.</summary>
+    internal static bool TryNumber(string text, out double value)
         => double.TryParse(text.Replace('.', ','), NumberStyles.Number, CultureInfo.GetCultureInfo("es-ES"), out value);
 
     private void ApplyEditor()
@@ -675,7 +677,7 @@ public sealed class TenderRow : ViewModelBase
         get => amount;
         set { if (Set(ref amount, value ?? string.Empty)) Changed?.Invoke(); }
     }
-    public double Amount => double.TryParse(amount.Replace('.', ','), NumberStyles.Number, CultureInfo.GetCultureInfo("es-ES"), out var v) ? v : 0;
+    public double Amount => SaleViewModel.TryNumber(amount, out var v) ? v : 0;
 }
 
 /// <summary>A kitchen modifier of the line's item, ticked or not.</summary>

@@ -273,8 +273,7 @@ public sealed class ShiftViewModel : ViewModelBase
     {
         text = (text ?? string.Empty).Trim();
         if (text.Length == 0) { value = 0; return true; }
-        return double.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-            || double.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        return SaleViewModel.TryNumber(text, out value);
     }
 
     /// <summary>Hace el trabajo fuera de la pantalla, luego relee el turno y deja el resultado a la vista.</summary>
