@@ -267,7 +267,7 @@ namespace ValtaTro.Kiosk
         /// <summary>How many rows the database holds, for the kiosk's screens.</summary>
         public static KioskCounts Counts()
             => new KioskCounts(
-                User.GetAll().Count,
+                User.GetAll().Count(u => u.Id != 1),
                 Location.GetAll(null, false).Count,
                 Item.GetAll(null, false, false, true, false).Count,
                 Partner.GetAll().Count,

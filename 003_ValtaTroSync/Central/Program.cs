@@ -32,7 +32,8 @@ if (fresh)
     provider.CreateDatabase(database, CreateDatabaseType.Empty);
 provider.Database = database;
 provider.CheckCompatible(string.Empty);
-if (fresh || User.GetAll().Count == 0)
+// The default user (ID 1) is the database's own, not a person.
+if (fresh || !User.GetAll().Any(u => u.Id != 1))
 {
     var admin = new User { Code = "admin", Name = "admin", Name2 = "admin", UserLevel = UserAccessLevel.Administrator,
         PasswordEncrypted = User.EncryptPassword(settings["AdminPassword"] ?? string.Empty) };

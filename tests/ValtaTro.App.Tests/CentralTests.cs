@@ -47,7 +47,13 @@ public class CentralTests : AppTest, IDisposable
         Assert.True(screen.CanContinue, screen.Status);
         Assert.NotNull(Item.GetByCode("A1"));
         screen.ContinueCommand.Execute(null);
-        await Until<LoginViewModel>();
+        // The Central's users came down, not the database's default user; admin signs in with its password.
+        var login = await Until<LoginViewModel>();
+        Assert.DoesNotContain(login.Users, u => u.Id == 1);
+        login.Password = "secreto";
+        Click(ButtonSaying("admin"));
+        for (var i = 0; i < 400 && Main.Current is LoginViewModel or BusyViewModel { IsBusy: true }; i++) await Task.Delay(50);
+        Assert.True(Main.Current is SaleViewModel or LoginPromoViewModel, login.Error + (Main.Current as BusyViewModel)?.Message);
     });
 
     [Fact]
@@ -69,7 +75,13 @@ public class CentralTests : AppTest, IDisposable
             var context = KioskContext.Load(admin);
             var bread = KioskItems.Create(new KioskItems.Fields("Pan", "PAN" + history, "", "u", 1, 0.4, VATGroup.DefaultVATGroupId), KioskItems.EnsureGroup("Pan").Id, "T");
             Inventory.SaveStockTaking(context, new[] { new Inventory.Count(bread, 0, 5) }, "start");
-            var adopt = new AdoptCentralViewModel(context, () => { }, () => { }) { CloudUrl = central.Url, User = "admin", Password = "secreto" };
+            // The central screen of the terminal started offline adopts with its administrator.
+            Open(s => s.Mode = ValtaTro.Mobile.MobileSettings.KioskMode);
+            await Until<LoginViewModel>();
+            Main.ShowCentral(() => { }, null);
+            (await Until<AmbulanteViewModel>(s => s.CanAdopt)).AdoptCommand.Execute(null);
+            var adopt = await Until<AdoptCentralViewModel>();
+            (adopt.CloudUrl, adopt.User, adopt.Password) = (central.Url, "admin", "secreto");
 
             adopt.CheckCommand.Execute(null);
             await Task.Delay(100);
@@ -83,6 +95,7 @@ public class CentralTests : AppTest, IDisposable
 
             Assert.True(KioskSync.HasCentral(), adopt.Status);
             Assert.True(central.Scalar<double>($"SELECT IFNULL(SUM(Qtty), 0) FROM store WHERE GoodID = (SELECT ID FROM goods WHERE Code = 'PAN{history}')") > 0, adopt.Status);
+            Window.Close();
             KioskDatabase.Close();
         }
     });

@@ -66,16 +66,16 @@ public class OfficeTests : AppTest
         var expense = shift.TiposMovimiento.First(t => !t.Income);
         shift.ElegirTipoCommand.Execute(expense);
         shift.Concepto = "hielo";
-        shift.Monto = "20";
+        shift.Monto = "1,50";
         Pump();
         Press(ButtonSaying(Tr.T("Write it down")));
         await WaitFor(() => shift.Movimientos.Count == 1 && !shift.Ocupado);
-        Assert.Equal(20.ToString("N2"), shift.Gasto);
-        Assert.Equal(80.ToString("N2"), shift.Diferencia);
+        Assert.Equal(1.5.ToString("N2"), shift.Gasto);
+        Assert.Equal(98.5.ToString("N2"), shift.Diferencia);
         Pump();
         Assert.Contains(Window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.Contains("hielo") == true);
 
-        shift.CierreMetodos[0].Suelto = "70";
+        shift.CierreMetodos[0].Suelto = "88.50";
         shift.DineroSacado = "10";
         Pump();
         Press(ButtonSaying(Tr.T("Close shift")));
@@ -86,7 +86,7 @@ public class OfficeTests : AppTest
 
         Pump();
         Press(ButtonSaying(ShiftReports.Title(ShiftReports.Closing)));
-        await WaitFor(() => Printed(file).Contains("hielo") || Printed(file).Contains("70"));
+        await WaitFor(() => Printed(file).Contains("hielo") || Printed(file).Contains("88"));
         Assert.Contains(ShiftReports.Title(ShiftReports.Closing), Printed(file));
     });
 
@@ -211,8 +211,7 @@ public class OfficeTests : AppTest
             Assert.True(purchase.IsEditingLine);
             purchase.LineEditor.Quantity = quantity;
             Press(Find<Button>("priceField"));
-            Press(ButtonSaying("C"));
-            Press(ButtonSaying("3"));
+            foreach (var key in new[] { "C", "0", ",", "4", "5" }) Press(ButtonSaying(key));
             Press(Find<Button>("apply"));
             purchase.InvoiceNumber = "F-" + quantity;
             pay();
@@ -220,7 +219,7 @@ public class OfficeTests : AppTest
         }
 
         await Buy("10", () => purchase.PayCommand.Execute(null));
-        Assert.Contains(30.ToString("N2"), purchase.StatusText);
+        Assert.Contains(4.5.ToString("N2"), purchase.StatusText);
         await Buy("4", () => Press(ButtonSaying(Tr.T("On credit"))));
         Assert.Contains("Harinera Sur", purchase.StatusText);
         var bought = Warehouse.Business.BusinessDomain.DataAccessProvider.ExecuteScalar<long>(

@@ -64,6 +64,11 @@ public class SellTests : AppTest
         var (pan, cafe, file) = Till();
         var sale = await SignIn();
         Tap<SaleItemTile>(t => t.Item.Id == pan.Id);
+        // A code no item has, scanned while the tile has the focus, adds nothing and says so.
+        Window.KeyTextInput("999");
+        Window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal(1, sale.Cart.Lines.Single().Quantity);
+        Assert.Equal(ValtaTro.Mobile.Tr.T("No item has the code {0}.", "999"), sale.Message);
         // A keyboard-wedge scanner types the barcode fast and ends it with Enter: a second bread.
         Find<TextBox>("search").Focus();
         Window.KeyTextInput("8400001");

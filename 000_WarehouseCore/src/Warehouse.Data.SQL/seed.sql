@@ -3,6 +3,7 @@ INSERT INTO goodsgroups (ID, Code, Name, Name2) VALUES (1, '001', 'Default', 'De
 INSERT INTO objectsgroups (ID, Code, Name, Name2) VALUES (1, '', 'Default', 'Default');
 INSERT INTO partnersgroups (ID, Code, Name, Name2) VALUES (1, '', 'Default', 'Default');
 INSERT INTO usersgroups (ID, Code, Name, Name2) VALUES (1, '', 'Default', 'Default');
+INSERT INTO users (ID, Code, Name, Name2) VALUES (1, '', 'Default', 'Default');
 INSERT INTO objects (ID, Code, Name, Name2, GroupID, CurrencyID, Type) VALUES (1, '', 'Default', 'Default', 1, 1, 3);
 INSERT INTO partners (ID, Code, Company, Company2, GroupID) VALUES (1, '', 'Default', 'Default', 1);
 INSERT INTO vatgroups (ID, Code, Name, VATValue) VALUES (1, '1', 'Default', 0);

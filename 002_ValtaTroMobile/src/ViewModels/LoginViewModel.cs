@@ -34,7 +34,7 @@ namespace ValtaTro.Mobile.ViewModels
             });
             try
             {
-                foreach (var user in User.GetAll()) Users.Add(user);
+                foreach (var user in User.GetAll().Where(u => u.Id != 1)) Users.Add(user);
                 var saved = StationSettings.Load().UrlCloud ?? string.Empty;
                 Subtitle = withoutCentral || saved.Length == 0
                     ? Tr.T("Terminal without a central")
