@@ -13,7 +13,10 @@ using Warehouse.OperationsMelleNor;
 
 // The Central: the server the terminals sync with, over its own database, through MySyncApiServiceApp.
 // Settings (command line --Central:Name=value or environment Central__Name): Provider (sqlite or mysql),
-// Server, Port, User, Password, Database (default "central"), AdminPassword (the first user's, on a new database).
+// Server, Port, User, Password, Database (default "central"), AdminPassword (the first user's, on a new database),
+// Locations (CODE=Name;CODE=Name: the shop's locations, made at start when missing), MinimumTerminalVersion and
+// MinimumTerminalVersionMandatory (true or false: the requirement the terminals get at sign-in, saved at start).
+// Locations and the minimum version stand in for the web back office, which is not part of this program.
 var builder = WebApplication.CreateBuilder(args);
 var settings = builder.Configuration.GetSection("Central");
 var app = builder.Build();
@@ -23,7 +26,7 @@ var database = settings["Database"] ?? "central";
 var mysql = string.Equals(settings["Provider"], "mysql", StringComparison.OrdinalIgnoreCase);
 if (!BusinessDomain.TryConnect(mysql ? "Warehouse.Data.MySQL.DataProvider" : "Warehouse.Data.SQLite.DataProvider",
         settings["Server"] ?? string.Empty, uint.TryParse(settings["Port"], out var port) ? port : 0, string.Empty, 0,
-        settings["User"] ?? string.Empty, settings["Password"] ?? string.Empty, database))
+        settings["User"] ?? string.Empty, settings["Password"] ?? string.Empty, string.Empty)) // the server: the database may not exist yet
     throw new InvalidOperationException("The Central cannot open its database provider.");
 
 var provider = (Warehouse.Data.SQL.DataProvider)BusinessDomain.DataAccessProvider;
@@ -40,6 +43,15 @@ if (fresh || !User.GetAll().Any(u => u.Id != 1))
     admin.CommitChanges();
 }
 BusinessDomain.LoggedUser = User.GetByCode("admin") ?? User.GetAll().First();
+foreach (var entry in (settings["Locations"] ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+{
+    var equals = entry.IndexOf('=');
+    var code = equals < 0 ? entry : entry[..equals].Trim();
+    if (code.Length > 0 && Location.GetByCode(code) == null)
+        new Location { Code = code, Name = equals < 0 ? code : entry[(equals + 1)..].Trim() }.CommitChanges();
+}
+if (settings["MinimumTerminalVersion"] is { } minimumVersion)
+    MinimumTerminalVersion.Save(minimumVersion, bool.TryParse(settings["MinimumTerminalVersionMandatory"], out var mandatory) && mandatory);
 _ = ConfigurationNeo.DataProviderExtender;
 app.Logger.LogInformation("Central database {Database} ({Provider}) ready", database, mysql ? "MySQL" : provider.GetType().Namespace);
 
@@ -103,7 +115,7 @@ app.MapPost("/SyncApi/Auth", async (HttpRequest request) =>
     var login = JObject.Parse(await Body(request));
     var name = login["username"]?.ToString();
     var user = User.GetByCode(string.IsNullOrWhiteSpace(name) ? "admin" : name.Trim()) ?? User.GetByName(name ?? string.Empty);
-    if (user == null || user.DeletedDb != 0 || !user.CheckPassword(login["password"]?.ToString() ?? string.Empty))
+    if (user == null || user.Id == 1 || user.DeletedDb != 0 || !user.CheckPassword(login["password"]?.ToString() ?? string.Empty))
         return Results.Json(new { status = "error", message = "Wrong user or password" }, statusCode: StatusCodes.Status401Unauthorized);
 
     var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));

@@ -477,7 +477,8 @@ public sealed class SyncClient
 
     /// <summary>
     ///     Operaciones del nodo (por tipo y número) que aún no han subido a la Central, sin contar
-    ///     entradas de traslado, recetas ni los inventarios que llegaron por SyncApi.
+    ///     entradas de traslado, recetas, los inventarios que llegaron por SyncApi ni las filas de lo
+    ///     esperado de un inventario (SrcDocID 1), que no suben (stockTakingCountedOnly).
     /// </summary>
     public static int PendingOperations()
     {
@@ -487,7 +488,7 @@ public sealed class SyncClient
             @"SELECT COUNT(*) FROM (SELECT DISTINCT OperType, Acct FROM operations
                                     WHERE ID > @desde AND Sign <> 0
                                       AND OperType NOT IN (@transferIn, @recipeMaterial, @recipeProduct)
-                                      AND NOT (OperType = @stockTaking AND Note = 'SyncApi')) pendientes",
+                                      AND NOT (OperType = @stockTaking AND (Note = 'SyncApi' OR SrcDocID = 1))) pendientes",
             new DbParam("desde", desde),
             new DbParam("transferIn", (int) Warehouse.Data.OperationType.TransferIn),
             new DbParam("recipeMaterial", (int) Warehouse.Data.OperationType.RecipeMaterial),

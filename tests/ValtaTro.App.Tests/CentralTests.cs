@@ -94,6 +94,7 @@ public class CentralTests : AppTest, IDisposable
             await Settled(adopt, a => a.Busy);
 
             Assert.True(KioskSync.HasCentral(), adopt.Status);
+            Assert.Equal(0, ValtaTro.Sync.SyncClient.PendingOperations());
             Assert.True(central.Scalar<double>($"SELECT IFNULL(SUM(Qtty), 0) FROM store WHERE GoodID = (SELECT ID FROM goods WHERE Code = 'PAN{history}')") > 0, adopt.Status);
             Window.Close();
             KioskDatabase.Close();

@@ -11,7 +11,8 @@ namespace ValtaTro.Tests.Sync;
 
 /// <summary>
 /// A Central process on a free loopback port over its own SQLite database, prepared with a catalogue:
-/// location T01, an item, a cashier, a customer and the admin (password "secreto").
+/// location T01, an item, a cashier, a customer and the admin (password "secreto"); or, given settings, a new
+/// Central started with those alone.
 /// </summary>
 public sealed class Central : IDisposable
 {
@@ -19,21 +20,24 @@ public sealed class Central : IDisposable
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "valtatro-central", Guid.NewGuid().ToString("N"));
     public string Url { get; }
 
-    public Central(Action prepare = null)
+    public Central(Action prepare = null, string settings = null)
     {
         Directory.CreateDirectory(Folder);
         Environment.SetEnvironmentVariable(StoragePaths.DataFolderVariable, Folder);
-        Assert.True(BusinessDomain.TryConnect("Warehouse.Data.SQLite.DataProvider", string.Empty, 0, string.Empty, 0, string.Empty, string.Empty, "central"));
-        var provider = (Warehouse.Data.SQL.DataProvider)BusinessDomain.DataAccessProvider;
-        provider.CreateDatabase("central", CreateDatabaseType.Empty);
-        provider.Database = "central";
-        new User { Code = "admin", Name = "admin", PasswordEncrypted = User.EncryptPassword("secreto"), UserLevel = UserAccessLevel.Administrator }.CommitChanges();
-        new User { Code = "c1", Name = "Carmen" }.CommitChanges();
-        new Location { Code = "T01", Name = "Tienda 1" }.CommitChanges();
-        new Partner { Code = "P7", Name = "Bar Pepe" }.CommitChanges();
-        new Item { Code = "A1", Name = "Agua", RetailPrice = 1.5, Cost = 0.5 }.CommitChanges();
-        prepare?.Invoke();
-        BusinessDomain.Disconnect();
+        if (settings == null)
+        {
+            Assert.True(BusinessDomain.TryConnect("Warehouse.Data.SQLite.DataProvider", string.Empty, 0, string.Empty, 0, string.Empty, string.Empty, "central"));
+            var provider = (Warehouse.Data.SQL.DataProvider)BusinessDomain.DataAccessProvider;
+            provider.CreateDatabase("central", CreateDatabaseType.Empty);
+            provider.Database = "central";
+            new User { Code = "admin", Name = "admin", PasswordEncrypted = User.EncryptPassword("secreto"), UserLevel = UserAccessLevel.Administrator }.CommitChanges();
+            new User { Code = "c1", Name = "Carmen" }.CommitChanges();
+            new Location { Code = "T01", Name = "Tienda 1" }.CommitChanges();
+            new Partner { Code = "P7", Name = "Bar Pepe" }.CommitChanges();
+            new Item { Code = "A1", Name = "Agua", RetailPrice = 1.5, Cost = 0.5 }.CommitChanges();
+            prepare?.Invoke();
+            BusinessDomain.Disconnect();
+        }
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -41,7 +45,7 @@ public sealed class Central : IDisposable
         listener.Stop();
         Url = "http://127.0.0.1:" + port;
 
-        var start = new ProcessStartInfo("dotnet", $"ValtaTro.Central.dll --urls {Url}")
+        var start = new ProcessStartInfo("dotnet", $"ValtaTro.Central.dll --urls {Url} {settings}")
         {
             WorkingDirectory = AppContext.BaseDirectory,
             RedirectStandardOutput = true,
