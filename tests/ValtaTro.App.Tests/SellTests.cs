@@ -116,6 +116,34 @@ public class SellTests : AppTest
     });
 
     [Fact]
+    public void AnItemMadeInTheFormIsScannedAtOnce() => Run(async () =>
+    {
+        Till();
+        await SignIn();
+        Click("more");
+        Click(ButtonSaying(ValtaTro.Mobile.Tr.T("Items")));
+        var items = await Until<ItemsViewModel>();
+        Click("newItem");
+        Find<TextBox>("itemName").Text = "Té";
+        Find<TextBox>("itemCode").Text = "PAN";
+        Find<TextBox>("itemBarCode").Text = "8400009";
+        Find<TextBox>("itemPrice").Text = "1,25";
+        Find<TextBox>("itemGroup").Text = "Infusiones";
+        Press(Find<Button>("saveItem"));
+        Assert.Equal(ValtaTro.Mobile.Tr.T("Another item already has the code «{0}».", "PAN"), items.Error);
+        Find<TextBox>("itemCode").Text = "";
+        Press(Find<Button>("saveItem"));
+        Assert.False(items.IsForm, items.Error);
+        Click("back");
+        var sale = await Until<SaleViewModel>(s => s.Catalog.Items.Any(i => i.Name == "Té"));
+        Find<TextBox>("search").Focus();
+        Window.KeyTextInput("8400009");
+        Window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal(1.25, Assert.Single(sale.Cart.Lines).PriceOut, 2);
+        Assert.Contains(sale.Groups, g => g.Name == "Infusiones");
+    });
+
+    [Fact]
     public void ChargingWithNoOpenShiftIsRefused() => Run(async () =>
     {
         var (pan, _, _) = Till(shift: false);
@@ -223,5 +251,11 @@ public class SellTests : AppTest
         Find<TextBox>("partnerSearch").Text = "600111";
         Tap<Partner>(p => p.Name == "Marta Ruiz");
         Assert.Equal("Marta Ruiz", sale.PartnerName);
+
+        Click("partner");
+        Click("editPartner");
+        Find<TextBox>("partnerPhone").Text = "600999888";
+        Click("savePartner");
+        Assert.Equal("600999888", Partner.GetById(sale.Cart.Partner.Id).Telephone);
     });
 }

@@ -381,6 +381,8 @@ public sealed class MainViewModel : ViewModelBase
             // El Back - Auto de vender: captura el cobro en el central; en un
             // terminal de prueba queda deshabilitado hasta que enganche.
             !withoutCentral);
+        if (KioskPermissions.Can(KioskPermissions.EditItems))
+            sale.MoreEntries.Insert(sale.MoreEntries.Count - 1, new MoreEntry(Tr.T("Items"), new Command(ShowItems)));
         sale.MoreEntries.Insert(sale.MoreEntries.Count - 1, new MoreEntry(Tr.T("Label printer"), new Command(ShowLabelPrinter)));
         sale.MoreEntries.Insert(sale.MoreEntries.Count - 1, new MoreEntry(Tr.T("Label templates"), new Command(ShowLabelTemplates)));
         Current = sale;
@@ -474,6 +476,13 @@ public sealed class MainViewModel : ViewModelBase
     {
         if (context is null) return;
         Current = new ShiftViewModel(context, ShowStore, ShowLogin, promos);
+    }
+
+    /// <summary>Los artículos del catálogo (desde el menú «Más»): lo guardado se vende enseguida.</summary>
+    public void ShowItems()
+    {
+        if (context is null) return;
+        Current = new ItemsViewModel(context, ShowStore, () => OnCataloguePulled(false));
     }
 
     /// <summary>La impresora de etiquetas de este equipo (desde el menú «Más»).</summary>

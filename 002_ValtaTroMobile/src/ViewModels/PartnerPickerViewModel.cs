@@ -6,12 +6,14 @@ namespace ValtaTro.Mobile.ViewModels;
 
 /// <summary>
 /// Picks the partner of a ticket out of the kiosk's ones, by name, code, phone
-/// or card; or keys in a new one, which is saved and picked at once.
+/// or card; or keys in a new one, or changes one of them, which is saved and
+/// picked at once.
 /// </summary>
 public sealed class PartnerPickerViewModel : ViewModelBase
 {
     private readonly KioskContext context;
     private readonly Action<Partner> chosen;
+    private Partner? editing;
     private string search = string.Empty;
     private bool isNew;
     private string error = string.Empty;
@@ -24,7 +26,8 @@ public sealed class PartnerPickerViewModel : ViewModelBase
         this.chosen = chosen;
         CancelCommand = new Command(cancel);
         ChooseCommand = new ParamCommand(p => { if (p is Partner partner) chosen(partner); });
-        NewCommand = new Command(() => IsNew = true);
+        NewCommand = new Command(() => Open(null));
+        EditCommand = new ParamCommand(p => { if (p is Partner partner) Open(partner); });
         ListCommand = new Command(() => IsNew = false);
         SaveCommand = new Command(Save);
         IsNew = startNew && CanCreate;
@@ -34,6 +37,7 @@ public sealed class PartnerPickerViewModel : ViewModelBase
     public Command CancelCommand { get; }
     public ParamCommand ChooseCommand { get; }
     public Command NewCommand { get; }
+    public ParamCommand EditCommand { get; }
     public Command ListCommand { get; }
     public Command SaveCommand { get; }
 
@@ -82,6 +86,19 @@ public sealed class PartnerPickerViewModel : ViewModelBase
             Partners.Add(partner);
     }
 
+    /// <summary>The form with the partner's fields, or empty for a new one.</summary>
+    private void Open(Partner? partner)
+    {
+        editing = partner;
+        Name = partner?.Name;
+        Phone = partner?.Telephone;
+        Email = partner?.Email;
+        Address = partner?.Address;
+        Note = partner?.Note;
+        Card = partner?.CardNumber;
+        IsNew = true;
+    }
+
     private void Save()
     {
         if (!CanCreate)
@@ -91,9 +108,9 @@ public sealed class PartnerPickerViewModel : ViewModelBase
         }
         try
         {
-            var partner = KioskPartners.Create(new KioskPartners.Fields(Name.Trim(), Phone.Trim(), Email.Trim(), Address.Trim(), Note.Trim(), Card.Trim()),
-                                               0, context.Location.Code);
-            // El nuevo queda en la lista para los tickets siguientes.
+            var fields = new KioskPartners.Fields(Name.Trim(), Phone.Trim(), Email.Trim(), Address.Trim(), Note.Trim(), Card.Trim());
+            var partner = editing is null ? KioskPartners.Create(fields, 0, context.Location.Code) : KioskPartners.Update(editing, fields);
+            // El nuevo (o el cambiado) queda en la lista para los tickets siguientes.
             context.ReloadPartners();
             Refill();
             chosen(partner);

@@ -241,15 +241,19 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
         Items.Clear();
         var text = search.Trim();
         var shown = text.Length > 0
-            ? Catalog.Items.Where(i => i.Name.Contains(text, StringComparison.CurrentCultureIgnoreCase)
-                                     || i.Code.Equals(text, StringComparison.OrdinalIgnoreCase)
-                                     || i.BarCode == text)
+            ? Catalog.Items.Where(i => Matches(i, text))
             : Catalog.Items.Where(i => groupId == 0 || Math.Abs(i.GroupId) == groupId);
         foreach (var item in shown)
             Items.Add(new SaleItemTile(item, item.Name, Money(PriceOf(item)),
                 Tr.T("Stock {0}", Catalog.Stock(item.Id).ToString("0.###"))));
         foreach (var g in Groups) g.Selected = text.Length == 0 && g.Id == groupId;
     }
+
+    /// <summary>The search's rule: a part of the name, or the whole code or bar code.</summary>
+    internal static bool Matches(Item item, string text)
+        => item.Name.Contains(text, StringComparison.CurrentCultureIgnoreCase)
+           || item.Code.Equals(text, StringComparison.OrdinalIgnoreCase)
+           || item.BarCode == text;
 
     private double PriceOf(Item item)
     {
