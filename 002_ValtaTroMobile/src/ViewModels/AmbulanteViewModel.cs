@@ -27,7 +27,8 @@ public sealed class AmbulanteViewModel : ViewModelBase
     private bool busy;
     private bool confirmReplace;
 
-    public AmbulanteViewModel(Action back, Action? after, Preset? preset, Action? startOffline, Action adopt)
+    public AmbulanteViewModel(Action back, Action? after, Preset? preset, Action? startOffline, Action adopt,
+                              Action<DeviceKind> setUpDevice)
     {
         this.startOffline = startOffline;
         BackCommand = new Command(back);
@@ -36,6 +37,7 @@ public sealed class AmbulanteViewModel : ViewModelBase
         StartOfflineCommand = new Command(StartOffline, () => CanStartOffline && !Busy);
         AdoptCommand = new Command(() => adopt(), () => CanAdopt && !Busy);
         AdminCommand = new Command(() => PlatformHost.Current?.OpenWeb(AdminUrl, AdminAsKiosk));
+        SetUpDeviceCommand = new ParamCommand(p => { if (p is DeviceKind kind) setUpDevice(kind); });
         if (preset is not null)
         {
             cloudUrl = preset.CloudUrl;
@@ -52,6 +54,10 @@ public sealed class AmbulanteViewModel : ViewModelBase
     public Command StartOfflineCommand { get; }
     public Command AdoptCommand { get; }
     public Command AdminCommand { get; }
+    public ParamCommand SetUpDeviceCommand { get; }
+
+    // La parte «Impresora»: se oculta solo si al usuario que entró le niegan los dispositivos.
+    public bool CanSetUpDevices => KioskPermissions.Can(KioskPermissions.Devices);
 
     public UpdateBannerViewModel Update { get; } = new();
     public SyneVikNewsViewModel News { get; } = new();

@@ -7,13 +7,62 @@ using Warehouse.Business.Entities;
 namespace ValtaTro.Mobile.ViewModels
 {
     /// <summary>
-    /// The label printer set up on this device, with Test, Save and Forget.
+    /// What the set-up screen sets up: its texts (translated where shown) and the
+    /// <see cref="KioskDevices"/> calls for that kind of device.
+    /// </summary>
+    public sealed record DeviceKind(string Title, string None, string TestText, string Testing,
+        Func<IReadOnlyList<PrinterDriver>> Drivers, Func<Device?> Saved, Func<PrinterDriver, string, Device> New,
+        Action<Device> Save, Action Remove, Func<Device, Task<string>> Test)
+    {
+        public static readonly DeviceKind Label = new("Label printer", "There is no label printer set up.",
+            "Print a test label", "Printing a test label...",
+            KioskDevices.LabelPrinterDrivers, KioskDevices.LabelPrinter, KioskDevices.NewLabelPrinter,
+            KioskDevices.SaveLabelPrinter, KioskDevices.RemoveLabelPrinter, async device =>
+            {
+                var warnings = (await Printing.PrintLabelTestAsync(device)).ToList();
+                return warnings.Count == 0
+                    ? Tr.T("The test label was sent.")
+                    : Tr.T("The test label was sent, with warnings: ") + string.Join("; ", warnings.Select(w => w.Message));
+            });
+
+        public static readonly DeviceKind Receipt = new("Receipt printer", "There is no receipt printer set up.",
+            "Print a test page", "Printing a test page...",
+            () => KioskDevices.PrinterDrivers(fiscalToo: true), KioskDevices.Printer, (d, _) => KioskDevices.NewPrinter(d),
+            KioskDevices.SavePrinter, KioskDevices.RemovePrinter, TestPage);
+
+        public static readonly DeviceKind Kitchen = new("Kitchen printer", "There is no kitchen printer set up.",
+            "Print a test page", "Printing a test page...",
+            () => KioskDevices.PrinterDrivers(), KioskDevices.KitchenPrinter, (d, _) => KioskDevices.NewKitchenPrinter(d),
+            KioskDevices.SaveKitchenPrinter, KioskDevices.RemoveKitchenPrinter, TestPage);
+
+        public static readonly DeviceKind Display = new("Customer display", "There is no customer display set up.",
+            "Show a test number", "Showing 1234.56 on the display...",
+            KioskDevices.DisplayDrivers, KioskDevices.Display, (d, _) => KioskDevices.NewDisplay(d),
+            KioskDevices.SaveDisplay, KioskDevices.RemoveDisplay, async device =>
+            {
+                await Task.Run(() => KioskDevices.TestDisplay(device));
+                return Tr.T("The display was sent 1234.56.");
+            });
+
+        static async Task<string> TestPage(Device device)
+        {
+            await Printing.PrintTestAsync(device);
+            return Tr.T("The test page was sent.");
+        }
+    }
+
+    /// <summary>
+    /// The label printer (or the receipt or kitchen printer, or the customer display: the
+    /// <see cref="DeviceKind"/>) set up on this device, with Test, Save and Forget.
     /// </summary>
     public class LabelPrinterViewModel : INotifyPropertyChanged
     {
-        /// <summary>Reads the label printer saved on this device, if any, and the drivers to choose from.</summary>
-        public LabelPrinterViewModel(Action back)
+        readonly DeviceKind kind;
+
+        /// <summary>Reads the device of that kind saved on this device, if any, and the drivers to choose from.</summary>
+        public LabelPrinterViewModel(Action back, DeviceKind? kind = null)
         {
+            this.kind = kind ?? DeviceKind.Label;
             BackCommand = new Command(back);
             ChooseDriverCommand = new ParamCommand(p => { if (p is PrinterDriver d) Driver = d; });
             TestCommand = new Command(Test);
@@ -21,8 +70,8 @@ namespace ValtaTro.Mobile.ViewModels
             ForgetCommand = new Command(Forget);
             try
             {
-                Drivers = KioskDevices.LabelPrinterDrivers();
-                saved = KioskDevices.LabelPrinter();
+                Drivers = this.kind.Drivers();
+                saved = this.kind.Saved();
                 if (saved is not null)
                 {
                     driver = Drivers.FirstOrDefault(d => d.Info.DriverTypeName == saved.DriverTypeName);
@@ -30,7 +79,7 @@ namespace ValtaTro.Mobile.ViewModels
                     address = AddressOf(saved, driver);
                     Status = Tr.T("Saved: {0}.", saved.Name);
                 }
-                else Status = Tr.T("There is no label printer set up.");
+                else Status = Tr.T(this.kind.None);
             }
             catch (Exception ex)
             {
@@ -44,6 +93,9 @@ namespace ValtaTro.Mobile.ViewModels
         string model = "", address = "";
 
         public IReadOnlyList<PrinterDriver> Drivers { get; } = Array.Empty<PrinterDriver>();
+
+        public string Title => Tr.T(kind.Title);
+        public string TestText => Tr.T(kind.TestText);
 
         /// <summary>The driver (the printer's language and how it is reached).</summary>
         public PrinterDriver? Driver
@@ -60,6 +112,7 @@ namespace ValtaTro.Mobile.ViewModels
         public string AddressLabel => driver switch
         {
             { UsesNetwork: true } => Tr.T("Address (host:port)"),
+            _ when driver?.Info.DriverType == typeof(GenericESCPOS_Archivo) => Tr.T("File"),
             { UsesSerialPort: true } => Tr.T("Serial port"),
             { UsesLinuxLp: true } => Tr.T("Device (/dev/usb/lp0)"),
             { UsesDocumentPrinter: true } => Tr.T("Printer name"),
@@ -86,7 +139,7 @@ namespace ValtaTro.Mobile.ViewModels
             if (driver is null) throw new InvalidOperationException(Tr.T("Choose the printer's driver."));
             var device = saved is not null && saved.DriverTypeName == driver.Info.DriverTypeName
                 ? saved
-                : KioskDevices.NewLabelPrinter(driver, Model.Trim());
+                : kind.New(driver, Model.Trim());
             device.DeviceModel = Model.Trim();
             var where = Address.Trim();
             if (where.Length == 0) throw new InvalidOperationException(AddressLabel + ": " + Tr.T("it is empty."));
@@ -111,11 +164,8 @@ namespace ValtaTro.Mobile.ViewModels
             try
             {
                 var device = Build();
-                Status = Tr.T("Printing a test label...");
-                var warnings = (await Printing.PrintLabelTestAsync(device)).ToList();
-                Status = warnings.Count == 0
-                    ? Tr.T("The test label was sent.")
-                    : Tr.T("The test label was sent, with warnings: ") + string.Join("; ", warnings.Select(w => w.Message));
+                Status = Tr.T(kind.Testing);
+                Status = await kind.Test(device);
             }
             catch (Exception ex)
             {
@@ -128,8 +178,8 @@ namespace ValtaTro.Mobile.ViewModels
             try
             {
                 var device = Build();
-                KioskDevices.SaveLabelPrinter(device);
-                saved = KioskDevices.LabelPrinter();
+                kind.Save(device);
+                saved = kind.Saved();
                 Printing.Refresh();
                 Status = Tr.T("Saved: {0}.", device.Name);
             }
@@ -143,12 +193,12 @@ namespace ValtaTro.Mobile.ViewModels
         {
             try
             {
-                KioskDevices.RemoveLabelPrinter();
+                kind.Remove();
                 Printing.Refresh();
                 saved = null;
                 Address = "";
                 Model = "";
-                Status = Tr.T("There is no label printer set up.");
+                Status = Tr.T(kind.None);
             }
             catch (Exception ex)
             {

@@ -82,7 +82,8 @@ public sealed class MainViewModel : ViewModelBase
             () => AfterCentral(back),
             after is null ? null : () => AfterCentral(after),
             preset, startOffline,
-            () => ShowAdoptCentral(() => ShowCentral(back, after, preset, startOffline)));
+            () => ShowAdoptCentral(() => ShowCentral(back, after, preset, startOffline)),
+            kind => Current = new LabelPrinterViewModel(() => ShowCentral(back, after, preset, startOffline), kind));
 
     private async void ShowAdoptCentral(Action back)
     {
