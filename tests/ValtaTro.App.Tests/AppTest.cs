@@ -120,6 +120,14 @@ public abstract class AppTest : IDisposable
         Pump();
     }
 
+    /// <summary>Scrolls the button into sight and clicks it.</summary>
+    protected void Press(Button button)
+    {
+        button.BringIntoView();
+        Pump();
+        Click(button);
+    }
+
     /// <summary>The button whose text is that (a user's tile, a card's button).</summary>
     protected Button ButtonSaying(string text) =>
         Window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == text);

@@ -31,14 +31,6 @@ public class OfficeTests : AppTest
         Assert.True(done(), why?.Invoke());
     }
 
-    /// <summary>Scrolls the button into sight and clicks it.</summary>
-    void Press(Button button)
-    {
-        button.BringIntoView();
-        Pump();
-        Click(button);
-    }
-
     static string Printed(string file) => File.Exists(file) ? File.ReadAllText(file, System.Text.Encoding.Latin1) : "";
 
     /// <summary>The terminal of the first run, signed in, with the screen the test opens.</summary>

@@ -19,8 +19,8 @@ public class SellTests : AppTest
 {
     KioskContext context = null!;
 
-    /// <summary>A till with two items, an open shift (unless not) and a file printer as receipt (or kitchen) printer.</summary>
-    (Item Pan, Item Cafe, string File) Till(bool shift = true, bool kitchen = false)
+    /// <summary>A till with two items, an open shift (unless not) and a file printer as receipt (or kitchen) printer (unless not).</summary>
+    (Item Pan, Item Cafe, string File) Till(bool shift = true, bool kitchen = false, bool withPrinter = true)
     {
         var admin = Prepare();
         context = KioskContext.Load(admin);
@@ -30,6 +30,7 @@ public class SellTests : AppTest
         if (shift) Shifts.Open(context.Location.Id, admin.Id, new());
         Shift.CURRENT_SHIFTID = 0;
         var file = Path.Combine(Folder, "printer.out");
+        if (!withPrinter) return (pan, cafe, file);
         var driver = KioskDevices.PrinterDrivers().Single(d => d.Info.DriverTypeName.Contains(nameof(GenericESCPOS_Archivo)));
         var printer = kitchen ? KioskDevices.NewKitchenPrinter(driver) : KioskDevices.NewPrinter(driver);
         printer.DevUsbLpName = file;
@@ -99,6 +100,36 @@ public class SellTests : AppTest
         Assert.Contains("tostado", Sale.GetById(sold.Id).Details.First(d => d.ItemId == pan.Id).Note);
         Assert.Equal(due, Payment.GetForOperation(sold, PaymentMode.Cash).Sum(p => p.Quantity), 2);
         Assert.Equal(-2, Item.GetAvailability(pan.Id, context.Location.Id));
+        Assert.Contains("Pan", File.ReadAllText(file, System.Text.Encoding.Latin1));
+    });
+
+    [Fact]
+    public void AReceiptPrinterSetUpFromTheCentralPrintsItsTestAndTheNextSale() => Run(async () =>
+    {
+        var (pan, _, file) = Till(withPrinter: false);
+        var sale = await SignIn();
+        sale.CentralCommand.Execute(null);
+        await Until<AmbulanteViewModel>(c => !c.Busy);
+        Click("receiptPrinter");
+        var setup = await Until<LabelPrinterViewModel>();
+        Press(Window.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is PrinterDriver d && d.Info.DriverType == typeof(GenericESCPOS_Archivo)));
+        Press(Find<Button>("save"));
+        Assert.Equal(ValtaTro.Mobile.Tr.T("File") + ": " + ValtaTro.Mobile.Tr.T("it is empty."), setup.Status);
+        Find<TextBox>("address").Text = file;
+        Press(Find<Button>("test"));
+        for (var i = 0; i < 200 && setup.Status != ValtaTro.Mobile.Tr.T("The test page was sent."); i++) await Task.Delay(20);
+        Assert.Contains("ValtaTro printing test", File.ReadAllText(file, System.Text.Encoding.Latin1));
+        Press(Find<Button>("save"));
+        setup.BackCommand.Execute(null);
+        await Until<AmbulanteViewModel>(c => !c.Busy);
+        Click(ButtonSaying("Continuar"));
+
+        sale = await Until<SaleViewModel>();
+        Tap<SaleItemTile>(t => t.Item.Id == pan.Id);
+        Click("charge");
+        sale.FillTenderCommand.Execute(sale.Tenders.First(t => t.Type.BaseType == BasePaymentType.Cash));
+        Click("confirm");
+        for (var i = 0; i < 200 && (sale.Busy || sale.IsPaying); i++) await Task.Delay(20);
         Assert.Contains("Pan", File.ReadAllText(file, System.Text.Encoding.Latin1));
     });
 
