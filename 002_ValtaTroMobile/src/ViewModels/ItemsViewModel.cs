@@ -118,7 +118,7 @@ public sealed class ItemsViewModel : ViewModelBase
     /// <summary>A number of the form as the counter reads it; an empty one is 0.</summary>
     private bool Number(string text, string refusal, out double value)
     {
-        if (SaleViewModel.TryNumber(text.Trim().Length == 0 ? "0" : text, out value)) return true;
+        if (ShiftViewModel.TryAmount(text, out value)) return true;
         Error = Tr.T(refusal);
         return false;
     }
