@@ -180,6 +180,29 @@ public class SellTests : AppTest
     });
 
     [Fact]
+    public void TheCounterTakesAScanAsSoonAsItIsShown() => Run(async () =>
+    {
+        Till();
+        var sale = await SignIn();
+        void Scan(int lines)
+        {
+            Window.KeyTextInput("8400001");
+            Window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+            Assert.Equal(lines, sale.Cart.Lines.Sum(l => l.Quantity));
+        }
+        Scan(1);
+        Click("partner");
+        Click("closePartner");
+        Scan(2);
+        Click("more");
+        Click(ButtonSaying(ValtaTro.Mobile.Tr.T("Items")));
+        await Until<ItemsViewModel>();
+        Click("back");
+        sale = await Until<SaleViewModel>();
+        Scan(3);
+    });
+
+    [Fact]
     public void ChargingWithNoOpenShiftIsRefused() => Run(async () =>
     {
         var (pan, _, _) = Till(shift: false);

@@ -21,7 +21,8 @@ namespace Warehouse.Business.Entities
         [DbColumn("UserRealTime")] public DateTime TimeStamp { get; set; }
         [DbColumn("ObjectID")] public long LocationId { get; set; }
         [DbColumn("Type")] public long TurnoverSubType { get; set; }
-        [DbColumn("PartnerID")] public long PartnerId { get; set; }
+        /// <summary>The partner of the movement; one with none stands on the default partner.</summary>
+        [DbColumn("PartnerID")] public long PartnerId { get; set; } = 1;
         /// <summary>The number of the operation that wrote the movement (0 for one entered by hand).</summary>
         [DbColumn("SrcDocID")] public long OperationNumber { get; set; }
         [DbColumn("ShiftID")] public long ShiftId { get; set; }

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using ValtaTro.Mobile.ViewModels;
 
 namespace ValtaTro.Mobile.Views;
@@ -15,8 +16,17 @@ public partial class CounterView : UserControl
     {
         InitializeComponent();
         Adaptive.Watch(this);
+        Styles.Add(InventoryView.SearchColours());
         AddHandler(TextInputEvent, OnText, RoutingStrategies.Tunnel);
         AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
+        // The counter holds the keyboard whenever it is shown, so that a scan finds it with nothing touched.
+        Focusable = true;
+        AttachedToVisualTree += (_, _) => Focus();
+        // A sheet that closes takes the focus with it: the counter has it back.
+        LostFocus += (_, _) => Dispatcher.UIThread.Post(() =>
+        {
+            if (TopLevel.GetTopLevel(this)?.FocusManager is { } focus && focus.GetFocusedElement() is null) Focus();
+        });
     }
 
     private void OnText(object? sender, TextInputEventArgs e)

@@ -11,6 +11,12 @@ public partial class InventoryView : UserControl
     {
         InitializeComponent();
         Adaptive.Watch(this);
+        Styles.Add(SearchColours());
+    }
+
+    /// <summary>A search box's pointer-over and focus colours, the palette's own (the counter's box takes them too).</summary>
+    internal static Style SearchColours()
+    {
         // The palette's brushes live in its theme dictionaries, which a static resource of the
         // view's styles does not reach: they are read here for the theme in use.
         var search = new Style(x => x.OfType<TextBox>().Class("search"));
@@ -26,6 +32,6 @@ public partial class InventoryView : UserControl
                  })
             if (Application.Current?.FindResource(Application.Current.ActualThemeVariant, from) is { } brush)
                 search.Resources[key] = brush;
-        Styles.Add(search);
+        return search;
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging.Abstractions;
+using ValtaTro.Kiosk;
 using ValtaTro.Sync;
 using Warehouse.Business;
 using Warehouse.Business.Entities;
@@ -106,7 +107,8 @@ public class SyncPassesTests : IDisposable
         var location = Location.GetByCode("T01");
         var shift = new Shift { LocationId = location.Id, UserId = 1, Status = ShiftStatus.Open, DateTimeOpen = BusinessDomain.Now.AddHours(-1), TotalOpen = 10 };
         shift.CommitChanges();
-        new CashBookEntry { LocationId = location.Id, ShiftId = shift.Id, UserId = 1, PartnerId = 1, TurnoverType = TurnoverType.Expense, TurnoverSubType = 2, Amount = 4, Description = "Hielo" }.CommitChanges();
+        // A shift's expense has no partner: it reaches the Central all the same.
+        Assert.NotNull(Shifts.AddEntry(shift, 2, "Hielo", 4, 0, 1, out _));
         var sale = new Sale { LocationId = location.Id, PartnerId = 1, UserId = 1, LoggedUserId = 1, TimeStamp = BusinessDomain.Now, ShiftId = shift.Id };
         var line = sale.AddNewDetail();
         line.ItemEvaluate(Item.GetByCode("A1"), PriceGroup.RetailPrice, false);
@@ -119,7 +121,7 @@ public class SyncPassesTests : IDisposable
 
         await Pass(c => c.PushOnly(Settings(), CancellationToken.None));
         Assert.Equal(1, central.Scalar<long>("SELECT COUNT(*) FROM shift"));
-        Assert.Equal(1, central.Scalar<long>("SELECT COUNT(*) FROM cashbook WHERE `Desc` = 'Hielo'"));
+        Assert.Equal(1, central.Scalar<long>("SELECT COUNT(*) FROM cashbook JOIN objects ON objects.ID = cashbook.ObjectID WHERE `Desc` = 'Hielo' AND objects.Code = 'T01'"));
         Assert.Equal(0, SyncClient.PendingShifts());
 
         // The Central loses the ticket: the light pass with the ticket check sends it again.
