@@ -139,6 +139,43 @@ public class SellTests : AppTest
     });
 
     [Fact]
+    public void ACustomerDisplaySetUpFromTheCentralShowsTheTotalsAndThePayment() => Run(async () =>
+    {
+        var (pan, cafe, _) = Till(withPrinter: false);
+        using var display = new ValtaTro.Tests.Devices.Stub("recorder.py", "--pty --out {file}");
+        var sale = await SignIn();
+        sale.CentralCommand.Execute(null);
+        await Until<AmbulanteViewModel>(c => !c.Busy);
+        Click("customerDisplay");
+        var setup = await Until<LabelPrinterViewModel>();
+        Press(Window.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is PrinterDriver d && d.Info.DriverType == typeof(Warehouse.Hardware.Peldevio.Displays.VdfSerialPortGeneric)));
+        Find<TextBox>("address").Text = display.Address;
+        Press(Find<Button>("save"));
+        Assert.Equal(ValtaTro.Mobile.Tr.T("Saved: {0}.", KioskDevices.Display()!.Name), setup.Status);
+        setup.BackCommand.Execute(null);
+        await Until<AmbulanteViewModel>(c => !c.Busy);
+        Click(ButtonSaying("Continuar"));
+
+        sale = await Until<SaleViewModel>();
+        var totals = new List<double>();
+        foreach (var item in new[] { pan, pan, cafe })
+        {
+            Tap<SaleItemTile>(t => t.Item.Id == item.Id);
+            totals.Add(sale.Cart.TotalPlusVAT);
+        }
+        Click("charge");
+        sale.Tenders.First(t => t.Type.BaseType == BasePaymentType.Cash).AmountText = Money(10);
+        Click("confirm");
+        for (var i = 0; i < 200 && (sale.Busy || sale.IsPaying); i++) await Task.Delay(20);
+
+        var paid = Warehouse.Business.Translator.GetString("Tendered") + " " + Warehouse.Business.Entities.Currency.ToString(10);
+        var shown = display.Until(paid);
+        foreach (var total in totals) Assert.Contains(Warehouse.Business.Entities.Currency.ToString(total), shown);
+        Assert.Contains(Warehouse.Business.Translator.GetString("TOTAL") + " " + Warehouse.Business.Entities.Currency.ToString(totals[^1]), shown);
+        Assert.Contains(paid, shown);
+    });
+
+    [Fact]
     public void TheMoreMenuOpensTheBackOfficeScreens() => Run(async () =>
     {
         Till();

@@ -38,7 +38,8 @@ namespace ValtaTro.Mobile.ViewModels
         public static readonly DeviceKind Display = new("Customer display", "There is no customer display set up.",
             "Show a test number", "Showing 1234.56 on the display...",
             KioskDevices.DisplayDrivers, KioskDevices.Display, (d, _) => KioskDevices.NewDisplay(d),
-            KioskDevices.SaveDisplay, KioskDevices.RemoveDisplay, async device =>
+            device => { KioskDevices.SaveDisplay(device); CustomerLed.Instance.Reconfigure(); },
+            () => { KioskDevices.RemoveDisplay(); CustomerLed.Instance.Reconfigure(); }, async device =>
             {
                 await Task.Run(() => KioskDevices.TestDisplay(device));
                 return Tr.T("The display was sent 1234.56.");

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using Avalonia.Media.Imaging;
 using ValtaTro.Kiosk;
+using ValtaTro.Kiosk.Devices;
 using Warehouse.Business.Entities;
 
 namespace ValtaTro.Mobile.ViewModels;
@@ -96,7 +97,7 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
         BackgroundSync.Instance.Changed += OnSyncChanged;
         // La ventana al cliente sigue al carrito que está en pantalla.
         CustomerDisplay.Instance?.Stop();
-        CustomerDisplay.Instance = new CustomerDisplay(null, MobileSettings.Load, cart, Tr.T("Welcome"), null);
+        CustomerDisplay.Instance = new CustomerDisplay(null, MobileSettings.Load, cart, Tr.T("Welcome"), CustomerLed.Instance);
         CustomerDisplay.Instance.Start(string.Empty);
         WatchTheme();
         UseCatalog(catalog);
@@ -536,7 +537,8 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
         }
         var payments = Tenders.Where(t => t.Amount > 0)
             .Select(t => new CartPayment { Type = t.Type, Currency = t.Currency, Amount = t.Amount }).ToList();
-        CartPayments.Settle(payments, Cart.TotalPlusVAT, out var change, out var error);
+        var due = Cart.TotalPlusVAT;
+        CartPayments.Settle(payments, due, out var change, out var error);
         if (error is not null)
         {
             PaymentError = error;
@@ -547,6 +549,7 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
         {
             Shifts.RequireOpen(Context.Location.Id);
             var id = Cart.Charge(payments);
+            CustomerLed.Instance.Payment(due, Given());
             Sheet = SaleSheet.None;
             Message = change > 0 ? Tr.T("Charged. Change: {0}", Money(change)) : Tr.T("Charged.");
             if (PrintReceipt && Printing.HasPrinter && id > 0)
