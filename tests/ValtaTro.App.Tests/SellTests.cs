@@ -173,6 +173,9 @@ public class SellTests : AppTest
         foreach (var total in totals) Assert.Contains(Warehouse.Business.Entities.Currency.ToString(total), shown);
         Assert.Contains(Warehouse.Business.Translator.GetString("TOTAL") + " " + Warehouse.Business.Entities.Currency.ToString(totals[^1]), shown);
         Assert.Contains(paid, shown);
+        // Forgotten, so that the next tests do not write to the recorder that is gone.
+        KioskDevices.RemoveDisplay();
+        CustomerLed.Instance.Reconfigure();
     });
 
     [Fact]
