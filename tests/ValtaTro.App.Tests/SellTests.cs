@@ -50,6 +50,26 @@ public class SellTests : AppTest
         return sale;
     }
 
+    /// <summary>From the counter to the central screen's set-up of that device, with that driver chosen.</summary>
+    async Task<LabelPrinterViewModel> SetUpFromTheCentral(SaleViewModel sale, string device, Type driver)
+    {
+        sale.CentralCommand.Execute(null);
+        await Until<AmbulanteViewModel>(c => !c.Busy);
+        Click(device);
+        var setup = await Until<LabelPrinterViewModel>();
+        Press(Window.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is PrinterDriver d && d.Info.DriverType == driver));
+        return setup;
+    }
+
+    /// <summary>Back from the set-up to the central screen, and on to the counter.</summary>
+    async Task<SaleViewModel> BackToTheSale(LabelPrinterViewModel setup)
+    {
+        setup.BackCommand.Execute(null);
+        await Until<AmbulanteViewModel>(c => !c.Busy);
+        Click(ButtonSaying("Continuar"));
+        return await Until<SaleViewModel>();
+    }
+
     /// <summary>A real click on the button showing that row.</summary>
     void Tap<T>(Func<T, bool> which)
     {
@@ -112,12 +132,7 @@ public class SellTests : AppTest
     public void AReceiptPrinterSetUpFromTheCentralPrintsItsTestAndTheNextSale() => Run(async () =>
     {
         var (pan, _, file) = Till(withPrinter: false);
-        var sale = await SignIn();
-        sale.CentralCommand.Execute(null);
-        await Until<AmbulanteViewModel>(c => !c.Busy);
-        Click("receiptPrinter");
-        var setup = await Until<LabelPrinterViewModel>();
-        Press(Window.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is PrinterDriver d && d.Info.DriverType == typeof(GenericESCPOS_Archivo)));
+        var setup = await SetUpFromTheCentral(await SignIn(), "receiptPrinter", typeof(GenericESCPOS_Archivo));
         Press(Find<Button>("save"));
         Assert.Equal(ValtaTro.Mobile.Tr.T("File") + ": " + ValtaTro.Mobile.Tr.T("it is empty."), setup.Status);
         Find<TextBox>("address").Text = file;
@@ -125,11 +140,7 @@ public class SellTests : AppTest
         for (var i = 0; i < 200 && setup.Status != ValtaTro.Mobile.Tr.T("The test page was sent."); i++) await Task.Delay(20);
         Assert.Contains("ValtaTro printing test", File.ReadAllText(file, System.Text.Encoding.Latin1));
         Press(Find<Button>("save"));
-        setup.BackCommand.Execute(null);
-        await Until<AmbulanteViewModel>(c => !c.Busy);
-        Click(ButtonSaying("Continuar"));
-
-        sale = await Until<SaleViewModel>();
+        var sale = await BackToTheSale(setup);
         Tap<SaleItemTile>(t => t.Item.Id == pan.Id);
         Click("charge");
         sale.FillTenderCommand.Execute(sale.Tenders.First(t => t.Type.BaseType == BasePaymentType.Cash));
@@ -143,20 +154,11 @@ public class SellTests : AppTest
     {
         var (pan, cafe, _) = Till(withPrinter: false);
         using var display = new ValtaTro.Tests.Devices.Stub("recorder.py", "--pty --out {file}");
-        var sale = await SignIn();
-        sale.CentralCommand.Execute(null);
-        await Until<AmbulanteViewModel>(c => !c.Busy);
-        Click("customerDisplay");
-        var setup = await Until<LabelPrinterViewModel>();
-        Press(Window.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is PrinterDriver d && d.Info.DriverType == typeof(Warehouse.Hardware.Peldevio.Displays.VdfSerialPortGeneric)));
+        var setup = await SetUpFromTheCentral(await SignIn(), "customerDisplay", typeof(Warehouse.Hardware.Peldevio.Displays.VdfSerialPortGeneric));
         Find<TextBox>("address").Text = display.Address;
         Press(Find<Button>("save"));
         Assert.Equal(ValtaTro.Mobile.Tr.T("Saved: {0}.", KioskDevices.Display()!.Name), setup.Status);
-        setup.BackCommand.Execute(null);
-        await Until<AmbulanteViewModel>(c => !c.Busy);
-        Click(ButtonSaying("Continuar"));
-
-        sale = await Until<SaleViewModel>();
+        var sale = await BackToTheSale(setup);
         var totals = new List<double>();
         foreach (var item in new[] { pan, pan, cafe })
         {
