@@ -12,7 +12,7 @@ namespace ValtaTro.Kiosk
     /// They are denials, and everything is allowed until its key appears.
     ///
     /// Loaded once when somebody signs in, cleared when they leave, and a failure to
-    /// read them leaves the till working for everything rather than nothing.
+    /// read them stops the sign-in rather than granting everything.
     /// </summary>
     public static class KioskPermissions
     {
@@ -73,6 +73,7 @@ namespace ValtaTro.Kiosk
             catch (Exception)
             {
                 Clear();
+                throw;
             }
         }
 

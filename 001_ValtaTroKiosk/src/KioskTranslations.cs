@@ -119,7 +119,13 @@ public sealed class KioskTranslations : ITranslationProvider
     // The interface does not run on the threads that read the text, so the thread is not kept.
     public void Init(string packageName, Thread thread, CultureInfo culture) { }
 
-    public void Reload() => catalog = new Dictionary<string, string>();
+    // The language in use is read again from its files: Use skips a language that is already in use.
+    public void Reload()
+    {
+        var locale = Locale;
+        Locale = Original;
+        Use(locale);
+    }
 
     public string GetString(string message, string context = null)
     {

@@ -308,11 +308,11 @@ public static class KioskDevices
     {
         Setup();
         var manager = BusinessDomain.DeviceManager;
-        manager.DisconnectExternalDisplay();
         var display = Activator.CreateInstance(Type.GetType(device.DriverTypeName, true))
                           as IExternalDisplayController
                       ?? throw new InvalidOperationException(
                           Translator.GetString("That driver is not a customer display."));
+        manager.DisconnectExternalDisplay();
         try
         {
             display.Connect(device.GetParameters());
@@ -374,7 +374,7 @@ public static class KioskDevices
             try { manager.DisconnectCashReceiptPrinter(); } catch (Exception) { }
             try { manager.PrintSavedSaleReceipt(options); }
             catch (Exception second) {
-                manager.DisconnectCashReceiptPrinter();
+                try { manager.DisconnectCashReceiptPrinter(); } catch (Exception) { }
                 throw new InvalidOperationException(
                     string.Format(Translator.GetString("It could not print through «{0}»: {1}"),
                         device.DriverName, Describe(second)), second);

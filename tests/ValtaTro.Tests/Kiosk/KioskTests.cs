@@ -57,6 +57,12 @@ public class KioskDatabaseTests : KioskFixture
         KioskContext.Load(admin);
 
         Assert.True(KioskPermissions.Cannot(KioskPermissions.Sell));
+
+        // Denials that cannot be read stop the sign-in instead of granting everything.
+        var data = BusinessDomain.DataAccessProvider;
+        data.ExecuteNonQuery("ALTER TABLE userssecurity RENAME TO userssecurity_off");
+        Assert.ThrowsAny<Exception>(() => KioskContext.Load(admin));
+        data.ExecuteNonQuery("ALTER TABLE userssecurity_off RENAME TO userssecurity");
     }
 
     [Fact]
