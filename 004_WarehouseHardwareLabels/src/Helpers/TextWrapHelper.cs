@@ -85,11 +85,11 @@ namespace Warehouse.Hardware.Labels.Helpers
                     break;
                 default: throw new NotSupportedException();
             }
-            Rows.Add(new TextRowModel(Height, lineSpacing, xGap, row));
+            Rows.Add(new TextRowModel(Height, LineSpacing, xGap, row));
             Width = 0;
             Height = height;
+            LinesSpacing += LineSpacing;
             LineSpacing = lineSpacing;
-            LinesSpacing += lineSpacing;
             row = new List<ITextInline>();
         }
 

@@ -61,7 +61,7 @@ namespace Warehouse.Hardware.Labels.Services
                         else
                         {
                             textSize = textSizeCalculator.GetTextSize(text1, textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out scale);
-                            if (wrapHelper.Width + textSize.Width < width)
+                            if (wrapHelper.Width + textSize.Width <= width)
                             {
                                 wrapHelper.AddInline(textSize.Width, text1, textBlockItem.FontFamily, textBlockItem.FontSize, scale, textBlockItem.Foreground, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline);
                                 wrapHelper.AddRow(textSize.Height, textSize.LineSpacing, width, horizontalAlignment);
@@ -74,7 +74,7 @@ namespace Warehouse.Hardware.Labels.Services
                             else if (!wrapHelper.BlocksEmpty)
                             {
                                 wrapHelper.AddRow(textSize.Height, textSize.LineSpacing, width, horizontalAlignment);
-                                j -= 2;
+                                j = Math.Min(j, textCollection.Length) - 1;
                             }
                             else
                             {
@@ -91,11 +91,9 @@ namespace Warehouse.Hardware.Labels.Services
                                     subText2 = $"{subText2}{text1[i]}";
                                 }
 
-                                if (j < textCollection.Length)
-                                {
-                                    text1 = GetValue(j++, textCollection);
-                                    text2 = Concat(text1, j, textCollection);
-                                }
+                                text1 = text1.Substring(subText2.Length);
+                                text2 = text2.Substring(subText2.Length);
+                                j = Math.Min(j, textCollection.Length) - 1;
                             }
                         }
 

@@ -112,6 +112,25 @@ public class LabelLanguageTests
     }
 
     [Fact]
+    public void Long_and_exactly_fitting_words_wrap_without_losing_text()
+    {
+        // 20 mm holds 11 letters of font "2" and 14.1 mm exactly 8.
+        var label = new LabelDefinition
+        {
+            Width = 50, Height = 30,
+            Elements =
+            {
+                new LabelElement { X = 2, Y = 2, Width = 20, Height = 20, FontSize = 8, Text = "Desengrasante en spray 500 ml" },
+                new LabelElement { X = 2, Y = 2, Width = 14.1, Height = 20, FontSize = 8, Text = "Manzanas rojas" },
+            }
+        };
+
+        var rows = Commands(ELabelPrinters.XP_323B, label, out _).Where(c => c.StartsWith("TEXT")).Select(r => r.Split('"')[3]);
+
+        Assert.Equal(["Desengrasan", "te en spray", "500 ml", "Manzanas", "rojas"], rows);
+    }
+
+    [Fact]
     public void Model_specifications_shape_the_text_command()
     {
         var label = new LabelDefinition { Width = 50, Height = 30, Elements = { new LabelElement { X = 2, Y = 2, Width = 46, Height = 8, Text = "Hola", FontSize = 8 } } };
