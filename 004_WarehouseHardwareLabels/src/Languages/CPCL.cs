@@ -147,7 +147,7 @@ namespace Warehouse.Hardware.Labels.Languages
                 EBarcodeTypes.Code128 => "128",
                 EBarcodeTypes.Codabar => "CODABAR",
                 EBarcodeTypes.MSI => "MSI",
-                EBarcodeTypes.QRCode => $"{orientationCommand} QR {x} {y} M 2 U 10 {data}\r\n",
+                EBarcodeTypes.QRCode => $"{orientationCommand} QR {x} {y} M 2 U 10\r\nMA,{data}\r\nENDQR\r\n",
                 EBarcodeTypes.PDF417 => $"{orientationCommand} PDF-417 {x} {y} XD 3 YD 12 C 3 S 2 {data} \r\nENDPDF\r\n",
                 //https://labelary.com/tips/barcodes/aztec
                 EBarcodeTypes.Aztec => $"{orientationCommand} AZTEC {x} {y} XD 7 EC 47 {data} \r\nENDAZTEC\r\n",
@@ -171,7 +171,7 @@ namespace Warehouse.Hardware.Labels.Languages
         }
         protected override byte[] GetCircleElement(int x, int y, int diameter, double thickness)
         {
-            return ConvertToBytes($"CIRCLE {(x + diameter / 2)} {(y + diameter / 2)} {diameter} {thickness} \r\n");
+            return ConvertToBytes($"CIRCLE {(x + diameter / 2)} {(y + diameter / 2)} {diameter / 2} {thickness} \r\n");
         }
         protected override byte[] GetLabelFooter(int copies)
         {

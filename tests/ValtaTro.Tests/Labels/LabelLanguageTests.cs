@@ -65,8 +65,8 @@ public class LabelLanguageTests
         Assert.Contains("BARCODE EAN13 1 1 63 15 95 8412345678905\r\n", text);
         Assert.Contains("LINE 15 175 383 175 2\r\n", text);
         Assert.Contains("BOX 7 7 390 230 2\r\n", text);
-        Assert.Contains("CIRCLE 338 178 39 ", text);           // centre of a 5 mm circle at (40,20) mm
-        Assert.Contains("BARCODE QR 239 15 M 2 U 10 HELLO\r\n", text);
+        Assert.Contains("CIRCLE 338 178 19 ", text);           // centre and radius of a 5 mm circle at (40,20) mm
+        Assert.Contains("BARCODE QR 239 15 M 2 U 10\r\nMA,HELLO\r\nENDQR\r\n", text);
         Assert.EndsWith("FORM\r\nPRINT\r\n", text);
     }
 
