@@ -44,6 +44,6 @@ namespace Warehouse.Hardware.Labels.Models
 			return base.Equals(obj);
 		}
 
-		public override Int32 GetHashCode() => base.GetHashCode();
+		public override Int32 GetHashCode() => HashCode.Combine(this.OriginalName, this.Width, this.Height, this.Offset);
 	}
 }

@@ -2,6 +2,7 @@ using System.Text;
 using Warehouse.Business.Labels;
 using Warehouse.Hardware.Labels.Enums;
 using Warehouse.Hardware.Labels.Interfaces;
+using Warehouse.Hardware.Labels.Resources.Models;
 using Warehouse.Hardware.Labels.Services;
 
 namespace ValtaTro.Tests.Labels;
@@ -128,6 +129,15 @@ public class LabelLanguageTests
         var rows = Commands(ELabelPrinters.XP_323B, label, out _).Where(c => c.StartsWith("TEXT")).Select(r => r.Split('"')[3]);
 
         Assert.Equal(["Desengrasan", "te en spray", "500 ml", "Manzanas", "rojas"], rows);
+    }
+
+    [Fact]
+    public void Equal_papers_and_fonts_count_once()
+    {
+        var papers = new PaperFactory();
+        Assert.Single(new[] { papers.CreatePaperInstance("A", "Product label", 50, 30, 2), papers.CreatePaperInstance("B", "Product label", 50, 30, 2) }.Distinct());
+        FontParametersModel Font() => new(new FontModel("2", 0), new FontModel("Cascadia Code", 8), 20, 16, 14);
+        Assert.Single(new HashSet<FontParametersModel> { Font(), Font() });
     }
 
     [Fact]

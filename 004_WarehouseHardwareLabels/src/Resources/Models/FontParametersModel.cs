@@ -39,7 +39,7 @@ namespace Warehouse.Hardware.Labels.Resources.Models
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return System.HashCode.Combine(PrinterFont.Family, PrinterFont.Size);
         }
 
         public override bool Equals(object? obj)
