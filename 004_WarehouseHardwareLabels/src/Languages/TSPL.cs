@@ -140,10 +140,11 @@ namespace Warehouse.Hardware.Labels.Languages
                 foreach (ITextInline inline in textRow.Text)
                 {
                     IFontCompare font = FontsProvider.GetFont(ELanguageTypes.TSPL, inline.FontFamily, inline.FontSize);
-                    yield return ConvertToBytes(getTextElement(x + offset, y, font.Font.PrinterFont.Family, font.Font.OSFont.Size, angle, inline.Scale, inline.Scale, inline.Text));
+                    string text = inline.Text.Replace("\"", "\\[\"]");
+                    yield return ConvertToBytes(getTextElement(x + offset, y, font.Font.PrinterFont.Family, font.Font.OSFont.Size, angle, inline.Scale, inline.Scale, text));
                     if (inline.IsBold)
                     {
-                        yield return ConvertToBytes(getTextElement(x + offset + 1, y, font.Font.PrinterFont.Family, font.Font.OSFont.Size, angle, inline.Scale, inline.Scale, inline.Text));
+                        yield return ConvertToBytes(getTextElement(x + offset + 1, y, font.Font.PrinterFont.Family, font.Font.OSFont.Size, angle, inline.Scale, inline.Scale, text));
                     }
                     if (inline.IsUnderline)
                     {
@@ -158,6 +159,7 @@ namespace Warehouse.Hardware.Labels.Languages
         {
             string printerType;
             string angle;
+            data = data.Replace("\"", "\\[\"]");
 
             switch (type)
             {
