@@ -2,6 +2,7 @@ using System.Text;
 using Warehouse.Business.Labels;
 using Warehouse.Hardware.Labels.Enums;
 using Warehouse.Hardware.Labels.Interfaces;
+using Warehouse.Hardware.Labels.Resources.Models;
 using Warehouse.Hardware.Labels.Services;
 
 namespace ValtaTro.Tests.Labels;
@@ -65,8 +66,8 @@ public class LabelLanguageTests
         Assert.Contains("BARCODE EAN13 1 1 63 15 95 8412345678905\r\n", text);
         Assert.Contains("LINE 15 175 383 175 2\r\n", text);
         Assert.Contains("BOX 7 7 390 230 2\r\n", text);
-        Assert.Contains("CIRCLE 338 178 39 ", text);           // centre of a 5 mm circle at (40,20) mm
-        Assert.Contains("BARCODE QR 239 15 M 2 U 10 HELLO\r\n", text);
+        Assert.Contains("CIRCLE 338 178 19 ", text);           // centre and radius of a 5 mm circle at (40,20) mm
+        Assert.Contains("BARCODE QR 239 15 M 2 U 10\r\nMA,HELLO\r\nENDQR\r\n", text);
         Assert.EndsWith("FORM\r\nPRINT\r\n", text);
     }
 
@@ -109,6 +110,34 @@ public class LabelLanguageTests
         var ys = rows.Select(r => int.Parse(r.Split(',')[1])).ToList();
         Assert.Equal(ys.OrderBy(y => y), ys);
         Assert.Equal(ys.Count, ys.Distinct().Count());
+    }
+
+    [Fact]
+    public void Long_and_exactly_fitting_words_wrap_without_losing_text()
+    {
+        // 20 mm holds 11 letters of font "2" and 14.1 mm exactly 8.
+        var label = new LabelDefinition
+        {
+            Width = 50, Height = 30,
+            Elements =
+            {
+                new LabelElement { X = 2, Y = 2, Width = 20, Height = 20, FontSize = 8, Text = "Desengrasante en spray 500 ml" },
+                new LabelElement { X = 2, Y = 2, Width = 14.1, Height = 20, FontSize = 8, Text = "Manzanas rojas" },
+            }
+        };
+
+        var rows = Commands(ELabelPrinters.XP_323B, label, out _).Where(c => c.StartsWith("TEXT")).Select(r => r.Split('"')[3]);
+
+        Assert.Equal(["Desengrasan", "te en spray", "500 ml", "Manzanas", "rojas"], rows);
+    }
+
+    [Fact]
+    public void Equal_papers_and_fonts_count_once()
+    {
+        var papers = new PaperFactory();
+        Assert.Single(new[] { papers.CreatePaperInstance("A", "Product label", 50, 30, 2), papers.CreatePaperInstance("B", "Product label", 50, 30, 2) }.Distinct());
+        FontParametersModel Font() => new(new FontModel("2", 0), new FontModel("Cascadia Code", 8), 20, 16, 14);
+        Assert.Single(new HashSet<FontParametersModel> { Font(), Font() });
     }
 
     [Fact]
