@@ -167,7 +167,7 @@ namespace Warehouse.Hardware.Peldevio
 
             receiptLine.AppendFormat("IN{0}{1}{0}{2}{0}{3}{0}{4}{0}{5}{0}{6}",
                 printSeparator,
-                Item.Cache.GetByName(itemName).Name2,
+                item.Name2,
                 string.IsNullOrEmpty(ingredients) ? " " : ingredients,
                 quantity,
                 price,
@@ -310,6 +310,8 @@ namespace Warehouse.Hardware.Peldevio
                 "True");
 
             InternalLogEntry.AddNew(receiptCommand.ToString());
+
+            Balance = 0;
         }
 
         protected virtual string TaxGroupToString(FiscalPrinterTaxGroup group)

@@ -71,6 +71,7 @@ public class ReceiptContent {
 
 	public ReceiptContent(bool isFiscalPrinter = false) {
 		CurrencyPrice = new Currency();
+		IsFiscalPrinter = isFiscalPrinter;
 	}
 
 	private bool isFiscalPrinter;
@@ -136,6 +137,7 @@ public class ReceiptContent {
 		Change = 0;
 		TotalDiscount = 0;
 		Payments.Clear();
+		TPayments.Clear();
 		AmountPaid = 0;
 		Total = 0;
 		TotalNet = 0;
@@ -191,7 +193,7 @@ public class ReceiptContent {
 			
 			if (Regex.IsMatch(outputText, "<ServiceChargeCode>", RegexOptions.IgnoreCase|RegexOptions.Compiled)) {
 				outputText = Regex.Replace(outputText, "<ServiceChargeCode>", string.Empty, RegexOptions.IgnoreCase|RegexOptions.Compiled);
-				ServiceChargeCode = outputText;
+				ServiceChargeCode = outputText.Trim();
 				return string.Empty;
 			}
 
@@ -295,16 +297,17 @@ public class ReceiptContent {
 			}
 
 			if (Regex.IsMatch(outputText, "<SignatureDocument>", RegexOptions.IgnoreCase)) {
-				outputText = Regex.Replace(outputText, "<SignatureDocument>", string.IsNullOrWhiteSpace(SaleSignature.FiscalNumber) ? string.Empty : SaleSignature.FiscalNumber, RegexOptions.IgnoreCase);
+				outputText = Regex.Replace(outputText, "<SignatureDocument>", string.IsNullOrWhiteSpace(SaleSignature?.FiscalNumber) ? string.Empty : SaleSignature.FiscalNumber, RegexOptions.IgnoreCase);
 			}
 
 			if (Regex.IsMatch(outputText, "<SignatureTitle>", RegexOptions.IgnoreCase)) {
-				outputText = Regex.Replace(outputText, "<SignatureTitle>", string.IsNullOrWhiteSpace(SaleSignature.FiscalTitle) ? string.Empty : SaleSignature.FiscalTitle, RegexOptions.IgnoreCase);
+				outputText = Regex.Replace(outputText, "<SignatureTitle>", string.IsNullOrWhiteSpace(SaleSignature?.FiscalTitle) ? string.Empty : SaleSignature.FiscalTitle, RegexOptions.IgnoreCase);
 			}
 
 			if (Regex.IsMatch(outputText, "<DocumentNote>", RegexOptions.IgnoreCase) || Regex.IsMatch(outputText, "<Note>", RegexOptions.IgnoreCase)) {
 				var sale =Sale<SaleDetail>.GetById(long.Parse(ReceiptCode));
 				outputText = Regex.Replace(outputText, "<DocumentNote>", sale.Note, RegexOptions.IgnoreCase);
+				outputText = Regex.Replace(outputText, "<Note>", sale.Note, RegexOptions.IgnoreCase);
 			}
 
 			if (Location == null!) {
@@ -643,8 +646,10 @@ public class ReceiptContent {
 					}
 				}
 
-				outputText += workLine;
+				outputText += workLine + "\n";
 			}
+
+			outputText = outputText.TrimEnd('\n');
 
 			outputText = RemoveSpecialCharacters(outputText);
 
@@ -737,11 +742,11 @@ public class ReceiptContent {
 	public static string ReplaceLimits(string text) {
 		var headerText = string.Empty;
 		if (text.ToUpper().Contains("<STRETCH>")) {
-			headerText = text.ToUpper().Substring(0, text.ToUpper().IndexOf("<STRETCH>", StringComparison.Ordinal) + 9);
+			headerText = text.Substring(0, text.ToUpper().IndexOf("<STRETCH>", StringComparison.Ordinal) + 9);
 		}
 
 		if (!string.IsNullOrWhiteSpace(headerText)) {
-			text = Regex.Replace(text, headerText, string.Empty, RegexOptions.IgnoreCase);
+			text = Regex.Replace(text, Regex.Escape(headerText), string.Empty, RegexOptions.IgnoreCase);
 		}
 		var auxStr = "<Limit".ToUpper();
 		var iPos = text.ToUpper().IndexOf(auxStr, StringComparison.Ordinal);

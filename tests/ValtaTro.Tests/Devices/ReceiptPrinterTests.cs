@@ -1,6 +1,7 @@
 using Warehouse.Business;
 using Warehouse.Business.Devices;
 using Warehouse.Business.Entities;
+using Warehouse.Business.Operations;
 using Warehouse.Data;
 using Warehouse.Hardware.Peldevio;
 using Warehouse.Hardware.Peldevio.Printers;
@@ -99,11 +100,31 @@ public class ReceiptPrinterTests
         printer.AddItem(item.Code, item.Name, 2, "u", 3, 0, 0, FiscalPrinterTaxGroup.A);
         printer.Payment(6, BasePaymentType.Card, string.Empty);
         printer.CloseFiscal();
+        printer.OpenNonFiscal(true);
+        printer.AddItemNonFiscal(item.Code, item.Name, 1, "u", 3, 0, 0, item.GroupId, FiscalPrinterTaxGroup.A, Array.Empty<string>());
+        printer.CloseNonFiscal();
 
         var log = db.Provider.ExecuteList<string>("SELECT Message FROM internallog ORDER BY ID");
-        Assert.Equal(2, log.Count);
+        Assert.Equal(3, log.Count);
         Assert.Equal("PrintServer-Server01:PN\u0001Default\u0001\r\nUN\u0001Ana\u0001\r\nON\u0001Mesa 4\u0001\r\nCN\u0001False\u0001\r\nIN\u0001\u0001sin sal\u00012\u00013\u0001" + ItemsGroup.GetById(item.GroupId).Code + "\u0001\r\nTN\u00016\u0001\r\n", log[0]);
         Assert.StartsWith("PrintServer-Server01:FR\u0001False\u0001", log[1]);
         Assert.Contains("\u00012\u00013\u0001", log[1]);
+        Assert.EndsWith("TN\u00013\u0001\r\n", log[2]);
+    }
+
+    [Fact]
+    public void ReceiptContent_NotePaymentsAndLimitsOfATemplate()
+    {
+        using var db = new TestDatabase();
+        var sale = TestDatabase.WithLine<Sale, SaleDetail>(new Sale { Note = "sin prisa" }, TestDatabase.NewItem("A", 10), 1);
+        sale.Commit();
+        var receipt = new ReceiptContent(true) { NonFiscalTextCharsPerLine = 20, ReceiptCode = sale.Id.ToString() };
+        Assert.Equal("Nota: sin prisa x\n", receipt.DoScript("Nota: <Note> <FontB>x"));
+        receipt.TPayments.Add(Tuple.Create("Cash", 10.0, "EUR", 1.0));
+        receipt.TPayments.Add(Tuple.Create("Card", 5.0, "EUR", 1.0));
+        Assert.Equal("Cash           10.00\nCard            5.00\n", receipt.DoScript("<PaymentsCaption><Stretch><Payments>"));
+        receipt.ReInitialize();
+        Assert.Empty(receipt.DoScript("<PaymentsCaption><Stretch><Payments>"));
+        Assert.Equal("Total (EUR)<Stretch>   12.50", ReceiptContent.ReplaceLimits("Total (EUR)<Stretch>12.50<LimitR08>"));
     }
 }
