@@ -111,11 +111,12 @@ class Printer:
         if STATUS8:
             group = int(fields[1]) - 1 if fields[1].isdigit() else 0
             return float(fields[2]), float(fields[3]), min(max(group, 0), 7)
-        found = re.search(r"(.)?(-?\d+(?:\.\d+)?)\*(\d+(?:\.\d+)?)", data)
+        found = re.search(r"(.)?(-?\d+(?:\.\d+)?)\*(\d+(?:\.\d+)?)(?:,(-?\d+(?:\.\d+)?))?", data)
         if not found:
             return 0.0, 0.0, 0
         group = GROUPS.find(found.group(1) or "")
-        return float(found.group(2)), float(found.group(3)), max(group, 0)
+        percent = float(found.group(4) or 0)                       # ",percent": a surcharge, or a discount below 0
+        return float(found.group(2)) * (1 + percent / 100), float(found.group(3)), max(group, 0)
 
     def status(self, flag):
         status = [0x80] * (8 if STATUS8 else 6)

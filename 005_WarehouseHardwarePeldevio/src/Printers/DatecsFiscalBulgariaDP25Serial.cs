@@ -71,19 +71,25 @@ public class DatecsFiscalBulgariaDP25Serial : DatecsFiscalStatus6BGBase<Warehous
 	{
 		bool dEBUG_DEVICES = DriverHelper.DEBUG_DEVICES;
 		DriverHelper.DEBUG_DEVICES = false;
-		string[] musicNotes = GetMusicNotes(s);
-		for (int i = 0; i < musicNotes.Length; i++)
+		try
 		{
-			if (string.IsNullOrEmpty(musicNotes[i]))
+			string[] musicNotes = GetMusicNotes(s);
+			for (int i = 0; i < musicNotes.Length; i++)
 			{
-				continue;
+				if (string.IsNullOrEmpty(musicNotes[i]))
+				{
+					continue;
+				}
+				StringBuilder dataBuffer = new StringBuilder();
+				dataBuffer.Append(musicNotes[i]);
+				dataBuffer.AppendFormat(",{0}", 200);
+				SendMessage(80, GetTextBytes(dataBuffer.ToString()));
+				Thread.Sleep(100);
 			}
-			StringBuilder dataBuffer = new StringBuilder();
-			dataBuffer.Append(musicNotes[i]);
-			dataBuffer.AppendFormat(",{0}", 200);
-			SendMessage(80, GetTextBytes(dataBuffer.ToString()));
-			Thread.Sleep(100);
 		}
-		DriverHelper.DEBUG_DEVICES = dEBUG_DEVICES;
+		finally
+		{
+			DriverHelper.DEBUG_DEVICES = dEBUG_DEVICES;
+		}
 	}
 }

@@ -222,7 +222,7 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
         receiptDocument.TotalNet += detail.ItemTotalNet;
         receiptDocument.TotalFull += detail.ItemTotalFull;
 
-        receiptDocument.Total = Warehouse.Business.Entities.Currency.Round(receiptDocument.Total + price * quantity + itemTotalDiscount);
+        receiptDocument.Total = Warehouse.Business.Entities.Currency.Round(receiptDocument.Total + price * quantity - Math.Abs(itemTotalDiscount));
     }
 
     public override void AddModifiedItemNonFiscal(
@@ -237,7 +237,7 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
 
         if (Math.Abs(oldQuantity) > 0.000001) // it is modification
         {
-            itemNameCaption = itemNameCaption.PadRight(NonFiscalTextCharsPerLine - Quantity.ToString(oldQuantity).Length) + Quantity.ToString(quantity);
+            itemNameCaption = itemNameCaption.PadRight(NonFiscalTextCharsPerLine - Quantity.ToString(quantity).Length) + Quantity.ToString(quantity);
 
             receiptDocument.DetailsLines.Add(modificationsCaption);
             receiptDocument.DetailsLines.Add(itemNameCaption);
@@ -261,11 +261,11 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
         {
             itemNameCaption = Quantity.ToString(quantity) + "  " + itemNameCaption;
             receiptDocument.DetailsLines.Add(itemNameCaption);
-        }
 
-        foreach (string modifier in modifiers)
-        {
-            receiptDocument.DetailsLines.Add($"-" + ReceiptContent.RemoveSpecialCharacters(">" + modifier.TrimStart(' ', '>').Replace(">", "<Chr0D>-> ")));
+            foreach (string modifier in modifiers)
+            {
+                receiptDocument.DetailsLines.Add($"-" + ReceiptContent.RemoveSpecialCharacters(">" + modifier.TrimStart(' ', '>').Replace(">", "<Chr0D>-> ")));
+            }
         }
     }
 
@@ -541,17 +541,23 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
     {
         var tmp = DriverHelper.DEBUG_DEVICES;
         DriverHelper.DEBUG_DEVICES = false;
-        var parts = GetMusicNotes(s);
-        foreach (var part in parts)
+        try
         {
-            if (string.IsNullOrEmpty(part)) continue;
-            var musicCmd = new StringBuilder();
-            musicCmd.Append(part);
-            musicCmd.AppendFormat("\t{0}", 200); // duration
-            musicCmd.Append("\t");
-            SendMessage(0x50, GetTextBytes(musicCmd.ToString()));
+            var parts = GetMusicNotes(s);
+            foreach (var part in parts)
+            {
+                if (string.IsNullOrEmpty(part)) continue;
+                var musicCmd = new StringBuilder();
+                musicCmd.Append(part);
+                musicCmd.AppendFormat("\t{0}", 200); // duration
+                musicCmd.Append("\t");
+                SendMessage(0x50, GetTextBytes(musicCmd.ToString()));
+            }
         }
-        DriverHelper.DEBUG_DEVICES = tmp;
+        finally
+        {
+            DriverHelper.DEBUG_DEVICES = tmp;
+        }
     }
 
 

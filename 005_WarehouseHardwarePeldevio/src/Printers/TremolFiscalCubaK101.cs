@@ -119,6 +119,8 @@ namespace Warehouse.Hardware.Peldevio.Printers
             formatInfo.NumberDecimalSeparator = quantityDecimalSeparator;
             message.Append("*");
             message.Append(quantity.ToString("F3", formatInfo));
+            if (!Number.IsZero(extraPercent))
+                message.Append(MARKER_DATA_SEPARATOR).Append(Format(extraPercent, "F2", priceDecimalSeparator));
             IncrementBalance(quantity, price, extraPercent);
             SendMessage(CommandCodes.AddItem, GetTextBytes(message.ToString()));
         }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Warehouse.Business;
 using Warehouse.Business.Devices;
 using Warehouse.Business.Entities;
@@ -44,6 +46,26 @@ public class FiscalPrinterTests
         var line = commands.FindIndex(c => c == "42\tprimera linea");
         Assert.True(company >= 0 && line > company, string.Join(" | ", commands));
         Assert.True(commands.IndexOf("38\t") < company && commands.IndexOf("39\t") > line);
+    }
+
+    [Fact]
+    public void DatecsStatus6_ADiscountLowersTheTotalAndAChangedKitchenLineListsItsModifiersOnce()
+    {
+        using var db = new TestDatabase();
+        BusinessDomain.CurrentCompany = new CompanyRecord { Name = "Casa Pepe" };
+        using var stub = new Stub("fiscal_printer.py", "--protocol icl --pty --log {file}");
+        var printer = Stub.Connect<DatecsFiscalBulgariaDP25Serial>(Serial<DatecsFiscalBulgariaDP25Serial>(stub, d => d.Header = ""));
+        printer.OpenNonFiscal(false);
+        printer.AddItemNonFiscal("1", "Agua", 2, "u", 10, 20, 10, 1, FiscalPrinterTaxGroup.A, Array.Empty<string>());
+        printer.CloseNonFiscal();
+        printer.OpenNonFiscal(true);
+        printer.AddModifiedItemNonFiscal("1", "Agua", 1, 2, "u", 10, 20, 0, FiscalPrinterTaxGroup.A, Array.Empty<string>(), new[] { "> con hielo" });
+        printer.CloseNonFiscal();
+        BusinessDomain.DeviceManager.DisconnectDevice(printer);
+
+        var commands = stub.Commands;
+        Assert.Contains(commands, c => c.StartsWith("42\tTOTAL:") && c.EndsWith(" 18.00"));
+        Assert.Single(commands, c => c.Contains("con hielo"));
     }
 
     [Fact]
@@ -133,7 +155,8 @@ public class FiscalPrinterTests
         var printer = Stub.Connect<TremolFiscalCubaK101>(Serial<TremolFiscalCubaK101>(stub));
         printer.OpenFiscal();
         printer.AddItem("1001", "Cafe", 1, "u", 2.5, 10, 0, FiscalPrinterTaxGroup.A);
-        printer.Payment(2.5, BasePaymentType.Cash, string.Empty);
+        printer.AddItem("1002", "Te", 2, "u", 1.5, 10, -10, FiscalPrinterTaxGroup.A);
+        printer.Payment(5.2, BasePaymentType.Cash, string.Empty);
         printer.CloseFiscal();
         printer.OpenNonFiscal(false);
         printer.PrintTextNonFiscal("gracias");
@@ -143,6 +166,7 @@ public class FiscalPrinterTests
         var commands = stub.Commands;
         Assert.Contains("48\t1;0", commands);
         Assert.Contains(commands, c => c.StartsWith("49\t1001;Cafe") && c.EndsWith(";E;;2.50*1.000"));
+        Assert.Contains(commands, c => c.StartsWith("49\t1002;Te") && c.EndsWith(";E;;1.50*2.000,-10.00"));
         Assert.True(commands.IndexOf("42\tgracias") > commands.IndexOf("38\t") && commands.IndexOf("39\t") > commands.IndexOf("42\tgracias"));
     }
 
@@ -155,12 +179,35 @@ public class FiscalPrinterTests
         printer.AddItem("1001", "5601#Agua", 2, "pcs", 1.5, 20, 0, FiscalPrinterTaxGroup.A);
         printer.Payment(3, BasePaymentType.Cash, string.Empty);
         printer.CloseFiscal();
+        printer.Disconnect();
+        printer.OpenFiscal();
+        printer.AddItem("1002", "5602#Pan", 1, "pcs", 1, 20, 0, FiscalPrinterTaxGroup.A);
+        printer.Payment(1, BasePaymentType.Cash, string.Empty);
+        printer.CloseFiscal();
         BusinessDomain.DeviceManager.DisconnectDevice(printer);
 
-        var commands = stub.Until("3\t", true);
+        var commands = stub.Until("\"productName\": \"Pan\"", true);
         Assert.Contains("\"cashier\": 4", commands);
         Assert.Matches("4\t.*\"adgCode\": \"5601\".*\"productName\": \"Agua\"", commands);
         Assert.Contains("\"paidAmount\": 3", commands);
+        Assert.Matches("4\t.*\"productName\": \"Pan\"", commands);
+    }
+
+    [Fact]
+    public void ArmenianRegister_AnAnswerCutShortIsAnErrorNotAHang()
+    {
+        var register = new TcpListener(IPAddress.Loopback, 0);
+        register.Start();
+        _ = Task.Run(() =>
+        {
+            using var client = register.AcceptTcpClient();
+            client.GetStream().ReadExactly(new byte[12]);
+            client.GetStream().Write(new byte[5]);
+        });
+        var printer = Stub.Connect<TerminalMF2351>(Stub.Device<TerminalMF2351>(d => { d.NetworkAddress = "127.0.0.1"; d.NetworkPort = ((IPEndPoint)register.LocalEndpoint).Port; }));
+        var closing = Task.Run(() => Assert.Throws<HardwareErrorException>(() => printer.CloseFiscal()));
+        Assert.True(closing.Wait(15000));
+        register.Stop();
     }
 
     [Fact]

@@ -261,7 +261,7 @@ namespace Warehouse.Hardware.Armenia
 				Thread.Sleep(10);
 				num2--;
 			}
-			int num3 = this.Connector.BytesToRead;
+			int num3 = this.Connector.BytesToRead > 0 ? 11 : 0;
 			while (num3 > 0 && list.Count < 11)
 			{
 				try
@@ -273,11 +273,12 @@ namespace Warehouse.Hardware.Armenia
 				catch (Exception)
 				{
 					num = -1;
+					break;
 				}
 			}
 			if (num == -1 || list.Count < 11)
 			{
-				this.lastErrorState.SetError("NoPaper");
+				this.lastErrorState.SetError("BadCommunicationParameters");
 				this._ecr.errorCode = TerminalMF2351.ecr.Error.GeneralError;
 				this.Disconnect();
 				throw new HardwareErrorException(this.lastErrorState, new Exception("BadCommunicationParameters"));
@@ -347,7 +348,11 @@ namespace Warehouse.Hardware.Armenia
 				this.lastErrorState.SetError("BadCommunicationParameters");
 				throw new HardwareErrorException(this.lastErrorState, ex);
 			}
-			this.Connector.Disconnect();
+			finally
+			{
+				this.Connector.Disconnect();
+				this._ecr.key = null;
+			}
 		}
 
 		public static byte[] PassKeyHashSHA256(string text)
