@@ -171,12 +171,15 @@ namespace Warehouse.Hardware.Peldevio.Scales
                     170
                 };
 
-                SendMessage(4, command.ToArray());
+                lock (syncRoot)
+                {
+                    SendMessage(4, command.ToArray());
 
-                string wieghString = BitConverter.ToString(receivedMessage).Replace("-", "");
-                wieghString = wieghString.Remove(wieghString.Length - 2, 2); // remove check sum
+                    string wieghString = BitConverter.ToString(receivedMessage).Replace("-", "");
+                    wieghString = wieghString.Remove(wieghString.Length - 2, 2); // remove check sum
 
-                weight = double.Parse(wieghString) / 1000;
+                    weight = double.Parse(wieghString) / 1000;
+                }
             }
             catch (Exception ex)
             {

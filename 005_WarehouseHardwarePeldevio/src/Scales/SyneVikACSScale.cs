@@ -170,11 +170,14 @@ namespace Warehouse.Hardware.Peldevio.Scales
             {
                 List<byte> command = new List<byte>{10,13};
 
-                SendMessage(22, command.ToArray());
+                lock (syncRoot)
+                {
+                    SendMessage(22, command.ToArray());
 
-                string wieghString = Encoding.Default.GetString(receivedMessage).Substring(0, 5);
-                
-                weight = double.Parse(wieghString) / 1000;
+                    string wieghString = Encoding.Default.GetString(receivedMessage).Substring(0, 5);
+
+                    weight = double.Parse(wieghString) / 1000;
+                }
             }
             catch (Exception ex)
             {

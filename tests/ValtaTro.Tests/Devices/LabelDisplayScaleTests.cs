@@ -2,6 +2,7 @@ using Warehouse.Business;
 using Warehouse.Business.Devices;
 using Warehouse.Business.Entities;
 using Warehouse.Business.Labels;
+using Warehouse.Hardware;
 using Warehouse.Hardware.Labels.Enums;
 using Warehouse.Hardware.Peldevio.Displays;
 using Warehouse.Hardware.Peldevio.Printers.Labels;
@@ -67,6 +68,35 @@ public class LabelDisplayScaleTests
             File.Delete(file);
             if (Directory.Exists(file + ".queue"))
                 Directory.Delete(file + ".queue", true);
+        }
+    }
+
+    [Fact]
+    public void EscPosLabelPrinter_ASkippedBarcodeStillTakesItsRow()
+    {
+        var file = Path.GetTempFileName();
+        try
+        {
+            var printer = Stub.Connect<EscPosLabelLp>(Stub.Device<EscPosLabelLp>(d => d.DevUsbLpName = file));
+            Assert.Single(printer.PrintLabel(Label, 2, 1));
+            BusinessDomain.DeviceManager.DisconnectDevice(printer);
+
+            // the text row's 10 mm, then the 8 mm of the EAN13 row it cannot draw, then on to the next label
+            Assert.EndsWith("\u001B3\u0050\u001B!\u0000Manzana roja\n\u001BJ\u0040\u001BJ\u0060", File.ReadAllText(file, System.Text.Encoding.Latin1));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    /// <summary>The ESC/POS label printer on a /dev/usb/lp file.</summary>
+    public class EscPosLabelLp : GenericESCPOSLabel<DevUsbLpConnector>
+    {
+        public override void Connect(ConnectParametersCollection parameters)
+        {
+            Connector.SetDevName(parameters);
+            base.Connect(parameters);
         }
     }
 

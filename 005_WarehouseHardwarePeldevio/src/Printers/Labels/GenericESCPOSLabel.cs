@@ -164,18 +164,21 @@ namespace Warehouse.Hardware.Peldevio.Printers.Labels
         }
 
         /// A barcode on a row of its own. Only Code128 is drawn; an empty value, another
-        /// symbology or a value too long for the command is skipped with a warning.
+        /// symbology or a value too long for the command is skipped with a warning, and its
+        /// row is left blank.
         private void PrintBarcodeRow(LabelElement element, double advanceMm, List<LabelPrintWarning> warnings)
         {
             if (String.IsNullOrWhiteSpace(element.Text))
             {
                 warnings.Add(new LabelPrintWarning("UnsupportedElementValue", "A barcode element had no value to draw."));
+                Feed(advanceMm);
                 return;
             }
 
             if (element.Symbology != Symbology.Code128)
             {
                 warnings.Add(new LabelPrintWarning("UnsupportedBarcodeType", "This printer only draws Code128 barcodes; " + element.Symbology + " was asked for."));
+                Feed(advanceMm);
                 return;
             }
 
@@ -183,6 +186,7 @@ namespace Warehouse.Hardware.Peldevio.Printers.Labels
             if (data.Length + 2 > 255) // the command's counts byte
             {
                 warnings.Add(new LabelPrintWarning("UnsupportedElementValue", "The barcode's value is too long for this printer's barcode command."));
+                Feed(advanceMm);
                 return;
             }
 
