@@ -19,6 +19,8 @@ public static class ItemImages
     private static readonly object sync = new();
     private static readonly Dictionary<long, Bitmap> cache = new();
     private static readonly Queue<(long id, Action<Bitmap> ready)> queue = new();
+    // The decodes in flight, with the callers that asked again while it ran.
+    private static readonly Dictionary<long, Action<Bitmap>> waiting = new();
     private const int DecodeWidth = 200;
     private const int MaxCached = 600;
     private static bool working;
@@ -45,6 +47,7 @@ public static class ItemImages
             withImage = ids;
             cache.Clear();
             queue.Clear();
+            waiting.Clear();
         }
     }
 
@@ -71,9 +74,11 @@ public static class ItemImages
             if (cache.TryGetValue(itemId, out var decoded))
             {
                 if (decoded != null) ready(decoded);
-                return; // a null is a decode in flight, or no picture to show
+                else if (waiting.ContainsKey(itemId)) waiting[itemId] += ready;
+                return; // a null is a decode in flight (called when it ends), or no picture to show
             }
             cache[itemId] = null;
+            waiting.TryAdd(itemId, null);
             queue.Enqueue((itemId, ready));
             if (working) return;
             working = true;
@@ -95,6 +100,7 @@ public static class ItemImages
             {
                 if (cache.Count >= MaxCached) cache.Clear();
                 cache[next.id] = bitmap;
+                if (waiting.Remove(next.id, out var more)) next.ready += more;
             }
             if (bitmap != null)
                 Dispatcher.UIThread.Post(() => next.ready(bitmap));
@@ -120,6 +126,7 @@ public static class ItemImages
         {
             cache.Clear();
             queue.Clear();
+            waiting.Clear();
             withImage = null;
         }
     }

@@ -260,6 +260,35 @@ public class SellTests : AppTest
     });
 
     [Fact]
+    public void AUserWhoMayNotRemoveALineCannotSetItsQuantityToZero() => Run(async () =>
+    {
+        var (pan, _, _) = Till(withPrinter: false);
+        var sale = await SignIn();
+        KioskPermissions.Set(KioskPermissions.DeleteRow);
+        Tap<SaleItemTile>(t => t.Item.Id == pan.Id);
+        Tap<SaleLineRow>(r => r.Name == "Pan");
+        Assert.False(Find<Button>("remove").IsVisible);
+        Click(ButtonSaying("C"));
+        Click(ButtonSaying("0"));
+        Click("apply");
+        Assert.Equal(1, Assert.Single(sale.Cart.Lines).Quantity);
+        Assert.Equal(ValtaTro.Mobile.Tr.T("Your user cannot do that."), sale.LineEditor?.Error);
+    });
+
+    [Fact]
+    public void TwoTilesAskingForAPictureInDecodingBothShowIt() => Run(async () =>
+    {
+        var (pan, _, _) = Till(withPrinter: false);
+        // A 1x1 PNG as the bread's thumbnail.
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        new ItemImage { ItemId = pan.Id, IsThumbnail = true, Data = png, Format = "image/png" }.CommitChanges();
+        ValtaTro.Mobile.ItemImages.Preload();
+        var tiles = new[] { new SaleItemTile(pan, "Pan", "", ""), new SaleItemTile(pan, "Pan", "", "") };
+        for (var i = 0; i < 200 && !tiles.All(t => t.HasImage); i++) await Task.Delay(20);
+        Assert.All(tiles, t => Assert.True(t.HasImage));
+    });
+
+    [Fact]
     public void AnEmptyCartCannotBeCharged() => Run(async () =>
     {
         Till();

@@ -409,6 +409,11 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
             BuildEditor(LineEditor.Quantity, LineEditor.Note, Tr.T("The price is not a number."));
             return;
         }
+        if (quantity == 0 && KioskPermissions.Cannot(KioskPermissions.DeleteRow))
+        {
+            BuildEditor(LineEditor.Quantity, LineEditor.Note, Tr.T("Your user cannot do that."));
+            return;
+        }
         var note = LineEditor.Note ?? string.Empty;
         LineEditor = null;
         editing = null;
