@@ -1,5 +1,6 @@
 using Xunit;
 using Avalonia.Controls;
+using Avalonia.Media;
 using Avalonia.VisualTree;
 using ValtaTro.Kiosk;
 using ValtaTro.Kiosk.Devices;
@@ -217,6 +218,46 @@ public class OfficeTests : AppTest
         var bought = Warehouse.Business.BusinessDomain.DataAccessProvider.ExecuteScalar<long>(
             "SELECT COUNT(DISTINCT Acct) FROM operations WHERE OperType = 1");
         Assert.Equal(2, bought);
+    });
+
+    /// <summary>The named panel stands in the side column of a wide window.</summary>
+    void Beside(string name)
+    {
+        var side = Find<Control>(name);
+        Assert.Equal((1, 0), (Grid.GetColumn(side), Grid.GetRow(side)));
+    }
+
+    /// <summary>The header's theme button, then the focused search box shows the new theme's placeholder colour.</summary>
+    void SearchFollowsTheTheme(ViewModelBase screen)
+    {
+        Press(Window.GetVisualDescendants().OfType<Button>().First(b => b.Command == screen.ToggleThemeCommand));
+        var search = Window.GetVisualDescendants().OfType<TextBox>().First(t => t.Classes.Contains("search"));
+        search.Focus();
+        Pump();
+        var placeholder = search.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == "PART_Placeholder");
+        var palette = Avalonia.Application.Current!.FindResource(search.ActualThemeVariant, "AppTextPlaceholder");
+        Assert.Equal(((ISolidColorBrush)palette!).Color, ((ISolidColorBrush)placeholder.Foreground!).Color);
+    }
+
+    [Fact]
+    public void AWideWindowPutsEachSidePanelBesideAndASearchBoxFollowsTheTheme() => Run(async () =>
+    {
+        var context = SignedIn();
+        Shifts.Open(context.Location.Id, context.User.Id, new());
+        var purchase = new PurchaseViewModel(context, () => { }, () => { }, null, null);
+        Main.Current = purchase;
+        Pump();
+        Beside("pay");
+        SearchFollowsTheTheme(purchase);
+        var inventory = new InventoryViewModel(context, () => { }, () => { }, null);
+        Main.Current = inventory;
+        await WaitFor(() => !inventory.IsBusy);
+        Pump();
+        Beside("lines");
+        SearchFollowsTheTheme(inventory);
+        Main.Current = new ShiftViewModel(context, () => { }, () => { }, null);
+        Pump();
+        Beside("cierre");
     });
 
     Button ItemButton(string name) =>

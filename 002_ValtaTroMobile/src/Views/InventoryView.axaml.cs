@@ -18,20 +18,25 @@ public partial class InventoryView : UserControl
     internal static Style SearchColours()
     {
         // The palette's brushes live in its theme dictionaries, which a static resource of the
-        // view's styles does not reach: they are read here for the theme in use.
+        // view's styles does not reach: they are read here for each theme, so the box follows a toggle.
         var search = new Style(x => x.OfType<TextBox>().Class("search"));
-        foreach (var (key, from) in new[]
-                 {
-                     ("TextControlPlaceholderForeground", "AppTextPlaceholder"),
-                     ("TextControlPlaceholderForegroundPointerOver", "AppTextPlaceholder"),
-                     ("TextControlPlaceholderForegroundFocused", "AppTextPlaceholder"),
-                     ("TextControlForegroundPointerOver", "SearchInk"),
-                     ("TextControlForegroundFocused", "SearchInk"),
-                     ("TextControlBackgroundPointerOver", "SearchBg"),
-                     ("TextControlBackgroundFocused", "SearchBg"),
-                 })
-            if (Application.Current?.FindResource(Application.Current.ActualThemeVariant, from) is { } brush)
-                search.Resources[key] = brush;
+        foreach (var theme in new[] { ThemeVariant.Light, ThemeVariant.Dark })
+        {
+            var colours = new ResourceDictionary();
+            foreach (var (key, from) in new[]
+                     {
+                         ("TextControlPlaceholderForeground", "AppTextPlaceholder"),
+                         ("TextControlPlaceholderForegroundPointerOver", "AppTextPlaceholder"),
+                         ("TextControlPlaceholderForegroundFocused", "AppTextPlaceholder"),
+                         ("TextControlForegroundPointerOver", "SearchInk"),
+                         ("TextControlForegroundFocused", "SearchInk"),
+                         ("TextControlBackgroundPointerOver", "SearchBg"),
+                         ("TextControlBackgroundFocused", "SearchBg"),
+                     })
+                if (Application.Current?.FindResource(theme, from) is { } brush)
+                    colours[key] = brush;
+            search.Resources.ThemeDictionaries[theme] = colours;
+        }
         return search;
     }
 }

@@ -118,13 +118,18 @@ public partial class PurchaseView : UserControl
 		});
 
 		var searchResources = new Style(x => x.OfType<TextBox>().Class("search"));
-		searchResources.Resources["TextControlPlaceholderForeground"] = BuildSearchPlaceholderForeground();
-		searchResources.Resources["TextControlPlaceholderForegroundPointerOver"] = BuildSearchPlaceholderForegroundPointerOver();
-		searchResources.Resources["TextControlPlaceholderForegroundFocused"] = BuildSearchPlaceholderForegroundFocused();
-		searchResources.Resources["TextControlForegroundPointerOver"] = BuildSearchForegroundPointerOver();
-		searchResources.Resources["TextControlForegroundFocused"] = BuildSearchForegroundFocused();
-		searchResources.Resources["TextControlBackgroundPointerOver"] = BuildSearchBackgroundPointerOver();
-		searchResources.Resources["TextControlBackgroundFocused"] = BuildSearchBackgroundFocused();
+		foreach (var theme in new[] { ThemeVariant.Light, ThemeVariant.Dark })
+		{
+			var colours = new ResourceDictionary();
+			colours["TextControlPlaceholderForeground"] = BuildSearchPlaceholderForeground(theme);
+			colours["TextControlPlaceholderForegroundPointerOver"] = BuildSearchPlaceholderForegroundPointerOver(theme);
+			colours["TextControlPlaceholderForegroundFocused"] = BuildSearchPlaceholderForegroundFocused(theme);
+			colours["TextControlForegroundPointerOver"] = BuildSearchForegroundPointerOver(theme);
+			colours["TextControlForegroundFocused"] = BuildSearchForegroundFocused(theme);
+			colours["TextControlBackgroundPointerOver"] = BuildSearchBackgroundPointerOver(theme);
+			colours["TextControlBackgroundFocused"] = BuildSearchBackgroundFocused(theme);
+			searchResources.Resources.ThemeDictionaries[theme] = colours;
+		}
 		Styles.Add(searchResources);
 
 		Styles.Add(new Style(x => x.OfType<Button>().Class("result"))
@@ -264,8 +269,9 @@ public partial class PurchaseView : UserControl
 		var pay = BuildPay();
 		pay.Name = "pay";
 		names.Register("pay", pay);
-		Grid.SetColumn(pay, 0);
-		Grid.SetRow(pay, 1);
+		// At style priority, so the wide layout's style can move it beside the main column.
+		pay.SetValue(Grid.ColumnProperty, 0, BindingPriority.Style);
+		pay.SetValue(Grid.RowProperty, 1, BindingPriority.Style);
 		layout.Children.Add(pay);
 
 		var partnerScrim = new Border { Classes = { "scrim" } };
@@ -576,17 +582,16 @@ public partial class PurchaseView : UserControl
 		return pay;
 	}
 
-	// The search box keeps its own colours when pointed at or focused, as the inventory's does.
-	private static IBrush? Brush(string key) => Application.Current?.FindResource(
-		Application.Current.ActualThemeVariant, key) as IBrush;
+	// The search box keeps its own colours when pointed at or focused, as the inventory's does, in each theme.
+	private static IBrush? Brush(ThemeVariant theme, string key) => Application.Current?.FindResource(theme, key) as IBrush;
 
-	private static IBrush? BuildSearchPlaceholderForeground() => Brush("AppTextPlaceholder");
-	private static IBrush? BuildSearchPlaceholderForegroundPointerOver() => Brush("AppTextPlaceholder");
-	private static IBrush? BuildSearchPlaceholderForegroundFocused() => Brush("AppTextPlaceholder");
-	private static IBrush? BuildSearchForegroundPointerOver() => Brush("SearchInk");
-	private static IBrush? BuildSearchForegroundFocused() => Brush("SearchInk");
-	private static IBrush? BuildSearchBackgroundPointerOver() => Brush("SearchBg");
-	private static IBrush? BuildSearchBackgroundFocused() => Brush("SearchBg");
+	private static IBrush? BuildSearchPlaceholderForeground(ThemeVariant theme) => Brush(theme, "AppTextPlaceholder");
+	private static IBrush? BuildSearchPlaceholderForegroundPointerOver(ThemeVariant theme) => Brush(theme, "AppTextPlaceholder");
+	private static IBrush? BuildSearchPlaceholderForegroundFocused(ThemeVariant theme) => Brush(theme, "AppTextPlaceholder");
+	private static IBrush? BuildSearchForegroundPointerOver(ThemeVariant theme) => Brush(theme, "SearchInk");
+	private static IBrush? BuildSearchForegroundFocused(ThemeVariant theme) => Brush(theme, "SearchInk");
+	private static IBrush? BuildSearchBackgroundPointerOver(ThemeVariant theme) => Brush(theme, "SearchBg");
+	private static IBrush? BuildSearchBackgroundFocused(ThemeVariant theme) => Brush(theme, "SearchBg");
 
 	/// <summary>A found item: its name and code; touching it adds one to the lines.</summary>
 	private static Control BuildResultRow()
