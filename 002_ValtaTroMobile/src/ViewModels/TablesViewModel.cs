@@ -59,15 +59,22 @@ namespace ValtaTro.Mobile.ViewModels
 
         private async Task LoadAsync()
         {
-            var (all, saved) = await Task.Run(() => (DiningRoom.Salones(context.Location), DiningRoom.SelectedSalon()));
-            Salones.Clear();
-            foreach (var s in all) Salones.Add(s);
-            salonId = saved;
+            try
+            {
+                var (all, saved) = await Task.Run(() => (DiningRoom.Salones(context.Location), DiningRoom.SelectedSalon()));
+                Salones.Clear();
+                foreach (var s in all) Salones.Add(s);
+                salonId = saved;
 
-            // Un solo comedor no merece una pantalla aparte.
-            if (salonId <= 0 && Salones.Count == 1) salonId = Salones[0].Group.Id;
+                // Un solo comedor no merece una pantalla aparte.
+                if (salonId <= 0 && Salones.Count == 1) salonId = Salones[0].Group.Id;
 
-            await RefreshAsync();
+                await RefreshAsync();
+            }
+            catch (Exception ex)
+            {
+                Notice = ex.GetBaseException().Message;
+            }
         }
 
         public void Dispose() => BackgroundSync.Instance.Changed -= OnSyncChanged;
