@@ -13,7 +13,7 @@ using Warehouse.OperationsMelleNor;
 
 // The Central: the server the terminals sync with, over its own database, through MySyncApiServiceApp.
 // Settings (command line --Central:Name=value or environment Central__Name): Provider (sqlite or mysql),
-// Server, Port, User, Password, Database (default "central"), AdminPassword (the first user's, on a new database),
+// Server, Port, User, Password, Database (default "central"), AdminPassword (the first user's, needed on a new database),
 // Locations (CODE=Name;CODE=Name: the shop's locations, made at start when missing), MinimumTerminalVersion and
 // MinimumTerminalVersionMandatory (true or false: the requirement the terminals get at sign-in, saved at start).
 // Locations and the minimum version stand in for the web back office, which is not part of this program.
@@ -38,6 +38,8 @@ provider.CheckCompatible(string.Empty);
 // The default user (ID 1) is the database's own, not a person.
 if (fresh || !User.GetAll().Any(u => u.Id != 1))
 {
+    if (string.IsNullOrEmpty(settings["AdminPassword"]))
+        throw new InvalidOperationException("A new Central database needs --Central:AdminPassword, the password of its first user, admin.");
     var admin = new User { Code = "admin", Name = "admin", Name2 = "admin", UserLevel = UserAccessLevel.Administrator,
         PasswordEncrypted = User.EncryptPassword(settings["AdminPassword"] ?? string.Empty) };
     admin.CommitChanges();

@@ -12,7 +12,7 @@ namespace ValtaTro.Tests.Sync;
 /// <summary>
 /// A Central process on a free loopback port over its own SQLite database, prepared with a catalogue:
 /// location T01, an item, a cashier, a customer and the admin (password "secreto"); or, given settings, a new
-/// Central started with those alone.
+/// Central started with those alone (one that stops at its start throws what it wrote).
 /// </summary>
 public sealed class Central : IDisposable
 {
@@ -53,13 +53,19 @@ public sealed class Central : IDisposable
         };
         start.Environment[StoragePaths.DataFolderVariable] = Folder;
         process = Process.Start(start)!;
+        var errors = new System.Collections.Concurrent.ConcurrentQueue<string>();
         process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, e) => errors.Enqueue(e.Data);
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         using var http = new HttpClient();
         for (var i = 0; i < 100; i++)
         {
+            if (process.HasExited)
+            {
+                process.WaitForExit();   // what it wrote, to the end
+                throw new InvalidOperationException("The Central stopped: " + string.Join("\n", errors));
+            }
             try
             {
                 if ((int)http.GetAsync(Url + "/SyncApi/CheckConnection").Result.StatusCode == 401)

@@ -35,6 +35,13 @@ public class CentralStartTests
     }
 
     [Fact]
+    public void A_new_central_without_the_admin_password_does_not_start()
+    {
+        var stopped = Assert.Throws<InvalidOperationException>(() => new Central(settings: "--Central:Locations=T01=Tienda"));
+        Assert.Contains("--Central:AdminPassword", stopped.Message);
+    }
+
+    [Fact]
     public async Task The_settings_locations_admin_and_minimum_version_reach_a_terminal()
     {
         using var central = new Central(settings: "--Central:AdminPassword=secreto \"--Central:Locations=T01=Tienda centro;T02=Bar\" " +
