@@ -63,7 +63,7 @@ public sealed class SyncClient
 
         try
         {
-            http.BaseAddress = new Uri(config.UrlCloud.TrimEnd('/') + "/");
+            ApuntarA(config);
 
             // Sin usuario en sesión, el del nodo (id 1).
             EnsureLoggedUser();
@@ -122,7 +122,7 @@ public sealed class SyncClient
 
         try
         {
-            http.BaseAddress = new Uri(config.UrlCloud.TrimEnd('/') + "/");
+            ApuntarA(config);
 
             EnsureLoggedUser();
 
@@ -176,7 +176,7 @@ public sealed class SyncClient
     {
         try
         {
-            http.BaseAddress = new Uri(config.UrlCloud.TrimEnd('/') + "/");
+            ApuntarA(config);
 
             EnsureLoggedUser();
 
@@ -218,7 +218,7 @@ public sealed class SyncClient
     {
         try
         {
-            http.BaseAddress = new Uri(config.UrlCloud.TrimEnd('/') + "/");
+            ApuntarA(config);
 
             string token = await Authenticate(http, config, ct);
 
@@ -269,7 +269,7 @@ public sealed class SyncClient
     {
         try
         {
-            http.BaseAddress = new Uri(config.UrlCloud.TrimEnd('/') + "/");
+            ApuntarA(config);
 
             // Sin usuario en sesión, el del nodo (id 1).
             EnsureLoggedUser();
@@ -449,7 +449,7 @@ public sealed class SyncClient
     {
         try
         {
-            http.BaseAddress = new Uri(config.UrlCloud.TrimEnd('/') + "/");
+            ApuntarA(config);
 
             string token = await Authenticate(http, config, ct);
 
@@ -510,6 +510,18 @@ public sealed class SyncClient
     public static bool AnyOpenShift() =>
         BusinessDomain.DataAccessProvider.ExecuteScalar<long>(
             "SELECT COUNT(*) FROM shift WHERE Status = @abierto", new DbParam("abierto", (int) Warehouse.Data.ShiftStatus.Open)) > 0;
+
+    /// <summary>
+    ///     Apunta el cliente a la Central; a un cliente que ya hizo peticiones no se le puede
+    ///     cambiar la dirección, así que solo se pone si es otra.
+    /// </summary>
+    private void ApuntarA(ExportImportConfig config)
+    {
+        Uri nube = new Uri(config.UrlCloud.TrimEnd('/') + "/");
+
+        if (http.BaseAddress != nube)
+            http.BaseAddress = nube;
+    }
 
     /// <summary>Garantiza que haya un usuario en sesión: si no, el del nodo (id 1).</summary>
     private static void EnsureLoggedUser()

@@ -40,11 +40,10 @@ public class SyncClientTests : IDisposable
     [Fact]
     public async Task A_full_pass_pulls_the_catalogue_and_pushes_a_sale()
     {
-        using (var http = new HttpClient())
-        {
-            var outcome = await Client(http).RunOnce(Settings(), CancellationToken.None, pullImages: false);
-            Assert.Null(outcome.Error);
-        }
+        // One client for both passes, as a service that keeps it would.
+        using var http = new HttpClient();
+        var client = Client(http);
+        Assert.Null((await client.RunOnce(Settings(), CancellationToken.None, pullImages: false)).Error);
         var item = Item.GetByCode("A1");
         Assert.Equal(1.5, item.RetailPrice);
         Assert.NotNull(Location.GetByCode("T01"));
@@ -54,8 +53,7 @@ public class SyncClientTests : IDisposable
 
         Sell(item, 3);
         Assert.Equal(1, SyncClient.PendingOperations());
-        using (var http = new HttpClient())
-            Assert.Null((await Client(http).PushOnly(Settings(), CancellationToken.None)).Error);
+        Assert.Null((await client.PushOnly(Settings(), CancellationToken.None)).Error);
 
         Assert.Equal(0, SyncClient.PendingOperations());
         Assert.Equal(3, central.Scalar<double>("SELECT SUM(Qtty) FROM operations WHERE OperType = 2"));
