@@ -212,7 +212,7 @@ public class ImportExportLocationsSync
         loc.DeletedDb = DeletedDb;
         loc.PriceGroup = (PriceGroup)PriceGroup;
         loc.Type = (LocationType)Type;
-        loc.CurrencyId = (Currency.GetByName(CurrencyName)?.Id).Value;
+        loc.CurrencyId = Currency.GetByName(CurrencyName)?.Id ?? loc.CurrencyId;
         return loc;
     }
 }

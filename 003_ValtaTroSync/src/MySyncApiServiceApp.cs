@@ -106,7 +106,7 @@ namespace ValtaTro.Sync
             catch (Exception ex)
             {
                 ErrorHandling.LogException(ex, ErrorSeverity.Important);
-                return JsonConvert.SerializeObject(new ImportExportCompanyListSync());
+                throw;
             }
         }
 
@@ -494,6 +494,7 @@ namespace ValtaTro.Sync
                                 currency.Symbol = importCurrency.Symbol;
                                 currency.SymbolFormat = importCurrency.SymbolFormat;
                                 currency.UnitName = importCurrency.UnitName;
+                                currency.MinorUnitName = importCurrency.MinorUnitName;
                                 currency.BankNotesAndCoins = importCurrency.BankNotesAndCoins;
                                 currency.MinorUnitDigits = importCurrency.MinorUnitDigits;
                                 currency.Options = (CurrencyOption)importCurrency.Options;
@@ -1632,8 +1633,8 @@ namespace ValtaTro.Sync
                                 VatIn = op.VATIn,
                                 VatOut = op.VATOut
                             });
-                            operationSync.AmountTotal += exportOpsByGroup[0].Total;
-                            operationSync.AmountTotalIn += exportOpsByGroup[0].TotalIn;
+                            operationSync.AmountTotal += op.Total;
+                            operationSync.AmountTotalIn += op.TotalIn;
                         }
 
                         if (operationSync.OperType == 8)

@@ -65,4 +65,31 @@ public class ServiceTests : IDisposable
         Assert.Equal(12, db.Provider.ExecuteScalar<double>("SELECT SUM(Qtty * Sign) FROM operations WHERE OperType = 4 AND Note = 'SyncApi'"));
         Assert.Equal(1, SyncClient.PendingOperations());   // the sale; the stock taking that came from the Central is not pending
     }
+
+    [Fact]
+    public void Export_totals_every_line_of_an_operation()
+    {
+        var sale = new Sale { LocationId = shop.Id, PartnerId = 1, UserId = BusinessDomain.LoggedUser.Id, LoggedUserId = BusinessDomain.LoggedUser.Id };
+        foreach (var quantity in new[] { 1.0, 3.0 })
+        {
+            var line = sale.AddNewDetail();
+            line.ItemEvaluate(item, PriceGroup.RetailPrice, false);
+            line.Quantity = quantity;
+        }
+        sale.Commit();
+
+        service.AsJsonExportOperations(JsonConvert.SerializeObject(new OperationsReportParamsSync { objectCode = "T01", idOperationFrom = 0 }), out var exported);
+        var operation = Assert.Single(exported.Operations);
+        Assert.Equal((8, 4), (operation.AmountTotal, operation.AmountTotalIn));
+    }
+
+    [Fact]
+    public void A_location_whose_currency_is_not_here_keeps_its_currency()
+    {
+        var locations = new ImportExportLocationsListSync { data = { new() { Code = "T01", Name = "Tienda", CurrencyName = "XYZ" }, new() { Code = "T02", Name = "Bar" } } };
+        service.AsJsonImportExportLocations(JsonConvert.SerializeObject(locations), false);
+
+        Assert.Equal(shop.CurrencyId, Location.GetByCode("T01").CurrencyId);
+        Assert.Equal(new Location().CurrencyId, Location.GetByCode("T02").CurrencyId);
+    }
 }
