@@ -37,12 +37,8 @@ public static class PendingItems
 
     private static string Read()
     {
-        try
-        {
-            var found = CustomConfig.Get(Category, Profile, Key, string.Empty).FirstOrDefault();
-            return found?.Data == null ? string.Empty : Encoding.UTF8.GetString(found.Data);
-        }
-        catch (Exception) { return string.Empty; }
+        var found = CustomConfig.Get(Category, Profile, Key, string.Empty).FirstOrDefault();
+        return found?.Data == null ? string.Empty : Encoding.UTF8.GetString(found.Data);
     }
 
     private static void Write(IEnumerable<string> codes)

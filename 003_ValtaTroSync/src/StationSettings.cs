@@ -22,7 +22,7 @@ public static class StationSettings
 
     public static ExportImportConfig Save(string cloudUrl, string user, string password, string locationCodes)
     {
-        var config = Load();
+        var config = BusinessDomain.GetExportImportConfig(true) ?? new ExportImportConfig();
         config.Mode = StationMode;
         config.UrlCloud = (cloudUrl ?? string.Empty).Trim().TrimEnd('/');
         config.UrlCloudUser = (user ?? string.Empty).Trim();
