@@ -101,8 +101,15 @@ namespace Warehouse.Business.Operations
 
         protected internal void SetCommitted() => state = OperationState.Committed;
 
-        /// <summary>The next number of the operation's type (per location when documents are numbered per location).</summary>
-        protected long CreateNewId() => BusinessDomain.DataAccessProvider.CreateNewOperationId(operationType, locationId);
+        /// <summary>
+        /// The next number of the operation's type (per location when documents are numbered per location).
+        /// The operation that takes it is committed from then on, so saving it again keeps that number.
+        /// </summary>
+        protected long CreateNewId()
+        {
+            state = OperationState.Committed;
+            return BusinessDomain.DataAccessProvider.CreateNewOperationId(operationType, locationId);
+        }
 
         /// <summary>The cached items are read again: their stock changed.</summary>
         protected void InvalidateItemsCache() => Item.Cache.Clear();

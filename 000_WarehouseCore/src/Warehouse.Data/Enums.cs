@@ -49,8 +49,8 @@ namespace Warehouse.Data
 
     /// <summary>
     /// Where an operation is in its life. Each operation type names the states in which its Commit
-    /// gives it a new number; an operation read back from the database is <see cref="Committed"/>,
-    /// which none of them names, so saving it again keeps its number.
+    /// gives it a new number; an operation numbered by its Commit or read back from the database is
+    /// <see cref="Committed"/>, which none of them names, so saving it again keeps its number.
     /// </summary>
     public enum OperationState
     {
@@ -66,7 +66,7 @@ namespace Warehouse.Data
         Existing = 4,
         Saved = 5,
         Loaded = 6,
-        /// <summary>Read back from the database with its number.</summary>
+        /// <summary>Numbered by its Commit, or read back from the database with its number.</summary>
         Committed = 7
     }
 

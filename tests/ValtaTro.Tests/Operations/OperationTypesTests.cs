@@ -36,6 +36,9 @@ public class OperationTypesTests : IDisposable
         loaded.Commit();
         Assert.Equal(operation.Id, loaded.Id);
         Assert.Equal(before + stockMove * 4, TestDatabase.Stock(item.Id));
+        operation.Details[0].Quantity = 3;
+        operation.Commit();
+        Assert.Equal(loaded.Id, operation.Id);
         Assert.Equal(2, list().Count());
     }
 
