@@ -29,7 +29,7 @@ namespace Warehouse.OperationsMelleNor {
                   LEFT JOIN objectsgroups ON ABS(objects.GroupID) = objectsgroups.ID)
                   LEFT JOIN currencies ON currencies.ID = objects.CurrencyID)
                   LEFT JOIN cashbooktypes ON ((cashbook.Type = 0 AND cashbooktypes.Id = cashbook.OperType) OR cashbooktypes.Id = cashbook.Type ))
-				where cashbook.Opertype = {(int)DataField.CashbookOperType}
+				where cashbook.Opertype = {(int)TurnoverType.IncomeSale}
                 Group by cashbook.Date, currencies.Currency, cashbook.Opertype, objects.Name 
 				ORDER BY cashbook.Date, currencies.Currency";
 
@@ -66,7 +66,7 @@ namespace Warehouse.OperationsMelleNor {
         protected string TurnoverDirectionComparer(DataQuery dataQuery) {
             var commandTextPart = string.Empty;                            
             var indexOfTurnoverDirection = dataQuery.Filters.FindIndex(f => f.FilteredFields[0].StrongField == DataField.CashbookSign);
-            if (indexOfTurnoverDirection > 0 && dataQuery.Filters[indexOfTurnoverDirection].Values[0] != null) {
+            if (indexOfTurnoverDirection >= 0 && dataQuery.Filters[indexOfTurnoverDirection].Values[0] != null) {
                 commandTextPart = $" WHERE cashbook.Sign = {(int)dataQuery.Filters[indexOfTurnoverDirection].Values[0] - 1} ";
             }
             return commandTextPart;
@@ -75,7 +75,7 @@ namespace Warehouse.OperationsMelleNor {
         protected void FixDataQuery(ref DataQuery dataQuery) {
             //Extract FixedField TurnoverDirection
             var indexOfTurnoverDirection = dataQuery.Filters.FindIndex(f => f.FilteredFields[0].StrongField == DataField.CashbookSign);
-            if (indexOfTurnoverDirection > 0 && dataQuery.Filters[indexOfTurnoverDirection].Values[0] != null) {
+            if (indexOfTurnoverDirection >= 0 && dataQuery.Filters[indexOfTurnoverDirection].Values[0] != null) {
                 dataQuery.Filters[indexOfTurnoverDirection].Values[0] = (int)dataQuery.Filters[indexOfTurnoverDirection].Values[0] - 1;
             }
         }
@@ -829,7 +829,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
             }
 
 	        public virtual List<ObjectsContainer<long, double>> GetListItemForAutomaticMaterialProductionConvertion(DateTime date, long locationId, List<long> groups) {
-	            string lgGroups = "0, " + string.Join(", ", groups.ToArray());
+	            string lgGroups = string.Join(", ", groups.Prepend(0));
                 string queryText = $@"SELECT operations.GoodID AS Value1, abs(SUM(IFNULL(operations.Qtty * operations.Sign,0))) AS Value2
                      FROM operations
                     inner join goods on goods.id = operations.goodid    
@@ -977,10 +977,10 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 	                    callbackMessage(Translator.GetString("Delete cashbook"));
 	                    if(!excludeStockTaking) {
 	                        var locationList = provider.ExecuteList<int>("SELECT ObjectID FROM cashbook WHERE Date <= @Date GROUP BY ObjectID", new DbParam("Date", date));
-	                        double amountSign1BeforeDelete = 0.0, amountSignMinus1BeforeDelete = 0.0, amountSign1AfterDelete = 0.0, amountSignMinus1AfterDelete = 0.0, finalAmount = 0.0;
 	                        string desc = Translator.GetString("Cashbook balance") + "-" + date.ToString("yyyy-MM-dd");
 	                        
 	                        foreach(int loc in locationList) {
+	                            double amountSign1BeforeDelete = 0.0, amountSignMinus1BeforeDelete = 0.0, amountSign1AfterDelete = 0.0, amountSignMinus1AfterDelete = 0.0, finalAmount = 0.0;
 	                            callbackPercent(65);
 	                            foreach(var amountOfSign1 in provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {loc} GROUP BY Sign")) {
 	                                switch(amountOfSign1.Value1) {
@@ -1271,6 +1271,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                 }
             } catch(Exception e) {
                 ErrorHandling.LogException(e, ErrorSeverity.SystemError);
+                throw;
             }
         }
     #endregion
@@ -1423,7 +1424,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
         }
 
         public virtual void SaveBuildCostRecipeForGlobalProduction(long productionLocationId, List<long> itemGroups, DateTime date, DateTime from) {
-            List<long> idRecords = DataProviderExtender.Provider.ExecuteList<long>(@"SELECT id FROM goods where isrecipe = 1 and deleted = 0 and Not(`Type` & 64) and groupid in (" + string.Join(",", itemGroups) + ")");
+            List<long> idRecords = DataProviderExtender.Provider.ExecuteList<long>(@"SELECT id FROM goods where isrecipe = 1 and deleted = 0 and Not(`Type` & 64) and groupid in (" + (itemGroups.Count == 0 ? "''" : string.Join(",", itemGroups)) + ")");
             DateTime toDate = date;
             var dateCondition = "o.date";
             if(BusinessDomain.AppConfiguration.Mode24Hours) {
@@ -1452,7 +1453,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                 $@"SELECT goods.Id AS GoodID
                         FROM goods 
                         INNER JOIN operations ON goods.ID = operations.GoodId 
-                        WHERE goods.Deleted <> -1 AND goods.IsRecipe =1 and Not(goods.`Type` & 64) and goods.GroupId in ({ string.Join(",", itemGroups) })
+                        WHERE goods.Deleted <> -1 AND goods.IsRecipe =1 and Not(goods.`Type` & 64) and goods.GroupId in ({ (itemGroups.Count == 0 ? "''" : string.Join(",", itemGroups)) })
                         AND operations.Sign < 0 AND operations.Acct > 0 AND {condition } and operations.objectid = {saleLocationId} and operations.opertype in (2)
                         GROUP BY goods.Id
                         ORDER BY goods.GroupID",
@@ -1968,7 +1969,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                 provider.GetOperationDetailTotalOut(querySet),
                 provider.GetOperationDetailVatOutSum(querySet),
                 fieldsTable.GetFieldAlias(DataField.Note));
-            querySet.SetComplexId(DbTable.OPERATIONS, DataField.OperationNumber, DataField.OperationType, OperationType.PurchaseOrder);
+            querySet.SetComplexId(DbTable.OPERATIONS, DataField.OperationNumber, DataField.OperationType, OperationType.TransferOrder);
             return provider.ExecuteDataQuery(querySet, commandText);
         }
         #endregion

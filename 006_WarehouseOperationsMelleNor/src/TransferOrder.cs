@@ -107,10 +107,10 @@ namespace Warehouse.OperationsMelleNor
 			using (var dbt = new DbTransaction(BusinessDomain.DataAccessProvider))
 			{
 				//preserving presence of targetLocation name
-				var dashindex = (string.IsNullOrEmpty(note) ? 0 : note.IndexOf("|"));
+				var dashindex = (string.IsNullOrEmpty(note) ? 0 : note.IndexOf(" | "));
 				if (dashindex > 0)
 				{
-					Note = Note.Substring(dashindex + 1);
+					Note = Note.Substring(dashindex + 3);
 				}
 				Note = targetLocationId + ":" + TargetLocation + " | " + Note;
 

@@ -95,7 +95,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 
 		public override List<ObjectsContainer<long, double>> GetListItemForAutomaticMaterialProductionConvertion(DateTime date, long locationId, List<long> groups)
 		{
-			var groupStr = "0, " + string.Join(", ", groups.ToArray());
+			var groupStr = string.Join(", ", groups.Prepend(0));
 			var sql = $@"SELECT operations.GoodID AS Value1, abs(SUM(ISNULL(operations.Qtty * operations.Sign,0))) AS Value2
                      FROM operations
                     inner join goods on goods.id = operations.goodid    
@@ -137,10 +137,10 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 				var gPriceIn = ",g.PriceIn";
 				if (BusinessDomain.AppConfiguration.ItemsManagementType == ItemsManagementType.AvgCostBusinessSite)
 				{
-					rPriceIn = @$"(SELECT goodsobjectspricein.PriceIn 
+					rPriceIn = @$"(SELECT TOP 1 goodsobjectspricein.PriceIn 
 					FROM goodsobjectspricein 
                     WHERE goodsobjectspricein.ObjectID = @Location and goodsobjectspricein.GoodId = o.GoodID  and goodsobjectspricein.DateTime <= @Date
-                    ORDER BY goodsobjectspricein.DateTime DESC {d24hr} LIMIT 1)";
+                    ORDER BY goodsobjectspricein.DateTime DESC {d24hr})";
 					gPriceIn = "";
 				}
 
@@ -649,7 +649,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 				}
 
 				// Get the new identity value
-				var id = provider.ExecuteScalar<long>("SELECT IDENT_CURRENT('transformations')");
+				var id = provider.GetLastAutoId();
 
 				// Update the ID field in the object
 				sqlHelper.SetObjectValue(DataField.TransformationId, id);

@@ -50,6 +50,13 @@ public class ReportsNeoTests : IDisposable
         Assert.Equal(-20.0, Convert.ToDouble(Assert.Single(cashBook.Rows.Cast<System.Data.DataRow>())["Profit"]));
         var balance = Neo.ReportAccountsBalance(new DataQuery(), today.AddDays(-1), "from", today.AddDays(1), "to").Result;
         Assert.Equal(-20.0, Convert.ToDouble(balance.Rows[0]["CurrentBalance"]));
+        var expenses = new DataQuery();
+        expenses.Filters.Add(new DataFilter(DataFilterLogic.Equal, new DbField(DataField.CashbookSign)) { Values = new object[] { 0 } });
+        Assert.Equal(1, Rows(Neo.ReportCashBook(expenses)));
+        var transfers = new DataQuery();
+        Neo.ReportTransferOrders(transfers);
+        Assert.Equal(OperationType.TransferOrder, transfers.IdConstant);
+        Assert.Empty(Neo.GetListItemForAutomaticMaterialProductionConvertion(today, 1, new List<long>()));
     }
 
     [Fact]
@@ -69,6 +76,7 @@ public class ReportsNeoTests : IDisposable
     {
         Commit<SaleReturn, SaleReturnDetail>(new SaleReturn(), 5, BusinessDomain.Today.AddDays(-30));
         Commit<WriteOff, WriteOffDetail>(new WriteOff(), 2, BusinessDomain.Today.AddDays(-20));
+        db.Provider.ExecuteNonQuery("INSERT INTO cashbook (Date, OperType, Sign, Profit, ObjectID) VALUES (@d, 6, 1, 7, 2)", new DbParam("d", BusinessDomain.Today.AddDays(-20)));
 
         var result = Neo.CleanUpData(BusinessDomain.Today.AddDays(-1), false, false, false, _ => { }, _ => { });
 
@@ -76,6 +84,7 @@ public class ReportsNeoTests : IDisposable
         Assert.Equal(0, db.Provider.ExecuteScalar<long>("SELECT COUNT(*) FROM operations WHERE OperType IN (34, 11)"));
         Assert.Equal(3, db.Provider.ExecuteScalar<double>("SELECT SUM(Qtty * Sign) FROM operations WHERE OperType = 4"));
         Assert.Equal(3, TestDatabase.Stock(item.Id));
+        Assert.Equal(7, db.Provider.ExecuteScalar<double>("SELECT SUM(Profit * Sign) FROM cashbook WHERE ObjectID = 2"));
     }
 
     public class Transformation
