@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using Warehouse.Data;
 using Warehouse.Data.Model;
 
@@ -36,12 +38,36 @@ namespace Warehouse.Business.Entities
 
         public static UserCache Cache { get; } = new UserCache();
 
-        /// <summary>How a password is kept: the hex SHA-256 of its UTF-8 text (an empty password is kept empty).</summary>
-        public static string EncryptPassword(string password) =>
-            string.IsNullOrEmpty(password) ? string.Empty : Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(password)));
+        const string PasswordScheme = "pbkdf2-sha256";
+        const int PasswordIterations = 600000;
 
-        /// <summary>True when the password is the user's.</summary>
-        public bool CheckPassword(string password) => string.Equals(PasswordEncrypted ?? string.Empty, EncryptPassword(password), StringComparison.OrdinalIgnoreCase);
+        /// <summary>
+        /// How a password is kept: "pbkdf2-sha256$iterations$salt$hash" (salt and hash in Base64), the PBKDF2-SHA256
+        /// of its UTF-8 text with a new random salt (an empty password is kept empty).
+        /// </summary>
+        public static string EncryptPassword(string password)
+        {
+            if (string.IsNullOrEmpty(password))
+                return string.Empty;
+            var salt = RandomNumberGenerator.GetBytes(16);
+            return string.Join("$", PasswordScheme, PasswordIterations, Convert.ToBase64String(salt),
+                Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, salt, PasswordIterations, HashAlgorithmName.SHA256, 32)));
+        }
+
+        /// <summary>True when the password is the user's. A password kept as the hex SHA-256 of its UTF-8 text (as older versions kept it) still counts.</summary>
+        public bool CheckPassword(string password)
+        {
+            var stored = PasswordEncrypted ?? string.Empty;
+            var parts = stored.Split('$');
+            if (parts.Length == 4 && parts[0] == PasswordScheme && int.TryParse(parts[1], out var iterations))
+            {
+                var hash = Convert.FromBase64String(parts[3]);
+                return !string.IsNullOrEmpty(password) && CryptographicOperations.FixedTimeEquals(hash,
+                    Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[2]), iterations, HashAlgorithmName.SHA256, hash.Length));
+            }
+            var legacy = string.IsNullOrEmpty(password) ? string.Empty : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
+            return string.Equals(stored, legacy, StringComparison.OrdinalIgnoreCase);
+        }
 
         public void CommitChanges()
         {

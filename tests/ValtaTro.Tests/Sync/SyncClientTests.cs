@@ -64,6 +64,21 @@ public class SyncClientTests : IDisposable
     }
 
     [Fact]
+    public async Task Passwords_are_kept_salted_and_the_older_form_still_signs_in()
+    {
+        // c1's password kept as older versions kept it: the hex SHA-256 of its text
+        central.Scalar<long>($"UPDATE users SET Password = '{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("viejo"u8))}' WHERE Code = 'c1'");
+        using (var http = new HttpClient())
+            Assert.Null((await Client(http).RunOnce(StationSettings.Save(central.Url, "c1", "viejo", "T01"), CancellationToken.None, pullImages: false)).Error);
+
+        Assert.True(User.GetByCode("c1").CheckPassword("viejo"));
+        var admin = User.GetByCode("admin");
+        Assert.True(admin.CheckPassword("secreto"));
+        Assert.False(admin.CheckPassword("Secreto"));
+        Assert.NotEqual(admin.PasswordEncrypted, User.EncryptPassword("secreto"));
+    }
+
+    [Fact]
     public async Task A_wrong_password_is_refused_with_a_message()
     {
         using var http = new HttpClient();
