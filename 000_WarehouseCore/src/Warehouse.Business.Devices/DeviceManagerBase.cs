@@ -104,8 +104,16 @@ namespace Warehouse.Business.Devices
         {
             if (kitchenPrinters.Count > 0)
                 return;
-            foreach (var device in Device.GetAllKitchenPrinters())
-                kitchenPrinters.Add(Connect<ICashReceiptPrinterController>(device, "That driver does not print receipts."));
+            try
+            {
+                foreach (var device in Device.GetAllKitchenPrinters())
+                    kitchenPrinters.Add(Connect<ICashReceiptPrinterController>(device, "That driver does not print receipts."));
+            }
+            catch
+            {
+                DisconnectKitchenPrinters(); // none kept, so the next call connects them all again
+                throw;
+            }
         }
 
         public void DisconnectKitchenPrinters()

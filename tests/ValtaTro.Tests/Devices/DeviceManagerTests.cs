@@ -123,6 +123,26 @@ public class DeviceManagerTests
     }
 
     [Fact]
+    public void Calc_WithACommaForDecimalsKeepsTheCommaOfRound()
+    {
+        Assert.Equal("Total 4,69", new MwoParser(',').Parse("Total {round(2,346 * 2, 2)}"));
+    }
+
+    [Fact]
+    public void KitchenPrinters_OneThatFailsLeavesNoneConnected_SoTheNextCallTriesAgain()
+    {
+        using var db = new TestDatabase();
+        using var stub = new Stub("recorder.py", "--tcp 0 --out {file}");
+        Stub.Device<RongtaRP58E>(d => { d.NetworkAddress = "127.0.0.1"; d.NetworkPort = stub.Port; d.PrintKitchenOrders = true; }).CommitChanges();
+        Stub.Device<DatecsBaseEscposSerial>(d => { d.SerialPortName = stub.File + ".tty"; d.PrintKitchenOrders = true; }).CommitChanges();
+        Device.Flush();
+        var manager = new DeviceManagerBase();
+
+        Assert.ThrowsAny<Exception>(manager.InitKitchenPrinters);
+        Assert.ThrowsAny<Exception>(manager.InitKitchenPrinters);
+    }
+
+    [Fact]
     public void Device_KeepsItsSettingsAsJsonInItsProfile()
     {
         using var db = new TestDatabase();
