@@ -15,6 +15,7 @@ namespace Warehouse.Business.Entities
         [DbColumn("Address2")] public string Address2 { get; set; } = string.Empty;
         [DbColumn("Phone")] public string Telephone { get; set; } = string.Empty;
         [DbColumn("eMail")] public string Email { get; set; } = string.Empty;
+        [DbColumn("TaxNo")] public string TaxNumber { get; set; } = string.Empty;
         [DbColumn("BankName")] public string BankName { get; set; } = string.Empty;
         [DbColumn("BankCode")] public string BankCode { get; set; } = string.Empty;
         [DbColumn("CardNumber")] public string CardNumber { get; set; } = string.Empty;

@@ -33,7 +33,7 @@ namespace Warehouse.Business.Entities
             var partner = Partner.GetById(partnerId);
             RecipientName = partner?.Name ?? string.Empty;
             RecipientAddress = partner?.Address ?? string.Empty;
-            RecipientTaxNumber = string.Empty;
+            RecipientTaxNumber = partner?.TaxNumber ?? string.Empty;
         }
 
         protected void FillSupplier()

@@ -89,6 +89,7 @@ public class OperationTypesTests : IDisposable
     [Fact]
     public void Receipts_carry_the_operation_figures()
     {
+        db.Provider.ExecuteNonQuery("UPDATE partners SET TaxNo = 'B12345678' WHERE ID = 1");
         var back = Build<SaleReturn, SaleReturnDetail>(new SaleReturn());
         back.Commit();
         var writeOff = Build<WriteOff, WriteOffDetail>(new WriteOff(), 3);
@@ -113,6 +114,7 @@ public class OperationTypesTests : IDisposable
             Assert.Single(r.ReceiptDetails);
             Assert.False(string.IsNullOrEmpty(r.ReceiptNumber));
             Assert.Equal("Default", r.Location);
+            Assert.Equal("B12345678", r.RecipientTaxNumber);
         });
         var cashOrder = new CreditCashOrder { Date = "11/12/2026" }.GetFormValues();
         Assert.Equal("11/12/2026", cashOrder.Values.OfType<string>().First(v => v == "11/12/2026"));
