@@ -34,7 +34,7 @@ namespace Warehouse.Business
 
         string Evaluate(string text)
         {
-            expression = text.Replace(decimalSeparator, '.');
+            expression = text;
             position = 0;
             try
             {
@@ -81,9 +81,12 @@ namespace Warehouse.Business
                 var digits = Next(',') ? (int)Sum() : 0;
                 return Closing(Math.Round(value, Math.Max(0, Math.Min(15, digits)), MidpointRounding.AwayFromZero));
             }
-            while (position < expression.Length && (char.IsDigit(expression[position]) || expression[position] == '.'))
+            while (position < expression.Length && char.IsDigit(expression[position]))
                 position++;
-            return double.Parse(expression.Substring(start, position - start), NumberStyles.Float, CultureInfo.InvariantCulture);
+            // one decimal separator, before a digit: a comma after the number separates round's arguments
+            if (position + 1 < expression.Length && expression[position] == decimalSeparator && char.IsDigit(expression[position + 1]))
+                do position++; while (position < expression.Length && char.IsDigit(expression[position]));
+            return double.Parse(expression.Substring(start, position - start).Replace(decimalSeparator, '.'), NumberStyles.Float, CultureInfo.InvariantCulture);
         }
 
         double Closing(double value) => Next(')') ? value : throw new FormatException();
