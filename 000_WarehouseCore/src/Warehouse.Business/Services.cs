@@ -98,8 +98,8 @@ namespace Warehouse.Business
         public static string Describe(Exception ex)
         {
             var inner = ex;
-            while (inner is AggregateException || inner is System.Reflection.TargetInvocationException)
-                inner = inner.InnerException ?? inner;
+            while ((inner is AggregateException || inner is System.Reflection.TargetInvocationException) && inner.InnerException != null)
+                inner = inner.InnerException;
             switch (inner)
             {
                 case null:

@@ -43,6 +43,14 @@ public class ServiceTests : IDisposable
     }
 
     [Fact]
+    public void An_error_that_wraps_nothing_is_described_by_its_own_message()
+    {
+        var describe = Task.Run(() => SqlErrorText.Describe(new AggregateException("Sin respuesta")));
+        Assert.True(describe.Wait(5000));
+        Assert.Equal("Sin respuesta", describe.Result);
+    }
+
+    [Fact]
     public void Export_groups_a_sale_with_its_payments_and_import_of_stock_counts_the_difference()
     {
         var sale = new Sale { LocationId = shop.Id, PartnerId = 1, UserId = BusinessDomain.LoggedUser.Id, LoggedUserId = BusinessDomain.LoggedUser.Id };
