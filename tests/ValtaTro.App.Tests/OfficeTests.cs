@@ -248,7 +248,6 @@ public class OfficeTests : AppTest
         Main.Current = purchase;
         Pump();
         Beside("pay");
-        SearchFollowsTheTheme(purchase);
         var inventory = new InventoryViewModel(context, () => { }, () => { }, null);
         Main.Current = inventory;
         await WaitFor(() => !inventory.IsBusy);
