@@ -84,13 +84,13 @@ public static class DiningRoom
 
         long partnerId = context.Partner.Id;
         long waiter = context.User.Id;
-        RestaurantOrder men;
+        RestaurantOrder order;
         using (LazyListModel<RestaurantOrder> orders = RestaurantOrder.Get(from.Id, partnerId, waiter))
         {
-            men = orders.FirstOrDefault();
+            order = orders.FirstOrDefault();
         }
 
-        if (men is null || men.Details.Count == 0)
+        if (order is null || order.Details.Count == 0)
         {
             throw new InvalidOperationException(string.Format(Translator.GetString("{0} has nothing to move."), from.Name));
         }
@@ -99,13 +99,13 @@ public static class DiningRoom
         if (parts is null || parts.Count == 0)
         {
             // A whole order moves: every line, in full.
-            lines.AddRange(men.Details.Select(d => (d, d.Quantity)));
+            lines.AddRange(order.Details.Select(d => (d, d.Quantity)));
         }
         else
         {
             foreach (SplitPart part in parts)
             {
-                RestaurantOrderDetail? line = men.Details.FirstOrDefault(d => d.DetailId == part.DetailId);
+                RestaurantOrderDetail? line = order.Details.FirstOrDefault(d => d.DetailId == part.DetailId);
                 if (line is null)
                 {
                     continue;
@@ -129,11 +129,11 @@ public static class DiningRoom
         {
             // Everything that is to go lands first on the other table, in copies
             // that keep their time stamp: one order per time stamp.
-            foreach (var byHour in lines.GroupBy(m => m.Line.TimeStamp))
+            foreach (var byTimeStamp in lines.GroupBy(m => m.Line.TimeStamp))
             {
                 RestaurantOrder landing = NewOrder(to.Id, partnerId, waiter,
-                                                   byHour.Key == DateTime.MinValue ? now : byHour.Key);
-                foreach ((RestaurantOrderDetail line, double quantity) in byHour)
+                                                   byTimeStamp.Key == DateTime.MinValue ? now : byTimeStamp.Key);
+                foreach ((RestaurantOrderDetail line, double quantity) in byTimeStamp)
                 {
                     var copy = new RestaurantOrderDetail(line)
                     {
@@ -169,11 +169,11 @@ public static class DiningRoom
 
             // Then the lines are committed back on the table they left, one order
             // per time stamp.
-            foreach (var byHour in lines.GroupBy(m => m.Line.TimeStamp))
+            foreach (var byTimeStamp in lines.GroupBy(m => m.Line.TimeStamp))
             {
                 RestaurantOrder remaining = NewOrder(from.Id, partnerId, waiter,
-                                                     byHour.Key == DateTime.MinValue ? now : byHour.Key);
-                foreach ((RestaurantOrderDetail line, double _) in byHour)
+                                                     byTimeStamp.Key == DateTime.MinValue ? now : byTimeStamp.Key);
+                foreach ((RestaurantOrderDetail line, double _) in byTimeStamp)
                 {
                     remaining.Details.Add(line);
                 }
@@ -222,8 +222,8 @@ public static class DiningRoom
         {
             int lines = 0;
             double total = 0;
-            using LazyListModel<RestaurantOrder> men = RestaurantOrder.Get(table.Id);
-            foreach (RestaurantOrder order in men)
+            using LazyListModel<RestaurantOrder> orders = RestaurantOrder.Get(table.Id);
+            foreach (RestaurantOrder order in orders)
             {
                 lines += order.Details.Count;
                 total += order.TotalPlusVAT;

@@ -17,7 +17,7 @@ namespace ValtaTro.Kiosk
 
         /// <summary>T&lt;terminal&gt;-&lt;yyMMddHHmmss&gt;: the terminal that keyed it, and the moment.</summary>
         public static string NewCode(string terminalCode, DateTime now)
-            => "T" + ((terminalCode ?? string.Empty).Trim() is var z && z.Length > 0 ? z : "0") + "-" + now.ToString("yyMMddHHmmss", CultureInfo.InvariantCulture);
+            => "T" + ((terminalCode ?? string.Empty).Trim() is var terminal && terminal.Length > 0 ? terminal : "0") + "-" + now.ToString("yyMMddHHmmss", CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Save a new partner into the given partner group (or the default one); returns the entity,

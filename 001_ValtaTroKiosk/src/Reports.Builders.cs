@@ -79,11 +79,11 @@ public static partial class Reports
         {
             while (reader.Read())
             {
-                int days = Convert.ToInt32(reader[1]);
+                int dayTickets = Convert.ToInt32(reader[1]);
                 double amount = Convert.ToDouble(reader[2]);
-                tickets += days;
+                tickets += dayTickets;
                 total += amount;
-                lines.Add(Row(DayLabel(reader[0]) + "  " + string.Format(Translator.GetString("{0} tickets"), days), Money(amount)));
+                lines.Add(Row(DayLabel(reader[0]) + "  " + string.Format(Translator.GetString("{0} tickets"), dayTickets), Money(amount)));
             }
         }
 
@@ -200,7 +200,7 @@ public static partial class Reports
                 SELECT SUM(store.Qtty * goods.PriceIn) FROM store INNER JOIN goods ON goods.ID = store.GoodID
                 WHERE store.ObjectID = @location AND store.Qtty <> 0
                 """, null);
-        long lines_ =
+        long itemCount =
             (long)Scalar(context, $"""
                 SELECT COUNT(DISTINCT store.GoodID) FROM store WHERE store.ObjectID = @location AND store.Qtty <> 0
                 """, null)
@@ -218,7 +218,7 @@ public static partial class Reports
             }
         }
 
-        lines.Add(Row(string.Format(Translator.GetString("Stock at cost ({0} items)"), lines_), Money(value)));
+        lines.Add(Row(string.Format(Translator.GetString("Stock at cost ({0} items)"), itemCount), Money(value)));
 
         List<ReportLine> under = new List<ReportLine>();
         using (IDataReader reader = Read(context, $"""
@@ -342,7 +342,7 @@ public static partial class Reports
 
         lines.Add(Row(Translator.GetString("Total waste at cost"), Money(waste)));
 
-        double count = 0;
+        double adjustment = 0;
         lines.Add(Heading(Translator.GetString("Stock takings")));
         using (IDataReader reader = Read(context, $"""
                 SELECT operations.Acct, {DateOf("operations.Date")}, COUNT(DISTINCT operations.GoodID), SUM(operations.Qtty), SUM(operations.Qtty * operations.PriceIn)
@@ -354,12 +354,12 @@ public static partial class Reports
             while (reader.Read())
             {
                 double value = Convert.ToDouble(reader[4]);
-                count += value;
+                adjustment += value;
                 lines.Add(Row(Translator.GetString("No. ") + reader[0]?.ToString() + "  " + DayLabel(reader[1]) + "  " + string.Format(Translator.GetString("{0} items"), Convert.ToInt32(reader[2])) + "  " + Signed(Convert.ToDouble(reader[3])), Money(value)));
             }
         }
 
-        lines.Add(Row(Translator.GetString("Net adjustment at cost"), Money(count)));
+        lines.Add(Row(Translator.GetString("Net adjustment at cost"), Money(adjustment)));
         return lines;
     }
 

@@ -203,13 +203,13 @@ public sealed class TableTicket : ICart
 
         if (payments is not null)
         {
-            var settled = CartPayments.Settle(payments, sale.TotalPlusVAT, out _, out var overTenderingError);
-            if (overTenderingError is not null)
-                throw new InvalidOperationException(overTenderingError);
-            foreach (var (line, amount) in settled)
+            var settled = CartPayments.Settle(payments, sale.TotalPlusVAT, out _, out var error);
+            if (error is not null)
+                throw new InvalidOperationException(error);
+            foreach (var (tender, amount) in settled)
             {
-                var payment = new Payment(sale, line.Type.Id, PaymentMode.Cash) { CashBookLocationId = context.Location.Id };
-                PaymentCurrency.InBase(payment, line.Currency, amount);
+                var payment = new Payment(sale, tender.Type.Id, PaymentMode.Cash) { CashBookLocationId = context.Location.Id };
+                PaymentCurrency.InBase(payment, tender.Currency, amount);
                 payment.ShiftId = shift.Id;
                 sale.Payments.Add(payment);
             }

@@ -401,11 +401,11 @@ public static class KioskDevices
     {
         Setup();
         var manager = BusinessDomain.DeviceManager;
-        IConnectableDevice? device_conn = null;
+        IConnectableDevice? connected = null;
         try
         {
-            device_conn = manager.ConnectDevice(device);
-            if (device_conn is not ICashReceiptPrinterController printer)
+            connected = manager.ConnectDevice(device);
+            if (connected is not ICashReceiptPrinterController printer)
                 throw new InvalidOperationException(Translator.GetString("That driver does not print receipts."));
             printer.OpenNonFiscal(false);
             if (!string.IsNullOrWhiteSpace(title)) printer.PrintTitleNonFiscal(title);
@@ -418,8 +418,8 @@ public static class KioskDevices
         }
         finally
         {
-            if (device_conn != null)
-                try { manager.DisconnectDevice(device_conn); } catch { }
+            if (connected != null)
+                try { manager.DisconnectDevice(connected); } catch { }
         }
     }
 
