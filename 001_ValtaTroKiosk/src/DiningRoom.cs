@@ -19,9 +19,8 @@ public static class DiningRoom
     /// <summary>The salons that carry any table, and how many there are.</summary>
     public static IReadOnlyList<Salon> Salones(Location stock)
     {
-        var all = LocationsGroup.GetAll();
         var salones = new List<Salon>();
-        foreach (LocationsGroup group in all)
+        foreach (LocationsGroup group in LocationsGroup.GetAll())
         {
             if (group.Id <= 0)
             {

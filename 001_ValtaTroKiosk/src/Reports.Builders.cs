@@ -139,8 +139,7 @@ public static partial class Reports
                 double itemCost = Convert.ToDouble(reader[3]);
                 sales += value;
                 cost += itemCost;
-                ReportLine line = Row(reader[0]?.ToString() + "  ×" + Quantity(Convert.ToDouble(reader[1])), Money(value));
-                lines.Add(line);
+                lines.Add(Row(reader[0]?.ToString() + "  ×" + Quantity(Convert.ToDouble(reader[1])), Money(value)));
                 lines.Add(Row("    " + Translator.GetString("cost") + " " + Money(itemCost), Translator.GetString("margin") + " " + Money(Convert.ToDouble(reader[4]) - itemCost)));
             }
         }

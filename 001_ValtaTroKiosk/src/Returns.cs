@@ -70,9 +70,8 @@ public static class Returns
             TimeStamp = now,
             Note = NoteFor(sale),
         };
-        foreach (var (source, want) in lines)
+        foreach (var (source, quantity) in lines)
         {
-            var quantity = want;
             if (quantity <= 0.0001)
                 continue;
             if (quantity > source.Quantity + 0.0001)

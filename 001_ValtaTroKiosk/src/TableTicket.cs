@@ -173,7 +173,7 @@ public sealed class TableTicket : ICart
     }
 
     public long Charge(PaymentType paymentType, Currency? currency = null)
-        => Charge(paymentType, currency, (IReadOnlyList<CartPayment>?)null);
+        => Charge(paymentType, currency, null);
 
     public long Charge(IReadOnlyList<CartPayment> payments)
         => Charge(null, null, payments);
