@@ -83,12 +83,12 @@ public static class Promotions
         var firstRun = KioskMarks.GetLong("firstrun.done", 0);
         var days = firstRun <= 0 ? 0 : Math.Max(0, (int)Math.Floor((now - new DateTime(firstRun)).TotalDays));
 
-        long sales = Count("SELECT COUNT(DISTINCT Acct) FROM operations WHERE OperType = @type AND Sign <> 0", 2);
+        long sales = Count("SELECT COUNT(DISTINCT Acct) FROM operations WHERE OperType = @type AND Sign <> 0", (int)OperationType.Sale);
         long items = Item.GetAll(null, false, false, true, false).Count(i => i != null && !i.Deleted);
         long users = User.GetAll().Count(u => u != null && u.Id != 1);
 
-        var purchases = Count("SELECT COUNT(*) FROM operations WHERE OperType = @type", 1) > 0;
-        var waste = purchases && Count("SELECT COUNT(*) FROM operations WHERE OperType = @type", 3) > 0;
+        var purchases = Count("SELECT COUNT(*) FROM operations WHERE OperType = @type", (int)OperationType.Purchase) > 0;
+        var waste = purchases && Count("SELECT COUNT(*) FROM operations WHERE OperType = @type", (int)OperationType.Waste) > 0;
 
         return new Milestones(days, sales, items, users, purchases && waste);
     }

@@ -411,12 +411,12 @@ public static partial class Reports
 
     // -- Helpers -------------------------------------------------------------
 
-    private const int PurchaseType = 1;
-    private const int SaleType = 2;
-    private const int WasteType = 3;
-    private const int StockTakingType = 4;
-    private const int ReturnType = 34;
-    private const int PaidMode = 1;
+    private const int PurchaseType = (int)OperationType.Purchase;
+    private const int SaleType = (int)OperationType.Sale;
+    private const int WasteType = (int)OperationType.Waste;
+    private const int StockTakingType = (int)OperationType.StockTaking;
+    private const int ReturnType = (int)OperationType.SaleReturn;
+    private const int PaidMode = (int)PaymentMode.Paid;
 
     private static DataProvider Provider => BusinessDomain.DataAccessProvider;
 
