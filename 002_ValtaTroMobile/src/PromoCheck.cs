@@ -27,7 +27,7 @@ public static class PromoCheck
 
     private static async Task RunAsync()
     {
-        Promotions.InstalledVersion = PlatformHost.Current?.AppVersion.Item1 ?? "";
+        Promotions.InstalledVersion = PlatformHost.Current?.AppVersion.Version ?? "";
         LoadKept();
         var json = await FetchAsync();
         if (json is null) return; // without network the kept copy (or the built-ins) is what is there

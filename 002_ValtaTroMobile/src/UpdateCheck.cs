@@ -67,7 +67,7 @@ public static class UpdateCheck
     /// code and has a download address; null otherwise.</summary>
     public static async Task<ReleaseManifest> NewerThanInstalledAsync()
     {
-        var installed = PlatformHost.Current?.AppVersion.Item2 ?? 0L;
+        var installed = PlatformHost.Current?.AppVersion.Code ?? 0L;
         if (installed <= 0L) return null;
 
         var published = await PublishedAsync();

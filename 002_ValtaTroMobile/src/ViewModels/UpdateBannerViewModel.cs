@@ -15,7 +15,7 @@ namespace ValtaTro.Mobile.ViewModels
             _ = LookAsync();
         }
 
-        public string Installed => PlatformHost.Current?.AppVersion.Item1 ?? "";
+        public string Installed => PlatformHost.Current?.AppVersion.Version ?? "";
 
         public bool Available
         {
