@@ -287,8 +287,7 @@ public sealed class BackgroundSync
                     var outcome = await Task.Run(() => KioskSync.PushAsync(Log, ct), ct);
                     Record("push", outcome);
 
-                    var pending = await Task.Run(KioskSync.PendingSales, ct);
-                    Pending = pending;
+                    Pending = await Task.Run(KioskSync.PendingSales, ct);
                 }
                 while (kicked && !ct.IsCancellationRequested);
             }
@@ -392,8 +391,7 @@ public sealed class BackgroundSync
 
             Record(name, outcome);
 
-            var pending = await Task.Run(KioskSync.PendingSales, ct);
-            Pending = pending;
+            Pending = await Task.Run(KioskSync.PendingSales, ct);
             if (outcome?.CatalogueLanded == true)
             {
                 NotifyCataloguePulled(photos);

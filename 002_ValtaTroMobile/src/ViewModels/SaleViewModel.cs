@@ -354,7 +354,7 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
             PlainNote = !Cart.IsTable,
             Note = Warehouse.Business.Restaurant.KdsNote.Parse(note).Text,
             HasKitchenNote = Cart.IsTable && KioskPermissions.Can(KioskPermissions.Modifiers),
-            KitchenNoteCommand = new Command(() => { var l = line; LineEditor = null; OpenKitchenNote(l); }),
+            KitchenNoteCommand = new Command(() => { LineEditor = null; OpenKitchenNote(line); }),
             KitchenSummaryText = note,
             KeyCommand = new ParamCommand(k => Key(k as string ?? string.Empty)),
         };
