@@ -64,7 +64,7 @@ public class OfficeTests : AppTest
         Press(ButtonSaying(Tr.T("Write it down")));
         await WaitFor(() => shift.Movimientos.Count == 1 && !shift.Ocupado);
         Assert.Equal(1.5.ToString("N2"), shift.Gasto);
-        Assert.Equal(98.5.ToString("N2"), shift.Diferencia);
+        Assert.Equal(98.5.ToString("N2"), shift.Esperado);
         Pump();
         Assert.Contains(Window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.Contains("hielo") == true);
 

@@ -18,7 +18,7 @@ public sealed class AmbulanteViewModel : ViewModelBase
     private string password = string.Empty;
     private string locationCodes = string.Empty;
     private string lightMinutes = string.Empty;
-    private string syncButtonText = string.Empty;
+    private string countsText = string.Empty;
     private string adminUrl = string.Empty;
     private bool adminAsKiosk;
     private bool canChangeCentral = true;
@@ -81,7 +81,7 @@ public sealed class AmbulanteViewModel : ViewModelBase
     public string Password { get => password; set => Set(ref password, value ?? string.Empty); }
     public string LocationCodes { get => locationCodes; set => Set(ref locationCodes, value ?? string.Empty); }
     public string LightMinutes { get => lightMinutes; private set => Set(ref lightMinutes, value); }
-    public string SyncButtonText { get => syncButtonText; private set => Set(ref syncButtonText, value); }
+    public string CountsText { get => countsText; private set => Set(ref countsText, value); }
 
     public bool CanContinue { get => canContinue; private set => Set(ref canContinue, value); }
     public bool CanStartOffline => startOffline is not null;
@@ -136,7 +136,7 @@ public sealed class AmbulanteViewModel : ViewModelBase
             AdminUrl = KioskSync.NormalizeUrl(CloudUrl);
             CanChangeCentral = refused is null;
             LightMinutes = Tr.T("Between syncs the terminal checks the central every {0} minutes.", minutes);
-            SyncButtonText = counts.ToString();
+            CountsText = counts.ToString();
             CanContinue = ready;
             CanAdopt = adoptRefusal is null;
             Status = refused
@@ -183,7 +183,7 @@ public sealed class AmbulanteViewModel : ViewModelBase
             var (name, pw, codes, replace) = (User, Password, LocationCodes, confirmReplace);
             var result = await Task.Run(() => KioskSync.RunAsync(url, name, pw, codes, Log, default, replace));
             confirmReplace = false;
-            SyncButtonText = result.Counts.ToString();
+            CountsText = result.Counts.ToString();
             var (ready, adoptRefusal) = await Task.Run(() => (KioskDatabase.IsReady(), KioskSync.AdoptRefusal()));
             CanContinue = result.Outcome.Ok && ready;
             CanAdopt = adoptRefusal is null;

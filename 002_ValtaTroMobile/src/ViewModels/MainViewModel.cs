@@ -324,8 +324,8 @@ public sealed class MainViewModel : ViewModelBase
         else
         {
             ShowStore();
-            if (DevStart("cobro") || DevStart("reparto")) (Current as SaleViewModel)?.DevOpenPayment(DevStart("reparto"));
-            if (DevStart("socio") || DevStart("socio-nuevo")) (Current as SaleViewModel)?.DevOpenPartner(DevStart("socio-nuevo"));
+            if (DevStart("cobro") || DevStart("reparto")) (Current as SaleViewModel)?.OpenPayment(DevStart("reparto"));
+            if (DevStart("socio") || DevStart("socio-nuevo")) (Current as SaleViewModel)?.OpenPartner(DevStart("socio-nuevo"));
             if (DevStart("carrito")) (Current as SaleViewModel)?.DevFillCart();
             if (DevStart("mas")) (Current as SaleViewModel)?.MoreCommand.Execute(null);
             if (DevStart("sincronizar")) (Current as SaleViewModel)?.SyncNowAsync();
@@ -337,7 +337,7 @@ public sealed class MainViewModel : ViewModelBase
                 if (mesa is not null)
                 {
                     ShowTableSale(mesa);
-                    (Current as SaleViewModel)?.DevOpenSplit();
+                    (Current as SaleViewModel)?.OpenSplit();
                 }
             }
         }

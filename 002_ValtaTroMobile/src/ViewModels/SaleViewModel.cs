@@ -69,12 +69,12 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
         PickGroupCommand = new ParamCommand(p => { if (p is SaleGroupTile g) { groupId = g.Id; search = string.Empty; Raise(nameof(SearchText)); Refill(); } });
         AddItemCommand = new ParamCommand(p => { if (p is SaleItemTile t) Add(t.Item); });
         EditLineCommand = new ParamCommand(p => { if (p is SaleLineRow r) OpenEditor(r.Line); });
-        ChargeCommand = new Command(() => DevOpenPayment(false));
+        ChargeCommand = new Command(() => OpenPayment(false));
         ConfirmChargeCommand = new Command(() => _ = ChargeAsync());
         FillTenderCommand = new ParamCommand(p => { if (p is TenderRow t) Fill(t); });
-        PartnerCommand = new Command(() => DevOpenPartner(false));
+        PartnerCommand = new Command(() => OpenPartner(false));
         SendCommand = new Command(Send);
-        SplitCommand = new Command(DevOpenSplit);
+        SplitCommand = new Command(OpenSplit);
         MoveCommand = new Command(() => { if (Cart is TableTicket t) moveTableFrom?.Invoke(t.Table, null!); });
         SyncNowCommand = new Command(() => _ = SyncNowAsync());
         DismissVersionCommand = new Command(() => { BackgroundSync.Instance.DismissVersionNotice(); OnSyncChanged(); });
@@ -456,7 +456,7 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
 
     // ---------------------------------------------------------------- partner
 
-    public void DevOpenPartner(bool isNew)
+    public void OpenPartner(bool isNew)
     {
         if (KioskPermissions.Cannot(KioskPermissions.ChangePartner))
         {
@@ -474,7 +474,7 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
 
     // ---------------------------------------------------------------- payment
 
-    public void DevOpenPayment(bool delivery)
+    public void OpenPayment(bool delivery)
     {
         if (Cart.IsEmpty)
         {
@@ -595,7 +595,7 @@ public sealed class SaleViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>Which sent lines go to another table.</summary>
-    public void DevOpenSplit()
+    public void OpenSplit()
     {
         if (!Cart.IsTable) return;
         if (KioskPermissions.Cannot(KioskPermissions.Split))

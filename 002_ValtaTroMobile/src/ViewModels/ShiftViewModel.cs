@@ -94,8 +94,8 @@ public sealed class ShiftViewModel : ViewModelBase
     public string Beneficio => totales.Income.ToString("N2");
     public string Gasto => totales.Expense.ToString("N2");
     /// <summary>Lo que debería haber en la caja, con el turno abierto.</summary>
-    public bool DiferenciaVisible => Abierto;
-    public string Diferencia => totales.Expected.ToString("N2");
+    public bool EsperadoVisible => Abierto;
+    public string Esperado => totales.Expected.ToString("N2");
 
     public IReadOnlyList<ShiftEntryType> TiposMovimiento { get; private set; } = Array.Empty<ShiftEntryType>();
     public ShiftEntryType TipoElegido { get => tipoElegido; set => Set(ref tipoElegido, value); }
@@ -143,8 +143,8 @@ public sealed class ShiftViewModel : ViewModelBase
             Mensaje = Tr.T("The shift could not be read: ") + ex.GetBaseException().Message;
         }
         foreach (var name in new[] { nameof(PuedeAbrir), nameof(Abierto), nameof(Numero), nameof(HoraApertura),
-                                     nameof(Apertura), nameof(Beneficio), nameof(Gasto), nameof(DiferenciaVisible),
-                                     nameof(Diferencia), nameof(TiposMovimiento), nameof(InformesCerradoVisible) })
+                                     nameof(Apertura), nameof(Beneficio), nameof(Gasto), nameof(EsperadoVisible),
+                                     nameof(Esperado), nameof(TiposMovimiento), nameof(InformesCerradoVisible) })
             Raise(name);
         AbrirTurnoCommand.RaiseCanExecuteChanged();
         RegistrarMovimientoCommand.RaiseCanExecuteChanged();

@@ -14,7 +14,7 @@ public sealed class SyneVikNewsViewModel : ViewModelBase
     public SyneVikNewsViewModel() => _ = LoadAsync();
 
     public bool IsBoardMode => pick is not null;
-    public string BoardCountText => pick?.Title ?? string.Empty;
+    public string BoardTitle => pick?.Title ?? string.Empty;
     public string BoardDesc => pick?.Line ?? string.Empty;
 
     /// <summary>La imagen de la tarjeta: las tarjetas del catálogo no traen ninguna.</summary>
@@ -36,7 +36,7 @@ public sealed class SyneVikNewsViewModel : ViewModelBase
             DeviceLog.Write("promos", "central board: " + ex.GetBaseException().Message);
         }
         Raise(nameof(IsBoardMode));
-        Raise(nameof(BoardCountText));
+        Raise(nameof(BoardTitle));
         Raise(nameof(BoardDesc));
     }
 }
