@@ -208,7 +208,7 @@ namespace ValtaTro.Mobile.ViewModels
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
-        void Set<T>(ref T fld, T v, [CallerMemberName] string? n = null) { fld = v; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n)); }
+        void Set<T>(ref T field, T value, [CallerMemberName] string? name = null) { field = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name)); }
 
         long appVersion;
         /// <summary>The app's version number.</summary>

@@ -70,7 +70,7 @@ namespace ValtaTro.Mobile.ViewModels
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
-        void Set<T>(ref T f, T v, [CallerMemberName] string n = null!) { f = v; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n)); }
+        void Set<T>(ref T field, T value, [CallerMemberName] string name = null!) { field = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name)); }
 
         public ObservableCollection<LabelTemplate> Templates { get; } = new();
         LabelTemplate? selected;

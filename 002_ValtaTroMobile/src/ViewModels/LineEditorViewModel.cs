@@ -10,7 +10,7 @@ namespace ValtaTro.Mobile.ViewModels
     public class LineEditorViewModel : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler? PropertyChanged;
-        void Set<T>(ref T f, T v, [CallerMemberName] string? n = null) { f = v; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n)); }
+        void Set<T>(ref T field, T value, [CallerMemberName] string? name = null) { field = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name)); }
 
         public string Title { get; init; } = "";
         public Command CancelCommand { get; init; } = null!;
