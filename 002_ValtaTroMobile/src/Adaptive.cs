@@ -3,18 +3,18 @@ using Avalonia.Controls;
 namespace ValtaTro.Mobile;
 
 /// <summary>
-/// Clases de breakpoint que el tema usa para 2 layouts (documento MOVIL-UX.md). Un
+/// Clases de breakpoint que el tema usa para 2 layouts. Un
 /// Control clasificado aparte y pasado como Classes de MainView no es visible via
 /// StyleQuery (corre sobre el arbol de MainView), asi que el tema no podria ramificar
 /// sobre esas clases: por eso se suscriben.
 /// </summary>
 public static class Adaptive
 {
-    /// <summary>A partir de este ancho es desktop: paneles compactos (documento §3.1/§5) y layouts de escritorio.</summary>
+    /// <summary>A partir de este ancho es desktop: paneles compactos y layouts de escritorio.</summary>
     public const double WideFrom = 720;
-    /// <summary>Bajo 340 px: lo esencial visible, el resto en ⋯ (documento §2, Punto J).</summary>
+    /// <summary>Bajo 340 px: lo esencial visible, el resto en ⋯.</summary>
     public const double CompactUnder = 340;
-    /// <summary>Alto bajo el cual el alto no da para las filas desde-det de la ventana (§3.2): entra el layout compacto.</summary>
+    /// <summary>Alto bajo el cual el alto no da para las filas desde-det de la ventana: entra el layout compacto.</summary>
     public const double ShortUnder = 600;
 
     /// <summary>Suscribe el control: clases <c>compact</c> (ancho bajo <see cref="CompactUnder"/>),
@@ -27,7 +27,7 @@ public static class Adaptive
 
     /// <summary>Suscribe la ventana que contiene a <paramref name="view"/> (el TopLevel via
     /// <see cref="TopLevel.GetTopLevel"/>); al engancharse se lee <see cref="TopLevel.ClientSize"/>
-    /// y luego cada cambio de tamaño de la ventana (MOVIL-UX.md Punto J).</summary>
+    /// y luego cada cambio de tamaño de la ventana.</summary>
     public static void WatchTopLevel(Control view)
     {
         TopLevel? top = null;
