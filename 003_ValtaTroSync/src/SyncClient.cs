@@ -234,9 +234,9 @@ public sealed class SyncClient
                 ct);
             await EnsureOk(response, "SyncApi/ImportExportLocations", ct);
 
-            var para = JsonConvert.DeserializeObject<ImportExportLocationsListSync>(await ReadBody(response, ct));
+            var locations = JsonConvert.DeserializeObject<ImportExportLocationsListSync>(await ReadBody(response, ct));
 
-            List<string> codes = (para?.data ?? new List<ImportExportLocationsSync>())
+            List<string> codes = (locations?.data ?? new List<ImportExportLocationsSync>())
                                  .Where(l => l != null && l.DeletedDb == 0 && !string.IsNullOrWhiteSpace(l.Code))
                                  .Select(l => l.Code.Trim())
                                  .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -426,14 +426,14 @@ public sealed class SyncClient
     /// </summary>
     public static void MarksForInitialStock(long stockTakingId)
     {
-        long basic = BusinessDomain.DataAccessProvider.ExecuteScalar<long>(
+        long firstRowId = BusinessDomain.DataAccessProvider.ExecuteScalar<long>(
             "SELECT COALESCE(MIN(ID), 0) FROM operations WHERE OperType = @type AND Acct = @acct",
             new DbParam("type", (int) OperationType.StockTaking), new DbParam("acct", stockTakingId));
 
-        if (basic <= 0)
+        if (firstRowId <= 0)
             throw new InvalidOperationException("The initial stock taking has no rows.");
 
-        ForceMark(LastOperationsId, basic - 1);
+        ForceMark(LastOperationsId, firstRowId - 1);
         ForceMark(LastPaymentsId, BusinessDomain.DataAccessProvider.ExecuteScalar<long>(
             "SELECT COALESCE(MAX(ID), 0) FROM payments"));
         ForceMark(LastCashbookId, BusinessDomain.DataAccessProvider.ExecuteScalar<long>(
@@ -897,16 +897,16 @@ public sealed class SyncClient
         // Lo que esta casa cambió desde la última pasada sube junto con la petición.
         IReadOnlyList<string> pendienteCodigos = PendingItems.Codes();
 
-        List<ImportExportItemSync> hacerle = LocalItemsPending(pendienteCodigos);
+        List<ImportExportItemSync> tocados = LocalItemsPending(pendienteCodigos);
 
-        if (hacerle.Count > 0)
+        if (tocados.Count > 0)
         {
-            log.LogInformation("Items touched on the station: {Count} go up with the request", hacerle.Count);
+            log.LogInformation("Items touched on the station: {Count} go up with the request", tocados.Count);
         }
 
         await PullCatalogue(
             http, "SyncApi/ImportExportItems",
-            new ImportExportItemListSync { data = hacerle, groups = grupos.ToList() },
+            new ImportExportItemListSync { data = tocados, groups = grupos.ToList() },
             json =>
             {
                 itemsJson = json;
@@ -949,17 +949,17 @@ public sealed class SyncClient
             new StringContent(JsonConvert.SerializeObject(subida), Encoding.UTF8, "application/json"), ct);
         await EnsureOk(response, "SyncApi/ImportExportPartners", ct);
 
-        string paraTraer = sync.AsJsonImportExportPartners(await ReadBody(response, ct), true, -1, true);
+        string porMandar = sync.AsJsonImportExportPartners(await ReadBody(response, ct), true, -1, true);
 
         SetMark(LastPartnersTime, DateTime.Now.Ticks);
 
-        if (string.IsNullOrWhiteSpace(paraTraer))
+        if (string.IsNullOrWhiteSpace(porMandar))
         {
             return;
         }
 
         HttpResponseMessage envio = await http.PostAsync(
-            "SyncApi/ImportPartners", new StringContent(paraTraer, Encoding.UTF8, "application/json"), ct);
+            "SyncApi/ImportPartners", new StringContent(porMandar, Encoding.UTF8, "application/json"), ct);
 
         if (envio.StatusCode == System.Net.HttpStatusCode.NotFound)
         {
@@ -1193,18 +1193,18 @@ public sealed class SyncClient
             if (acctsProcesados == null || acctsProcesados.Count == 0)
                 continue;
 
-            string previsiones = JsonConvert.SerializeObject(new CheckTicketsParamsSync { objectCode = code, ticketNumbers = acctsProcesados });
+            string pregunta = JsonConvert.SerializeObject(new CheckTicketsParamsSync { objectCode = code, ticketNumbers = acctsProcesados });
 
-            HttpResponseMessage previsionRespuesta = await http.PostAsync(
-                "SyncApi/CheckTickets", new StringContent(previsiones, Encoding.UTF8, "application/json"), ct);
+            HttpResponseMessage respuesta = await http.PostAsync(
+                "SyncApi/CheckTickets", new StringContent(pregunta, Encoding.UTF8, "application/json"), ct);
 
-            if (!previsionRespuesta.IsSuccessStatusCode)
+            if (!respuesta.IsSuccessStatusCode)
             {
-                log.LogWarning("El nodo no pudo consultar los tickets de {Code} ({Status})", code, (int)previsionRespuesta.StatusCode);
+                log.LogWarning("El nodo no pudo consultar los tickets de {Code} ({Status})", code, (int)respuesta.StatusCode);
                 continue;
             }
 
-            List<long> faltan = JsonConvert.DeserializeObject<List<long>>(await previsionRespuesta.Content.ReadAsStringAsync(ct)) ?? new List<long>();
+            List<long> faltan = JsonConvert.DeserializeObject<List<long>>(await respuesta.Content.ReadAsStringAsync(ct)) ?? new List<long>();
 
             if (faltan.Count == 0)
                 continue;
