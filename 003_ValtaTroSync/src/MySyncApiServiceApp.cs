@@ -671,28 +671,28 @@ namespace ValtaTro.Sync
                 var imported = JsonConvert.DeserializeObject<ImportExportLabelTemplateListSync>(query).data ?? new List<ImportExportLabelTemplateSync>();
                 using (var tx = new ChunkedDbTransaction(BusinessDomain.DataAccessProvider))
                 {
-                    foreach (var temp in imported)
+                    foreach (var template in imported)
                     {
                         tx.Tick();
-                        var existing = Warehouse.Business.Labels.LabelTemplate.GetByName(temp.Name);
+                        var existing = Warehouse.Business.Labels.LabelTemplate.GetByName(template.Name);
                         if (existing != null)
                         {
-                            existing.Width = temp.Width;
-                            existing.Height = temp.Height;
-                            existing.Definition = temp.Definition;
-                            existing.IsActive = temp.IsActive;
+                            existing.Width = template.Width;
+                            existing.Height = template.Height;
+                            existing.Definition = template.Definition;
+                            existing.IsActive = template.IsActive;
                             existing.CommitChanges();
                         }
                         else
                         {
                             new Warehouse.Business.Labels.LabelTemplate()
                             {
-                                Name = temp.Name,
+                                Name = template.Name,
                                 Source = Warehouse.Business.Labels.LabelSource.LabelInfo,
-                                Width = temp.Width,
-                                Height = temp.Height,
-                                Definition = temp.Definition,
-                                IsActive = temp.IsActive
+                                Width = template.Width,
+                                Height = template.Height,
+                                Definition = template.Definition,
+                                IsActive = template.IsActive
                             }.CommitChanges();
                         }
                     }
@@ -1120,22 +1120,22 @@ namespace ValtaTro.Sync
                             bool esApartable = TicketRepetido.SirveParaDistinguir(tiendaFechaComparada);
                             bool numeroRepetido = esApartable && BusinessDomain.DataAccessProvider.OperationExistSrcDocId(location.Id, operation.Acct, type, tiendaFechaComparada);
 
-                            long? creadoEn = numeroRepetido ? User.GetByCode(operation.UserCode)?.Id : null;
+                            long? cajeroId = numeroRepetido ? User.GetByCode(operation.UserCode)?.Id : null;
 
                             /* The same number on the same day from another cashier. */
-                            bool mismoAcct = numeroRepetido && TicketRepetido.CashierCanDistinguish(creadoEn, operation.Items?.Count ?? 0)
-                                && !BusinessDomain.DataAccessProvider.OperationExistSrcDocId(location.Id, operation.Acct, type, tiendaFechaComparada, creadoEn.Value);
+                            bool mismoDiaOtroCajero = numeroRepetido && TicketRepetido.CashierCanDistinguish(cajeroId, operation.Items?.Count ?? 0)
+                                && !BusinessDomain.DataAccessProvider.OperationExistSrcDocId(location.Id, operation.Acct, type, tiendaFechaComparada, cajeroId.Value);
 
                             /* The same number on the same day issued at another moment. */
                             DateTime issuedAtEnLocal = TicketRepetido.IssueTimeForComparison(operation.DateIssued, datesToLocalTime);
-                            bool mismaFechaIssued = numeroRepetido && !mismoAcct
+                            bool mismoDiaOtroMomento = numeroRepetido && !mismoDiaOtroCajero
                                 && TicketRepetido.MomentCanDistinguish(issuedAtEnLocal, operation.Items?.Count ?? 0)
                                 && !TicketRepetido.IssuedAtTheSameMoment(BusinessDomain.DataAccessProvider.GetSrcDocIssueTimes(location.Id, operation.Acct, type, tiendaFechaComparada), issuedAtEnLocal);
 
                             /* Otherwise a repeated number is the same document sent again. */
-                            bool mismoDocumento = numeroRepetido && !mismoAcct && !mismaFechaIssued;
+                            bool mismoDocumento = numeroRepetido && !mismoDiaOtroCajero && !mismoDiaOtroMomento;
 
-                            if (mismoDocumento || mismoAcct || mismaFechaIssued || BusinessDomain.DataAccessProvider.OperationExistSrcDocId(location.Id, operation.Acct, type))
+                            if (mismoDocumento || mismoDiaOtroCajero || mismoDiaOtroMomento || BusinessDomain.DataAccessProvider.OperationExistSrcDocId(location.Id, operation.Acct, type))
                             {
                                 if (mismoDocumento || !esApartable)
                                 {
@@ -1150,7 +1150,7 @@ namespace ValtaTro.Sync
                                 }
 
                                 AvisarDeChoqueDeNumeracion(location, operation, tiendaFechaComparada,
-                                    mismoAcct ? NumberCollision.SameDayOtherCashier : mismaFechaIssued ? NumberCollision.SameDayOtherMoment : NumberCollision.OtherDate);
+                                    mismoDiaOtroCajero ? NumberCollision.SameDayOtherCashier : mismoDiaOtroMomento ? NumberCollision.SameDayOtherMoment : NumberCollision.OtherDate);
                             }
 
                             /* Payments of a sale that is not stored here are ignored. */
@@ -1432,31 +1432,31 @@ namespace ValtaTro.Sync
                                     PaymentType dbPaymt = ResolverTipoDePago(paymt, operationDB.UserId, tiposDePagoTraducidos);
 
                                     // 1 for Sale and PurchaseReturn, -1 for Purchase and SaleReturn.
-                                    int sing = 1;
+                                    int sign = 1;
                                     string msgPaymentFormat = string.Empty;
 
                                     switch ((OperationType)((int)operation.OperType))
                                     {
                                         case OperationType.Purchase:
                                             msgPaymentFormat = Translator.GetString("Purchase. {0}, {1}");
-                                            sing = -1;
+                                            sign = -1;
                                             break;
                                         case OperationType.PurchaseReturn:
                                             msgPaymentFormat = Translator.GetString("Purchase Return No. {0}, {1}");
-                                            sing = 1;
+                                            sign = 1;
                                             break;
                                         case OperationType.Sale:
                                             msgPaymentFormat = Translator.GetString("Sale No. {0}, {1}");
-                                            sing = 1;
+                                            sign = 1;
                                             break;
                                         case OperationType.SaleReturn:
                                             msgPaymentFormat = Translator.GetString("Sale Return No. {0}, {1}");
-                                            sing = -1;
+                                            sign = -1;
                                             break;
                                     }
 
                                     Currency currency = ResolveCurrency(paymt.CurrencyName, operationDB.UserId, currenciesNotFound);
-                                    RegistrarCobroImportado(operationDB, dbPaymt, paymt.AmountTotal, sing, msgPaymentFormat, currency, paymt.CurrencyRate);
+                                    RegistrarCobroImportado(operationDB, dbPaymt, paymt.AmountTotal, sign, msgPaymentFormat, currency, paymt.CurrencyRate);
                                 }
                             }
                         }
@@ -1756,7 +1756,7 @@ namespace ValtaTro.Sync
                         }
 
                         DateTime dtNow = BusinessDomain.Now;
-                        List<KeyValuePair<Item, ItemAvailabilitySync>> imporItemsKvp = new List<KeyValuePair<Item, ItemAvailabilitySync>>();
+                        List<KeyValuePair<Item, ItemAvailabilitySync>> importItemsKvp = new List<KeyValuePair<Item, ItemAvailabilitySync>>();
                         foreach (ItemAvailabilitySync itemAvailable in locItemAvail.ItemsAvailability)
                         {
                             Item itemByCode = Item.GetByCode(itemAvailable.Code, false);
@@ -1770,10 +1770,10 @@ namespace ValtaTro.Sync
                             }
                             else if (LocalAvailability(itemByCode.Id, location.Id, dtNow) != itemAvailable.Amount) /* has changes? */
                             {
-                                imporItemsKvp.Add(new KeyValuePair<Item, ItemAvailabilitySync>(itemByCode, itemAvailable));
+                                importItemsKvp.Add(new KeyValuePair<Item, ItemAvailabilitySync>(itemByCode, itemAvailable));
                             }
                         }
-                        locationItemAvailabilities.Add(new KeyValuePair<Location, List<KeyValuePair<Item, ItemAvailabilitySync>>>(location, imporItemsKvp));
+                        locationItemAvailabilities.Add(new KeyValuePair<Location, List<KeyValuePair<Item, ItemAvailabilitySync>>>(location, importItemsKvp));
                     }
 
                     /* The availability store is rebuilt once per lot, and only when
@@ -2166,7 +2166,7 @@ namespace ValtaTro.Sync
             return cur;
         }
 
-        private static void RegistrarCobroImportado(Operation oper, PaymentType dbPaymt, double importe, int sing, string desc, Currency currency = null, double receivedRate = 0)
+        private static void RegistrarCobroImportado(Operation oper, PaymentType dbPaymt, double importe, int sign, string desc, Currency currency = null, double receivedRate = 0)
         {
             var pay = new Payment()
             {
@@ -2177,7 +2177,7 @@ namespace ValtaTro.Sync
                 Mode = PaymentMode.Charge,
                 LocationId = oper.LocationId,
                 UserId = oper.UserId,
-                Sign = sing,
+                Sign = sign,
                 OperationType = (int)oper.OperationType,
                 PartnerId = oper.PartnerId,
                 OperationId = oper.Id,
@@ -2201,7 +2201,7 @@ namespace ValtaTro.Sync
                     Amount = pay.Quantity,
                     OperationNumber = oper.Id,
                     PartnerName = oper.PartnerName,
-                    TurnoverType = sing == 1 ? TurnoverType.ChargePayment : TurnoverType.ReturnPayment,
+                    TurnoverType = sign == 1 ? TurnoverType.ChargePayment : TurnoverType.ReturnPayment,
                     DescriptionTemplate = desc,
                     LocationId = cbKey,
                     UserId = pay.UserId,
@@ -2257,7 +2257,7 @@ namespace ValtaTro.Sync
             /* The charges are added in the currency they were paid in, with the
              * rate the station reported for that payment. */
             string msgPaymentFormat = Translator.GetString("Sale No. {0}, {1}");
-            Dictionary<long, PaymentType> cobroPorTipo = new Dictionary<long, PaymentType>();
+            Dictionary<long, PaymentType> tipoDePagoPorId = new Dictionary<long, PaymentType>();
             List<CobroPorTipo> faltantesConTipo = new List<CobroPorTipo>();
             Dictionary<long, Currency> monedaPorId = new Dictionary<long, Currency>();
             Dictionary<long, double> tasaPorMoneda = new Dictionary<long, double>();
@@ -2266,7 +2266,7 @@ namespace ValtaTro.Sync
             foreach (PaymentSync paymt in venta.Payments)
             {
                 PaymentType dbPaymt = ResolverTipoDePago(paymt, ventaGuardada.UserId, tiposDePagoTraducidos);
-                cobroPorTipo[dbPaymt.Id] = dbPaymt;
+                tipoDePagoPorId[dbPaymt.Id] = dbPaymt;
                 faltantesConTipo.Add(new CobroPorTipo(dbPaymt.Id, paymt.AmountTotal));
                 Currency cur = ResolveCurrency(paymt.CurrencyName, ventaGuardada.UserId, currenciesNotFound);
                 long idMoneda = cur?.Id ?? 0;
@@ -2290,7 +2290,7 @@ namespace ValtaTro.Sync
                 long idMoneda = monedaDelTipo.GetValueOrDefault(falta.TipoId);
                 RegistrarCobroImportado(
                     ventaGuardada,
-                    cobroPorTipo[falta.TipoId],
+                    tipoDePagoPorId[falta.TipoId],
                     falta.Importe,
                     1,
                     msgPaymentFormat,
@@ -2300,7 +2300,7 @@ namespace ValtaTro.Sync
                     "Sync: cobro tardio anadido a una venta ya guardada",
                     ventaGuardada.UserId,
                     "ubicacion=" + ubicacion.Name + "; numero=" + venta.Acct
-                    + "; aqui=" + acctOper + "; tipo=" + cobroPorTipo[falta.TipoId].Name
+                    + "; aqui=" + acctOper + "; tipo=" + tipoDePagoPorId[falta.TipoId].Name
                     + "; importe=" + falta.Importe.ToString("0.00", CultureInfo.InvariantCulture));
             }
 
@@ -2443,9 +2443,9 @@ namespace ValtaTro.Sync
                 return;
 
             var caducados = DateTime.Now.AddHours(-24);
-            foreach (var clave in RechazosPorTicket.ToArray())
-                if (clave.Value.Ultima < caducados)
-                    RechazosPorTicket.TryRemove(clave.Key, out _);
+            foreach (var entrada in RechazosPorTicket.ToArray())
+                if (entrada.Value.Ultima < caducados)
+                    RechazosPorTicket.TryRemove(entrada.Key, out _);
         }
 
         /// <summary>
