@@ -1106,7 +1106,7 @@ namespace ValtaTro.Sync
                                 throw new Exception(Translator.GetString("Location code not found") + " " + operation.ObjectCode);
                             }
 
-                            if ((int)operation.OperType == 2)
+                            if ((int)operation.OperType == (int)OperationType.Sale)
                             {
                                 answers.Add(location.Id);
                             }
@@ -1140,7 +1140,7 @@ namespace ValtaTro.Sync
                                 if (mismoDocumento || !esApartable)
                                 {
                                     /* A sale already stored here only gets the payments it still lacks. */
-                                    if ((int)operation.OperType != 2)
+                                    if ((int)operation.OperType != (int)OperationType.Sale)
                                         continue;
 
                                     if (CompletarCobrosDeVentaYaGuardada(location, operation, esApartable ? tiendaFechaComparada : (DateTime?)null, tiposDePagoTraducidos, currenciesNotFound))
@@ -1154,7 +1154,7 @@ namespace ValtaTro.Sync
                             }
 
                             /* Payments of a sale that is not stored here are ignored. */
-                            if ((int)operation.OperType == 2 && (operation.Items == null || operation.Items.Count == 0))
+                            if ((int)operation.OperType == (int)OperationType.Sale && (operation.Items == null || operation.Items.Count == 0))
                             {
                                 ApplicationLogEntry.AddNew(
                                     "Sync: cobro de una venta que aqui no esta, se ignora",
@@ -1164,7 +1164,7 @@ namespace ValtaTro.Sync
                             }
 
                             FillMissingLineVat(operation);
-                            if ((int)operation.OperType == 2 && SeDescartaPorLlegarAMedias(location, operation))
+                            if ((int)operation.OperType == (int)OperationType.Sale && SeDescartaPorLlegarAMedias(location, operation))
                                 continue;
 
                             decisionModifyingStock = true;
@@ -1637,7 +1637,7 @@ namespace ValtaTro.Sync
                             operationSync.AmountTotalIn += op.TotalIn;
                         }
 
-                        if (operationSync.OperType == 8)
+                        if (operationSync.OperType == (int)OperationType.Transfer)
                         {
                             operationSync.TransferObjectCode = exportOpsByGroup[0].TransferToObjectCode;
                         }
@@ -1668,7 +1668,7 @@ namespace ValtaTro.Sync
 
                         PaymentRow prow = pagoSuelto.Value[0];
 
-                        if (prow.OperType != 2)
+                        if (prow.OperType != (int)OperationType.Sale)
                             continue;
 
                         OperationSync pagosSueltos = new OperationSync()
@@ -2132,7 +2132,7 @@ namespace ValtaTro.Sync
                 dbPaymt = new PaymentType()
                 {
                     Name = paymt.PaymentTypeName,
-                    BaseType = (BasePaymentType)(hayMetodoPago ? metodoPago : 1)
+                    BaseType = (BasePaymentType)(hayMetodoPago ? metodoPago : (int)BasePaymentType.Cash)
                 };
                 dbPaymt.CommitChanges();
                 ApplicationLogEntry.AddNew(
