@@ -1331,9 +1331,8 @@ namespace ValtaTro.Sync
                                         Cost = itemDetail.PriceIn
                                     };
 
-                                    ItemsGroup groupOfItem = GetOrCreateItemsGroup(itemDetail.Category ?? string.Empty);
                                     /* Group 1 when the line brings no category. */
-                                    item.GroupId = groupOfItem?.Id ?? 1;
+                                    item.GroupId = GetOrCreateItemsGroup(itemDetail.Category ?? string.Empty)?.Id ?? 1;
                                     item.CommitChanges();
 
                                     if (BusinessDomain.AppConfiguration.ItemsManagementType != ItemsManagementType.ItemLocationDetail)
@@ -1371,8 +1370,7 @@ namespace ValtaTro.Sync
 
                                 if (operationDB.OperationType == OperationType.StockTakingOperation)
                                 {
-                                    double availability = Item.GetAvailabilityAtDate(newOpDetail.ItemId, operationDB.LocationId, BusinessDomain.AppConfiguration.Mode24Hours ? operationDB.TimeStamp : operationDB.Date);
-                                    newOpDetail.ExpectedQuantity = availability;
+                                    newOpDetail.ExpectedQuantity = Item.GetAvailabilityAtDate(newOpDetail.ItemId, operationDB.LocationId, BusinessDomain.AppConfiguration.Mode24Hours ? operationDB.TimeStamp : operationDB.Date);
                                     ((StockTakingOperationDetail)newOpDetail).EnteredQuantity = itemDetail.Qtty;
                                 }
 
@@ -1590,10 +1588,8 @@ namespace ValtaTro.Sync
                     List<CashbookRow> exportCashbook = ConfigurationNeo.DataProviderExtender.GetAllCashbook(reportParams.startDate.DateTime, reportParams.endDate.DateTime, reportParams.idCashbookFrom, objectId, exportOperTypesCashbook, exportOperTypesBoxReturn);
 
                     CompanyRecord.GetDefault();
-                    DateTime now = DateTime.Now;
-                    string syncId = now.ToString();
                     var rootOperationsSync = new RootOperationsSync();
-                    rootOperationsSync.SyncId = syncId;
+                    rootOperationsSync.SyncId = DateTime.Now.ToString();
                     rootOperationsSync.LastOperationsId = exportOperations.Count == 0 ? reportParams.idOperationFrom : exportOperations.DefaultIfEmpty(new OperationRow()).Max(op => op.ID);
                     rootOperationsSync.LastPaymentId = exportPayments.Count == 0 ? reportParams.idPaymentFrom : exportPayments.DefaultIfEmpty(new PaymentRow()).Max(pay => pay.ID);
                     rootOperationsSync.LastCashbookId = exportCashbook.Count == 0 ? reportParams.idCashbookFrom : exportCashbook.DefaultIfEmpty(new CashbookRow()).Max(ca => ca.ID);
@@ -2631,13 +2627,11 @@ namespace ValtaTro.Sync
                 if (string.IsNullOrEmpty(groupName))
                     return ItemsGroup.GetById(1);
 
-                var newGroup = new ItemsGroup
+                existingGroup = new ItemsGroup
                 {
                     Name = groupName,
                     Name2 = groupName
                 };
-
-                existingGroup = newGroup;
                 existingGroup.CommitChanges();
             }
 
@@ -2667,13 +2661,11 @@ namespace ValtaTro.Sync
                 if (string.IsNullOrEmpty(groupName))
                     return PartnersGroup.GetById(1);
 
-                var newGroup = new PartnersGroup
+                existingGroup = new PartnersGroup
                 {
                     Name = groupName,
                     Name2 = groupName
                 };
-
-                existingGroup = newGroup;
                 existingGroup.CommitChanges();
             }
 
@@ -2703,13 +2695,11 @@ namespace ValtaTro.Sync
                 if (string.IsNullOrEmpty(groupName))
                     return UsersGroup.GetById(1);
 
-                var newGroup = new UsersGroup
+                existingGroup = new UsersGroup
                 {
                     Name = groupName,
                     Name2 = groupName
                 };
-
-                existingGroup = newGroup;
                 existingGroup.CommitChanges();
             }
 
@@ -2739,13 +2729,11 @@ namespace ValtaTro.Sync
                 if (string.IsNullOrEmpty(groupName))
                     return LocationsGroup.GetById(1);
 
-                var newGroup = new LocationsGroup
+                existingGroup = new LocationsGroup
                 {
                     Name = groupName,
                     Name2 = groupName
                 };
-
-                existingGroup = newGroup;
                 existingGroup.CommitChanges();
             }
 

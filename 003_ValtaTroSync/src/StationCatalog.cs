@@ -26,9 +26,8 @@ public static class StationCatalog
 
     public static void SaveGroups(IEnumerable<long> groupIds)
     {
-        var value = string.Join(",", (groupIds ?? Enumerable.Empty<long>()).Where(id => id > 0).Distinct().OrderBy(id => id)
-                                     .Select(id => id.ToString(CultureInfo.InvariantCulture)));
-        Write(value);
+        Write(string.Join(",", (groupIds ?? Enumerable.Empty<long>()).Where(id => id > 0).Distinct().OrderBy(id => id)
+                                     .Select(id => id.ToString(CultureInfo.InvariantCulture))));
     }
 
     /// <summary>Nombres de los grupos elegidos, para mostrarlos en Administración.</summary>
