@@ -45,7 +45,7 @@ namespace Warehouse.Hardware.Labels.Helpers
         /// <summary>
         /// Update the row parameters
         /// </summary>
-        public void UpdateRowParamemeters(float height, float lineSpacing)
+        public void UpdateRowParameters(float height, float lineSpacing)
         {
             if (Height < height)
             {

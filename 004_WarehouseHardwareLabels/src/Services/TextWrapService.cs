@@ -21,54 +21,54 @@ namespace Warehouse.Hardware.Labels.Services
         public IEnumerable<ITextRow> WrapLines(double width, double height, Enums.EHorizontalAlignments horizontalAlignment, Enums.EVerticalAlignments verticalAlignment, IEnumerable<ITextBlock> text)
         {
             wrapHelper.Reset();
-            var num = text.Count();
+            var blocksLeft = text.Count();
             foreach (ITextBlock textBlockItem in text)
             {
-                num--;
+                blocksLeft--;
                 string[] textCollection = textBlockItem.Text.Split(' ');
                 if (textCollection.Length > 0)
                 {
                     int j = 1;
-                    string text1 = GetValue(0, textCollection);
-                    string text2 = Concat(text1, j, textCollection);
+                    string currentText = GetWord(0, textCollection);
+                    string textWithNextWord = Concat(currentText, j, textCollection);
                     var firstLineIteration = true;
                     while (true)
                     {
                         j += 1;
-                        ITextSize textSize = textSizeCalculator.GetTextSize(text2, textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out int scale);
+                        ITextSize textSize = textSizeCalculator.GetTextSize(textWithNextWord, textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out int scale);
                         if (firstLineIteration)
                         {
                             firstLineIteration = false;
-                            wrapHelper.UpdateRowParamemeters(textSize.Height, textSize.LineSpacing);
+                            wrapHelper.UpdateRowParameters(textSize.Height, textSize.LineSpacing);
                         }
 
                         if (wrapHelper.Width + textSize.Width <= width)
                         {
                             if (j >= textCollection.Length)
                             {
-                                wrapHelper.AddInline(textSize.Width, text2, textBlockItem.FontFamily, textBlockItem.FontSize, scale, textBlockItem.Foreground, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline);
-                                if (num == 0)
+                                wrapHelper.AddInline(textSize.Width, textWithNextWord, textBlockItem.FontFamily, textBlockItem.FontSize, scale, textBlockItem.Foreground, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline);
+                                if (blocksLeft == 0)
                                 {
                                     wrapHelper.AddRow(textSize.Height, textSize.LineSpacing, width, horizontalAlignment);
                                 }
                             }
                             else
                             {
-                                text1 = text2.TrimEnd(' ');
-                                text2 = Concat(text1, j, textCollection);
+                                currentText = textWithNextWord.TrimEnd(' ');
+                                textWithNextWord = Concat(currentText, j, textCollection);
                             }
                         }
                         else
                         {
-                            textSize = textSizeCalculator.GetTextSize(text1, textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out scale);
+                            textSize = textSizeCalculator.GetTextSize(currentText, textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out scale);
                             if (wrapHelper.Width + textSize.Width <= width)
                             {
-                                wrapHelper.AddInline(textSize.Width, text1, textBlockItem.FontFamily, textBlockItem.FontSize, scale, textBlockItem.Foreground, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline);
+                                wrapHelper.AddInline(textSize.Width, currentText, textBlockItem.FontFamily, textBlockItem.FontSize, scale, textBlockItem.Foreground, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline);
                                 wrapHelper.AddRow(textSize.Height, textSize.LineSpacing, width, horizontalAlignment);
                                 j--;
 
-                                text1 = GetValue(j++, textCollection);
-                                text2 = Concat(text1, j, textCollection);
+                                currentText = GetWord(j++, textCollection);
+                                textWithNextWord = Concat(currentText, j, textCollection);
                                 continue;
                             }
                             else if (!wrapHelper.BlocksEmpty)
@@ -78,21 +78,21 @@ namespace Warehouse.Hardware.Labels.Services
                             }
                             else
                             {
-                                string subText2 = $"{text1[0]}";
-                                for (int i = 1; i < text1.Length; i++)
+                                string fittingPrefix = $"{currentText[0]}";
+                                for (int i = 1; i < currentText.Length; i++)
                                 {
-                                    textSize = textSizeCalculator.GetTextSize($"{subText2}{text1[i]}", textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out scale);
+                                    textSize = textSizeCalculator.GetTextSize($"{fittingPrefix}{currentText[i]}", textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out scale);
                                     if (wrapHelper.Width + textSize.Width > width)
                                     {
-                                        textSize = textSizeCalculator.GetTextSize(subText2, textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out scale);
-                                        wrapHelper.AddInline(textSize.Width, subText2, textBlockItem.FontFamily, textBlockItem.FontSize, scale, textBlockItem.Foreground, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline);
+                                        textSize = textSizeCalculator.GetTextSize(fittingPrefix, textBlockItem.FontFamily, textBlockItem.FontSize, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline, out scale);
+                                        wrapHelper.AddInline(textSize.Width, fittingPrefix, textBlockItem.FontFamily, textBlockItem.FontSize, scale, textBlockItem.Foreground, textBlockItem.IsBold, textBlockItem.IsItalic, textBlockItem.IsUnderline);
                                         break;
                                     }
-                                    subText2 = $"{subText2}{text1[i]}";
+                                    fittingPrefix = $"{fittingPrefix}{currentText[i]}";
                                 }
 
-                                text1 = text1.Substring(subText2.Length);
-                                text2 = text2.Substring(subText2.Length);
+                                currentText = currentText.Substring(fittingPrefix.Length);
+                                textWithNextWord = textWithNextWord.Substring(fittingPrefix.Length);
                                 j = Math.Min(j, textCollection.Length) - 1;
                             }
                         }
@@ -112,14 +112,14 @@ namespace Warehouse.Hardware.Labels.Services
             return wrapHelper.Rows;
         }
 
-        private string GetValue(int index, string[] array)
+        private string GetWord(int index, string[] words)
         {
-            return (index < array.Length) ? array[index].Trim(' ') : String.Empty;
+            return (index < words.Length) ? words[index].Trim(' ') : String.Empty;
         }
 
-        private string Concat(string part1, int index, string[] array)
+        private string Concat(string text, int index, string[] words)
         {
-            return (index < array.Length) ? part1 + " " + array[index] : part1;
+            return (index < words.Length) ? text + " " + words[index] : text;
         }
     }
 }
