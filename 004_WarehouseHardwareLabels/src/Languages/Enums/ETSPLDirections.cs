@@ -1,6 +1,6 @@
 namespace Warehouse.Hardware.Labels.Languages.Enums
 {
-    internal enum ETPSLDirections
+    internal enum ETSPLDirections
     {
         Direction_0 = 0,
         Direction_1 = 1
