@@ -92,8 +92,7 @@ namespace Warehouse.Hardware.Labels.Enums
             {
                 return null;
             }
-            var language = NewLanguage();
-            return language.GetConnectionStateCommand();
+            return NewLanguage().GetConnectionStateCommand();
         }
 
         public string GetStatesCommand()
@@ -102,15 +101,13 @@ namespace Warehouse.Hardware.Labels.Enums
             {
                 return null;
             }
-            var language = NewLanguage();
-            return language.GetStatesCommand();
+            return NewLanguage().GetStatesCommand();
         }
 
         public EPrinterStates ReadPrinterState(int status)
         {
             var language = NewLanguage();
-            var states = Enum.GetValues(typeof(EPrinterStates));
-            foreach (EPrinterStates value in states)
+            foreach (EPrinterStates value in Enum.GetValues(typeof(EPrinterStates)))
             {
                 if (IsBitSet(status, language.GetBitPosition(value)))
                 {

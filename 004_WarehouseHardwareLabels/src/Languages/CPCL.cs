@@ -66,9 +66,7 @@ namespace Warehouse.Hardware.Labels.Languages
 
         protected override byte[] GetLabelHeader(int width, int height, int offset, int leftMargin, int topMargin, int copies)
         {
-            var commands = "! 0 {0} {1} {2} {3}\r\nSETFF 0\r\nENCODING UTF-8\r\n";
-
-            return ConvertToBytes(string.Format(commands, horizontalResolution, verticalResolution, SizeMeasureConverter.MmToDots(height, verticalResolution), copies));
+            return ConvertToBytes(string.Format("! 0 {0} {1} {2} {3}\r\nSETFF 0\r\nENCODING UTF-8\r\n", horizontalResolution, verticalResolution, SizeMeasureConverter.MmToDots(height, verticalResolution), copies));
         }
         protected override IEnumerable<byte[]> GetTextElement(int x, int y, int offset, ERotations rotation, ITextRow textRow)
         {
