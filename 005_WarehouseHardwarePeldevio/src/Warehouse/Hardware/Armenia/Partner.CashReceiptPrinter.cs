@@ -48,18 +48,18 @@ namespace Warehouse.Hardware.Armenia
 
 		public override SerializableDictionary<string, object> GetAttributes()
 		{
-			SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
-			serializableDictionary.Add("USES_NETWORK_ADDRESS", true);
-			serializableDictionary.Add("USES_NETWORK_PORT", true);
-			serializableDictionary.Add("USES_PASSWORD", true);
-			serializableDictionary.Add("DEFAULT_PASSWORD", "4");
-			serializableDictionary.Add("USES_ADMIN_PASSWORD", true);
-			serializableDictionary.Add("DEFAULT_ADMIN_PASSWORD", "1234");
-			serializableDictionary.Add("USES_OPERATOR_CODE", true);
-			serializableDictionary.Add("DEFAULT_OPERATOR_CODE", "4");
-			serializableDictionary.Add("USES_ENCODING", true);
-			serializableDictionary.Add("DEFAULT_ENCODING", 1251);
-			return serializableDictionary;
+			SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
+			attributes.Add("USES_NETWORK_ADDRESS", true);
+			attributes.Add("USES_NETWORK_PORT", true);
+			attributes.Add("USES_PASSWORD", true);
+			attributes.Add("DEFAULT_PASSWORD", "4");
+			attributes.Add("USES_ADMIN_PASSWORD", true);
+			attributes.Add("DEFAULT_ADMIN_PASSWORD", "1234");
+			attributes.Add("USES_OPERATOR_CODE", true);
+			attributes.Add("DEFAULT_OPERATOR_CODE", "4");
+			attributes.Add("USES_ENCODING", true);
+			attributes.Add("DEFAULT_ENCODING", 1251);
+			return attributes;
 		}
 
 		public override List<DeviceCommands> SupportedCommands
@@ -155,33 +155,33 @@ namespace Warehouse.Hardware.Armenia
 			{
 				extraPercent = 0.0;
 			}
-			TerminalMF2351.itemObject itemObject = new TerminalMF2351.itemObject();
-			itemObject.dep = (int)(taxGroup + 1);
-			if (itemObject.dep < 1 || itemObject.dep > 19)
+			TerminalMF2351.itemObject item = new TerminalMF2351.itemObject();
+			item.dep = (int)(taxGroup + 1);
+			if (item.dep < 1 || item.dep > 19)
 			{
-				itemObject.dep = 1;
+				item.dep = 1;
 			}
-			itemObject.price = (decimal)price;
-			itemObject.qty = (decimal)quantity;
+			item.price = (decimal)price;
+			item.qty = (decimal)quantity;
 			try
 			{
-				itemObject.adgCode = itemName.Split('#', StringSplitOptions.None)[0];
-				itemObject.productName = itemName.Split('#', StringSplitOptions.None)[1];
+				item.adgCode = itemName.Split('#', StringSplitOptions.None)[0];
+				item.productName = itemName.Split('#', StringSplitOptions.None)[1];
 			}
 			catch (Exception)
 			{
-				itemObject.adgCode = "0000";
-				itemObject.productName = itemName;
+				item.adgCode = "0000";
+				item.productName = itemName;
 			}
-			itemObject.productCode = Convert.ToInt32(itemCode);
-			itemObject.unit = measUnit;
-			itemObject.discountType = 1;
-			itemObject.discount = (decimal)extraPercent;
-			itemObject.additionalDiscountType = 8;
-			itemObject.additionalDiscount = (decimal)extraPercent;
-			itemObject.dp = (decimal)extraPercent;
-			itemObject.totalPrice = itemObject.price * itemObject.qty * (1m - itemObject.dp / 100m);
-			this._ecr.itemsList.Add(itemObject);
+			item.productCode = Convert.ToInt32(itemCode);
+			item.unit = measUnit;
+			item.discountType = 1;
+			item.discount = (decimal)extraPercent;
+			item.additionalDiscountType = 8;
+			item.additionalDiscount = (decimal)extraPercent;
+			item.dp = (decimal)extraPercent;
+			item.totalPrice = item.price * item.qty * (1m - item.dp / 100m);
+			this._ecr.itemsList.Add(item);
 		}
 
 		public override void Payment(double amountPaid, BasePaymentType paymentMethod, string info, string currency = "", double exchangeRate = 0.0)
@@ -251,85 +251,85 @@ namespace Warehouse.Hardware.Armenia
 
 		private void ReadBytes()
 		{
-			List<byte> list = new List<byte>();
-			int num = 0;
-			int num2 = 1000;
+			List<byte> received = new List<byte>();
+			int lastByte = 0;
+			int waitsLeft = 1000;
 			this._ecr.answer = Array.Empty<byte>();
 			this._ecr.errorCode = TerminalMF2351.ecr.Error.OK;
-			while (this.Connector.BytesToRead == 0 && num2 > 0)
+			while (this.Connector.BytesToRead == 0 && waitsLeft > 0)
 			{
 				Thread.Sleep(10);
-				num2--;
+				waitsLeft--;
 			}
-			int num3 = this.Connector.BytesToRead > 0 ? 11 : 0;
-			while (num3 > 0 && list.Count < 11)
+			int headerBytesLeft = this.Connector.BytesToRead > 0 ? 11 : 0;
+			while (headerBytesLeft > 0 && received.Count < 11)
 			{
 				try
 				{
-					num = this.Connector.ReceiveByte();
-					list.Add((byte)num);
-					num3--;
+					lastByte = this.Connector.ReceiveByte();
+					received.Add((byte)lastByte);
+					headerBytesLeft--;
 				}
 				catch (Exception)
 				{
-					num = -1;
+					lastByte = -1;
 					break;
 				}
 			}
-			if (num == -1 || list.Count < 11)
+			if (lastByte == -1 || received.Count < 11)
 			{
 				this.lastErrorState.SetError("BadCommunicationParameters");
 				this._ecr.errorCode = TerminalMF2351.ecr.Error.GeneralError;
 				this.Disconnect();
 				throw new HardwareErrorException(this.lastErrorState, new Exception("BadCommunicationParameters"));
 			}
-			short num4 = BitConverter.ToInt16(new byte[]
+			short errorCode = BitConverter.ToInt16(new byte[]
 			{
-				list[6],
-				list[5]
+				received[6],
+				received[5]
 			}, 0);
-			this._ecr.errorCode = (TerminalMF2351.ecr.Error)num4;
+			this._ecr.errorCode = (TerminalMF2351.ecr.Error)errorCode;
 			if (this._ecr.errorCode != TerminalMF2351.ecr.Error.OK)
 			{
-				string text = "";
+				string error = "";
 				switch (this._ecr.errorCode)
 				{
 				case TerminalMF2351.ecr.Error.PrinterGeneralError:
 				case TerminalMF2351.ecr.Error.PrinterInitError:
-					text = "BadPrinterStatusReceived";
+					error = "BadPrinterStatusReceived";
 					break;
 				case TerminalMF2351.ecr.Error.PrinterNoPaper:
-					text = "NoPaper";
+					error = "NoPaper";
 					break;
 				case TerminalMF2351.ecr.Error.OperatorPasswordError:
-					text = "BadPassword";
+					error = "BadPassword";
 					break;
 				case TerminalMF2351.ecr.Error.PaymentLessThanTotal:
-					text = "SumOverflow";
+					error = "SumOverflow";
 					break;
 				case TerminalMF2351.ecr.Error.OK:
 					break;
 				default:
-					text = this._ecr.errorCode.ToString() + "!\r\nError code: " + ((int)this._ecr.errorCode).ToString();
+					error = this._ecr.errorCode.ToString() + "!\r\nError code: " + ((int)this._ecr.errorCode).ToString();
 					break;
 				}
-				this.lastErrorState.SetError(text);
+				this.lastErrorState.SetError(error);
 				throw new HardwareErrorException(this.lastErrorState, new Exception("BadCommunicationParameters"));
 			}
-			int num5 = (int)BitConverter.ToInt16(new byte[]
+			int dataBytesLeft = (int)BitConverter.ToInt16(new byte[]
 			{
-				list[8],
-				list[7]
+				received[8],
+				received[7]
 			}, 0);
-			List<byte> list2 = new List<byte>();
-			while (num5 > 0)
+			List<byte> data = new List<byte>();
+			while (dataBytesLeft > 0)
 			{
-				num = this.Connector.ReceiveByte();
-				list.Add((byte)num);
-				list2.Add((byte)num);
-				num5--;
+				lastByte = this.Connector.ReceiveByte();
+				received.Add((byte)lastByte);
+				data.Add((byte)lastByte);
+				dataBytesLeft--;
 			}
-			this._ecr.answer = list2.ToArray();
+			this._ecr.answer = data.ToArray();
 		}
 
 		public override void Disconnect()
@@ -357,11 +357,11 @@ namespace Warehouse.Hardware.Armenia
 
 		public static byte[] PassKeyHashSHA256(string text)
 		{
-			byte[] array = new byte[24];
+			byte[] key = new byte[24];
 			byte[] bytes = Encoding.UTF8.GetBytes(text);
 			SHA256 sha = new SHA256Managed();
-			Array.Copy(sha.ComputeHash(bytes), array, 24);
-			return array;
+			Array.Copy(sha.ComputeHash(bytes), key, 24);
+			return key;
 		}
 
 		private static byte[] PROTOCOL_VERSION = new byte[]
@@ -386,8 +386,8 @@ namespace Warehouse.Hardware.Armenia
 		{
 			public void ReadSessionKey()
 			{
-				string @string = Encoding.UTF8.GetString(TerminalMF2351.Encryption.Decrypt(this.answer, TerminalMF2351.PassKeyHashSHA256(this.adminPassword)));
-				this.key = JsonConvert.DeserializeObject<TerminalMF2351.keyObject>(@string);
+				string json = Encoding.UTF8.GetString(TerminalMF2351.Encryption.Decrypt(this.answer, TerminalMF2351.PassKeyHashSHA256(this.adminPassword)));
+				this.key = JsonConvert.DeserializeObject<TerminalMF2351.keyObject>(json);
 				this.key.keyBytes = Convert.FromBase64String(this.key.key);
 				this.key.key = Encoding.Default.GetString(this.key.keyBytes);
 			}
@@ -399,85 +399,85 @@ namespace Warehouse.Hardware.Armenia
 
 			public byte[] Settings()
 			{
-				TerminalMF2351.settingsObject settingsObject = new TerminalMF2351.settingsObject();
-				settingsObject.password = this.adminPassword;
+				TerminalMF2351.settingsObject settings = new TerminalMF2351.settingsObject();
+				settings.password = this.adminPassword;
 				byte[] key = TerminalMF2351.PassKeyHashSHA256(this.adminPassword);
-				byte[] array = TerminalMF2351.Encryption.Encrypt(settingsObject.ToJson(), key);
-				List<byte> list = new List<byte>();
-				list.AddRange(TerminalMF2351.REQUEST_HEADER);
-				list.Add(1);
-				list.Add(0);
-				byte[] bytes = BitConverter.GetBytes((short)array.Length);
-				list.Add(bytes[1]);
-				list.Add(bytes[0]);
-				list.AddRange(array);
-				return list.ToArray();
+				byte[] encrypted = TerminalMF2351.Encryption.Encrypt(settings.ToJson(), key);
+				List<byte> message = new List<byte>();
+				message.AddRange(TerminalMF2351.REQUEST_HEADER);
+				message.Add(1);
+				message.Add(0);
+				byte[] lengthBytes = BitConverter.GetBytes((short)encrypted.Length);
+				message.Add(lengthBytes[1]);
+				message.Add(lengthBytes[0]);
+				message.AddRange(encrypted);
+				return message.ToArray();
 			}
 
 			public byte[] Login()
 			{
-				TerminalMF2351.loginObject loginObject = new TerminalMF2351.loginObject();
-				loginObject.password = this.adminPassword;
-				loginObject.cashier = this.operatorId;
-				loginObject.pin = Convert.ToInt32(this.password);
+				TerminalMF2351.loginObject login = new TerminalMF2351.loginObject();
+				login.password = this.adminPassword;
+				login.cashier = this.operatorId;
+				login.pin = Convert.ToInt32(this.password);
 				byte[] key = TerminalMF2351.PassKeyHashSHA256(this.adminPassword);
-				byte[] array = TerminalMF2351.Encryption.Encrypt(loginObject.ToJson(), key);
-				List<byte> list = new List<byte>();
-				list.AddRange(TerminalMF2351.REQUEST_HEADER);
-				list.Add(2);
-				list.Add(0);
-				byte[] bytes = BitConverter.GetBytes((short)array.Length);
-				list.Add(bytes[1]);
-				list.Add(bytes[0]);
-				list.AddRange(array);
-				return list.ToArray();
+				byte[] encrypted = TerminalMF2351.Encryption.Encrypt(login.ToJson(), key);
+				List<byte> message = new List<byte>();
+				message.AddRange(TerminalMF2351.REQUEST_HEADER);
+				message.Add(2);
+				message.Add(0);
+				byte[] lengthBytes = BitConverter.GetBytes((short)encrypted.Length);
+				message.Add(lengthBytes[1]);
+				message.Add(lengthBytes[0]);
+				message.AddRange(encrypted);
+				return message.ToArray();
 			}
 
 			public byte[] Logout()
 			{
-				TerminalMF2351.logoutObject logoutObject = new TerminalMF2351.logoutObject();
-				logoutObject.seq = this.seq++;
+				TerminalMF2351.logoutObject logout = new TerminalMF2351.logoutObject();
+				logout.seq = this.seq++;
 				byte[] keyBytes = this.key.keyBytes;
-				byte[] array = TerminalMF2351.Encryption.Encrypt(logoutObject.ToJson(), keyBytes);
-				List<byte> list = new List<byte>();
-				list.AddRange(TerminalMF2351.REQUEST_HEADER);
-				list.Add(3);
-				list.Add(0);
-				byte[] bytes = BitConverter.GetBytes((short)array.Length);
-				list.Add(bytes[1]);
-				list.Add(bytes[0]);
-				list.AddRange(array);
-				return list.ToArray();
+				byte[] encrypted = TerminalMF2351.Encryption.Encrypt(logout.ToJson(), keyBytes);
+				List<byte> message = new List<byte>();
+				message.AddRange(TerminalMF2351.REQUEST_HEADER);
+				message.Add(3);
+				message.Add(0);
+				byte[] lengthBytes = BitConverter.GetBytes((short)encrypted.Length);
+				message.Add(lengthBytes[1]);
+				message.Add(lengthBytes[0]);
+				message.AddRange(encrypted);
+				return message.ToArray();
 			}
 
 			public byte[] Receipt(TerminalMF2351.receiptObject receipt)
 			{
 				byte[] keyBytes = this.key.keyBytes;
-				byte[] array = TerminalMF2351.Encryption.Encrypt(receipt.ToJson(), keyBytes);
-				List<byte> list = new List<byte>();
-				list.AddRange(TerminalMF2351.REQUEST_HEADER);
-				list.Add(4);
-				list.Add(0);
-				byte[] bytes = BitConverter.GetBytes((short)array.Length);
-				list.Add(bytes[1]);
-				list.Add(bytes[0]);
-				list.AddRange(array);
-				return list.ToArray();
+				byte[] encrypted = TerminalMF2351.Encryption.Encrypt(receipt.ToJson(), keyBytes);
+				List<byte> message = new List<byte>();
+				message.AddRange(TerminalMF2351.REQUEST_HEADER);
+				message.Add(4);
+				message.Add(0);
+				byte[] lengthBytes = BitConverter.GetBytes((short)encrypted.Length);
+				message.Add(lengthBytes[1]);
+				message.Add(lengthBytes[0]);
+				message.AddRange(encrypted);
+				return message.ToArray();
 			}
 
 			public byte[] LongToBCD(string value, int? arrayLengthNullable)
 			{
-				int num = arrayLengthNullable.GetValueOrDefault();
-				if (num == 0)
+				int arrayLength = arrayLengthNullable.GetValueOrDefault();
+				if (arrayLength == 0)
 				{
-					num = (int)Math.Ceiling((decimal)(value.Length + 1) / 2m);
+					arrayLength = (int)Math.Ceiling((decimal)(value.Length + 1) / 2m);
 				}
-				long num2;
-				if (!long.TryParse(value, out num2))
+				long number;
+				if (!long.TryParse(value, out number))
 				{
 					return Array.Empty<byte>();
 				}
-				return this.LongToBCD(num2, num);
+				return this.LongToBCD(number, arrayLength);
 			}
 
 			public byte[] LongToBCD(long value)
@@ -500,14 +500,14 @@ namespace Warehouse.Hardware.Armenia
 
 			public static long BCDToLong(ICollection<byte> bcdBytes)
 			{
-				long num = 0;
+				long result = 0;
 				foreach (byte b in bcdBytes)
 				{
-					num *= 100;
-					num += 10 * (int)(b >> 4);
-					num += (int)(b & 15);
+					result *= 100;
+					result += 10 * (b >> 4);
+					result += (b & 15);
 				}
-				return num;
+				return result;
 			}
 
 			public string password;
@@ -670,21 +670,20 @@ namespace Warehouse.Hardware.Armenia
 				tripleDES.Mode = CipherMode.ECB;
 				tripleDES.Padding = PaddingMode.PKCS7;
 				tripleDES.Key = key;
-				byte[] array = tripleDES.CreateEncryptor().TransformFinalBlock(bytes, 0, bytes.Length);
+				byte[] encrypted = tripleDES.CreateEncryptor().TransformFinalBlock(bytes, 0, bytes.Length);
 				tripleDES.Clear();
-				return array;
+				return encrypted;
 			}
 
 			public static byte[] Decrypt(byte[] input, byte[] key)
 			{
-				byte[] array = input;
 				TripleDES tripleDES = new TripleDESCryptoServiceProvider();
 				tripleDES.Key = key;
 				tripleDES.Mode = CipherMode.ECB;
 				tripleDES.Padding = PaddingMode.PKCS7;
-				byte[] array2 = tripleDES.CreateDecryptor().TransformFinalBlock(array, 0, array.Length);
+				byte[] decrypted = tripleDES.CreateDecryptor().TransformFinalBlock(input, 0, input.Length);
 				tripleDES.Clear();
-				return array2;
+				return decrypted;
 			}
 		}
 	}
