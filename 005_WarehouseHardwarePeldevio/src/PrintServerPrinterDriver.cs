@@ -53,7 +53,7 @@ namespace Warehouse.Hardware.Peldevio
 
         protected double Balance;
 
-        private bool keyValuePair;
+        private bool hasKeyValues;
 
         public override SerializableDictionary<string, object> GetAttributes()
         {
@@ -67,12 +67,10 @@ namespace Warehouse.Hardware.Peldevio
 
         public override DeviceInfo[] GetSupportedDevices()
         {
-            DeviceInfo[] devices = new DeviceInfo[]
+            return new DeviceInfo[]
                                    {
                                        new DeviceInfo("SyneVik", "Print Server"),
                                    };
-
-            return devices;
         }
 
         public override void Connect(ConnectParametersCollection parameters)
@@ -104,7 +102,7 @@ namespace Warehouse.Hardware.Peldevio
         public override void PrintKeyValueNonFiscal(string key, string value, string separator)
         {
             receipt.keyValues.Add(new KeyValuePair<string, string>(key, value));
-            keyValuePair = true;
+            hasKeyValues = true;
         }
 
         public override void GetPaymentName(BasePaymentType method, out string value)
@@ -184,7 +182,7 @@ namespace Warehouse.Hardware.Peldevio
         {
             StringBuilder receiptCommand = new StringBuilder();
 
-            if (keyValuePair)
+            if (hasKeyValues)
             {
                 receiptCommand.AppendFormat("PrintServer-Server0{0}:KV{1}{2}{1}{3}",
                     LogicalAddress,
@@ -240,7 +238,7 @@ namespace Warehouse.Hardware.Peldevio
             Balance = 0;
             receipt.ItemList.Clear();  
             receipt.keyValues.Clear();
-            keyValuePair = false;
+            hasKeyValues = false;
         }
 
         public override void OpenFiscal()
