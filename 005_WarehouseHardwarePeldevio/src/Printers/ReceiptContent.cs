@@ -206,40 +206,40 @@ public class ReceiptContent {
 			}
 
 			if (Regex.IsMatch(outputText, "<AddHours>", RegexOptions.IgnoreCase)) {
-				int.TryParse(Regex.Replace(outputText, "<AddHours>", string.Empty, RegexOptions.IgnoreCase), out var _addHours);
-				AddHours = _addHours;
+				int.TryParse(Regex.Replace(outputText, "<AddHours>", string.Empty, RegexOptions.IgnoreCase), out var addHours);
+				AddHours = addHours;
 				return string.Empty;
 			}
 
 			if (IsKitchenReceipt && !string.IsNullOrWhiteSpace(Location)) {
 				if (KitchenTables.Count > 0 || IgnoreKitchenTables.Count > 0) {
-					if (Business.Entities.Location.Cache.GetByName2(Location) is {} _location){
-						if (KitchenTables.Count > 0 && !KitchenTables.Contains(_location.Code)){
+					if (Business.Entities.Location.Cache.GetByName2(Location) is {} location){
+						if (KitchenTables.Count > 0 && !KitchenTables.Contains(location.Code)){
 							return string.Empty;
 						}
 
-						if (IgnoreKitchenTables.Count > 0 && IgnoreKitchenTables.Contains(_location.Code)){
+						if (IgnoreKitchenTables.Count > 0 && IgnoreKitchenTables.Contains(location.Code)){
 							return string.Empty;
 						}
 					}
 				}
 			}
 
-			DateTime _opDT;
+			DateTime operationDate;
 			if (IsKitchenReceipt) {
-				_opDT = BusinessDomain.Now;
+				operationDate = BusinessDomain.Now;
 			}
 			else {
-				_opDT = OperationDatTime ?? BusinessDomain.Now;
+				operationDate = OperationDatTime ?? BusinessDomain.Now;
 			}
-			var _dateTime = _opDT.AddHours(AddHours);
-			outputText = Regex.Replace(outputText, "<DateTime>", _dateTime.ToString(CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
-			outputText = Regex.Replace(outputText, "<Date>", _dateTime.ToShortDateString(), RegexOptions.IgnoreCase);
-			outputText = Regex.Replace(outputText, "<Time>", _dateTime.ToShortTimeString(), RegexOptions.IgnoreCase);
-			outputText = Regex.Replace(outputText, "<Day>", _dateTime.Day.ToString(), RegexOptions.IgnoreCase);
-			outputText = Regex.Replace(outputText, "<DayOfWeek>", _dateTime.DayOfWeek.ToString(), RegexOptions.IgnoreCase);
-			outputText = Regex.Replace(outputText, "<Hour>", _dateTime.Hour.ToString(), RegexOptions.IgnoreCase);
-			outputText = Regex.Replace(outputText, "<Minute>", _dateTime.Minute.ToString(), RegexOptions.IgnoreCase);
+			var dateTime = operationDate.AddHours(AddHours);
+			outputText = Regex.Replace(outputText, "<DateTime>", dateTime.ToString(CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
+			outputText = Regex.Replace(outputText, "<Date>", dateTime.ToShortDateString(), RegexOptions.IgnoreCase);
+			outputText = Regex.Replace(outputText, "<Time>", dateTime.ToShortTimeString(), RegexOptions.IgnoreCase);
+			outputText = Regex.Replace(outputText, "<Day>", dateTime.Day.ToString(), RegexOptions.IgnoreCase);
+			outputText = Regex.Replace(outputText, "<DayOfWeek>", dateTime.DayOfWeek.ToString(), RegexOptions.IgnoreCase);
+			outputText = Regex.Replace(outputText, "<Hour>", dateTime.Hour.ToString(), RegexOptions.IgnoreCase);
+			outputText = Regex.Replace(outputText, "<Minute>", dateTime.Minute.ToString(), RegexOptions.IgnoreCase);
 			outputText = Regex.Replace(outputText, "<LocalDate>", DateTime.Now.ToShortDateString(), RegexOptions.IgnoreCase);
 			outputText = Regex.Replace(outputText, "<LocalTime>", DateTime.Now.ToShortTimeString(), RegexOptions.IgnoreCase);
 			outputText = Regex.Replace(outputText, "<LocalDateTime>", DateTime.Now.ToString(CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
@@ -265,9 +265,9 @@ public class ReceiptContent {
 			}
 
 			if (Regex.IsMatch(outputText, "<DocumentCounter>",RegexOptions.IgnoreCase)){
-				object obj_trxCount;
+				object lastDocumentBeforeToday;
 
-				obj_trxCount = BusinessDomain.DataAccessProvider.ExecuteScalar(
+				lastDocumentBeforeToday = BusinessDomain.DataAccessProvider.ExecuteScalar(
 					@"SELECT Acct FROM operations LEFT JOIN objects ON objects.ID = operations.ObjectID
                                         WHERE
                                         operations.opertype = 2
@@ -278,12 +278,12 @@ public class ReceiptContent {
 					new DbParam("location", Location));
 
 				try {
-					obj_trxCount ??= "0";
+					lastDocumentBeforeToday ??= "0";
 
-					int.TryParse(obj_trxCount.ToString(), out var _lastKitchen);
-					int.TryParse(ReceiptCode, out var _currentKitchen);
+					int.TryParse(lastDocumentBeforeToday.ToString(), out var lastDocument);
+					int.TryParse(ReceiptCode, out var currentDocument);
 
-					KitchenCounter = _currentKitchen - _lastKitchen;
+					KitchenCounter = currentDocument - lastDocument;
 				}
 				catch {
 					KitchenCounter = 1;
@@ -316,11 +316,11 @@ public class ReceiptContent {
 				outputText = Regex.Replace(outputText, "<TableGroup>", string.Empty, RegexOptions.IgnoreCase);
 			}
 			else if (Regex.IsMatch(outputText, "<Table", RegexOptions.IgnoreCase)) {
-				var _location = Business.Entities.Location.Cache.GetByName2(Location);
+				var location = Business.Entities.Location.Cache.GetByName2(Location);
 
 				outputText = Regex.Replace(outputText, "<Table>", Location, RegexOptions.IgnoreCase);
-				outputText = Regex.Replace(outputText, "<TableCode>", _location?.Code ?? string.Empty, RegexOptions.IgnoreCase);
-				outputText = Regex.Replace(outputText, "<TableGroup>", _location?.GroupName ?? string.Empty, RegexOptions.IgnoreCase);
+				outputText = Regex.Replace(outputText, "<TableCode>", location?.Code ?? string.Empty, RegexOptions.IgnoreCase);
+				outputText = Regex.Replace(outputText, "<TableGroup>", location?.GroupName ?? string.Empty, RegexOptions.IgnoreCase);
 			}
 
 			if (Partner == null!) {
@@ -358,8 +358,7 @@ public class ReceiptContent {
 			if (Regex.IsMatch(outputText, "<CurrencyPriceName>", RegexOptions.IgnoreCase|RegexOptions.Compiled)) {
 				outputText = Regex.Replace(outputText, "<CurrencyPriceName>", string.Empty, RegexOptions.IgnoreCase|RegexOptions.Compiled);
 				CurrencyPriceName = outputText.Trim();
-				var _currency = Currency.Cache.GetByName(CurrencyPriceName);
-				CurrencyPrice = _currency;
+				CurrencyPrice = Currency.Cache.GetByName(CurrencyPriceName);
 				return string.Empty;
 			}
 
@@ -427,9 +426,9 @@ public class ReceiptContent {
 				outputText = Regex.Replace(outputText, "<TotalNet>", Currency.ToString(TotalNet / CurrencyPrice.ExchangeRate), RegexOptions.IgnoreCase);
 				outputText = Regex.Replace(outputText, "<TotalFull>", Currency.ToString(TotalFull / CurrencyPrice.ExchangeRate), RegexOptions.IgnoreCase);
 
-				var _currs = CurrenciesProvider?.Invoke() ?? Currency.GetAll();
+				var currencies = CurrenciesProvider?.Invoke() ?? Currency.GetAll();
 
-				foreach (var c in _currs){
+				foreach (var c in currencies){
 					if (outputText.Contains("<" + c.Name + ">")) {
 						// Currency
 						var cText = Currency.ToString(Total / c.ExchangeRate);
@@ -509,41 +508,41 @@ public class ReceiptContent {
 			}
 
 			if (Regex.IsMatch(outputText, "<Calc")) {
-				var _parser = new MwoParser('.');
+				var parser = new MwoParser('.');
 				if (Regex.IsMatch(outputText, "<Calc>", RegexOptions.IgnoreCase)) {
 					outputText = Regex.Replace(outputText, "<Calc>", "{", RegexOptions.IgnoreCase);
 					outputText = Regex.Replace(outputText, "</Calc>", "}", RegexOptions.IgnoreCase);
-					outputText = _parser.Parse(outputText);
+					outputText = parser.Parse(outputText);
 				}
 
 				if (Regex.IsMatch(outputText, "<CalcPrice>", RegexOptions.IgnoreCase)) {
 					outputText = Regex.Replace(outputText, "<CalcPrice>", "<CalcPrice>{", RegexOptions.IgnoreCase);
 					outputText = Regex.Replace(outputText, "</CalcPrice>", "}</CalcPrice>", RegexOptions.IgnoreCase);
-					outputText = _parser.Parse(outputText);
+					outputText = parser.Parse(outputText);
 					outputText = Regex.Replace(outputText, "<CalcPrice>", "{round(", RegexOptions.IgnoreCase);
-					var _currencyPrecision = BusinessDomain.AppConfiguration.CurrencyPrecision switch {
+					var currencyPrecision = BusinessDomain.AppConfiguration.CurrencyPrecision switch {
 						-10 => 10,
 						-11 => 10,
 						-12 => 10,
 						_ => (double)BusinessDomain.AppConfiguration.CurrencyPrecision,
 					};
-					outputText = Regex.Replace(outputText, "</CalcPrice>", "," + _currencyPrecision + ")}", RegexOptions.IgnoreCase);
-					outputText = _parser.Parse(outputText);
+					outputText = Regex.Replace(outputText, "</CalcPrice>", "," + currencyPrecision + ")}", RegexOptions.IgnoreCase);
+					outputText = parser.Parse(outputText);
 				}
 
 				if (Regex.IsMatch(outputText, "<CalcQtty>", RegexOptions.IgnoreCase)) {
 					outputText = Regex.Replace(outputText, "<CalcQtty>", "<CalcQtty>{", RegexOptions.IgnoreCase);
 					outputText = Regex.Replace(outputText, "</CalcQtty>", "}</CalcQtty>", RegexOptions.IgnoreCase);
-					outputText = _parser.Parse(outputText);
+					outputText = parser.Parse(outputText);
 					outputText = Regex.Replace(outputText, "<CalcQtty>", "{round(", RegexOptions.IgnoreCase);
 					outputText = Regex.Replace(outputText, "</CalcQtty>", ",(" + BusinessDomain.AppConfiguration.QuantityPrecision + "))}", RegexOptions.IgnoreCase);
-					outputText = _parser.Parse(outputText);
+					outputText = parser.Parse(outputText);
 				}
 
 				if (Regex.IsMatch(outputText, "<CalcDate>", RegexOptions.IgnoreCase)) {
 					outputText = Regex.Replace(outputText, "<CalcDate>", string.Empty, RegexOptions.IgnoreCase);
 					outputText = Regex.Replace(outputText, "</CalcDate>", string.Empty, RegexOptions.IgnoreCase);
-					outputText = _parser.Parse(outputText);
+					outputText = parser.Parse(outputText);
 				}
 			}
 
@@ -556,13 +555,13 @@ public class ReceiptContent {
 			}
 
 			if (Regex.IsMatch(outputText, "<KickDrawer>", RegexOptions.IgnoreCase)) {
-				var _result = new StringBuilder();
+				var drawerCommand = new StringBuilder();
 				foreach (var c in CmdCashDrawer.Split(',')) {
 					if (byte.TryParse(c, out var r)) {
-						_result.Append((char) r);
+						drawerCommand.Append((char) r);
 					}
 
-					outputText = _result.ToString();
+					outputText = drawerCommand.ToString();
 				}
 			}
 
@@ -723,13 +722,13 @@ public class ReceiptContent {
 			return str;
 		}
 
-		var createRegexObject = new Regex("<Chr(?<word>\\w+)>", RegexOptions.IgnoreCase);
+		var chrTag = new Regex("<Chr(?<word>\\w+)>", RegexOptions.IgnoreCase);
 
-		foreach (Match m in createRegexObject.Matches(str)) {
-			byte helper = Convert.ToByte(m.Groups["word"].ToString(), 16);
-			StringBuilder doubleString = new StringBuilder();
-			doubleString.Append((char) helper);
-			str = Regex.Replace(str, m.Value, doubleString.ToString(), RegexOptions.IgnoreCase|RegexOptions.Compiled);
+		foreach (Match m in chrTag.Matches(str)) {
+			byte charCode = Convert.ToByte(m.Groups["word"].ToString(), 16);
+			StringBuilder replacement = new StringBuilder();
+			replacement.Append((char) charCode);
+			str = Regex.Replace(str, m.Value, replacement.ToString(), RegexOptions.IgnoreCase|RegexOptions.Compiled);
 		}
 
 		return str;
