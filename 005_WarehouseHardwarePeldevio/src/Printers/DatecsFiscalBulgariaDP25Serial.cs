@@ -16,18 +16,18 @@ public class DatecsFiscalBulgariaDP25Serial : DatecsFiscalStatus6BGBase<Warehous
 {
 	public override SerializableDictionary<string, object> GetAttributes()
 	{
-		SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
-		serializableDictionary.Add("USES_SERIAL_PORT", true);
-		serializableDictionary.Add("USES_PASSWORD", true);
-		serializableDictionary.Add("DEFAULT_PASSWORD", "1");
-		serializableDictionary.Add("USES_BAUD_RATE", true);
-		serializableDictionary.Add("DEFAULT_BAUD_RATE", 38400);
-		serializableDictionary.Add("USES_ENCODING", true);
-		serializableDictionary.Add("DEFAULT_ENCODING", 1251);
-		serializableDictionary.Add("DEVICE_TEST_ON_CONNECT", true);
-		serializableDictionary.Add("USES_HEADER_AND_FOOTER", true);
-		serializableDictionary.Add("USES_ITEMS_DETAILS", true);
-		return serializableDictionary;
+		SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
+		attributes.Add("USES_SERIAL_PORT", true);
+		attributes.Add("USES_PASSWORD", true);
+		attributes.Add("DEFAULT_PASSWORD", "1");
+		attributes.Add("USES_BAUD_RATE", true);
+		attributes.Add("DEFAULT_BAUD_RATE", 38400);
+		attributes.Add("USES_ENCODING", true);
+		attributes.Add("DEFAULT_ENCODING", 1251);
+		attributes.Add("DEVICE_TEST_ON_CONNECT", true);
+		attributes.Add("USES_HEADER_AND_FOOTER", true);
+		attributes.Add("USES_ITEMS_DETAILS", true);
+		return attributes;
 	}
 
 	public override DeviceInfo[] GetSupportedDevices()
@@ -69,7 +69,7 @@ public class DatecsFiscalBulgariaDP25Serial : DatecsFiscalStatus6BGBase<Warehous
 
 	protected override void PlayMusic(string s)
 	{
-		bool dEBUG_DEVICES = DriverHelper.DEBUG_DEVICES;
+		bool debugDevices = DriverHelper.DEBUG_DEVICES;
 		DriverHelper.DEBUG_DEVICES = false;
 		try
 		{
@@ -89,7 +89,7 @@ public class DatecsFiscalBulgariaDP25Serial : DatecsFiscalStatus6BGBase<Warehous
 		}
 		finally
 		{
-			DriverHelper.DEBUG_DEVICES = dEBUG_DEVICES;
+			DriverHelper.DEBUG_DEVICES = debugDevices;
 		}
 	}
 }

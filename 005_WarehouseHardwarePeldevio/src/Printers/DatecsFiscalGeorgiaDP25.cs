@@ -17,17 +17,17 @@ public class DatecsFiscalGeorgiaDP25 : DatecsFiscalStatus8PrinterBase<Warehouse.
 {
 	public override SerializableDictionary<string, object> GetAttributes()
 	{
-		SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
-		serializableDictionary.Add("USES_SERIAL_PORT", true);
-		serializableDictionary.Add("USES_PASSWORD", true);
-		serializableDictionary.Add("DEFAULT_PASSWORD", "1");
-		serializableDictionary.Add("USES_BAUD_RATE", true);
-		serializableDictionary.Add("DEFAULT_BAUD_RATE", 115200);
-		serializableDictionary.Add("USES_ENCODING", true);
-		serializableDictionary.Add("DEFAULT_ENCODING", 1251);
-		serializableDictionary.Add("DEVICE_TEST_ON_CONNECT", true);
-		serializableDictionary.Add("USES_HEADER_AND_FOOTER", true);
-		return serializableDictionary;
+		SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
+		attributes.Add("USES_SERIAL_PORT", true);
+		attributes.Add("USES_PASSWORD", true);
+		attributes.Add("DEFAULT_PASSWORD", "1");
+		attributes.Add("USES_BAUD_RATE", true);
+		attributes.Add("DEFAULT_BAUD_RATE", 115200);
+		attributes.Add("USES_ENCODING", true);
+		attributes.Add("DEFAULT_ENCODING", 1251);
+		attributes.Add("DEVICE_TEST_ON_CONNECT", true);
+		attributes.Add("USES_HEADER_AND_FOOTER", true);
+		return attributes;
 	}
 
 	public override DeviceInfo[] GetSupportedDevices()
@@ -105,9 +105,9 @@ public class DatecsFiscalGeorgiaDP25 : DatecsFiscalStatus8PrinterBase<Warehouse.
 		}
 		itemName = Str.FilterControlCharacters(itemName);
 		itemName = Str.Trim(itemName, itemNameCharsPerLine);
-		StringBuilder stringBuilder = new StringBuilder(itemName);
-		stringBuilder.Append("\t");
-		stringBuilder.Append(TaxGroupToString(taxGroup));
+		StringBuilder text = new StringBuilder(itemName);
+		text.Append("\t");
+		text.Append(TaxGroupToString(taxGroup));
 		NumberFormatInfo provider = new NumberFormatInfo
 		{
 			NumberDecimalSeparator = priceDecimalSeparator,
@@ -115,28 +115,28 @@ public class DatecsFiscalGeorgiaDP25 : DatecsFiscalStatus8PrinterBase<Warehouse.
 		};
 		price = Math.Round(price, 2, MidpointRounding.AwayFromZero);
 		price = Math.Min(price, maxItemPrice);
-		stringBuilder.Append("\t");
-		stringBuilder.Append(price.ToString("F2", provider));
+		text.Append("\t");
+		text.Append(price.ToString("F2", provider));
 		quantity = Math.Round(quantity, 3, MidpointRounding.AwayFromZero);
 		quantity = Math.Min(quantity, maxItemQuantity);
 		quantity = Math.Max(quantity, 0.0);
 		provider.NumberDecimalSeparator = quantityDecimalSeparator;
-		stringBuilder.Append("\t");
-		stringBuilder.Append(quantity.ToString("F3", provider));
+		text.Append("\t");
+		text.Append(quantity.ToString("F3", provider));
 		extraPercent = Math.Round(extraPercent, 2, MidpointRounding.AwayFromZero);
 		extraPercent = Math.Min(extraPercent, 99.99);
 		extraPercent = Math.Max(extraPercent, -99.99);
 		if (!Number.IsZero(extraPercent))
 		{
 			provider.NumberDecimalSeparator = priceDecimalSeparator;
-			stringBuilder.AppendFormat("\t{0}\t{1}", (extraPercent > 0.0) ? "1" : "2", Math.Abs(extraPercent).ToString("F2", provider));
+			text.AppendFormat("\t{0}\t{1}", (extraPercent > 0.0) ? "1" : "2", Math.Abs(extraPercent).ToString("F2", provider));
 		}
 		else
 		{
-			stringBuilder.Append("\t\t");
+			text.Append("\t\t");
 		}
-		stringBuilder.Append("\t1\t");
+		text.Append("\t1\t");
 		IncrementBalance(quantity, price, extraPercent);
-		SendMessage(49, GetTextBytes(stringBuilder.ToString()));
+		SendMessage(CommandCodes.AddItem, GetTextBytes(text.ToString()));
 	}
 }

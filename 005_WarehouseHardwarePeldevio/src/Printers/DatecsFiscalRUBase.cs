@@ -18,27 +18,26 @@ public abstract class DatecsFiscalRUBase<TCon> : DatecsFiscalStatus8PrinterBase<
 	{
 		GetStatus();
 		SendMessage(57, GetTextBytes("2\t\t"));
-		StringBuilder stringBuilder = new StringBuilder();
+		StringBuilder text = new StringBuilder();
 		if (!string.IsNullOrWhiteSpace(openFiscalParameters))
 		{
-			int value = (openFiscalParameters.Contains("@") ? 1 : 0);
-			stringBuilder.Append(value);
-			stringBuilder.Append("\t");
-			stringBuilder.Append("");
-			stringBuilder.Append("\t");
-			SendMessage(57, GetTextBytes(stringBuilder.ToString()));
+			text.Append(openFiscalParameters.Contains("@") ? 1 : 0);
+			text.Append("\t");
+			text.Append("");
+			text.Append("\t");
+			SendMessage(57, GetTextBytes(text.ToString()));
 		}
-		stringBuilder.Clear();
-		stringBuilder.Append("1");
-		stringBuilder.Append("\t");
-		stringBuilder.Append(operatorPassword);
-		stringBuilder.Append("\t");
-		stringBuilder.Append("1");
-		stringBuilder.Append("\t");
-		stringBuilder.Append(GetOperationTypeString());
-		stringBuilder.Append("\t");
-		stringBuilder.Append("\t");
-		SendMessage(48, GetTextBytes(stringBuilder.ToString()));
+		text.Clear();
+		text.Append("1");
+		text.Append("\t");
+		text.Append(operatorPassword);
+		text.Append("\t");
+		text.Append("1");
+		text.Append("\t");
+		text.Append(GetOperationTypeString());
+		text.Append("\t");
+		text.Append("\t");
+		SendMessage(CommandCodes.OpenFiscal, GetTextBytes(text.ToString()));
 		balance = 0.0;
 	}
 
@@ -47,24 +46,22 @@ public abstract class DatecsFiscalRUBase<TCon> : DatecsFiscalStatus8PrinterBase<
 		if (!shiftIsOpen.HasValue)
 		{
 			SendMessage(77, Array.Empty<byte>());
-			string[] array = defaultEnc.GetString(receivedArguments).Split('\t');
-			shiftIsOpen = array[1] == "1";
+			string[] fields = defaultEnc.GetString(receivedArguments).Split('\t');
+			shiftIsOpen = fields[1] == "1";
 		}
-		bool? flag = shiftIsOpen;
-		bool flag2 = false;
-		if (flag.GetValueOrDefault() == flag2 && flag.HasValue)
+		if (shiftIsOpen == false)
 		{
-			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.Append("1");
-			stringBuilder.Append("\t");
-			stringBuilder.Append(operatorPassword);
-			stringBuilder.Append("\t");
-			stringBuilder.Append("1");
-			stringBuilder.Append("\t");
-			stringBuilder.Append("4");
-			stringBuilder.Append("\t");
-			stringBuilder.Append("\t");
-			SendMessage(48, GetTextBytes(stringBuilder.ToString()));
+			StringBuilder text = new StringBuilder();
+			text.Append("1");
+			text.Append("\t");
+			text.Append(operatorPassword);
+			text.Append("\t");
+			text.Append("1");
+			text.Append("\t");
+			text.Append("4");
+			text.Append("\t");
+			text.Append("\t");
+			SendMessage(CommandCodes.OpenFiscal, GetTextBytes(text.ToString()));
 			shiftIsOpen = true;
 		}
 	}
@@ -92,7 +89,7 @@ public abstract class DatecsFiscalRUBase<TCon> : DatecsFiscalStatus8PrinterBase<
 		}
 		else if (lastErrorState.CheckInformation("NonFiscalCheckOpen"))
 		{
-			SendMessage(39, Array.Empty<byte>());
+			SendMessage(CommandCodes.CloseNonFiscal, Array.Empty<byte>());
 		}
 		if (Block24h())
 		{
@@ -111,7 +108,7 @@ public abstract class DatecsFiscalRUBase<TCon> : DatecsFiscalStatus8PrinterBase<
 	public override void OpenCashDrawer()
 	{
 		GetStatus();
-		SendMessage(106, GetTextBytes("\t"));
+		SendMessage(CommandCodes.OpenDrawer, GetTextBytes("\t"));
 	}
 
 	public override List<DeviceCommands> SupportedCommands

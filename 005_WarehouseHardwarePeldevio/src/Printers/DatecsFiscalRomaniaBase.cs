@@ -24,18 +24,18 @@ public abstract class DatecsFiscalRomaniaBase<TCon> : DatecsFiscalStatus8Printer
 	public override void OpenFiscal()
 	{
 		GetStatus();
-		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.Append("1");
-		stringBuilder.Append("\t");
-		stringBuilder.Append(operatorPassword.PadLeft(4, '0'));
-		stringBuilder.Append("\t");
-		stringBuilder.Append("1");
-		stringBuilder.Append("\t");
-		stringBuilder.Append((openFiscalParameters == "") ? "" : "I");
-		stringBuilder.Append("\t");
-		stringBuilder.Append((openFiscalParameters == "") ? "" : openFiscalParameters);
-		stringBuilder.Append("\t");
-		SendMessage(48, GetTextBytes(stringBuilder.ToString()));
+		StringBuilder text = new StringBuilder();
+		text.Append("1");
+		text.Append("\t");
+		text.Append(operatorPassword.PadLeft(4, '0'));
+		text.Append("\t");
+		text.Append("1");
+		text.Append("\t");
+		text.Append((openFiscalParameters == "") ? "" : "I");
+		text.Append("\t");
+		text.Append((openFiscalParameters == "") ? "" : openFiscalParameters);
+		text.Append("\t");
+		SendMessage(CommandCodes.OpenFiscal, GetTextBytes(text.ToString()));
 		balance = 0.0;
 	}
 
@@ -60,9 +60,9 @@ public abstract class DatecsFiscalRomaniaBase<TCon> : DatecsFiscalStatus8Printer
 		}
 		itemName = Str.FilterControlCharacters(itemName);
 		itemName = Str.Trim(itemName, itemNameCharsPerLine);
-		StringBuilder stringBuilder = new StringBuilder(itemName);
-		stringBuilder.Append("\t");
-		stringBuilder.Append(TaxGroupToString(taxGroup));
+		StringBuilder text = new StringBuilder(itemName);
+		text.Append("\t");
+		text.Append(TaxGroupToString(taxGroup));
 		NumberFormatInfo nFI = new NumberFormatInfo
 		{
 			NumberDecimalSeparator = priceDecimalSeparator,
@@ -70,31 +70,31 @@ public abstract class DatecsFiscalRomaniaBase<TCon> : DatecsFiscalStatus8Printer
 		};
 		price = Math.Round(price, 2, MidpointRounding.AwayFromZero);
 		price = Math.Min(price, maxItemPrice);
-		stringBuilder.Append("\t");
-		stringBuilder.Append(price.ToString("F2", nFI));
+		text.Append("\t");
+		text.Append(price.ToString("F2", nFI));
 		quantity = Math.Round(quantity, 3, MidpointRounding.AwayFromZero);
 		quantity = Math.Min(quantity, maxItemQuantity);
 		quantity = Math.Max(quantity, 0.0);
 		nFI.NumberDecimalSeparator = quantityDecimalSeparator;
-		stringBuilder.Append("\t");
-		stringBuilder.Append(quantity.ToString("F3", nFI));
+		text.Append("\t");
+		text.Append(quantity.ToString("F3", nFI));
 		extraPercent = Math.Round(extraPercent, 2, MidpointRounding.AwayFromZero);
 		extraPercent = Math.Min(extraPercent, 99.99);
 		extraPercent = Math.Max(extraPercent, -99.99);
 		if (!Number.IsZero(extraPercent))
 		{
 			nFI.NumberDecimalSeparator = priceDecimalSeparator;
-			stringBuilder.AppendFormat("\t{0}\t{1}", (extraPercent > 0.0) ? "1" : "2", Math.Abs(extraPercent).ToString("F2", nFI));
+			text.AppendFormat("\t{0}\t{1}", (extraPercent > 0.0) ? "1" : "2", Math.Abs(extraPercent).ToString("F2", nFI));
 		}
 		else
 		{
-			stringBuilder.Append("\t\t");
+			text.Append("\t\t");
 		}
-		stringBuilder.Append("\t0\t");
-		stringBuilder.Append(string.IsNullOrWhiteSpace(measUnit) ? "buc" : new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(measUnit, 6))));
-		stringBuilder.Append("\t");
+		text.Append("\t0\t");
+		text.Append(string.IsNullOrWhiteSpace(measUnit) ? "buc" : new string(measUnit.Take(6).ToArray()));
+		text.Append("\t");
 		IncrementBalance(quantity, price, extraPercent);
-		SendMessage(49, GetTextBytes(stringBuilder.ToString()));
+		SendMessage(CommandCodes.AddItem, GetTextBytes(text.ToString()));
 	}
 
 	protected override string TaxGroupToString(FiscalPrinterTaxGroup group)

@@ -12,20 +12,20 @@ public class DatecsFiscalRomaniaDP25Ethernet : DatecsFiscalRomaniaBase<Warehouse
 {
 	public override SerializableDictionary<string, object> GetAttributes()
 	{
-		SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
-		serializableDictionary.Add("USES_NETWORK_ADDRESS", true);
-		serializableDictionary.Add("USES_NETWORK_PORT", true);
-		serializableDictionary.Add("USES_PASSWORD", true);
-		serializableDictionary.Add("DEFAULT_PASSWORD", "1");
-		serializableDictionary.Add("USES_ENCODING", true);
-		serializableDictionary.Add("USES_CHARS_IN_LINE", true);
-		serializableDictionary.Add("DEFAULT_NETWORK_PORT", 3999);
-		serializableDictionary.Add("DEFAULT_NETWORK_ADDRESS", "192.168.63.181");
-		serializableDictionary.Add("DEFAULT_CHARS_IN_LINE", 42);
-		serializableDictionary.Add("DEFAULT_ENCODING", 1251);
-		serializableDictionary.Add("DEVICE_TEST_ON_CONNECT", true);
-		serializableDictionary.Add("REQUIRES_LICENSE", true);
-		return serializableDictionary;
+		SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
+		attributes.Add("USES_NETWORK_ADDRESS", true);
+		attributes.Add("USES_NETWORK_PORT", true);
+		attributes.Add("USES_PASSWORD", true);
+		attributes.Add("DEFAULT_PASSWORD", "1");
+		attributes.Add("USES_ENCODING", true);
+		attributes.Add("USES_CHARS_IN_LINE", true);
+		attributes.Add("DEFAULT_NETWORK_PORT", 3999);
+		attributes.Add("DEFAULT_NETWORK_ADDRESS", "192.168.63.181");
+		attributes.Add("DEFAULT_CHARS_IN_LINE", 42);
+		attributes.Add("DEFAULT_ENCODING", 1251);
+		attributes.Add("DEVICE_TEST_ON_CONNECT", true);
+		attributes.Add("REQUIRES_LICENSE", true);
+		return attributes;
 	}
 
 	public override DeviceInfo[] GetSupportedDevices()

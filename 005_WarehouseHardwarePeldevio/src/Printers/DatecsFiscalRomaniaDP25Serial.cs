@@ -12,18 +12,18 @@ public class DatecsFiscalRomaniaDP25Serial : DatecsFiscalRomaniaBase<Warehouse.H
 {
 	public override SerializableDictionary<string, object> GetAttributes()
 	{
-		SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
-		serializableDictionary.Add("USES_SERIAL_PORT", true);
-		serializableDictionary.Add("USES_PASSWORD", true);
-		serializableDictionary.Add("DEFAULT_PASSWORD", "1");
-		serializableDictionary.Add("USES_BAUD_RATE", true);
-		serializableDictionary.Add("DEFAULT_BAUD_RATE", 115200);
-		serializableDictionary.Add("DEFAULT_CHARS_IN_LINE", 42);
-		serializableDictionary.Add("USES_CHARS_IN_LINE", true);
-		serializableDictionary.Add("USES_ENCODING", true);
-		serializableDictionary.Add("DEFAULT_ENCODING", 1251);
-		serializableDictionary.Add("DEVICE_TEST_ON_CONNECT", true);
-		return serializableDictionary;
+		SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
+		attributes.Add("USES_SERIAL_PORT", true);
+		attributes.Add("USES_PASSWORD", true);
+		attributes.Add("DEFAULT_PASSWORD", "1");
+		attributes.Add("USES_BAUD_RATE", true);
+		attributes.Add("DEFAULT_BAUD_RATE", 115200);
+		attributes.Add("DEFAULT_CHARS_IN_LINE", 42);
+		attributes.Add("USES_CHARS_IN_LINE", true);
+		attributes.Add("USES_ENCODING", true);
+		attributes.Add("DEFAULT_ENCODING", 1251);
+		attributes.Add("DEVICE_TEST_ON_CONNECT", true);
+		return attributes;
 	}
 
 	public override DeviceInfo[] GetSupportedDevices()

@@ -102,7 +102,7 @@ namespace Warehouse.Hardware.Peldevio.Printers
             }
 
             text = text + this.MARKER_DATA_SEPARATOR;
-            this.SendMessage(54, this.GetTextBytes(text));
+            this.SendMessage(CommandCodes.PrintTextFiscal, this.GetTextBytes(text));
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace Warehouse.Hardware.Peldevio.Printers
             }
             else if (this.lastErrorState.CheckInformation("NonFiscalCheckOpen"))
             {
-                this.SendMessage(39, Array.Empty<byte>());
+                this.SendMessage(CommandCodes.CloseNonFiscal, Array.Empty<byte>());
             }
         }
     }

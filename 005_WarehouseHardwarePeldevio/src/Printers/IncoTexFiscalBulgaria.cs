@@ -76,7 +76,7 @@ namespace Warehouse.Hardware.Peldevio.Printers
         {
             lastErrorState.Clear();
 
-            if (statusData == null || statusData.Length != 6)
+            if (statusData == null || statusData.Length != StatusLength)
             {
                 lastErrorState.SetWarning("BadPrinterStatusReceived");
                 return;

@@ -177,13 +177,13 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
             if (Math.Abs(extraPercent) > 0.00001)
             {
                 itemTotalDiscount = price * extraPercent / 100 * quantity;
-                var itemTotalDiscountStr = Currency.Round(itemTotalDiscount);
+                var roundedItemTotalDiscount = Currency.Round(itemTotalDiscount);
 
                 var discountedLeft = (extraPercent > 0
                     ?
-                    $"{Warehouse.Business.Entities.Percent.ToString(extraPercent)} {Translator.GetString("Discount")} = {Currency.ToString(itemTotalDiscountStr)}"
+                    $"{Warehouse.Business.Entities.Percent.ToString(extraPercent)} {Translator.GetString("Discount")} = {Currency.ToString(roundedItemTotalDiscount)}"
                     :
-                    $"{Warehouse.Business.Entities.Percent.ToString(-extraPercent)} {Translator.GetString("Discount")} = {Currency.ToString(itemTotalDiscountStr)}"
+                    $"{Warehouse.Business.Entities.Percent.ToString(-extraPercent)} {Translator.GetString("Discount")} = {Currency.ToString(roundedItemTotalDiscount)}"
                 );
 
                 receiptDocument.DetailsLines.Add(DriverBase.GetAlignedString(discountedLeft, NonFiscalTextCharsPerLine, TextAlign.Right));
@@ -539,7 +539,7 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
 
     protected virtual void PlayMusic(string s)
     {
-        var tmp = DriverHelper.DEBUG_DEVICES;
+        var debugDevices = DriverHelper.DEBUG_DEVICES;
         DriverHelper.DEBUG_DEVICES = false;
         try
         {
@@ -556,7 +556,7 @@ public abstract class PeldevioCashReceiptPrinterBase<TCon> : ICLPrinterBase<TCon
         }
         finally
         {
-            DriverHelper.DEBUG_DEVICES = tmp;
+            DriverHelper.DEBUG_DEVICES = debugDevices;
         }
     }
 
