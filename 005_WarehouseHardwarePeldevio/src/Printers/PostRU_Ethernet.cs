@@ -11,19 +11,19 @@ namespace Warehouse.Hardware.Peldevio.Printers
 	{
 		public override SerializableDictionary<string, object> GetAttributes()
 		{
-			SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
-			serializableDictionary.Add("USES_NETWORK_ADDRESS", true);
-			serializableDictionary.Add("USES_NETWORK_PORT", true);
-			serializableDictionary.Add("USES_PASSWORD", true);
-			serializableDictionary.Add("DEFAULT_PASSWORD", "1");
-			serializableDictionary.Add("USES_ENCODING", true);
-			serializableDictionary.Add("USES_CHARS_IN_LINE", true);
-			serializableDictionary.Add("DEFAULT_NETWORK_PORT", 3999);
-			serializableDictionary.Add("DEFAULT_NETWORK_ADDRESS", "192.168.63.122");
-			serializableDictionary.Add("DEFAULT_ENCODING", 866111);
-			serializableDictionary.Add("USES_HEADER_AND_FOOTER", true);
-			serializableDictionary.Add("REQUIRES_LICENSE", true);
-			return serializableDictionary;
+			SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
+			attributes.Add("USES_NETWORK_ADDRESS", true);
+			attributes.Add("USES_NETWORK_PORT", true);
+			attributes.Add("USES_PASSWORD", true);
+			attributes.Add("DEFAULT_PASSWORD", "1");
+			attributes.Add("USES_ENCODING", true);
+			attributes.Add("USES_CHARS_IN_LINE", true);
+			attributes.Add("DEFAULT_NETWORK_PORT", 3999);
+			attributes.Add("DEFAULT_NETWORK_ADDRESS", "192.168.63.122");
+			attributes.Add("DEFAULT_ENCODING", 866111);
+			attributes.Add("USES_HEADER_AND_FOOTER", true);
+			attributes.Add("REQUIRES_LICENSE", true);
+			return attributes;
 		}
 
 		public override DeviceInfo[] GetSupportedDevices()

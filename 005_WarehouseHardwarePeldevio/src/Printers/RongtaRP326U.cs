@@ -11,19 +11,19 @@ namespace Warehouse.Hardware.Peldevio.Printers
 	{
 		public override SerializableDictionary<string, object> GetAttributes()
 		{
-			SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
-			serializableDictionary.Add("USES_ENCODING", true);
-			serializableDictionary.Add("DEFAULT_MIN_CUSTOM_LINE_WIDTH", 20);
-			serializableDictionary.Add("DEFAULT_CUSTOM_LINE_WIDTH", 34);
-			serializableDictionary.Add("USES_CUSTOM_LINE_CHARS_WIDTH", true);
-			serializableDictionary.Add("USES_HEADER_AND_FOOTER", true);
-			serializableDictionary.Add("USES_DOCUMENT_PRINTER", true);
-			serializableDictionary.Add("DEFAULT_CHARS_IN_LINE", 48);
-			serializableDictionary.Add("DEFAULT_DRAWER_COMMAND", "27,112,0,25,250");
-			serializableDictionary.Add("HAS_FISCAL_MEMORY", false);
-			serializableDictionary.Add("USES_ITEMS_DETAILS", true);
-			serializableDictionary.Add("REQUIRES_LICENSE", true);
-			return serializableDictionary;
+			SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
+			attributes.Add("USES_ENCODING", true);
+			attributes.Add("DEFAULT_MIN_CUSTOM_LINE_WIDTH", 20);
+			attributes.Add("DEFAULT_CUSTOM_LINE_WIDTH", 34);
+			attributes.Add("USES_CUSTOM_LINE_CHARS_WIDTH", true);
+			attributes.Add("USES_HEADER_AND_FOOTER", true);
+			attributes.Add("USES_DOCUMENT_PRINTER", true);
+			attributes.Add("DEFAULT_CHARS_IN_LINE", 48);
+			attributes.Add("DEFAULT_DRAWER_COMMAND", "27,112,0,25,250");
+			attributes.Add("HAS_FISCAL_MEMORY", false);
+			attributes.Add("USES_ITEMS_DETAILS", true);
+			attributes.Add("REQUIRES_LICENSE", true);
+			return attributes;
 		}
 
 		public override DeviceInfo[] GetSupportedDevices()

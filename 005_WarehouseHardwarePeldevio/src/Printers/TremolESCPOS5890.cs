@@ -12,21 +12,21 @@ namespace Warehouse.Hardware.Peldevio.Printers
 	{
 		public override SerializableDictionary<string, object> GetAttributes()
 		{
-			SerializableDictionary<string, object> serializableDictionary = new SerializableDictionary<string, object>();
-			serializableDictionary.Add("USES_SERIAL_PORT", true);
-			serializableDictionary.Add("USES_BAUD_RATE", true);
-			serializableDictionary.Add("USES_BLANK_LINES_BEFORE_CUT", true);
-			serializableDictionary.Add("DEFAULT_BLANK_LINES_BEFORE_CUT", 4);
-			serializableDictionary.Add("USES_DRAWER_COMMAND", true);
-			serializableDictionary.Add("USES_ENCODING", true);
-			serializableDictionary.Add("USES_CHARS_IN_LINE", true);
-			serializableDictionary.Add("DEFAULT_BAUD_RATE", 9600);
-			serializableDictionary.Add("DEFAULT_CHARS_IN_LINE", 32);
-			serializableDictionary.Add("DEFAULT_DRAWER_COMMAND", "27,112,0,25,250");
-			serializableDictionary.Add("HAS_FISCAL_MEMORY", false);
-			serializableDictionary.Add("USES_HEADER_AND_FOOTER", true);
-			serializableDictionary.Add("USES_ITEMS_DETAILS", true);
-			return serializableDictionary;
+			SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
+			attributes.Add("USES_SERIAL_PORT", true);
+			attributes.Add("USES_BAUD_RATE", true);
+			attributes.Add("USES_BLANK_LINES_BEFORE_CUT", true);
+			attributes.Add("DEFAULT_BLANK_LINES_BEFORE_CUT", 4);
+			attributes.Add("USES_DRAWER_COMMAND", true);
+			attributes.Add("USES_ENCODING", true);
+			attributes.Add("USES_CHARS_IN_LINE", true);
+			attributes.Add("DEFAULT_BAUD_RATE", 9600);
+			attributes.Add("DEFAULT_CHARS_IN_LINE", 32);
+			attributes.Add("DEFAULT_DRAWER_COMMAND", "27,112,0,25,250");
+			attributes.Add("HAS_FISCAL_MEMORY", false);
+			attributes.Add("USES_HEADER_AND_FOOTER", true);
+			attributes.Add("USES_ITEMS_DETAILS", true);
+			return attributes;
 		}
 
 		public override DeviceInfo[] GetSupportedDevices()

@@ -32,10 +32,9 @@ namespace Warehouse.Hardware.Peldevio.Printers
 
         public override Warehouse.Business.Devices.DeviceInfo[] GetSupportedDevices()
         {
-            DeviceInfo[] devices = new DeviceInfo[] { 
+            return new DeviceInfo[] { 
 				new DeviceInfo("Activa Galaxy", "Activa Galaxy M20 USB (Romania)"), 
                 new DeviceInfo("Tremol", "Tremol M20 USB (Romania)")};
-            return devices;
         }
 
         public override List<DeviceCommands> SupportedCommands

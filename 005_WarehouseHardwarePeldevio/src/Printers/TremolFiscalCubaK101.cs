@@ -38,9 +38,8 @@ namespace Warehouse.Hardware.Peldevio.Printers
 
         public override Warehouse.Business.Devices.DeviceInfo[] GetSupportedDevices()
         {
-            DeviceInfo[] devices = new DeviceInfo[] { 
+            return new DeviceInfo[] { 
                 new DeviceInfo("Tremol", "Tremol K101 USB (Cuba)")};
-            return devices;
         }
 
         public override List<DeviceCommands> SupportedCommands
