@@ -13,11 +13,11 @@ public class EthernetDisplayEngine : DisplayBase<EthernetDeviceConnector>
   public override SerializableDictionary<string, object> GetAttributes()
   {
     SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
-    attributes.Add("USES_NETWORK_PORT", (object) true);
-    attributes.Add("USES_NETWORK_ADDRESS", (object) true);
-    attributes.Add("USES_ENCODING", (object) true);
-    attributes.Add("DEFAULT_NETWORK_PORT", (object) 4000);
-    attributes.Add("DEFAULT_NETWORK_ADDRESS", (object) "127.0.0.1");
+    attributes.Add("USES_NETWORK_PORT", true);
+    attributes.Add("USES_NETWORK_ADDRESS", true);
+    attributes.Add("USES_ENCODING", true);
+    attributes.Add("DEFAULT_NETWORK_PORT", 4000);
+    attributes.Add("DEFAULT_NETWORK_ADDRESS", "127.0.0.1");
     return attributes;
   }
 

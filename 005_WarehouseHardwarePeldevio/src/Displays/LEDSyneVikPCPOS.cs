@@ -19,12 +19,12 @@ public sealed class LEDSyneVikPCPOS : SerialPortDisplayEngine
   public override SerializableDictionary<string, object> GetAttributes()
   {
     SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
-    attributes.Add("USES_SERIAL_PORT", (object) true);
-    attributes.Add("USES_BAUD_RATE", (object) true);
-    attributes.Add("DEFAULT_BAUD_RATE", (object) 2400);
-    attributes.Add("USES_ENCODING", (object) false);
-    attributes.Add("USES_CHARS_IN_LINE", (object) false);
-    attributes.Add("DEFAULT_CHARS_IN_LINE", (object) 15);
+    attributes.Add("USES_SERIAL_PORT", true);
+    attributes.Add("USES_BAUD_RATE", true);
+    attributes.Add("DEFAULT_BAUD_RATE", 2400);
+    attributes.Add("USES_ENCODING", false);
+    attributes.Add("USES_CHARS_IN_LINE", false);
+    attributes.Add("DEFAULT_CHARS_IN_LINE", 15);
     return attributes;
   }
 

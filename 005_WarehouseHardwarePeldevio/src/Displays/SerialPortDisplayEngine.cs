@@ -20,11 +20,11 @@ public class SerialPortDisplayEngine : DisplayBase<SerialDeviceConnector>
   public override SerializableDictionary<string, object> GetAttributes()
   {
     SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
-    attributes.Add("USES_SERIAL_PORT", (object) true);
-    attributes.Add("USES_BAUD_RATE", (object) true);
-    attributes.Add("USES_ENCODING", (object) true);
-    attributes.Add("DEFAULT_BAUD_RATE", (object) 9600);
-    attributes.Add("DEFAULT_CHARS_IN_LINE", (object) 32);
+    attributes.Add("USES_SERIAL_PORT", true);
+    attributes.Add("USES_BAUD_RATE", true);
+    attributes.Add("USES_ENCODING", true);
+    attributes.Add("DEFAULT_BAUD_RATE", 9600);
+    attributes.Add("DEFAULT_CHARS_IN_LINE", 32);
     return attributes;
   }
 
@@ -45,11 +45,11 @@ public class SerialPortDisplayEngine : DisplayBase<SerialDeviceConnector>
     this.SendMessage(SerialPortDisplayEngine.CommandCodes.DisplayInit, new byte[0]);
     this.SendMessage(SerialPortDisplayEngine.CommandCodes.DisplaySetCharactersCode, new byte[1]
     {
-      (byte) 82
+      82
     });
     this.SendMessage(SerialPortDisplayEngine.CommandCodes.DisplaySetFontsCode, new byte[1]
     {
-      (byte) 82
+      82
     });
     this.SendMessage(SerialPortDisplayEngine.CommandCodes.DisplayClear, new byte[0]);
   }
@@ -88,14 +88,14 @@ public class SerialPortDisplayEngine : DisplayBase<SerialDeviceConnector>
 
   protected byte[] GetCommands(byte command, params byte[] commandArgs)
   {
-    List<byte> commands = new List<byte> { (byte) 27 };
+    List<byte> commands = new List<byte> { 27 };
     bool isTextCommand = command == 65 || command == 66;
     if (isTextCommand)
-      commands.Add((byte) 81);
+      commands.Add(81);
     commands.Add(command);
-    commands.AddRange((IEnumerable<byte>) commandArgs);
+    commands.AddRange(commandArgs);
     if (isTextCommand)
-      commands.Add((byte) 13);
+      commands.Add(13);
     return commands.ToArray();
   }
 

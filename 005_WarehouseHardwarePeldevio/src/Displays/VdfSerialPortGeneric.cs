@@ -14,12 +14,12 @@ public sealed class VdfSerialPortGeneric : VdfSerialPortDisplayBase
   public override SerializableDictionary<string, object> GetAttributes()
   {
     SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
-    attributes.Add("USES_SERIAL_PORT", (object) true);
-    attributes.Add("USES_BAUD_RATE", (object) true);
-    attributes.Add("DEFAULT_BAUD_RATE", (object) 9600);
-    attributes.Add("USES_ENCODING", (object) true);
-    attributes.Add("USES_CHARS_IN_LINE", (object) true);
-    attributes.Add("DEFAULT_CHARS_IN_LINE", (object) 20);
+    attributes.Add("USES_SERIAL_PORT", true);
+    attributes.Add("USES_BAUD_RATE", true);
+    attributes.Add("DEFAULT_BAUD_RATE", 9600);
+    attributes.Add("USES_ENCODING", true);
+    attributes.Add("USES_CHARS_IN_LINE", true);
+    attributes.Add("DEFAULT_CHARS_IN_LINE", 20);
     return attributes;
   }
 

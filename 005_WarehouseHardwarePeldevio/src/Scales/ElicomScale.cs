@@ -36,7 +36,7 @@ namespace Warehouse.Hardware.Peldevio.Scales
 
         public override DeviceInfo[] GetSupportedDevices()
         {
-            DeviceInfo[] devices = new DeviceInfo[]
+            return new DeviceInfo[]
             {
                 new DeviceInfo
                 (
@@ -44,8 +44,6 @@ namespace Warehouse.Hardware.Peldevio.Scales
                     "Elicom EVL"
                 ),
             };
-
-            return devices;
         }
 
         public override List<DeviceCommands> SupportedCommands

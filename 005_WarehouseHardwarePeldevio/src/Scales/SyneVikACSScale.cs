@@ -37,7 +37,7 @@ namespace Warehouse.Hardware.Peldevio.Scales
 
         public override DeviceInfo[] GetSupportedDevices()
         {
-            DeviceInfo[] devices = new DeviceInfo[]
+            return new DeviceInfo[]
             {
                 new DeviceInfo
                 (
@@ -45,8 +45,6 @@ namespace Warehouse.Hardware.Peldevio.Scales
                     "SyneVik Scale ACS-A"
                 ),
             };
-
-            return devices;
         }
 
         public override List<DeviceCommands> SupportedCommands

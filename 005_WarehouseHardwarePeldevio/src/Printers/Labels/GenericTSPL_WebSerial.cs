@@ -18,16 +18,16 @@ public class GenericTSPL_WebSerial : GenericTSPL<WebSerialDeviceConnector>, IBro
   public override SerializableDictionary<string, object> GetAttributes()
   {
     SerializableDictionary<string, object> attributes = new SerializableDictionary<string, object>();
-    attributes.Add("DRIVER_LABEL", (object) Translator.GetString("Labels by Web Serial (the browser opens the port)"));
-    attributes.Add("USES_BAUD_RATE", (object) true);
-    attributes.Add("DEFAULT_BAUD_RATE", (object) 9600);
-    attributes.Add("REQUIRES_LICENSE", (object) false);
+    attributes.Add("DRIVER_LABEL", Translator.GetString("Labels by Web Serial (the browser opens the port)"));
+    attributes.Add("USES_BAUD_RATE", true);
+    attributes.Add("DEFAULT_BAUD_RATE", 9600);
+    attributes.Add("REQUIRES_LICENSE", false);
     return attributes;
   }
 
   public override void Connect(ConnectParametersCollection parameters)
   {
-    if (!((DeviceConnector) this.Connector).IsConnected)
+    if (!this.Connector.IsConnected)
     {
       this.Connector.SetBaudRate(parameters);
     }
