@@ -110,13 +110,13 @@ namespace Warehouse.OperationsMelleNor
         {
             using (DbTransaction transaction = new DbTransaction(BusinessDomain.DataAccessProvider))
             {
-                bool isNewOperation = true;
+                bool editMode = true;
 
                 transaction.SnapshotObject(this);
                 if (State == OperationState.NewNotChecked || State == OperationState.NewAndChecked)
                 {
                     referenceDocumentId = id = CreateNewId();
-                    isNewOperation = false;
+                    editMode = false;
                 }
 
                 foreach (ConsignmentDetail detail in details)
@@ -124,7 +124,7 @@ namespace Warehouse.OperationsMelleNor
 
                 ConfigurationNeo.DataProviderExtender.AddUpdateConsignment(this, details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability);
 
-                if (isNewOperation)
+                if (editMode)
                     RemoveAllEmptyDetails();
 
                 transaction.Complete();

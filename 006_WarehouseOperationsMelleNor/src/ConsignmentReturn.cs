@@ -73,18 +73,18 @@ namespace Warehouse.OperationsMelleNor
             {
                 transaction.SnapshotObject(this);
 
-                bool isNewOperation = true;
+                bool editMode = true;
 
                 if (State == OperationState.NewNotChecked || State == OperationState.NewAndChecked || State == OperationState.NewAndNotChecked)
                 {
                     id = CreateNewId();
-                    isNewOperation = false;
+                    editMode = false;
                 }
 
                 ConfigurationNeo.DataProviderExtender.AddUpdateConsignmentReturn(this, details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability, DataField.Operation_WasPostedInNAV);
                 InvalidateItemsCache();
 
-                if (isNewOperation)
+                if (editMode)
                     RemoveAllEmptyDetails();
 
                 transaction.Complete();

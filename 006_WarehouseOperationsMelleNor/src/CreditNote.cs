@@ -32,7 +32,7 @@ public class CreditNote : Operation<CreditNoteDetail>, IAdditionalOperation
 
 	public override void Commit()
 	{
-		bool flag = true;
+		bool editMode = true;
 		using (DbTransaction dbTransaction = new DbTransaction(BusinessDomain.DataAccessProvider))
 		{
 			dbTransaction.SnapshotObject(this);
@@ -40,20 +40,20 @@ public class CreditNote : Operation<CreditNoteDetail>, IAdditionalOperation
 			if (state == OperationState.New || state == OperationState.Saved || state == OperationState.Loaded)
 			{
 				id = CreateNewId();
-				flag = false;
+				editMode = false;
 			}
 			LotsEvaluate(base.Details);
 			ConfigurationNeo.DataProviderExtender.AddUpdateCreditNote(this, details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability, DataField.OperationDetailPriceOut);
-			if (flag && Number.IsZero(Total))
+			if (editMode && Number.IsZero(Total))
 			{
 				BusinessDomain.DataAccessProvider.DeleteOperationId(OperationType.CreditNote, id);
 				ApplicationLogEntry.AddNew(string.Format(Translator.GetString("Void credit note No.{0} from {1}"), GetFormattedOperationNumber(id), BusinessDomain.GetFormattedDate(date)));
 			}
-			else if (flag)
+			else if (editMode)
 			{
 				ApplicationLogEntry.AddNew(string.Format(Translator.GetString("Edit credit note No.{0} from {1}"), GetFormattedOperationNumber(id), BusinessDomain.GetFormattedDate(date)));
 			}
-			if (flag)
+			if (editMode)
 			{
 				RemoveAllEmptyDetails();
 			}

@@ -31,7 +31,7 @@ public class DebitNote : Operation<DebitNoteDetail>, IAdditionalOperation
 
 	public override void Commit()
 	{
-		bool flag = true;
+		bool editMode = true;
 		using (DbTransaction dbTransaction = new DbTransaction(BusinessDomain.DataAccessProvider))
 		{
 			dbTransaction.SnapshotObject(this);
@@ -39,20 +39,20 @@ public class DebitNote : Operation<DebitNoteDetail>, IAdditionalOperation
 			if (state == OperationState.New || state == OperationState.Saved || state == OperationState.Loaded)
 			{
 				id = CreateNewId();
-				flag = false;
+				editMode = false;
 			}
 			LotsEvaluate(base.Details);
 			ConfigurationNeo.DataProviderExtender.AddUpdateDebitNote(this, details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability, DataField.OperationDetailPriceOut);
-			if (flag && Number.IsZero(Total))
+			if (editMode && Number.IsZero(Total))
 			{
 				BusinessDomain.DataAccessProvider.DeleteOperationId(OperationType.DebitNote, id);
 				ApplicationLogEntry.AddNew(string.Format(Translator.GetString("Void debit note No.{0} from {1}"), GetFormattedOperationNumber(id), BusinessDomain.GetFormattedDate(date)));
 			}
-			else if (flag)
+			else if (editMode)
 			{
 				ApplicationLogEntry.AddNew(string.Format(Translator.GetString("Edit debit note No.{0} from {1}"), GetFormattedOperationNumber(id), BusinessDomain.GetFormattedDate(date)));
 			}
-			if (flag)
+			if (editMode)
 			{
 				RemoveAllEmptyDetails();
 			}
