@@ -107,33 +107,33 @@ namespace Warehouse.OperationsMelleNor
 
 		public static ProformaInvoice GetById(long documentId)
 		{
-			ProformaInvoice transferOrder =
+			ProformaInvoice proformaInvoice =
 				BusinessDomain.DataAccessProvider.GetOperationWithPartnerById<ProformaInvoice>(
 					OperationType.ProformaInvoice, documentId);
 
-			if (transferOrder == null)
+			if (proformaInvoice == null)
 			{
 				return null;
 			}
-			transferOrder.LoadDetails();
-			transferOrder.IsDirty = false;
+			proformaInvoice.LoadDetails();
+			proformaInvoice.IsDirty = false;
 
-			return transferOrder;
+			return proformaInvoice;
 		}
 
 		public static ProformaInvoice GetPending(long pId, long lId)
 		{
-			ProformaInvoice transferOrder = BusinessDomain.DataAccessProvider.GetPendingOperation<ProformaInvoice>
+			ProformaInvoice proformaInvoice = BusinessDomain.DataAccessProvider.GetPendingOperation<ProformaInvoice>
 				(OperationType.ProformaInvoice, pId, lId);
 
-			if (transferOrder == null)
+			if (proformaInvoice == null)
 			{
 				return null;
 			}
-			transferOrder.LoadDetails();
-			transferOrder.IsDirty = false;
+			proformaInvoice.LoadDetails();
+			proformaInvoice.IsDirty = false;
 
-			return transferOrder;
+			return proformaInvoice;
 		}
 
 		public override void LoadDetails()

@@ -107,33 +107,33 @@ namespace Warehouse.OperationsMelleNor
 
 		public static WarrantyCard GetById(long documentId)
 		{
-			WarrantyCard transferOrder =
+			WarrantyCard warrantyCard =
 				BusinessDomain.DataAccessProvider.GetOperationWithPartnerById<WarrantyCard>(
 					OperationType.WarrantyCard, documentId);
 
-			if (transferOrder == null)
+			if (warrantyCard == null)
 			{
 				return null;
 			}
-			transferOrder.LoadDetails();
-			transferOrder.IsDirty = false;
+			warrantyCard.LoadDetails();
+			warrantyCard.IsDirty = false;
 
-			return transferOrder;
+			return warrantyCard;
 		}
 
 		public static WarrantyCard GetPending(long pId, long lId)
 		{
-			WarrantyCard transferOrder = BusinessDomain.DataAccessProvider.GetPendingOperation<WarrantyCard>
+			WarrantyCard warrantyCard = BusinessDomain.DataAccessProvider.GetPendingOperation<WarrantyCard>
 				(OperationType.WarrantyCard, pId, lId);
 
-			if (transferOrder == null)
+			if (warrantyCard == null)
 			{
 				return null;
 			}
-			transferOrder.LoadDetails();
-			transferOrder.IsDirty = false;
+			warrantyCard.LoadDetails();
+			warrantyCard.IsDirty = false;
 
-			return transferOrder;
+			return warrantyCard;
 		}
 
 		public override void LoadDetails()
