@@ -25,8 +25,7 @@ namespace Warehouse.OperationsMelleNor
 
         static Consignment()
         {
-            GetByIdHandler getById = GetById;
-            getByIdHandlers.Add(OperationType.Consignment, getById);
+            getByIdHandlers.Add(OperationType.Consignment, GetById);
         }
 
 

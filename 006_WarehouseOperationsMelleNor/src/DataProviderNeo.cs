@@ -124,8 +124,7 @@ namespace Warehouse.OperationsMelleNor {
         }
 
         public virtual LazyListModel<T> GetConsignmentDetails<T>(RetrievalMode retrievalMode, long operationId, long partnerId, long locationId) {
-            DbParam P = new DbParam("@partnerId", partnerId), L = new DbParam("@locationId", locationId), O = new DbParam("@acct", operationId);
-            var param = new[] { P, L, O };
+            var param = new[] { new DbParam("@partnerId", partnerId), new DbParam("@locationId", locationId), new DbParam("@acct", operationId) };
             var dataQuery = new DataQuery {
                 VATIsIncluded = true,
                 CurrencyPrecission = BusinessDomain.AppConfiguration.CurrencyPrecision,

@@ -68,7 +68,7 @@ namespace Warehouse.OperationsMelleNor
 						break;
 				}
 			
-				ConfigurationNeo.DataProviderExtender.AddUpdateSaleReturn(this, (object[])Details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability, DataField.ID_Item);
+				ConfigurationNeo.DataProviderExtender.AddUpdateSaleReturn(this, Details.ToArray(), BusinessDomain.AppConfiguration.AllowNegativeAvailability, DataField.ID_Item);
 
 				InvalidateItemsCache();
 				
@@ -118,7 +118,7 @@ namespace Warehouse.OperationsMelleNor
 
 		public static SaleReturn GetById(Int64 saleReturnId)
 		{
-			SaleReturn operation = (SaleReturn)BusinessDomain.DataAccessProvider.GetOperationWithPartnerById<SaleReturn>(OperationType.SaleReturn, saleReturnId);
+			SaleReturn operation = BusinessDomain.DataAccessProvider.GetOperationWithPartnerById<SaleReturn>(OperationType.SaleReturn, saleReturnId);
 			if (operation != null) {
 				operation.LoadDetails();
 				operation.IsDirty = false;
@@ -128,7 +128,7 @@ namespace Warehouse.OperationsMelleNor
 
 		public static SaleReturn GetPending(Int64 partnerId, Int64 locationId)
 		{
-			SaleReturn operation = (SaleReturn)BusinessDomain.DataAccessProvider.GetPendingOperation<SaleReturn>(OperationType.SaleReturn, partnerId, locationId);
+			SaleReturn operation = BusinessDomain.DataAccessProvider.GetPendingOperation<SaleReturn>(OperationType.SaleReturn, partnerId, locationId);
 			if (operation != null) {
 				operation.LoadDetails();
 				operation.IsDirty = false;

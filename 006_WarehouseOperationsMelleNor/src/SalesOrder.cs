@@ -61,7 +61,7 @@ namespace Warehouse.OperationsMelleNor
 				}
 				
 				LotsEvaluate(Details);
-				ConfigurationNeo.DataProviderExtender.AddUpdateSalesOrder(this, (object[])Details.ToArray());
+				ConfigurationNeo.DataProviderExtender.AddUpdateSalesOrder(this, Details.ToArray());
 				
 				if (isSaved) {
 					if (Number.IsZero(Total)) {
@@ -85,7 +85,7 @@ namespace Warehouse.OperationsMelleNor
 
 		public static SalesOrder GetById(Int64 SaleOrderId)
 		{
-			SalesOrder operation = (SalesOrder)BusinessDomain.DataAccessProvider.GetOperationWithPartnerById<SalesOrder>(OperationType.SalesOrder, SaleOrderId);
+			SalesOrder operation = BusinessDomain.DataAccessProvider.GetOperationWithPartnerById<SalesOrder>(OperationType.SalesOrder, SaleOrderId);
 			if (operation == null)
 				return null;
 
@@ -94,7 +94,7 @@ namespace Warehouse.OperationsMelleNor
 			return operation;
 		}
 		public static SalesOrder GetPending(Int64 pId, Int64 lId) {
-			SalesOrder operation = (SalesOrder)BusinessDomain.DataAccessProvider.GetPendingOperation<SalesOrder>(OperationType.SalesOrder, pId, lId);
+			SalesOrder operation = BusinessDomain.DataAccessProvider.GetPendingOperation<SalesOrder>(OperationType.SalesOrder, pId, lId);
 			if (operation == null)
 				return null;
 
