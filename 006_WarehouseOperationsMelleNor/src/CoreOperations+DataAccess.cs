@@ -92,7 +92,7 @@ namespace Warehouse.OperationsMelleNor
 
         void AddUpdateConsignmentReturn(object consignmentReturn, object[] details, bool allowNegativeQuantities, DataField priceOutField);
 
-        void DeleteSalesOfClosedConsignments(System.DateTime dateTime, long someLong);
+        void DeleteSalesOfClosedConsignments(System.DateTime dateTime, long locationId);
 
         #endregion
 

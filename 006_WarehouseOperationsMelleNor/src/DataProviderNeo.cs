@@ -197,16 +197,16 @@ namespace Warehouse.OperationsMelleNor {
             }
         }
 
-        public void DeleteSalesOfClosedConsignments(DateTime dateTime, long someLong) {
-            DbParam[] queryParameters = new DbParam[] { new DbParam("UserRealTime", dateTime), new DbParam("SomeLongId", someLong)};
-            List<ObjectsContainer<OperationType, long>> objContainerList;
+        public void DeleteSalesOfClosedConsignments(DateTime dateTime, long locationId) {
+            DbParam[] queryParameters = new DbParam[] { new DbParam("UserRealTime", dateTime), new DbParam("LocationId", locationId)};
+            List<ObjectsContainer<OperationType, long>> closedConsignmentSales;
             do {
-                objContainerList = provider.ExecuteList<ObjectsContainer<OperationType, long>>(@"SELECT DISTINCT o.OperType AS Value1, o.Acct AS Value2 FROM operations o
-                    WHERE o.OperType = 16 AND o.UserRealTime <= @UserRealTime AND o.ObjectID = @SomeLongId AND o.SrcDocID IN (
+                closedConsignmentSales = provider.ExecuteList<ObjectsContainer<OperationType, long>>(@"SELECT DISTINCT o.OperType AS Value1, o.Acct AS Value2 FROM operations o
+                    WHERE o.OperType = 16 AND o.UserRealTime <= @UserRealTime AND o.ObjectID = @LocationId AND o.SrcDocID IN (
                         SELECT c.SrcDocID FROM operations c WHERE c.OperType IN (15, 16, 17)
                         GROUP BY c.SrcDocID HAVING ROUND(SUM(CASE c.OperType WHEN 15 THEN c.Qtty ELSE -c.Qtty END), 4) <= 0)", queryParameters);
-                SomeMethod_TWO(objContainerList, SomeMethod_ONE);
-            } while (objContainerList.Count > 0);
+                ForEachAcctBatch(closedConsignmentSales, DeleteAcctBatch);
+            } while (closedConsignmentSales.Count > 0);
         }
 
         public virtual DataQueryResult ReportConsignments(DataQuery querySet) {
@@ -339,41 +339,41 @@ fieldsTable.GetFieldAlias(DataField.OperationNumber), fieldsTable.GetFieldAlias(
     protected FieldTranslationCollection fieldsTable;
 
     #region private non interface methods
-    protected void SomeMethod_ONE(string str1, DbParam[] dbParam1, string str2, DbParam[] dbParam2) {
-        provider.ExecuteNonQuery($"DELETE FROM payments WHERE OperType = @str AND Acct IN ({str1})", dbParam1);
-        provider.ExecuteNonQuery($"DELETE FROM documents WHERE OperType = @str AND Acct IN ({str1})", dbParam1);
-        provider.ExecuteNonQuery($"DELETE FROM operations WHERE OperType = @str AND Acct IN ({str1})", dbParam1);
-        provider.ExecuteNonQuery($"DELETE FROM nextacct WHERE NextAcct IN ({str2})", dbParam2);
+    protected void DeleteAcctBatch(string acctList, DbParam[] acctParams, string numberList, DbParam[] numberParams) {
+        provider.ExecuteNonQuery($"DELETE FROM payments WHERE OperType = @operType AND Acct IN ({acctList})", acctParams);
+        provider.ExecuteNonQuery($"DELETE FROM documents WHERE OperType = @operType AND Acct IN ({acctList})", acctParams);
+        provider.ExecuteNonQuery($"DELETE FROM operations WHERE OperType = @operType AND Acct IN ({acctList})", acctParams);
+        provider.ExecuteNonQuery($"DELETE FROM nextacct WHERE NextAcct IN ({numberList})", numberParams);
     }
 
-    protected void SomeMethod_TWO(List<ObjectsContainer<OperationType, long>> objContainer, Action<string, DbParam[], string, DbParam[]> action) {
-        var objGroupByType = objContainer.GroupBy(objValue => objValue.Value1);
-        foreach(var abbrCmdTypeContainer in objGroupByType) {
+    protected void ForEachAcctBatch(List<ObjectsContainer<OperationType, long>> accts, Action<string, DbParam[], string, DbParam[]> batchAction) {
+        var byType = accts.GroupBy(acct => acct.Value1);
+        foreach(var typeGroup in byType) {
             int elementIndex = 0;
-            List<ObjectsContainer<OperationType, long>> objToList = abbrCmdTypeContainer.ToList();
-            while(elementIndex < objToList.Count) {
-                List<DbParam> queryDbParam = new List<DbParam> {
-                    new DbParam("str", abbrCmdTypeContainer.Key)
+            List<ObjectsContainer<OperationType, long>> typeAccts = typeGroup.ToList();
+            while(elementIndex < typeAccts.Count) {
+                List<DbParam> acctParams = new List<DbParam> {
+                    new DbParam("operType", typeGroup.Key)
                 };
-                StringBuilder sb1 = new StringBuilder();
-                StringBuilder sb2 = new StringBuilder();
-                List<DbParam> utilityNameIdsParamList = new List<DbParam>();
-                for(; elementIndex < objToList.Count && utilityNameIdsParamList.Count < provider.MaxInsertedRows; elementIndex++) {
-                    string paramParameterName = "acct" + elementIndex.ToString(CultureInfo.InvariantCulture);
-                    queryDbParam.Add(new DbParam(paramParameterName, objToList[elementIndex].Value2));
-                    if(sb1.Length > 0) {
-                        sb1.Append(',');
+                StringBuilder acctList = new StringBuilder();
+                StringBuilder numberList = new StringBuilder();
+                List<DbParam> numberParams = new List<DbParam>();
+                for(; elementIndex < typeAccts.Count && numberParams.Count < provider.MaxInsertedRows; elementIndex++) {
+                    string parameterName = "acct" + elementIndex.ToString(CultureInfo.InvariantCulture);
+                    acctParams.Add(new DbParam(parameterName, typeAccts[elementIndex].Value2));
+                    if(acctList.Length > 0) {
+                        acctList.Append(',');
                     }
-                    sb1.Append("@" + paramParameterName);
+                    acctList.Append("@" + parameterName);
 
-                    paramParameterName = "number" + elementIndex.ToString(CultureInfo.InvariantCulture);
-                    utilityNameIdsParamList.Add(new DbParam(paramParameterName,DataProvider.OperationAbbreviations[objToList[elementIndex].Value1] + objToList[elementIndex].Value2.ToString(CultureInfo.InvariantCulture)));
-                    if(sb2.Length > 0) {
-                        sb2.Append(',');
+                    parameterName = "number" + elementIndex.ToString(CultureInfo.InvariantCulture);
+                    numberParams.Add(new DbParam(parameterName,DataProvider.OperationAbbreviations[typeAccts[elementIndex].Value1] + typeAccts[elementIndex].Value2.ToString(CultureInfo.InvariantCulture)));
+                    if(numberList.Length > 0) {
+                        numberList.Append(',');
                     }
-                    sb2.Append("@" + paramParameterName);
+                    numberList.Append("@" + parameterName);
                 }
-                action(sb1.ToString(), queryDbParam.ToArray(), sb2.ToString(), utilityNameIdsParamList.ToArray());
+                batchAction(acctList.ToString(), acctParams.ToArray(), numberList.ToString(), numberParams.ToArray());
             }
         }
     }
