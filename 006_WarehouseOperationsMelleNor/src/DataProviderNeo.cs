@@ -857,14 +857,14 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 	                }
 	
 	                var priceInColumn = "g.PriceIn";
-	                var pricesInParser = ", g.PriceIn";
+	                var priceInGroupBy = ", g.PriceIn";
 	                if(BusinessDomain.AppConfiguration.ItemsManagementType == ItemsManagementType.PriceInByLocation) {
 	                    priceInColumn = "(SELECT goodsobjectspricein.PriceIn " +
 	                        "FROM goodsobjectspricein " +
 	                        "WHERE goodsobjectspricein.ObjectID = @Location and goodsobjectspricein.GoodId = o.GoodID " +
 	                        " and goodsobjectspricein.DateTime <= @Date" +
 	                        " ORDER BY goodsobjectspricein.DateTime DESC " + addToExistingQuery + " LIMIT 1)";
-	                    pricesInParser = "";
+	                    priceInGroupBy = "";
 	                }
 	                if(BusinessDomain.AppConfiguration.ItemsManagementUseLots) {
 	                    commandText = $@"SELECT o.GoodID AS GoodID, g.PriceOut2 AS PriceOut, IFNULL(o.PriceIn, 0) AS PriceIn,
@@ -878,7 +878,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                      vg.VATValue AS VATValue, SUM(IFNULL(o.Qtty * o.Sign,0)) AS QttyToDate
                      FROM operations o, goods g, vatgroups vg
                      WHERE o.GoodID = g.ID AND g.TaxGroup = vg.ID AND o.Date <= @Date AND o.ObjectID = @Location
-                     GROUP BY o.GoodID, g.PriceOut2 {pricesInParser}, vg.VATValue";
+                     GROUP BY o.GoodID, g.PriceOut2 {priceInGroupBy}, vg.VATValue";
 	                }
 	                foreach(int location in locations) {
 	                    callbackMessage(Translator.GetString("Calculating quantities to update"));
@@ -922,14 +922,14 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 	
 	            try {
 	                using(DbTransaction transaction = new DbTransaction(BusinessDomain.DataAccessProvider)) {
-	                    List<string> listStringExtends = GetSplitAcctCondition(payments);
-	                    foreach(var str in listStringExtends) {
+	                    List<string> acctConditions = GetSplitAcctCondition(payments);
+	                    foreach(var acctCondition in acctConditions) {
 	                        callbackPercent(10);
-	                        provider.ExecuteNonQuery("DELETE FROM payments WHERE " + str);
+	                        provider.ExecuteNonQuery("DELETE FROM payments WHERE " + acctCondition);
 	                        callbackPercent(10);
-	                        provider.ExecuteNonQuery("DELETE FROM operations WHERE " + str);
+	                        provider.ExecuteNonQuery("DELETE FROM operations WHERE " + acctCondition);
 	                        callbackPercent(10);
-	                        provider.ExecuteNonQuery("DELETE FROM documents WHERE " + str);
+	                        provider.ExecuteNonQuery("DELETE FROM documents WHERE " + acctCondition);
 	                    }
 	                    callbackPercent(30);
 	                    callbackMessage(Translator.GetString("Delete documents"));
@@ -981,44 +981,44 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 	                        foreach(int loc in locationList) {
 	                            double amountSign1BeforeDelete = 0.0, amountSignMinus1BeforeDelete = 0.0, amountSign1AfterDelete = 0.0, amountSignMinus1AfterDelete = 0.0, finalAmount = 0.0;
 	                            callbackPercent(65);
-	                            foreach(var amountOfSign1 in provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {loc} GROUP BY Sign")) {
-	                                switch(amountOfSign1.Value1) {
+	                            foreach(var signTotal in provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {loc} GROUP BY Sign")) {
+	                                switch(signTotal.Value1) {
 	                                    case -1:
-	                                    amountSignMinus1BeforeDelete = amountOfSign1.Value2;
+	                                    amountSignMinus1BeforeDelete = signTotal.Value2;
 	                                    break;
 	                                    case 1:
-	                                    amountSign1BeforeDelete = amountOfSign1.Value2;
+	                                    amountSign1BeforeDelete = signTotal.Value2;
 	                                    break;
 	                                }
 	                            }
 	                            
 	                            provider.ExecuteNonQuery($"DELETE FROM cashbook WHERE ObjectID = {loc} AND Date <= @Date", new DbParam("Date", date));
 	
-	                            foreach(var amountOfSign1 in provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {loc} GROUP BY Sign")) {
-	                                switch(amountOfSign1.Value1) {
+	                            foreach(var signTotal in provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {loc} GROUP BY Sign")) {
+	                                switch(signTotal.Value1) {
 	                                    case -1:
-	                                    amountSignMinus1AfterDelete = amountOfSign1.Value2;
+	                                    amountSignMinus1AfterDelete = signTotal.Value2;
 	                                    break;
 	                                    case 1:
-	                                    amountSign1AfterDelete = amountOfSign1.Value2;
+	                                    amountSign1AfterDelete = signTotal.Value2;
 	                                    break;
 	                                }
 	                            }
 	                            finalAmount = amountSign1BeforeDelete - amountSign1AfterDelete - (amountSignMinus1BeforeDelete - amountSignMinus1AfterDelete);
 	                            
-	                            int detSign = Math.Sign(finalAmount);
-	                            int detType = 0;
-	                            if(detSign == 1) {
-	                                detType = 7;
+	                            int balanceSign = Math.Sign(finalAmount);
+	                            int balanceOperType = 0;
+	                            if(balanceSign == 1) {
+	                                balanceOperType = 7;
 	                            } else {
-	                                detType = 5;
+	                                balanceOperType = 5;
 	                            }
 	                            
 	                            string commandTextToUse = @"INSERT INTO cashbook
                          (Date, `Desc`, OperType, Sign, Profit, UserID, ObjectID, UserRealTime)
                          VALUES
                          (@Date,@Desc,{0},{1},@Profit,{2},{3}, {4})";
-                            provider.ExecuteNonQuery(string.Format(commandTextToUse, detType, detSign, 1, loc, provider.GetSqlHelper().CurrentDateTimeFunction), new DbParam("Date", date), new DbParam("Desc", desc), new DbParam("Profit", Math.Abs(finalAmount)));
+                            provider.ExecuteNonQuery(string.Format(commandTextToUse, balanceOperType, balanceSign, 1, loc, provider.GetSqlHelper().CurrentDateTimeFunction), new DbParam("Date", date), new DbParam("Desc", desc), new DbParam("Profit", Math.Abs(finalAmount)));
                             }
 	                        } else {
 	                            provider.ExecuteNonQuery("DELETE FROM cashbook WHERE Date <= @Date", new DbParam("Date", date));
@@ -1069,22 +1069,22 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 	
 	                        foreach(int loc in locations) {
 	                            callbackPercent(85);
-	                            foreach(OperationsMelleNor.Entities.DeleteHistory.QttyByLocation temp in provider.ExecuteList<OperationsMelleNor.Entities.DeleteHistory.QttyByLocation>(string.Format(commandText, loc), new DbParam("Date", date))) {
-	                                OperationsMelleNor.Entities.DeleteHistory.QttyByLocation qtySaleOrder = null;
+	                            foreach(OperationsMelleNor.Entities.DeleteHistory.QttyByLocation remainingQuantity in provider.ExecuteList<OperationsMelleNor.Entities.DeleteHistory.QttyByLocation>(string.Format(commandText, loc), new DbParam("Date", date))) {
+	                                OperationsMelleNor.Entities.DeleteHistory.QttyByLocation matchingQuantity = null;
 	                                if(BusinessDomain.AppConfiguration.ItemsManagementUseLots) {
-	                                    qtySaleOrder =
+	                                    matchingQuantity =
 	                                    listQttysLocation.Find(
-	                                        (q) => (q.Location == loc && q.GoodID == temp.GoodID && q.LotId == temp.LotId &&
-	                                        q.Lot == temp.Lot && q.PriceIn == temp.PriceIn));
+	                                        (q) => (q.Location == loc && q.GoodID == remainingQuantity.GoodID && q.LotId == remainingQuantity.LotId &&
+	                                        q.Lot == remainingQuantity.Lot && q.PriceIn == remainingQuantity.PriceIn));
 	                                } else {
-	                                    qtySaleOrder =
+	                                    matchingQuantity =
 	                                    listQttysLocation.Find(
-	                                        (q) => (q.Location == loc && q.GoodID == temp.GoodID));
+	                                        (q) => (q.Location == loc && q.GoodID == remainingQuantity.GoodID));
 	                                }
 	
 	
-	                                if(qtySaleOrder != null) {
-	                                    qtySaleOrder.QttyToDate -= temp.QttyToDate;
+	                                if(matchingQuantity != null) {
+	                                    matchingQuantity.QttyToDate -= remainingQuantity.QttyToDate;
 	                                }
 	                            }
 	

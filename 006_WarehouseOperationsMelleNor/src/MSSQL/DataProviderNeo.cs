@@ -127,21 +127,21 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 
 			if (!excludeStockTaking)
 			{
-				var d24hr = "";
+				var addToExistingQuery = "";
 				if (!DataHelper.Is24HoursMode)
 				{
-					d24hr = ", goodsobjectspricein.Id desc";
+					addToExistingQuery = ", goodsobjectspricein.Id desc";
 				}
 
-				var rPriceIn = "g.PriceIn";
-				var gPriceIn = ",g.PriceIn";
+				var priceInColumn = "g.PriceIn";
+				var priceInGroupBy = ",g.PriceIn";
 				if (BusinessDomain.AppConfiguration.ItemsManagementType == ItemsManagementType.AvgCostBusinessSite)
 				{
-					rPriceIn = @$"(SELECT TOP 1 goodsobjectspricein.PriceIn 
+					priceInColumn = @$"(SELECT TOP 1 goodsobjectspricein.PriceIn 
 					FROM goodsobjectspricein 
                     WHERE goodsobjectspricein.ObjectID = @Location and goodsobjectspricein.GoodId = o.GoodID  and goodsobjectspricein.DateTime <= @Date
-                    ORDER BY goodsobjectspricein.DateTime DESC {d24hr})";
-					gPriceIn = "";
+                    ORDER BY goodsobjectspricein.DateTime DESC {addToExistingQuery})";
+					priceInGroupBy = "";
 				}
 
 				if (BusinessDomain.AppConfiguration.ItemsManagementUseLots)
@@ -155,11 +155,11 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 				}
 				else
 				{
-					selectOperations = $@"SELECT o.GoodID AS GoodID, g.PriceOut2 AS PriceOut, {rPriceIn} AS PriceIn,
+					selectOperations = $@"SELECT o.GoodID AS GoodID, g.PriceOut2 AS PriceOut, {priceInColumn} AS PriceIn,
                      vg.VATValue AS VATValue, SUM(ISNULL(o.Qtty * o.Sign,0)) AS QttyToDate
                      FROM operations o, goods g, vatgroups vg
                      WHERE o.GoodID = g.ID AND g.TaxGroup = vg.ID AND o.Date <= @Date AND o.ObjectID = @Location
-                     GROUP BY o.GoodID, g.PriceOut2 {gPriceIn}, vg.VATValue";
+                     GROUP BY o.GoodID, g.PriceOut2 {priceInGroupBy}, vg.VATValue";
 				}
 
 				// Loop for each location
@@ -228,15 +228,15 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 			{
 				using (var transaction = new DbTransaction(BusinessDomain.DataAccessProvider))
 				{
-					var parsedPayment = GetSplitAcctCondition(payments);
-					foreach (var p in parsedPayment)
+					var acctConditions = GetSplitAcctCondition(payments);
+					foreach (var acctCondition in acctConditions)
 					{
 						callbackPercent(10);
-						provider.ExecuteNonQuery($"DELETE FROM payments WHERE {p}");
+						provider.ExecuteNonQuery($"DELETE FROM payments WHERE {acctCondition}");
 						callbackPercent(10);
-						provider.ExecuteNonQuery($"DELETE FROM operations WHERE {p}");
+						provider.ExecuteNonQuery($"DELETE FROM operations WHERE {acctCondition}");
 						callbackPercent(10);
-						provider.ExecuteNonQuery($"DELETE FROM documents WHERE {p}");
+						provider.ExecuteNonQuery($"DELETE FROM documents WHERE {acctCondition}");
 					}
 
 					callbackPercent(30);
@@ -257,23 +257,23 @@ namespace Warehouse.OperationsMelleNor.MSSQL
                      AND OperType IN ({ (int)OperationType.ConsignmentPurchase}, { (int)OperationType.ConsignmentSale}, { (int)OperationType.ConsignmentSaleReturns})
                      GROUP BY SrcDocID
                      HAVING ROUND(SUM(CASE OperType-({ (int)OperationType.ConsignmentPurchase}-1) WHEN 1 THEN 1 WHEN 2 THEN -1 WHEN 3 THEN -1 END * Qtty), 2) = 0";
-                    var global = provider.ExecuteList<int>(select, new DbParam("Date", date));
+                    var documentsToDelete = provider.ExecuteList<int>(select, new DbParam("Date", date));
 
-					foreach (var srcId in global)
+					foreach (var srcId in documentsToDelete)
 					{
 						callbackPercent(50);
 						callbackMessage(Translator.GetString("Delete consignments"));
-						var account = provider.ExecuteList<long>($"SELECT Acct FROM operations WHERE OperType = { (int)OperationType.ConsignmentSale} AND SrcDocID = {srcId}");
-						foreach (var acc in account)
+						var listAccts = provider.ExecuteList<long>($"SELECT Acct FROM operations WHERE OperType = { (int)OperationType.ConsignmentSale} AND SrcDocID = {srcId}");
+						foreach (var acct in listAccts)
 						{
 							callbackPercent(50);
-							provider.ExecuteNonQuery($"DELETE FROM payments WHERE OperType = { (int)OperationType.ConsignmentSale} AND Acct = {acc}");
+							provider.ExecuteNonQuery($"DELETE FROM payments WHERE OperType = { (int)OperationType.ConsignmentSale} AND Acct = {acct}");
 
 							callbackPercent(50);
-							provider.ExecuteNonQuery($"DELETE FROM documents WHERE OperType = { (int)OperationType.ConsignmentSale} AND Acct = {acc}");
+							provider.ExecuteNonQuery($"DELETE FROM documents WHERE OperType = { (int)OperationType.ConsignmentSale} AND Acct = {acct}");
 						}
 
-						if (account.Count > 0)
+						if (listAccts.Count > 0)
 						{
 							provider.ExecuteNonQuery($"DELETE FROM operations WHERE OperType IN ({ (int)OperationType.ConsignmentPurchase}, { (int)OperationType.ConsignmentSale}, { (int)OperationType.ConsignmentSaleReturns}) AND SrcDocID = {srcId}");
 						}
@@ -292,7 +292,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 
 					if (!excludeStockTaking)
 					{
-						var locCash = provider.ExecuteList<int>(@"SELECT ObjectID FROM cashbook WHERE Date <= @Date GROUP BY ObjectID", new DbParam("Date", date));
+						var locationList = provider.ExecuteList<int>(@"SELECT ObjectID FROM cashbook WHERE Date <= @Date GROUP BY ObjectID", new DbParam("Date", date));
 
 						var qProfitIn1 = 0.00;
 						var qProfitOut1 = 0.00;
@@ -302,7 +302,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 
 						var desc = Translator.GetString("Cashbook balance") + "-" + date.ToString("yyyy-MM-dd");
 
-						foreach (var lC in locCash)
+						foreach (var loc in locationList)
 						{
 							callbackPercent(65);
 							qProfitIn1 = 0.00;
@@ -310,7 +310,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 							qProfitIn2 = 0.00;
 							qProfitOut2 = 0.00;
 							// Query to get all cashbook entries of the location and sum by Sign
-							var qSumCashbook = provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {lC} GROUP BY Sign");
+							var qSumCashbook = provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {loc} GROUP BY Sign");
 							foreach (var p in qSumCashbook)
 							{
 								switch (p.Value1)
@@ -325,10 +325,10 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 							}
 
 							// Delete records less or equal to selected date
-							provider.ExecuteNonQuery($"DELETE FROM cashbook WHERE ObjectID = {lC} AND Date <= @Date", new DbParam("Date", date));
+							provider.ExecuteNonQuery($"DELETE FROM cashbook WHERE ObjectID = {loc} AND Date <= @Date", new DbParam("Date", date));
 
 							// Query to get the remaining records and sum by Sign to insert the balance in the selected date
-							var qSumCashbook2 = provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {lC} GROUP BY Sign");
+							var qSumCashbook2 = provider.ExecuteList<ObjectsContainer<int, double>>($"SELECT Sign as Value1, SUM(Profit) AS Value2 FROM cashbook WHERE ObjectID = {loc} GROUP BY Sign");
 							foreach (var p in qSumCashbook2)
 							{
 								switch (p.Value1)
@@ -344,14 +344,14 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 
 							qDifference = qProfitIn1 - qProfitIn2 - (qProfitOut1 - qProfitOut2);
 							var mathSign = Math.Sign(qDifference);
-							var operation = 0;
+							var balanceOperType = 0;
 							if (mathSign == 1)
 							{
-								operation = 7;
+								balanceOperType = 7;
 							}
 							else
 							{
-								operation = 5;
+								balanceOperType = 5;
 							}
 	
 
@@ -360,7 +360,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
                      VALUES
                      (@Date,@Desc,{0},{1},@Profit,{2},{3}, {4})";
 
-							provider.ExecuteNonQuery(string.Format(insertCashbook, operation, mathSign, 1, lC, provider.GetSqlHelper().CurrentDateTimeFunction), new DbParam("Date", date), new DbParam("Desc", desc), new DbParam("Profit", Math.Abs(qDifference)));
+							provider.ExecuteNonQuery(string.Format(insertCashbook, balanceOperType, mathSign, 1, loc, provider.GetSqlHelper().CurrentDateTimeFunction), new DbParam("Date", date), new DbParam("Desc", desc), new DbParam("Profit", Math.Abs(qDifference)));
 						}
 					}
 					else
@@ -429,23 +429,23 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 						{
 							callbackPercent(85);
 							// Select
-							foreach (var temp in provider.ExecuteList<QttyByLocation>(string.Format(fastFindSql, loc), new DbParam("Date", date)))
+							foreach (var remainingQuantity in provider.ExecuteList<QttyByLocation>(string.Format(fastFindSql, loc), new DbParam("Date", date)))
 							{
 								// Find goodid in the list for the same location
-								QttyByLocation tempQuant = null;
+								QttyByLocation matchingQuantity = null;
 								if (BusinessDomain.AppConfiguration.ItemsManagementUseLots)
 								{
-									tempQuant = quantitiesByLocation.Find(q => q.Location == loc && q.GoodID == temp.GoodID && q.LotId == temp.LotId && q.Lot == temp.Lot && q.PriceIn == temp.PriceIn);
+									matchingQuantity = quantitiesByLocation.Find(q => q.Location == loc && q.GoodID == remainingQuantity.GoodID && q.LotId == remainingQuantity.LotId && q.Lot == remainingQuantity.Lot && q.PriceIn == remainingQuantity.PriceIn);
 								}
 								else
 								{
-									tempQuant = quantitiesByLocation.Find(q => q.Location == loc && q.GoodID == temp.GoodID);
+									matchingQuantity = quantitiesByLocation.Find(q => q.Location == loc && q.GoodID == remainingQuantity.GoodID);
 								}
 
 
-								if (tempQuant != null)
+								if (matchingQuantity != null)
 								{
-									tempQuant.QttyToDate -= temp.QttyToDate;
+									matchingQuantity.QttyToDate -= remainingQuantity.QttyToDate;
 								}
 							}
 						}
