@@ -47,15 +47,15 @@ public sealed class ConsignmentSale : Sale<ConsignmentSaleDetail>, IAdditionalOp
 	public override Sale GetSale()
 	{
 		Sale sale = Clone<Sale, SaleDetail>();
-		for (int num = sale.Details.Count - 1; num >= 0; num--)
+		for (int index = sale.Details.Count - 1; index >= 0; index--)
 		{
-			if (Data.Number.IsZero(sale.Details[num].Quantity))
+			if (Data.Number.IsZero(sale.Details[index].Quantity))
 			{
-				sale.Details.RemoveAt(num);
+				sale.Details.RemoveAt(index);
 			}
 			else
 			{
-				sale.Details[num].Sign = 0;
+				sale.Details[index].Sign = 0;
 			}
 		}
 		return sale;

@@ -51,7 +51,7 @@ namespace Warehouse.OperationsMelleNor
         #endregion
 
         LazyListModel<T> GetAllWriteOff<T>(DataQuery dataQuery);
-        void AddUpdateWriteOff(object returnObject, object[] returnDetailObjects, bool allowNegativeQty, DataField priceOutField);
+        void AddUpdateWriteOff(object operation, object[] details, bool allowNegativeQty, DataField priceOutField);
         #region End Return operations
         
         DataQueryResult ReportWriteOff(DataQuery querySet);
@@ -123,7 +123,7 @@ namespace Warehouse.OperationsMelleNor
 
         LazyListModel<T> GetAllPurchaseOrders<T>(DataQuery dataQuery);
 
-        void AddUpdatePurchaseOrder(object consumation, object[] details, bool allowNegativeQuantity, DataField priceOutFiel);
+        void AddUpdatePurchaseOrder(object operation, object[] details, bool allowNegativeQuantity, DataField priceOutField);
 
         DataQueryResult ReportPurchaseOrders(DataQuery querySet);
 
@@ -133,7 +133,7 @@ namespace Warehouse.OperationsMelleNor
 
         LazyListModel<T> GetAllOffers<T>(DataQuery dataQuery);
 
-        void AddUpdateOffer(object consumation, object[] details, bool allowNegativeQuantity, DataField priceOutFiel);
+        void AddUpdateOffer(object operation, object[] details, bool allowNegativeQuantity, DataField priceOutField);
 
         DataQueryResult ReportOffers(DataQuery querySet);
 
@@ -228,7 +228,7 @@ namespace Warehouse.OperationsMelleNor
 
         LazyListModel<T> GetAllTransferOrders<T>(DataQuery dataQuery);
 
-        void AddUpdateTransferOrder(object consumation, object[] details, bool allowNegativeQuantity, DataField priceOutFiel);
+        void AddUpdateTransferOrder(object operation, object[] details, bool allowNegativeQuantity, DataField priceOutField);
 
         DataQueryResult ReportTransferOrders(DataQuery querySet);
 

@@ -109,7 +109,7 @@ namespace Warehouse.OperationsMelleNor {
         }
                 
         public virtual IManageableListModel<T> GetAllConsignments<T>(DataQuery dataQuery, bool all = false) {
-            string scommandText = $@"
+            string commandText = $@"
 				SELECT {provider.OperationDefaultAliases}, objects.Name AS {fieldsTable.GetFieldAlias(DataField.OperationLocation)}, objects.Name2 AS {fieldsTable.GetFieldAlias(DataField.OperationLocation2)}, 
 					partners.Company AS {fieldsTable.GetFieldAlias(DataField.OperationPartner)}, partners.Company2 AS {fieldsTable.GetFieldAlias(DataField.OperationPartner2)},
 					us1.Name AS {fieldsTable.GetFieldAlias(DataField.OperatorName)}, us1.Name2 AS {fieldsTable.GetFieldAlias(DataField.OperatorName2)},
@@ -120,7 +120,7 @@ namespace Warehouse.OperationsMelleNor {
 					LEFT JOIN users AS us2 ON operations.UserID = us2.ID) {(all ? string.Empty : SubQuery1())}
 				WHERE operations.OperType = 15 AND operations.PartnerID <> 0
 				GROUP BY {(all ? " operations.SrcDocID, " : string.Empty)} partners.ID, objects.ID, operations.OperType, operations.Acct, operations.ObjectID, operations.PartnerID, operations.OperatorID, operations.SrcDocID, operations.UserID, operations.UserRealTime, operations.Date, objects.Name, objects.Name2, partners.Company, partners.Company2, us1.Name, us1.Name2, us2.Name, us2.Name2";
-            return provider.ExecuteDataQuery<T>(dataQuery, scommandText);
+            return provider.ExecuteDataQuery<T>(dataQuery, commandText);
         }
 
         public virtual LazyListModel<T> GetConsignmentDetails<T>(RetrievalMode retrievalMode, long operationId, long partnerId, long locationId) {
@@ -462,11 +462,11 @@ fieldsTable.GetFieldAlias(DataField.OperationNumber), fieldsTable.GetFieldAlias(
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
         }
-        public void AddUpdatePurchaseOrder(object consumation, object[] details, bool allowNegativeQuantity, DataField priceInField) {
+        public void AddUpdatePurchaseOrder(object operation, object[] details, bool allowNegativeQuantity, DataField priceInField) {
             ItemsManagementType itemsManagementType = provider.GetItemsManagementType();
             for(int detailIndex = 0; detailIndex < details.Length; detailIndex++) {
                 object detail = details[detailIndex];
-                provider.AddUpdateDetail(consumation, detail, allowNegativeQuantity, itemsManagementType, priceInField, -1L, "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                provider.AddUpdateDetail(operation, detail, allowNegativeQuantity, itemsManagementType, priceInField, -1L, "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
             }
         }
         public DataQueryResult ReportPurchaseOrders(DataQuery querySet) {
@@ -757,11 +757,11 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
         }
-        public void AddUpdateOffer(object consumation, object[] details, bool allowNegativeQuantity, DataField priceOutField) {
+        public void AddUpdateOffer(object operation, object[] details, bool allowNegativeQuantity, DataField priceOutField) {
             ItemsManagementType itemsManagementType = provider.GetItemsManagementType();
             for(int detailIndex = 0; detailIndex < details.Length; detailIndex++) {
                 object detail = details[detailIndex];
-                provider.AddUpdateDetail(consumation, detail, allowNegativeQuantity, itemsManagementType, priceOutField, -1L, "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                provider.AddUpdateDetail(operation, detail, allowNegativeQuantity, itemsManagementType, priceOutField, -1L, "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
             }
         }
         public DataQueryResult ReportOffers(DataQuery dataQuery) {
@@ -1601,11 +1601,11 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                 ORDER BY o.date, o.userrealtime",
                                                   new DbParam("dateini", from), new DbParam("dateend", to));
                 foreach(var operation in operations) {
-                    DateTime dateTImeRef = operation.Date;
+                    DateTime dateTimeRef = operation.Date;
                     if(BusinessDomain.AppConfiguration.Mode24Hours) {
-                        dateTImeRef = operation.UserRealTime;
+                        dateTimeRef = operation.UserRealTime;
                     }
-                    var availAndpriceInAtDate = BusinessDomain.DataAccessProvider.GetAvailabilityAndPriceInAtDate(operation.GoodID, operation.ObjectID, dateTImeRef, false, -1L);
+                    var availAndpriceInAtDate = BusinessDomain.DataAccessProvider.GetAvailabilityAndPriceInAtDate(operation.GoodID, operation.ObjectID, dateTimeRef, false, -1L);
                     if(Math.Abs(availAndpriceInAtDate.Value2 - operation.PriceIn) > MIN_NUMBERS_DIFFERENCE) {
                         ConfigurationNeo.DataProviderExtender.Provider.ExecuteNonQuery($"update operations set PriceIn = @price where Id = {operation.ID}", new DbParam("price", availAndpriceInAtDate.Value2));
                     }
@@ -1656,15 +1656,15 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
         }
 
         public virtual List<OperationsMelleNor.Entities.Common.OperationRow> GetAllOperations(DateTime from, DateTime to, long idFrom, long businessId, string opertypes, IReadOnlyCollection<long> accts = null, bool stockTakingCountedOnly = false) {
-            string str = string.Empty;
+            string locationFilter = string.Empty;
             if (businessId > 0)
-                str = $"and operations.objectId = {businessId}";
-            var appoints = " and operations.opertype <> 7 and operations.Opertype not in (22,23) ";
+                locationFilter = $"and operations.objectId = {businessId}";
+            var operTypeFilter = " and operations.opertype <> 7 and operations.Opertype not in (22,23) ";
             if (stockTakingCountedOnly) {
-                appoints += " and not(operations.opertype = 4 and operations.SrcDocID = 1) ";
+                operTypeFilter += " and not(operations.opertype = 4 and operations.SrcDocID = 1) ";
             }
             if (!string.IsNullOrEmpty(opertypes))
-                appoints += " and operations.opertype in (" + ToIdList(opertypes) + ") ";
+                operTypeFilter += " and operations.opertype in (" + ToIdList(opertypes) + ") ";
 
             string filtroFechas = "ot.UserRealTime > @from AND ot.UserRealTime <= @to";
             string filtroOperaciones = "operations.UserRealTime > @from AND operations.UserRealTime <= @to";
@@ -1694,7 +1694,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                     left JOIN (SELECT ot.objectId, ot.acct, ot.opertype, ob.Code AS TransferToObjectCode 
 						   FROM operations ot INNER JOIN objects ob ON ot.ObjectId = ob.Id
 							 WHERE {filtroFechas} AND ot.opertype = 7 GROUP by ot.objectId, ot.acct, ot.opertype, ob.Code) AS tto ON operations.Opertype = 8 AND tto.acct = operations.Acct                    
-                    where {filtroOperaciones} {str} {appoints} and operations.sign <> 0 and not(operations.opertype = 4 and operations.note = 'SyncApi')
+                    where {filtroOperaciones} {locationFilter} {operTypeFilter} and operations.sign <> 0 and not(operations.opertype = 4 and operations.note = 'SyncApi')
                     GROUP BY operations.ID, operations.ObjectId, operations.opertype, operations.acct, operations.GoodId ORDER BY operations.ObjectId, operations.opertype, operations.acct ";
             return provider.ExecuteList<OperationsMelleNor.Entities.Common.OperationRow>(commandText,
                  new DbParam("from", from),
@@ -1707,13 +1707,13 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
         }
 
         public virtual List<OperationsMelleNor.Entities.Common.PaymentRow> GetAllPayments(DateTime from, DateTime to, long idFrom, long businessId, string opertypes, IReadOnlyCollection<long> accts = null) {
-            string str = string.Empty;
+            string locationFilter = string.Empty;
             if (businessId > 0)
-                str = $"and payments.objectId = {businessId}";
+                locationFilter = $"and payments.objectId = {businessId}";
 
-            string appoints = "";
+            string operTypeFilter = "";
             if (!string.IsNullOrEmpty(opertypes))
-                appoints += " and payments.opertype in (" + ToIdList(opertypes) + ") ";
+                operTypeFilter += " and payments.opertype in (" + ToIdList(opertypes) + ") ";
 
             string filtroPagos = "payments.UserRealTime > @from and payments.UserRealTime <= @to";
             if (accts != null && accts.Count > 0) {
@@ -1734,7 +1734,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                     left join partners on partners.Id = abs(payments.PartnerID)
                     left join users on users.Id = payments.UserID
                     left join currencies on currencies.ID = payments.CurrencyID
-                    where {filtroPagos} and payments.Mode = 1 {str} {appoints} and payments.opertype <> 4
+                    where {filtroPagos} and payments.Mode = 1 {locationFilter} {operTypeFilter} and payments.opertype <> 4
                     GROUP BY payments.ObjectId, payments.opertype, payments.acct, payments.`Type`, payments.CurrencyID, payments.CurrencyRate ORDER BY payments.ObjectId, payments.opertype, payments.acct";
             return provider.ExecuteList<OperationsMelleNor.Entities.Common.PaymentRow>(commandText,
                  new DbParam("from", from),
@@ -1742,16 +1742,16 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
         }
 
         public List<CashbookRow> GetAllCashbook(DateTime from, DateTime to, long idFrom, long businessId, string opertypes, string skipOpertypes) {
-            string str = string.Empty;
+            string locationFilter = string.Empty;
             if (businessId > 0)
-                str = $"and cashbook.objectId = {businessId}";
+                locationFilter = $"and cashbook.objectId = {businessId}";
 
-            string appoints = "";
+            string operTypeFilter = "";
             if (!string.IsNullOrEmpty(opertypes))
-                appoints += " and cashbook.opertype in (" + ToIdList(opertypes) + ") ";
+                operTypeFilter += " and cashbook.opertype in (" + ToIdList(opertypes) + ") ";
             if (!string.IsNullOrEmpty(skipOpertypes)) {
                 string skipList = ToIdList(skipOpertypes);
-                appoints += $" and cashbook.opertype not in ({skipList})  and cashbook.`Type` not in ({skipList}) ";
+                operTypeFilter += $" and cashbook.opertype not in ({skipList})  and cashbook.`Type` not in ({skipList}) ";
             }
             string filtroCaja = "cashbook.UserRealTime > @from AND cashbook.UserRealTime <= @to";
             if (idFrom >= 0) {
@@ -1765,7 +1765,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                     inner join objects on objects.Id = cashbook.objectID
                     inner join users on users.Id = cashbook.UserID
                     left join cashbooktypes on cashbooktypes.ID = cashbook.Type
-                    where {filtroCaja} {str} {appoints} ORDER BY cashbook.ID";
+                    where {filtroCaja} {locationFilter} {operTypeFilter} ORDER BY cashbook.ID";
             return provider.ExecuteList<CashbookRow>(commandText,
                  new DbParam("from", from),
                  new DbParam("to", to));
@@ -1839,11 +1839,11 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
         }
 
-        public void AddUpdateWriteOff(object consumation, object[] details, bool allowNegativeQuantity, DataField priceOutField) {
+        public void AddUpdateWriteOff(object operation, object[] details, bool allowNegativeQuantity, DataField priceOutField) {
             ItemsManagementType itemsManagementType = provider.GetItemsManagementType();
             for(int detailIndex = 0; detailIndex < details.Length; detailIndex++) {
                 object detail = details[detailIndex];
-                provider.AddUpdateDetail(consumation, detail, allowNegativeQuantity, itemsManagementType, priceOutField, -1L, "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                provider.AddUpdateDetail(operation, detail, allowNegativeQuantity, itemsManagementType, priceOutField, -1L, "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
             }
         }
 
@@ -1921,11 +1921,11 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
         }
 
-        public void AddUpdateTransferOrder(object consumation, object[] details, bool allowNegativeQuantity, DataField priceInField) {
+        public void AddUpdateTransferOrder(object operation, object[] details, bool allowNegativeQuantity, DataField priceInField) {
             ItemsManagementType itemsManagementType = provider.GetItemsManagementType();
             for(int detailIndex = 0; detailIndex < details.Length; detailIndex++) {
                 object detail = details[detailIndex];
-                provider.AddUpdateDetail(consumation, detail, allowNegativeQuantity, itemsManagementType, priceInField, -1L, "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
+                provider.AddUpdateDetail(operation, detail, allowNegativeQuantity, itemsManagementType, priceInField, -1L, "UPDATE operations {0} WHERE ID = @ID", "DELETE FROM operations WHERE ID = @ID");
             }
         }
 

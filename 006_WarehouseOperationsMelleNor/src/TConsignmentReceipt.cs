@@ -41,7 +41,7 @@ public abstract class TConsignmentReceipt<T> : Receipt where T : OperationDetail
 			base.Total = operation.Total;
 			base.TotalPlusVat = operation.TotalPlusVAT;
 		}
-		int num = 1;
+		int index = 1;
 		System.Collections.Generic.IEnumerable<T> detailsSource = operation.Details;
 		if (FuncHasQuantity == null)
 		{
@@ -49,7 +49,7 @@ public abstract class TConsignmentReceipt<T> : Receipt where T : OperationDetail
 		}
 		foreach (T item in detailsSource.Where((T detail) => !Number.IsZero(detail.Quantity)))
 		{
-			base.ReceiptDetails.Add(new ReceiptDetail(num++, item, false));
+			base.ReceiptDetails.Add(new ReceiptDetail(index++, item, false));
 		}
 		if (FuncTotalQuantity == null)
 		{

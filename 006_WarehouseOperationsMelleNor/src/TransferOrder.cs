@@ -107,10 +107,10 @@ namespace Warehouse.OperationsMelleNor
 			using (var dbt = new DbTransaction(BusinessDomain.DataAccessProvider))
 			{
 				//preserving presence of targetLocation name
-				var dashindex = (string.IsNullOrEmpty(note) ? 0 : note.IndexOf(" | "));
-				if (dashindex > 0)
+				var separatorIndex = (string.IsNullOrEmpty(note) ? 0 : note.IndexOf(" | "));
+				if (separatorIndex > 0)
 				{
-					Note = Note.Substring(dashindex + 3);
+					Note = Note.Substring(separatorIndex + 3);
 				}
 				Note = targetLocationId + ":" + TargetLocation + " | " + Note;
 
