@@ -118,7 +118,7 @@ namespace Warehouse.OperationsMelleNor {
 					INNER JOIN partners ON operations.PartnerID = partners.ID)
 					LEFT JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					LEFT JOIN users AS us2 ON operations.UserID = us2.ID) {(all ? string.Empty : SubQuery1())}
-				WHERE operations.OperType = 15 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.Consignment} AND operations.PartnerID <> 0
 				GROUP BY {(all ? " operations.SrcDocID, " : string.Empty)} partners.ID, objects.ID, operations.OperType, operations.Acct, operations.ObjectID, operations.PartnerID, operations.OperatorID, operations.SrcDocID, operations.UserID, operations.UserRealTime, operations.Date, objects.Name, objects.Name2, partners.Company, partners.Company2, us1.Name, us1.Name2, us2.Name, us2.Name2";
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
         }
@@ -143,7 +143,7 @@ namespace Warehouse.OperationsMelleNor {
                        {(retrievalMode == default(RetrievalMode) ? string.Empty : "Remaining.Qtty AS " + (retrievalMode == default(RetrievalMode) ? string.Empty : fieldsTable.GetFieldAlias(DataField.PriceOutQty)) + ",")}
 					   {provider.GetOperationDetailTotalOut(dataQuery)} AS {fieldsTable.GetFieldAlias(DataField.OperationDetailTotalOut)} 
 				FROM {(retrievalMode == default(RetrievalMode) ? string.Empty : "(")}((operations LEFT JOIN goods ON operations.GoodID = goods.ID) LEFT JOIN lots on operations.LotID = lots.ID) {(retrievalMode == default(RetrievalMode) ? string.Empty : string.Format(SubQuery2(), retrievalMode == RetrievalMode.CalculateRemainders ? string.Empty : " AND o.PartnerID = @partnerId AND o.ObjectID = @locationId"))}
-				WHERE OperType = 15{(retrievalMode == RetrievalMode.Group ? $"  AND Acct = @acct AND Remaining.Qtty > 0" : " AND Acct = @acct")}";
+				WHERE OperType = {(int)OperationType.Consignment}{(retrievalMode == RetrievalMode.Group ? $"  AND Acct = @acct AND Remaining.Qtty > 0" : " AND Acct = @acct")}";
             return provider.ExecuteLazyModel<T>(commandText, param);
         }
 
@@ -393,7 +393,7 @@ fieldsTable.GetFieldAlias(DataField.OperationNumber), fieldsTable.GetFieldAlias(
 						INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					INNER JOIN users AS us2 ON operations.UserID = us2.ID)
-				WHERE operations.OperType = 19 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.SalesOrder} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct";
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
@@ -457,7 +457,7 @@ fieldsTable.GetFieldAlias(DataField.OperationNumber), fieldsTable.GetFieldAlias(
 						INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					INNER JOIN users AS us2 ON operations.UserID = us2.ID)
-				WHERE operations.OperType = 12 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.PurchaseOrder} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct";
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
@@ -523,7 +523,7 @@ fieldsTable.GetFieldAlias(DataField.OperationNumber), fieldsTable.GetFieldAlias(
 						INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					INNER JOIN users AS us2 ON operations.UserID = us2.ID)
-				WHERE operations.OperType = 39 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.PurchaseReturn} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct";
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
@@ -589,7 +589,7 @@ fieldsTable.GetFieldAlias(DataField.OperationNumber), fieldsTable.GetFieldAlias(
 						INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					INNER JOIN users AS us2 ON operations.UserID = us2.ID)
-				WHERE operations.OperType = 34 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.SaleReturn} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct";
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
@@ -752,7 +752,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 						INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					INNER JOIN users AS us2 ON operations.UserID = us2.ID)
-				WHERE operations.OperType = 13 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.Offers} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct";
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
@@ -1498,7 +1498,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
         /// </summary>
         private bool ItemHasRecipe(long itemId) {
             long result = DataProviderExtender.Provider.ExecuteScalar<long>($@"SELECT COUNT(*) FROM operations
-                WHERE operations.OperType = 23 AND operations.GoodID = {itemId}");
+                WHERE operations.OperType = {(int)OperationType.RecipeProduct} AND operations.GoodID = {itemId}");
             return result > 0;
         }
 
@@ -1513,7 +1513,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                 ORDER BY goodsobjectspricein.DateTime DESC
                 LIMIT 1) as Value4  
                 FROM operations o 
-                WHERE o.OperType IN (23, 22) AND o.Acct = (SELECT operations.Acct FROM operations WHERE operations.OperType = 23 AND operations.GoodID = {itemId} LIMIT 1)
+                WHERE o.OperType IN ({(int)OperationType.RecipeProduct}, {(int)OperationType.RecipeIngredient}) AND o.Acct = (SELECT operations.Acct FROM operations WHERE operations.OperType = {(int)OperationType.RecipeProduct} AND operations.GoodID = {itemId} LIMIT 1)
                 ORDER BY o.OperType",
             new DbParam("date", date));
             double sum = 0;
@@ -1536,7 +1536,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
                 $@"SELECT o.GoodID AS Value1, o.Qtty AS Value2, o.OperType AS Value3, g.PriceIn AS Value4  
                 FROM operations o 
                 inner join goods g on g.id = o.goodid
-                WHERE o.OperType IN (23, 22) AND o.Acct = (SELECT operations.Acct FROM operations WHERE operations.OperType = 23 AND operations.GoodID = {itemId} LIMIT 1)
+                WHERE o.OperType IN ({(int)OperationType.RecipeProduct}, {(int)OperationType.RecipeIngredient}) AND o.Acct = (SELECT operations.Acct FROM operations WHERE operations.OperType = {(int)OperationType.RecipeProduct} AND operations.GoodID = {itemId} LIMIT 1)
                 ORDER BY o.OperType");
             double sum = 0;
             foreach(var container in list) {
@@ -1640,7 +1640,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 
             string commandText = $@"SELECT DISTINCT operations.Acct FROM operations
                          INNER JOIN objects ON objects.Id = operations.ObjectID
-                         WHERE objects.Code = @locationCode AND operations.OperType = 2
+                         WHERE objects.Code = @locationCode AND operations.OperType = {(int)OperationType.Sale}
                            AND operations.Acct > 0
                            AND operations.UserRealTime > {ahoraMenosN}
                          ORDER BY operations.Acct DESC
@@ -1833,7 +1833,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 						INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					INNER JOIN users AS us2 ON operations.UserID = us2.ID)
-				WHERE operations.OperType = 11 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.WriteOff} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct";
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);
@@ -1915,7 +1915,7 @@ public LazyListModel<T> GetAllDebitNotes<T>(DataQuery dataQuery) {
 						INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					INNER JOIN users AS us2 ON operations.UserID = us2.ID)
-				WHERE operations.OperType = 31 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.TransferOrder} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct";
 
             return provider.ExecuteDataQuery<T>(dataQuery, commandText);

@@ -23,7 +23,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 					INNER JOIN partners ON operations.PartnerID = partners.ID)
 					LEFT JOIN users AS us1 ON operations.OperatorID = us1.ID)
 					LEFT JOIN users AS us2 ON operations.UserID = us2.ID) {(all ? string.Empty : SubQuery1())}
-				WHERE operations.OperType = 15 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.Consignment} AND operations.PartnerID <> 0
 				GROUP BY { (all ? " operations.SrcDocID, " : string.Empty ) } partners.ID, objects.ID, operations.OperType, operations.Acct, operations.ObjectID, operations.PartnerID, operations.OperatorID, operations.SrcDocID, operations.UserID, operations.UserRealTime, operations.Date, objects.Name, objects.Name2, partners.Company, partners.Company2, us1.Name, us1.Name2, us2.Name, us2.Name2";
 			return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
@@ -65,7 +65,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 				FROM (((operations INNER JOIN objects ON operations.ObjectID = objects.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 13
+				WHERE operations.OperType = {(int)OperationType.Offers}
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID,  operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
@@ -221,7 +221,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
                      ORDER BY OperType, Acct";
 			}
 
-			var payments = provider.ExecuteArray<PaymentDelete>(selectPayments, new DbParam("OperType", 16), new DbParam("OperType2", 36), new DbParam("Date", date));
+			var payments = provider.ExecuteArray<PaymentDelete>(selectPayments, new DbParam("OperType", (int)OperationType.ConsignmentSale), new DbParam("OperType2", (int)OperationType.PartialPaymentAmountToRetain), new DbParam("Date", date));
 
 			// Delete documents and its operations
 			try
@@ -555,7 +555,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 				FROM (((operations INNER JOIN objects ON operations.ObjectID = objects.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 12
+				WHERE operations.OperType = {(int)OperationType.PurchaseOrder}
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID,  operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
@@ -572,7 +572,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 					INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 39 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.PurchaseReturn} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID, operations.PartnerID, operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, partners.Company, partners.Company2, partners.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
@@ -587,7 +587,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 				FROM (((operations INNER JOIN objects ON operations.ObjectID = objects.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 19
+				WHERE operations.OperType = {(int)OperationType.SalesOrder}
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID,  operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
@@ -604,7 +604,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 					INNER JOIN partners ON operations.PartnerID = partners.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 34 AND operations.PartnerID <> 0
+				WHERE operations.OperType = {(int)OperationType.SaleReturn} AND operations.PartnerID <> 0
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID, operations.PartnerID, operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, partners.Company, partners.Company2, partners.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
@@ -619,7 +619,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 				FROM (((operations INNER JOIN objects ON operations.ObjectID = objects.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 31
+				WHERE operations.OperType = {(int)OperationType.TransferOrder}
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID,  operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
@@ -666,7 +666,7 @@ namespace Warehouse.OperationsMelleNor.MSSQL
 				FROM (((operations INNER JOIN objects ON operations.ObjectID = objects.ID)
 					INNER JOIN users AS user1 ON operations.OperatorID = user1.ID)
 					INNER JOIN users AS user2 ON operations.UserID = user2.ID)
-				WHERE operations.OperType = 11
+				WHERE operations.OperType = {(int)OperationType.WriteOff}
                 GROUP BY operations.Acct, operations.OperType, operations.ObjectID,  operations.OperatorID, operations.Date, operations.Sign, objects.Name, objects.Name2, objects.Code, user1.Name, user1.Name2  ";
             return provider.ExecuteDataQuery<T>(dataQuery, sql);
 		}
