@@ -93,6 +93,6 @@ public class CreditNote : Operation<CreditNoteDetail>, IAdditionalOperation
 
 	public override void LoadDetails()
 	{
-		LoadDetails(async: false);
+		LoadDetails(usePriceIn: false);
 	}
 }

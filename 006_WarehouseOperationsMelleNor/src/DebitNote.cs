@@ -92,6 +92,6 @@ public class DebitNote : Operation<DebitNoteDetail>, IAdditionalOperation
 
 	public override void LoadDetails()
 	{
-		LoadDetails(async: false);
+		LoadDetails(usePriceIn: false);
 	}
 }

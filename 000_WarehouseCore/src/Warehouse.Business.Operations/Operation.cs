@@ -153,8 +153,8 @@ namespace Warehouse.Business.Operations
 
         public virtual void LoadDetails() => LoadDetails(false);
 
-        /// <summary>Reads the lines; <paramref name="async"/> true makes them use their purchase prices.</summary>
-        protected virtual void LoadDetails(bool async)
+        /// <summary>Reads the lines; <paramref name="usePriceIn"/> true makes them use their purchase prices.</summary>
+        protected virtual void LoadDetails(bool usePriceIn)
         {
         }
 
@@ -377,13 +377,13 @@ namespace Warehouse.Business.Operations
             }
         }
 
-        protected override void LoadDetails(bool async)
+        protected override void LoadDetails(bool usePriceIn)
         {
             details.Clear();
             details.AddRange(BusinessDomain.DataAccessProvider.GetOperationDetails<T>(operationType, id));
             foreach (var detail in details)
             {
-                if (async)
+                if (usePriceIn)
                     detail.SetUsePriceIn(true);
                 detail.CalculateDiscountValue();
                 detail.IsDirty = false;
