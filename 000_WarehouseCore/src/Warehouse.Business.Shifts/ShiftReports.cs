@@ -130,7 +130,7 @@ namespace Warehouse.Business.Shifts
                 if (pieces.Count > 0 && Math.Abs(count.Amount) > 0.00001)
                     lines.Add(Row("    " + Translator.GetString("without pieces"), Money(count.Amount)));
                 var rate = count.Rate > 0 ? count.Rate : 1;
-                if (Math.Abs(rate - 1) > 0.0000001)
+                if (Math.Abs(rate - 1) > Number.Epsilon)
                     lines.Add(Row("    " + Translator.GetString("at rate") + " " + rate.ToString("0.####", CultureInfo.InvariantCulture), Money(count.Total * rate)));
             }
 

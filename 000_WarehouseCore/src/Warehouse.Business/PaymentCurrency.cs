@@ -1,4 +1,5 @@
 using Warehouse.Business.Entities;
+using Warehouse.Data;
 
 namespace Warehouse.Business
 {
@@ -12,7 +13,7 @@ namespace Warehouse.Business
                 return null;
             var defaultId = BusinessDomain.DataAccessProvider == null ? 1 : Currency.Default?.Id ?? 1;
             return currencies.FirstOrDefault(c => c.Id == defaultId)
-                   ?? currencies.FirstOrDefault(c => Math.Abs(c.ExchangeRate - 1) < 0.0000001)
+                   ?? currencies.FirstOrDefault(c => Math.Abs(c.ExchangeRate - 1) < Number.Epsilon)
                    ?? currencies[0];
         }
 
