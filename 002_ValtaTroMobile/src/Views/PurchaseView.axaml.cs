@@ -117,20 +117,8 @@ public partial class PurchaseView : UserControl
 			}
 		});
 
-		var searchResources = new Style(x => x.OfType<TextBox>().Class("search"));
-		foreach (var theme in new[] { ThemeVariant.Light, ThemeVariant.Dark })
-		{
-			var colours = new ResourceDictionary();
-			colours["TextControlPlaceholderForeground"] = BuildSearchPlaceholderForeground(theme);
-			colours["TextControlPlaceholderForegroundPointerOver"] = BuildSearchPlaceholderForegroundPointerOver(theme);
-			colours["TextControlPlaceholderForegroundFocused"] = BuildSearchPlaceholderForegroundFocused(theme);
-			colours["TextControlForegroundPointerOver"] = BuildSearchForegroundPointerOver(theme);
-			colours["TextControlForegroundFocused"] = BuildSearchForegroundFocused(theme);
-			colours["TextControlBackgroundPointerOver"] = BuildSearchBackgroundPointerOver(theme);
-			colours["TextControlBackgroundFocused"] = BuildSearchBackgroundFocused(theme);
-			searchResources.Resources.ThemeDictionaries[theme] = colours;
-		}
-		Styles.Add(searchResources);
+		// The search box keeps its own colours when pointed at or focused, in each theme, as the inventory's does.
+		Styles.Add(InventoryView.SearchColours());
 
 		Styles.Add(new Style(x => x.OfType<Button>().Class("result"))
 		{
@@ -581,17 +569,6 @@ public partial class PurchaseView : UserControl
 
 		return pay;
 	}
-
-	// The search box keeps its own colours when pointed at or focused, as the inventory's does, in each theme.
-	private static IBrush? Brush(ThemeVariant theme, string key) => Application.Current?.FindResource(theme, key) as IBrush;
-
-	private static IBrush? BuildSearchPlaceholderForeground(ThemeVariant theme) => Brush(theme, "AppTextPlaceholder");
-	private static IBrush? BuildSearchPlaceholderForegroundPointerOver(ThemeVariant theme) => Brush(theme, "AppTextPlaceholder");
-	private static IBrush? BuildSearchPlaceholderForegroundFocused(ThemeVariant theme) => Brush(theme, "AppTextPlaceholder");
-	private static IBrush? BuildSearchForegroundPointerOver(ThemeVariant theme) => Brush(theme, "SearchInk");
-	private static IBrush? BuildSearchForegroundFocused(ThemeVariant theme) => Brush(theme, "SearchInk");
-	private static IBrush? BuildSearchBackgroundPointerOver(ThemeVariant theme) => Brush(theme, "SearchBg");
-	private static IBrush? BuildSearchBackgroundFocused(ThemeVariant theme) => Brush(theme, "SearchBg");
 
 	/// <summary>A found item: its name and code; touching it adds one to the lines.</summary>
 	private static Control BuildResultRow()
