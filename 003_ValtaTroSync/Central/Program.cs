@@ -41,7 +41,7 @@ if (fresh || !User.GetAll().Any(u => u.Id != 1))
     if (string.IsNullOrEmpty(settings["AdminPassword"]))
         throw new InvalidOperationException("A new Central database needs --Central:AdminPassword, the password of its first user, admin.");
     var admin = new User { Code = "admin", Name = "admin", Name2 = "admin", UserLevel = UserAccessLevel.Administrator,
-        PasswordEncrypted = User.EncryptPassword(settings["AdminPassword"] ?? string.Empty) };
+        PasswordEncrypted = User.EncryptPassword(settings["AdminPassword"]) };
     admin.CommitChanges();
 }
 BusinessDomain.LoggedUser = User.GetByCode("admin") ?? User.GetAll().First();
